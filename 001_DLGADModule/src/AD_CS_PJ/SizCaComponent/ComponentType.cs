@@ -1,0 +1,11 @@
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
+{
+    /// <summary>
+    /// コンポーネントのタイプ
+    /// </summary>
+    public enum ComponentType
+    {
+        Group,
+        Item
+    }
+}

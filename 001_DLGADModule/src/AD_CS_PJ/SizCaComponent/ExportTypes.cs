@@ -1,0 +1,8 @@
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
+{
+    public enum ExportTypes
+    {
+        None,
+        STARDOM
+    }
+}

@@ -1,0 +1,10 @@
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
+{
+    public enum NotifyType
+    {
+        Start,
+        Update,
+        End,
+        Exception,
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
+{
+    public class ProcCmd_RemoveOutliers : ProcCmd
+    {
+        public ProcCmd_RemoveOutliers()
+        {
+            ExeName = "Welbetor.SytaTia.ML.Tools.RemoveOutliers.NetCore.exe";
+            CmdType = CommandType.RemoveOutliers;
+        }
+
+        /// <summary>
+        /// 外れ値削除処理をする
+        /// </summary>
+        /// <param name="isDllExcute"></param>
+        /// <returns></returns>
+        public override ReturnCode DoWork(bool isDllExcute = false)
+        {
+            ReturnCode rc = ReturnCode.UnknownError;
+            string args = string.Format("-in {0} -out {1} -index {2} -ex {3}", InputFileName, OutputFileName, 
+                IndexLabel, ExLabel);
+            int result;
+
+            if (isDllExcute)
+            {
+                result = Welbetor.SytaTia.ML.Tools.RemoveOutliers.NetCore.Program.Main(args.Split(' '));
+
+            }
+            else
+            {
+                result = ProcStart(args);
+
+            }
+
+            if (result == 0)
+            {
+                rc = ReturnCode.Success;
+            }
+            else
+            {
+                rc = ReturnCode.ProcessExitCodeIsNot0;
+            }
+
+            return rc;
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
+{
+    public class ProcCmd_MirrorSVM : ProcCmd
+    {
+        ProcCmd _svmTrainCmd;
+
+        public ProcCmd_MirrorSVM()
+        {
+            Version = "1.0.0.0";
+            ExeName = "Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore.exe";
+            CmdType = CommandType.MirrorSVM;
+        }
+
+        public override ReturnCode DoWork(bool isDllExecute = false)
+        {
+            _cts = new();
+            Status = SizCaAnalyzeStatus.Executing;
+
+            ReturnCode returncode = ReturnCode.UnknownError;
+            try
+            {
+                string modelfilename = $"{WorkspaceDir}{Path.DirectorySeparatorChar}{Guid.NewGuid()}.xml";
+                _svmTrainCmd = new ProcCmd_SVMTrainRBFGS1()
+                {
+                    // 作業用ファイル
+                    WorkspaceDir = WorkspaceDir,
+                    // 入力ファイル名
+                    InputFileName = InputFileName,
+                    // 出力ファイル名
+                    OutputFileName = modelfilename,
+                    // 索引列名
+                    IndexLabel = IndexLabel,
+                    // Excel列名
+                    ExLabel = ExLabel,
+                    // コンソール出力イベント
+                    UpdateEvt = UpdateEvt,
+                };
+                var svmret = _svmTrainCmd.DoWork(isDllExecute);
+                _svmTrainCmd = null;
+
+                string mirrorsrcfilename = WorkspaceDir + Guid.NewGuid().ToString() + ".csv";
+                if (svmret == 0 && !_cts.IsCancellationRequested)
+                {
+
+                    // 引数生成
+                    string arg = $"-in {InputFileName} -out {mirrorsrcfilename} -modelfile {modelfilename} -index {IndexLabel} -ex {ExLabel}";
+                    if (ProcStart(arg) != 0)
+                    {
+                        return returncode = ReturnCode.ProcessExitCodeIsNot0;
+                    }
+
+                    _svmTrainCmd = new ProcCmd_SVMTrainRBFGS1()
+                    {
+                        // 作業用ファイル
+                        WorkspaceDir = WorkspaceDir,
+                        // 入力ファイル名
+                        InputFileName = mirrorsrcfilename,
+                        // 出力ファイル名
+                        OutputFileName = OutputFileName,
+                        // 索引列名
+                        IndexLabel = IndexLabel,
+                        // Excel列名
+                        ExLabel = ExLabel,
+                        // コンソール出力イベント
+                        UpdateEvt = UpdateEvt,
+                    };
+                    var svmrettsrc = _svmTrainCmd.DoWork(isDllExecute);
+                    _svmTrainCmd = null;
+
+                    if (svmrettsrc == 0)
+                    {
+                        returncode = ReturnCode.Success;
+                    }
+                    else
+                    {
+                        returncode = ReturnCode.ProcessExitCodeIsNot0;
+                    }
+                }
+            }
+            catch
+            {
+                return returncode = ReturnCode.SvmException; ;
+            }
+
+            return returncode;
+        }
+
+        public override void ExportProperty(string path)
+        {
+            if (File.Exists(OutputFileName))
+            {
+                string modelfile = Path.GetFileName(OutputFileName);
+                string edgetext = Path.GetFileNameWithoutExtension(modelfile) + ".txt";
+
+                // フォルダが存在しない場合は作成する
+                if (!Directory.Exists(path))
+                {
+                    Directory.CreateDirectory(path);
+                }
+
+                try
+                {
+                    File.Copy(OutputFileName, path + Path.DirectorySeparatorChar + modelfile, true);
+                    File.Copy(
+                        Path.GetDirectoryName(OutputFileName) +
+                        Path.DirectorySeparatorChar +
+                        edgetext,
+                        path + Path.DirectorySeparatorChar +
+                        edgetext, true);
+                }
+                catch
+                {
+
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,60 @@
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva;
+
+/// <summary>
+/// モジュールをロード後に実行するコマンド(ESVR　評価)
+/// </summary>
+public class ProcCmd_ESVREvaluate : ProcCmd
+{
+    /// <summary>
+    /// 処理開始
+    /// </summary>
+    public ProcCmd_ESVREvaluate()
+    {
+        Version = "1.0.0.0";
+        ExeName = "Welbetor.SytaTia.ML.Tools.YKSEvaluate.NetCore.exe";
+        CmdType = CommandType.ESVREvaluate;
+    }
+
+    /// <summary>
+    /// モデル
+    /// </summary>
+    public string ModelFileName { get; set; }
+
+    /// <summary>
+    /// 処理を実行する
+    /// </summary>
+    /// <returns>処理終了コード</returns>
+    public override ReturnCode DoWork(bool isDllExcute = false)
+    {
+        ReturnCode ret = ReturnCode.UnknownError;
+        string args = string.Format(@"-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}", InputFileName, ModelFileName, OutputFileName, IndexLabel, ExLabel);
+        if (ProcStart(args) == 0)
+        {
+            ret = ReturnCode.Success;
+        }
+        else
+        {
+            ret = ReturnCode.ProcessExitCodeIsNot0;
+        }
+        return ret;
+    }
+
+    /// <summary>
+    /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
+    /// </summary>
+    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    public override void ImportProperty(string path)
+    {
+        ModelFileName = path;
+    }
+
+    /// <summary>
+    /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
+    /// </summary>
+    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    public override void ExportProperty(string path)
+    {
+
+    }
+
+}

@@ -1,0 +1,43 @@
+using Program = Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore.Program;
+namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
+
+public class ProcCmd_ExcludeOutlier : ProcCmd
+{
+    public double ExcludeVal { get; set; }
+
+    public ProcCmd_ExcludeOutlier()
+    {
+        ExeName = "Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore.exe";
+        ExcludeVal = 5d;
+        CmdType = CommandType.ExcludeOutlier;
+    }
+
+    public override ReturnCode DoWork(bool isDllExcute = false)
+    {
+        ReturnCode res = ReturnCode.UnknownError;
+
+        string arg = $"-in {InputFileName} -val {ExcludeVal} -out {OutputFileName} -index {IndexLabel} -ex {ExLabel}";
+
+        int ret;
+        if (isDllExcute)
+        {
+            ret = Program.Main(arg.Split(' '));
+        }
+        else
+        {
+            ret = ProcStart(arg);
+        }
+
+
+        if (ret == 0)
+        {
+            res = ReturnCode.Success;
+        }
+        else
+        {
+            res = ReturnCode.ProcessExitCodeIsNot0;
+        }
+
+        return res;
+    }
+}
