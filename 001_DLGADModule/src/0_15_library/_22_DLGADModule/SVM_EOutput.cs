@@ -59,6 +59,11 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             Accuracy = (double)(allDataCnt + compareValCnt) / comparedata.RowCnt;
         }
 
+        public override void CalSumDiffAvg(string comparefileName, string indexLabel, string exLabel)
+        {
+            throw new NotSupportedException();
+        }
+
         public override void Read()
         {
             if (File.Exists(FileName))

@@ -10,6 +10,8 @@ using Welbetor.SytaTia.ML.Tools.Common.NetCore;
 
 namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
 {
+    using CmdLine = Welbetor.SytaTia.ML.Tools.CmdLine.NetCore.CmdLine;
+
     public class Program
     {
         private static string CMD_IN = "-trainfile";

@@ -10,6 +10,8 @@ using Welbetor.SytaTia.ML.Tools.MelneZa.NetStandard;
 
 namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
 {
+    using CmdLine = Welbetor.SytaTia.ML.Tools.CmdLine.NetCore.CmdLine;
+
     public class Program
     {
         static string CMD_EVA = "-evafile";

@@ -28,7 +28,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             string errorlog = "";
             lock (_syncobj)
             {
-                string filename = WorkDirectoryConfig.GetSizCaLogDir() + Path.DirectorySeparatorChar + "ExceptionLogger_" + _translator.GetFileNameFromDate(DateTime.Now)
+                string filename = WorkDirectoryConfig.GetSizCaLogDir() + Path.DirectorySeparatorChar + "ExceptionLogger_" + _translator.GetFileNameFromDate(DateTime.Now, "")
                     + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".txt";
                 string dir = Path.GetDirectoryName(filename);
                 if (!Directory.Exists(dir))

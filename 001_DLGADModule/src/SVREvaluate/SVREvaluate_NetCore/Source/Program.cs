@@ -11,6 +11,8 @@ using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 
 namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
 {
+    using CmdLine = Welbetor.SytaTia.ML.Tools.CmdLine.NetCore.CmdLine;
+
     public class Program
     {
         private static string CMD_EVA = "-evafile";
@@ -121,7 +123,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             if (evadata.RowCnt > 0)
             {
                 string[] excludeColumn = new string[] { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
-                if (ProcessFunc.IsErrorInputData(evadata.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray(), evadata, out msg))
+                if (ProcessFunc.IsErrorInputData(evadata.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray(), evadata, ref msg))
                 {
                     result = -1;
                     writer.MsgList.Add(msg);

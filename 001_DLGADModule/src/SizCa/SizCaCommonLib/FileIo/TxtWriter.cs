@@ -21,7 +21,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             {
                 try
                 {
-                    if (!Directory.Exists(Path.GetDirectoryName(fileName)))
+                    if (!string.IsNullOrEmpty(Path.GetDirectoryName(fileName)) && !Directory.Exists(Path.GetDirectoryName(fileName)))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                     }
@@ -56,7 +56,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             {
                 try
                 {
-                    if (!Directory.Exists(Path.GetDirectoryName(fileName)))
+                    if (!string.IsNullOrEmpty(Path.GetDirectoryName(fileName)) && !Directory.Exists(Path.GetDirectoryName(fileName)))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                     }

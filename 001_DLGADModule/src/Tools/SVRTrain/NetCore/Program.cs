@@ -7,11 +7,12 @@ using System.Linq;
 using Welbetor.SytaTia.ML.Tools.CmdLine.NetCore;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.ML.Tools.MelneZa.NetStandard;
-using Welbetor.SytaTia.ML.Tools.Error.NetStandard;
 using Welbetor.SytaTia.ML.Tools.Common.NetCore;
 
 namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
 {
+    using CmdLine = Welbetor.SytaTia.ML.Tools.CmdLine.NetCore.CmdLine;
+
     public class Program
     {
         private static string CMD_IN = "-trainfile";
@@ -264,7 +265,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
                     if (modeltally.TotalnSV == -1) throw new Exception();
 
                     Translator translator = new Translator();
-                    string tmp = string.Format("{0}{1}_{2}_{3}_{4}_{5}", WorkDirectoryConfig.GetSizCaWorkSpace() + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(cmd.Result[CMD_IN]), parameter.C, parameter.Gamma, parameter.Eps, translator.GetFileNameFromDateTime(DateTime.Now, Guid.NewGuid(), ".txt"));
+                    string tmp = string.Format("{0}{1}_{2}_{3}_{4}_{5}", WorkDirectoryConfig.GetSizCaWorkSpace() + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(cmd.Result[CMD_IN]), parameter.C, parameter.Gamma, parameter.P, translator.GetFileNameFromDateTime(DateTime.Now, Guid.NewGuid(), ".txt"));
                     SVM.SVMSaveModel(tmp, modeltally);
 
                     #region　モデルファイルのXML展開

@@ -180,7 +180,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
                         {
                             var newRow = new List<string>();
 
-                            for (int i = 0; i < row.Count; ++i)
+                            for (int i = 0; i < indexList.Count; ++i)
                             {
                                 if (indexList[i] >= 0)
                                 {
