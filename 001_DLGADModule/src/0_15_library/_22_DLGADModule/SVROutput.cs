@@ -40,7 +40,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
         public override void Write()
         {
-            if (!Directory.Exists(Path.GetDirectoryName(FileName)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(FileName)) && !Directory.Exists(Path.GetDirectoryName(FileName)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             }

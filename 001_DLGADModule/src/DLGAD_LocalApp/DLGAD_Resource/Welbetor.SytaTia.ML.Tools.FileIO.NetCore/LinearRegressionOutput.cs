@@ -107,7 +107,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
         public override void Write()
         {
-            if (!System.IO.Directory.Exists(Path.GetDirectoryName(FileName)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(FileName)) && !System.IO.Directory.Exists(Path.GetDirectoryName(FileName)))
             {
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             }
