@@ -181,7 +181,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             ReturnCode ret = Train(_traincmd, dataset, TrainingRate, ref trainedfiletable);
             _logger.WriteLog(Name, "Training Finish");
 
-            if (ret != ReturnCode.Normality)
+            if (ret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }
@@ -273,6 +273,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 return true;
             }
             return false;
+        }
+
+        public override void CalculateRank()
+        {
+            throw new NotSupportedException();
         }
 
         private bool ExportSTARDOMFile(string savefilePath)

@@ -3,12 +3,8 @@ using System.Text;
 using Welbetor.SytaTia.ML.Tools.DataProcess.NetCore;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.FeatureCalculation;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.TrainingClassification;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.ResourceFinder;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Result;
-using Welbetor.SytaTia.SizCa.ComponentCatalog.NetCore;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
 {
@@ -432,7 +428,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
                 procCmd_RemoveOutlier.ExLabel = ExLabel;
 
                 ReturnCode retCode = procCmd_RemoveOutlier.DoWork(IsDllExecute);
-                if (retCode == ReturnCode.RET_OK)
+                if (retCode == ReturnCode.Success)
                 {
                     destfileNames.Add(new SizCaFileInfo() { Id = dt.Id, FileName = procCmd_RemoveOutlier.OutputFileName, RawDataType = dt.RawDataType, SamplingRate = dt.SamplingRate });
                 }
@@ -457,7 +453,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             returnCode = procCmd_RemoveOutlier.DoWork(IsDllExecute); ;
 
             SizCaFileInfo filedata = null;
-            if (returnCode == ReturnCode.RET_OK)
+            if (returnCode == ReturnCode.Success)
             {
                 filedata = new SizCaFileInfo()
                 {

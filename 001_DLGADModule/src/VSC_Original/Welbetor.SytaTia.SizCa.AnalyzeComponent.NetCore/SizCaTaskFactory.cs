@@ -157,7 +157,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
 
         private static SizCaTaskComposite CreateTaskComposite(Guid id, string name, string url, AnalyzeType analyzeType)
         {
-            return new SizCaTaskComposite(isDummyMode:false) { Id = id, Name = name, DescriptionURL = CreateDescriptionURL(url), AnalyzeType = analyzeType };
+            return new SizCaTaskComposite(false) { Id = id, Name = name, DescriptionURL = CreateDescriptionURL(url), AnalyzeType = analyzeType };
         }
 
         private static string CreateDescriptionURL(string packageURLFileName)

@@ -48,6 +48,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
         EnsembleSubTrainFail = 1003,
         TrainError = 1004,
         //一致検知モジュール_本番検知
-        FailMirrorYOK = 1005
+        FailMirrorYOK = 1005,
+        SvmException = 1006
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -29,7 +28,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 		public Hedgehog3(bool isDllExecute) : base(isDllExecute, false)
 		{
 			Id = new Guid("{98FC9700-624E-4697-ADBC-03BE531441B5}");
-			Name = Resource.Name_Hedgehog + "3";
+			Name = Resource.NetStandard.Resource.Name_Hedgehog + "3";
 			Type = ComponentType.Item;
 			Description = "動物の説明をここに指定してください";
 			CanExport = true;

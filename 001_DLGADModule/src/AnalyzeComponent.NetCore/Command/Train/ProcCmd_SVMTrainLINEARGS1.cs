@@ -1,4 +1,3 @@
-using DLGADResource;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using MathNet.Numerics.Statistics;
 using System;

@@ -58,6 +58,24 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
         }
 
 
+        public override void CalculateRank()
+        {
+            foreach (var task in ChildItems.Where(x => x.IsSelected))
+            {
+                task.CalculateRank();
+            }
+        }
+
+
+        public override void CalculateModelFactor(SizCaDataTable posdata, SizCaDataTable negdata, string[] includeColumn)
+        {
+            foreach (var task in ChildItems.Where(x => x.IsSelected))
+            {
+                task.CalculateModelFactor(posdata, negdata, includeColumn);
+            }
+        }
+
+
         public override bool CanAnalyze(ref string msg)
         {
             var msglist = new List<string>();

@@ -6,7 +6,6 @@ using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaData;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRegression
@@ -168,7 +167,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             List<SizCaFileInfo> filelist = new List<SizCaFileInfo>();
             var ret = Train(_traincmd, dataset, TrainingRate, ref filelist);
             _logger.WriteLog(Name, "Training Finish");
-            if (ret != ReturnCode.OK)
+            if (ret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

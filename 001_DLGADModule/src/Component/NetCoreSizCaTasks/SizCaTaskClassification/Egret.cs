@@ -2,7 +2,6 @@ using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskConstants;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
 using System;
 using System.Collections.Generic;
@@ -123,7 +122,7 @@ public class Egret : SizCaTaskClassification
         {
             _stdcmd.InputFileName = item.FullFilePath;
             _stdcmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".csv");
-            _stdcmd.DoWork(mIsCacheClear: false);
+            _stdcmd.DoWork(false);
             if (InputDataList.ContainsKey(item.Id))
             {
                 _logger.WriteLog(Name, $"Standardize:{InputDataList[item.Id].FullFilePath}");

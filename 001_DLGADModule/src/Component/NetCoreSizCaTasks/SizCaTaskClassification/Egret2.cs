@@ -2,7 +2,6 @@ using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskConstants;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
 using System;
 using System.Collections.Generic;
@@ -162,7 +161,7 @@ public class Egret2 : SizCaTaskClassification
         {
             _stdcmd.InputFileName = item3.FullFilePath;
             _stdcmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".csv");
-            _stdcmd.DoWork(mIsCacheClear: false);
+            _stdcmd.DoWork(false);
             if (InputDataList.ContainsKey(item3.Id))
             {
                 _logger.WriteLog(Name, $"Standardize:{InputDataList[item3.Id].FullFilePath}");

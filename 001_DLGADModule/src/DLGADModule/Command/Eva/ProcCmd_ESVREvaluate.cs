@@ -1,3 +1,5 @@
+using Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore;
+
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva;
 
 /// <summary>
@@ -28,7 +30,17 @@ public class ProcCmd_ESVREvaluate : ProcCmd
     {
         ReturnCode ret = ReturnCode.UnknownError;
         string args = string.Format(@"-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}", InputFileName, ModelFileName, OutputFileName, IndexLabel, ExLabel);
-        if (ProcStart(args) == 0)
+        int exeRet;
+        if (isDllExcute)
+        {
+            exeRet = Program.Main(args.Split(' '));
+        }
+        else
+        {
+            exeRet = ProcStart(args);
+        }
+
+        if (exeRet == 0)
         {
             ret = ReturnCode.Success;
         }

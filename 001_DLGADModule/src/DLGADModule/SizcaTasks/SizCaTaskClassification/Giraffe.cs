@@ -152,7 +152,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 ReturnCode ret = ReturnCode.UnknownError;
                 var extractFile = RemoveOutliers(removedRowFile, ref ret);
 
-                if (ret == ReturnCode.Normal)
+                if (ret == ReturnCode.Success)
                 {
                     var l = GetSameCorColumn(extractFile, CorRate);
                     foreach (var p in l)
@@ -226,8 +226,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             SizCaDataTable avgvarfile = new SizCaDataTable();
             avgvarfile.FullFilePath = avgvarcmd.OutputFileName;
-            string ret = "";
-            avgvarfile.ReadFile(ref ret);
+            string err = "";
+            avgvarfile.ReadFile(ref err);
 
             alignedrowfiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
 
@@ -303,7 +303,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             List<SizCaFileInfo> evaluateFiles = new List<SizCaFileInfo>();
             var ret = Train(_traincmd, dataset, TrainingRate, ref evaluateFiles);
             _logger.WriteLog(Name, $"Training Finish");
-            if (ret != ReturnCode.Normal) throw new Exception("unable to make model");
+            if (ret != ReturnCode.Success) throw new Exception("unable to make model");
 
             List<SizCaFileInfo> trainresults = null;
             if (_cts.IsCancellationRequested == false)

@@ -84,7 +84,7 @@ public class ProcCmd_HPF : ProcCmd
                             if (dictionary[column].Count >= cnt)
                             {
                                 double avg = dictionary[column].Average();
-                                double stn = dictionary[column].Stdevp();
+                                double stn = CommonFunc.Stdevp(dictionary[column]);
 
                                 double a = Convert.ToDouble(arrayColumns.ElementAtOrDefault(dtIn.GetColumnIndex(column)));
                                 double c = 0.0;

@@ -6,10 +6,8 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
-using Welbetor.SytaTia.ML.Tools.Logger.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
-using Welbetor.SytaTia.WGAD.Algo;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 {

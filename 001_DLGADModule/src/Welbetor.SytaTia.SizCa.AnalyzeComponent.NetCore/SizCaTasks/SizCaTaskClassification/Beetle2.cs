@@ -9,8 +9,6 @@ using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskPreprocess;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskTraining;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification
@@ -217,7 +215,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             //sflist -> training set
             var iret = Train(_traincmd, dataset, TrainingRate, ref traindataset);
             _logger.WriteLog(Name, "Training Finish");
-            if (iret != ReturnCode.Normal)
+            if (iret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

@@ -1,5 +1,6 @@
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Result;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
@@ -183,7 +184,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             List<SizCaFileInfo> ftrainlist = new List<SizCaFileInfo>();
             var retcode = Train(_traincmd, dataset, TrainingRate, ref ftrainlist);
             _logger.WriteLog(Name, "Training Finish");
-            if (retcode != ReturnCode.Normal)
+            if (retcode != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

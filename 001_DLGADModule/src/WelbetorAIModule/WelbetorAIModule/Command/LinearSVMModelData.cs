@@ -8,7 +8,6 @@ using Welbetor.SytaTia.ML.Tools.CmdLine.NetCore;
 
 using Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore;
 using Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore;
-using DLGADResource;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
 {

@@ -136,13 +136,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             // maxとminの取得.
             this._logger.WriteLog(this.Name, "Normalize Start");
             string filename = string.Empty;
-            cutDatalist.MergeData(this.SizCaWorkSpace.WorkSpaceDir, out filename);
+            cutDatalist.MergeData(this.SizCaWorkSpace.WorkSpaceDir, ref filename);
 
             SizCaDataTable dat = new SizCaDataTable();
             dat.FullFilePath = filename;
 
             string msg = string.Empty;
-            dat.ReadFile(out msg);
+            dat.ReadFile(ref msg);
             this._norcmd.IndexLabel = this.IndexLabel;
             this._norcmd.ExLabel = this.ExLabel;
             this._norcmd.CalMinMax(dat);
@@ -208,11 +208,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             List<SizCaFileInfo> preprocdFiles = new List<SizCaFileInfo>();
 
             // Train.
-            ReturnCode ret = this.Train(this._traincmd, dataset, this.TrainingRate, out preprocdFiles);
+            ReturnCode ret = this.Train(this._traincmd, dataset, this.TrainingRate, ref preprocdFiles);
 
             this._logger.WriteLog(this.Name, "Training Finish");
 
-            if (ret != ReturnCode.E_OK)
+            if (ret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

@@ -176,13 +176,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             this._logger.WriteLog(this.Name, "Standardize Start");
 
             string filename = string.Empty;
-            cutDatalist.MergeData(this.SizCaWorkSpace.WorkSpaceDir, out filename);
+            cutDatalist.MergeData(this.SizCaWorkSpace.WorkSpaceDir, ref filename);
 
             SizCaDataTable dat = new SizCaDataTable();
             dat.FullFilePath = filename;
 
             string msg = string.Empty;
-            dat.ReadFile(out msg);
+            dat.ReadFile(ref msg);
             this._stdcmd.IndexLabel = this.IndexLabel;
             this._stdcmd.ExLabel = this.ExLabel;
             this._stdcmd.CalAvgStd(dat);
@@ -256,11 +256,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             List<SizCaFileInfo> preprocdFiles = new List<SizCaFileInfo>();
 
             // Train.
-            ReturnCode ret = this.Train(this._traincmd, dataset, this.TrainingRate, out preprocdFiles);
+            ReturnCode ret = this.Train(this._traincmd, dataset, this.TrainingRate, ref preprocdFiles);
 
             this._logger.WriteLog(this.Name, "Training Finish");
 
-            if (ret != ReturnCode.E_OK)
+            if (ret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

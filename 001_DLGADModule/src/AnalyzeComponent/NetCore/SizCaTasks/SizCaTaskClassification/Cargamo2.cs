@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Calclate;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;

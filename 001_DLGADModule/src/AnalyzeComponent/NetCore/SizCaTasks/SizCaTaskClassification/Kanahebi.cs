@@ -121,7 +121,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			{
 				_norCmd.InputFileName = item.FullFilePath;
 				_norCmd.OutputFileName = base.SizCaWorkSpace.CreateTempFileName(".csv");
-				_norCmd.DoWork(isCommandLine: false);
+				_norCmd.DoWork(false);
 				_logger.WriteLog(Name, "Normalize:" + InputDataList[item.Id].FullFilePath);
 				SizCaFileInfo item2 = new SizCaFileInfo
 				{
@@ -140,7 +140,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			_trainCmd = CommandFactory.CreateTrainCommand(CommandType.MirrorSVM, this);
 			_trainCmd.OutputFileName = base.SizCaWorkSpace.CreateTempFileName(".xml");
 			List<SizCaFileInfo> inputFileList = new List<SizCaFileInfo>();
-			ReturnCode returnCode = Train(_trainCmd, dataset, TrainingRate, out inputFileList);
+			ReturnCode returnCode = Train(_trainCmd, dataset, TrainingRate, ref inputFileList);
 			_logger.WriteLog(Name, "Training Finish");
 			if (returnCode != 0)
 			{

@@ -80,7 +80,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			_traincmd = CommandFactory.CreateTrainCommand(CommandType.SVMTrainRBFGS1, this);
 			_traincmd.OutputFileName = base.SizCaWorkSpace.CreateTempFileName(".xml");
 			List<SizCaFileInfo> inputFileList = new List<SizCaFileInfo>();
-			ReturnCode returnCode = Train(_traincmd, dataset, TrainingRate, out inputFileList);
+			ReturnCode returnCode = Train(_traincmd, dataset, TrainingRate, ref inputFileList);
 			_logger.WriteLog(Name, "Training Finish");
 			if (returnCode != 0)
 			{

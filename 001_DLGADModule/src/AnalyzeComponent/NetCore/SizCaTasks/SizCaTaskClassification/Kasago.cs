@@ -118,7 +118,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			{
 				_norcmd.InputFileName = item.FullFilePath;
 				_norcmd.OutputFileName = base.SizCaWorkSpace.CreateTempFileName(".csv");
-				_norcmd.DoWork(isCommandLine: false);
+				_norcmd.DoWork(false);
 				_logger.WriteLog(Name, string.Format("Normalize:{0}", InputDataList[item.Id].FullFilePath));
 				SizCaFileInfo item2 = new SizCaFileInfo
 				{
@@ -137,7 +137,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			_traincmd = CommandFactory.CreateTrainCommand(CommandType.LDATrain, this);
 			_traincmd.OutputFileName = base.SizCaWorkSpace.CreateTempFileName(".xml");
 			List<SizCaFileInfo> inputFileList = new List<SizCaFileInfo>();
-			ReturnCode returnCode = Train(_traincmd, dataset, TrainingRate, out inputFileList);
+			ReturnCode returnCode = Train(_traincmd, dataset, TrainingRate, ref inputFileList);
 			_logger.WriteLog(Name, "Training Finish");
 			if (returnCode != 0)
 			{

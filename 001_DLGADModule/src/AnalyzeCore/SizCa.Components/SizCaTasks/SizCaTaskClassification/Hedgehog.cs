@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaWorkspace;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
@@ -184,7 +183,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             ReturnCode ret = Train(_traincmd, dataset, TrainingRate, ref evalFileList);
             _logger.WriteLog(Name, "Training Finish");
 
-            if (ret != ReturnCode.OK)
+            if (ret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

@@ -383,34 +383,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
         public void MergeData(IEnumerable<SizCaDataTable> dataList, ref string fileName)
         {
-            if (dataList.Any())
-            {
-                SizCaDataTable result = new SizCaDataTable();
-
-                //ヘッダー情報
-                var first = dataList.FirstOrDefault();
-                var headers = first?.ColumnNames;
-                result.SetHeader(headers, true);
-
-
-                foreach (var data in dataList)
-                {
-                    foreach (var rowvals in data.Rows)
-                    {
-                        result.AddRowValues(rowvals);
-                    }
-                }
-
-
-                fileName = SizCaWorkSpace.WorkSpaceDir + Guid.NewGuid().ToString() + ".csv";
-
-                result.FullFilePath = fileName;
-
-                result.WriteFile();
-
-                result = null;
-
-            }
+            dataList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref fileName);
         }
 
         public void MergeData(IEnumerable<string> filelist, ref string fileName)

@@ -96,11 +96,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             string mergedFile = "";
 
-            ctables.MergeData(SizCaWorkSpace.WorkSpaceDir, out mergedFile);
+            ctables.MergeData(SizCaWorkSpace.WorkSpaceDir, ref mergedFile);
             SizCaDataTable tbl = new SizCaDataTable();
             tbl.FullFilePath = mergedFile;
             string errmsg = "";
-            tbl.ReadFile(out errmsg);
+            tbl.ReadFile(ref errmsg);
             _stdcmd.IndexLabel = IndexLabel;
             _stdcmd.ExLabel = ExLabel;
             _stdcmd.CalAvgStd(tbl);
@@ -172,7 +172,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             //Training
             List<SizCaFileInfo> infolist = new List<SizCaFileInfo>();
-            ReturnCode sts  = Train(_traincmd, dataset, TrainingRate,out infolist);
+            ReturnCode sts  = Train(_traincmd, dataset, TrainingRate,ref infolist);
             _logger.WriteLog(Name, "Training Finish");
             if (sts != ReturnCode.Success)
             {
@@ -205,7 +205,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     File.Delete(inf.FileName);
                 }
             }
-            CalModelFactor(dataset,TrainingRate, out infolist);
+            CalModelFactor(dataset,TrainingRate, ref infolist);
         }
 
         /// <summary>
@@ -261,6 +261,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 return true;
             }
             return false;
+        }
+
+        public override void CalculateRank()
+        {
+            throw new NotSupportedException();
         }
 
         private bool ExportSTARDOMFile(string savefilePath)

@@ -174,7 +174,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             _logger.WriteLog(Name, "Training Finish");
 
-            if (ret != ReturnCode.Normal)
+            if (ret != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

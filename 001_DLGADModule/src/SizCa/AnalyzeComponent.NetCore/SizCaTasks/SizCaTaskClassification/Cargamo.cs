@@ -116,12 +116,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             _logger.WriteLog(Name, "Standardize Start");
 
             var mergedpath = "";
-            newcollection.MergeData(SizCaWorkSpace.WorkSpaceDir, out mergedpath);
+            newcollection.MergeData(SizCaWorkSpace.WorkSpaceDir, ref mergedpath);
 
             SizCaDataTable sdt = new SizCaDataTable();
             sdt.FullFilePath = mergedpath;
             string errmsg = "";
-            sdt.ReadFile(out errmsg);
+            sdt.ReadFile(ref errmsg);
 
             _stdcmd.IndexLabel = IndexLabel;
             _stdcmd.ExLabel = ExLabel;
@@ -185,7 +185,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             _traincmd = CommandFactory.CreateTrainCommand(CommandType.SVMTrainRBFGS1, this);
             _traincmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".xml");
             List<SizCaFileInfo> evallist = new List<SizCaFileInfo>();
-            var retcode = Train(_traincmd, dataset, TrainingRate, out evallist);
+            var retcode = Train(_traincmd, dataset, TrainingRate, ref evallist);
 
             _logger.WriteLog(Name, "Training Finish");
             if (retcode != ReturnCode.Success)

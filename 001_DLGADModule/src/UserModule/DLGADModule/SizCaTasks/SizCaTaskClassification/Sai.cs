@@ -4,11 +4,9 @@ using System.Linq;
 using System.Threading;
 using System.IO;
 using System.Collections;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Constant;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
-using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Evaluate;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification
 {
@@ -171,7 +169,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 var list = srcdata.ColumnNames.Where(c => !excludeColumns.Contains(c)).ToList();
                 var data = RemoveColumn(srcdata, list);
                 ReturnCode rc = ReturnCode.UnknownError;
-                var outdata = RemoveOutliers(data, out rc);
+                var outdata = RemoveOutliers(data, ref rc);
                 if (rc == ReturnCode.Success)
                 {
                     //外れ値が除かれたファイルで相関系数が高いものを抽出
@@ -400,7 +398,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             _traincmd = CommandFactory.CreateTrainCommand(CommandType.ESVMTrain, this);
             _traincmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".xml");
             var infolist = new List<SizCaFileInfo>();
-            var rc = this.Train(_traincmd, dataset, TrainingRate, out infolist);
+            var rc = this.Train(_traincmd, dataset, TrainingRate, ref infolist);
             _logger.WriteLog(Name, "Training Finish");
             if (rc != ReturnCode.Success)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Welbetor.SytaTia.ML.Tools.DataArrangement.NetCore;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
@@ -163,9 +162,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
                 // 外れ値を除去
                 var ret = ReturnCode.UnknownError;
-                var tmpOutput = RemoveOutliers(tmpInput, out ret);
+                var tmpOutput = RemoveOutliers(tmpInput, ref ret);
 
-                if (ret == ReturnCode.Normal)
+                if (ret == ReturnCode.Success)
                 {
                     // 相関係数が"相関あり"になる列同志を検出する
                     foreach (var c in GetSameCorColumn(tmpOutput, CorRate))
@@ -362,10 +361,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             _traincmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".xml");
 
             var filestoBeRemoved = new List<SizCaFileInfo>();
-            var ret = Train(_traincmd, dataset, TrainingRate, out filestoBeRemoved);
+            var ret = Train(_traincmd, dataset, TrainingRate, ref filestoBeRemoved);
             _logger.WriteLog(Name, "Training Finish");
 
-            if (ret != ReturnCode.Normal)
+            if (ret != ReturnCode.Success)
                 throw new Exception("unable to make model");
 
             List<SizCaFileInfo> results = null;

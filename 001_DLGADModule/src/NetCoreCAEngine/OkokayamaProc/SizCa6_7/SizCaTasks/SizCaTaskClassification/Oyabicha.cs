@@ -8,7 +8,6 @@ using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
-using Welbetor.SytaTia.ML.Tools.Utility.NetCore;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification
 {

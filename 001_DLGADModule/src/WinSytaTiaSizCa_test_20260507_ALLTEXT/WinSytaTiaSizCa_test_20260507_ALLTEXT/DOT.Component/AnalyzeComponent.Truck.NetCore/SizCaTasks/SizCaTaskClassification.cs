@@ -26,7 +26,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         public Koala(bool isDllExecute, bool fromGetModelTagnum = false) : base(isDllExecute, fromGetModelTagnum)
         {
             this.Id = new Guid("{637612D8-DF9A-42DA-9467-4F04F63676E0}");
-            this.Name = Resource.Name_Koala;
+            this.Name = Resource.NetStandard.Resource.Name_Koala;
             this.Type = ComponentType.Item;
             this.Description = "新しい動物名が必要です";
             this.CanExport = true;
@@ -136,10 +136,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             // SVM Train
             var trainedfileList = new List<SizCaFileInfo>();
-            var retTran = this.Train(_traincmd, dataset, TrainingRate, out trainedfileList);
+            var retTran = this.Train(_traincmd, dataset, TrainingRate, ref trainedfileList);
 
             _logger.WriteLog(Name, "Training Finish");
-            if (retTran != ReturnCode.success)
+            if (retTran != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }
@@ -206,7 +206,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         public Morumoto(bool isDllExecute, bool fromGetModelTagnum = false) : base(isDllExecute, fromGetModelTagnum)
         {
             this.Id = new Guid("{01D5C7D1-84AA-4DDD-A619-3E5446EADC1B}");
-            this.Name = Resource.Name_Morumoto;
+            this.Name = Resource.NetStandard.Resource.Name_Morumoto;
             this.Type = ComponentType.Item;
             this.Description = "新しい動物名が必要です";
             this.CanExport = true;
@@ -289,12 +289,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             _logger.WriteLog(Name, "Standardize Start");
             var outfile = "";
-            rawList.MergeData(SizCaWorkSpace.WorkSpaceDir, out outfile);
+            rawList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref outfile);
 
             var data = new SizCaDataTable();
             data.FullFilePath = outfile;
             string errstr = "";
-            data.ReadFile(out errstr);
+            data.ReadFile(ref errstr);
             _stdcmd.IndexLabel = IndexLabel;
             _stdcmd.ExLabel = ExLabel;
             _stdcmd.CalAvgStd(data);
@@ -353,10 +353,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             // SVM Train
             var trainedfileList = new List<SizCaFileInfo>();
-            var retTran = this.Train(_traincmd, dataset, TrainingRate, out trainedfileList);
+            var retTran = this.Train(_traincmd, dataset, TrainingRate, ref trainedfileList);
 
             _logger.WriteLog(Name, "Training Finish");
-            if (retTran != ReturnCode.success)
+            if (retTran != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }
@@ -421,7 +421,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         public Nishikiebi(bool isDllExecute, bool fromGetModelTagnum = false) : base(isDllExecute, fromGetModelTagnum)
         {
             this.Id = new Guid("{F85B04B3-971F-48CE-8A80-5E7B9C7CC480}");
-            this.Name = Resource.Name_Nishikiebi;
+            this.Name = Resource.NetStandard.Resource.Name_Nishikiebi;
             this.Type = ComponentType.Item;
             this.Description = "新しい動物名が必要です";
             this.CanExport = true;
@@ -505,12 +505,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             _logger.WriteLog(Name, "Normalize Start");
             var outfile = "";
-            rawList.MergeData(SizCaWorkSpace.WorkSpaceDir, out outfile);
+            rawList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref outfile);
 
             var data = new SizCaDataTable();
             data.FullFilePath = outfile;
             string errstr = "";
-            data.ReadFile(out errstr);
+            data.ReadFile(ref errstr);
             _norcmd.IndexLabel = IndexLabel;
             _norcmd.ExLabel = ExLabel;
             _norcmd.CalMinMax(data);
@@ -570,10 +570,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             // SVM Train
             var trainedfileList = new List<SizCaFileInfo>();
-            var retTran = this.Train(_traincmd, dataset, TrainingRate, out trainedfileList);
+            var retTran = this.Train(_traincmd, dataset, TrainingRate, ref trainedfileList);
 
             _logger.WriteLog(Name, "Training Finish");
-            if (retTran != ReturnCode.success)
+            if (retTran != ReturnCode.Success)
             {
                 throw new Exception("unable to make model");
             }

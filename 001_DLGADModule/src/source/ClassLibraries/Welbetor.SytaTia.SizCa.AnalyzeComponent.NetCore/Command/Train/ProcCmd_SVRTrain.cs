@@ -43,7 +43,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 CSVReader csv = new CSVReader();
                 DSDataTable data = csv.ReadDSDataTable(InputFileName, 10, false);
                 IEnumerable<string> targetdata = data.GetColumnValue(ExLabel);
-                double _epsMax = Math.Abs(double.Parse(targetdata.Max()) - double.Parse(targetdata.Min())) * 0.1;
+                double _epsMax = Math.Abs(targetdata.Max(double.Parse) - targetdata.Min(double.Parse)) * 0.1;
 
                 #region データセット作成
                 // ひとまず訓練モデルを作る
