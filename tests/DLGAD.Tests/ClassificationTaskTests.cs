@@ -1,0 +1,94 @@
+using System.IO.Compression;
+using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
+using Resource = Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource;
+
+namespace DLGAD.Tests;
+
+/// <summary>Classification tasks driven through SizCaTaskFactory's composites, in-process.</summary>
+[Collection("tools")]
+public class ClassificationTaskTests
+{
+    // normal rows rise from 0 to 1, abnormal rows scatter around 3
+    static string[] Rows(int n, bool normal, int seed)
+    {
+        var r = new Random(seed);
+        return new[] { "a,b,c" }.Concat(Enumerable.Range(0, n).Select(i => normal
+            ? $"{(double)i / n + 0.05 * r.NextDouble():0.###},{2.0 * i / n + 0.05 * r.NextDouble():0.###},{0.5 * i / n + 0.05 * r.NextDouble():0.###}"
+            : $"{3 + r.NextDouble():0.###},{3 + r.NextDouble():0.###},{1.5 + r.NextDouble():0.###}")).ToArray();
+    }
+
+    static SizCaDataTable Table(string path, RawDataTypes type)
+    {
+        var t = new SizCaDataTable { FullFilePath = path, RawDataType = type, Id = IdGenerator.GetInstance().GetId() };
+        string err = "";
+        Assert.True(t.ReadFile(ref err), err);
+        return t;
+    }
+
+    /// <summary>TaskGroup1 with only the named task selected, labels set and the given tables added.</summary>
+    static SizCaTaskComposite Composite(string task, params SizCaDataTable[] tables)
+    {
+        var comp = SizCaTaskFactory.CreateAllTask(isDllExecute: true).Single(c => c.Id == SizCaTaskFactory.TaskGroup1);
+        comp.ChildItems.ForEach(t => t.IsSelected = t.GetType().Name == task);
+        comp.IndexLabel = DefineString.DEFAULT_INDEXLABEL;
+        comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
+        foreach (var t in tables) { comp.InputDataList.Add(t.Id, t); }
+        return comp;
+    }
+
+    [Theory]
+    [InlineData("Egret")]    // LDA
+    [InlineData("Cargamo")]  // SVM RBF
+    [InlineData("Morumoto")] // SVM linear
+    public void Task_trains_exports_reimports_and_scores_new_rows_by_class(string name)
+    {
+        var dir = Csv.Dir();
+        var comp = Composite(name, Table(Csv.Write(dir, "ok.csv", Rows(20, true, 1)), RawDataTypes.normal),
+            Table(Csv.Write(dir, "ng.csv", Rows(20, false, 2)), RawDataTypes.abnormal));
+        string msg = "";
+        Assert.True(comp.CanAnalyze(ref msg), msg);
+        comp.PrepareAnalyze();
+        comp.Analyze();
+        var task = comp.ChildItems.Single(t => t.IsSelected);
+        Assert.Equal(SizCaAnalyzeStatus.Success, task.GetAnalyzeStatus());
+        Assert.True(comp.ExportModel(Path.Combine(dir, "model.zip")));
+
+        ZipFile.ExtractToDirectory(Path.Combine(dir, "model.zip"), Path.Combine(dir, "model"));
+        var item = SizCaTaskFactory.CreateAllTaskForEvaluate(new[] { Path.Combine(dir, "model", task.Id.ToString()) }, isDllExecute: true).ChildItems.Single();
+        foreach (var t in new[] { Table(Csv.Write(dir, "ok2.csv", Rows(10, true, 3)), RawDataTypes.normal), Table(Csv.Write(dir, "ng2.csv", Rows(10, false, 4)), RawDataTypes.abnormal) })
+        {
+            item.InputDataList.Add(t.Id, t);
+        }
+        var scored = item.Evaluate(item.Preprocess(item.AddLabel(item.InputDataList.Values)));
+
+        Assert.Equal(2, scored.Count);
+        foreach (var s in scored)
+        {
+            var signs = s.GetColumnValue("ScoredLabel").Select(v => Math.Sign(Convert.ToDouble(v))).ToList();
+            Assert.Equal(10, signs.Count);
+            Assert.True(signs.Count(v => v == (s.RawDataType == RawDataTypes.normal ? 1 : -1)) > 5, $"{s.RawDataType}: {string.Join(",", signs)}");
+        }
+    }
+
+    [Fact]
+    public void CanAnalyze_is_false_without_abnormal_data()
+    {
+        var dir = Csv.Dir();
+        var comp = Composite("Egret", Table(Csv.Write(dir, "ok.csv", Rows(5, true, 1)), RawDataTypes.normal));
+        string msg = "";
+        Assert.False(comp.CanAnalyze(ref msg));
+        Assert.Contains(Resource.Msg_NotHaveNGData, msg);
+    }
+
+    [Fact]
+    public void CanAnalyze_is_false_when_the_files_have_different_columns()
+    {
+        var dir = Csv.Dir();
+        var comp = Composite("Egret", Table(Csv.Write(dir, "ok.csv", Rows(5, true, 1)), RawDataTypes.normal),
+            Table(Csv.Write(dir, "ng.csv", Rows(5, false, 2).Select(l => l.Replace("a,b,c", "a,b,d")).ToArray()), RawDataTypes.abnormal));
+        string msg = "";
+        Assert.False(comp.CanAnalyze(ref msg));
+        Assert.Contains(Resource.Msg_DifferentColumn, msg);
+    }
+}
