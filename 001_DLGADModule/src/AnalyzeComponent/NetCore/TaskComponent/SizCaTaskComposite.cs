@@ -291,7 +291,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 if (fileinfolist.Any())
                 {
                     var inputfilepath = $@"{tmpdir}{Path.DirectorySeparatorChar}{INPUTFILELISTNAME}";
-                    new XmlWriter().Write(inputfilepath, fileinfolist);
+                    new XmlWriter().Write(inputfilepath, fileinfolist.ToList());
                 }
 
                 ChildItems.ForEach(m =>
