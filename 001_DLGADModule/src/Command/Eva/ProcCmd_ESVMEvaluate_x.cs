@@ -141,6 +141,14 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
     }
 
     /// <summary>
+    /// モデルファイル名を読み込む
+    /// </summary>
+    public override void ImportProperty(string path)
+    {
+        ModelFileName = path;
+    }
+
+    /// <summary>
     /// 指標１を算出する
     /// </summary>
     /// <param name="scoredlabels">scoredlabel2次元配列</param>

@@ -14,7 +14,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
         const int NORMALMULTIPLE = 4;
 
         //複数学習の学習条件が格納される学習条件クラスのリスト
-        List<ProcCmd_SVMTrainRBFGS1> _submodels;
+        protected List<ProcCmd_SVMTrainRBFGS1> _submodels;
 
         //サブモデルのサマリを出力するファイル名
         const string SUMMARYMODELFILENAME = "ModelSummary.xml";

@@ -16,9 +16,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 
         const int DATASETSCOUNT = 60;
 
-        //複数学習の学習条件が格納される学習条件クラスのリスト
-        List<ProcCmd_SVMTrainRBFGS1> _submodels;
-
         public ProcCmd_ESVMTrain2()
         {
             Version = "1.0.0.0";

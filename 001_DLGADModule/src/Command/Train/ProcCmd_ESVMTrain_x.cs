@@ -8,10 +8,8 @@ using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 {
-    public class ProcCmd_ESVMTrain_x : ProcCmd
+    public class ProcCmd_ESVMTrain_x : ProcCmd_ESVMTrain
     {
-        List<ProcCmd_SVMTrainRBFGS1> _submodels;
-
         public ProcCmd_ESVMTrain_x()
         {
             Version = "1.0.0.0";

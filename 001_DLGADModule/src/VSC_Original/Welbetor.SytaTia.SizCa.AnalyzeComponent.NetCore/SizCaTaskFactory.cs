@@ -78,6 +78,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Egret2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Cargamo2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog2(isDllExecute,fromGetModelTagnum));
+            tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog3(isDllExecute));
+            tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog_x(isDllExecute));
             // 2021/12/22 #60154 親ボット2rev2UPDATE ここまで
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Koala(isDllExecute,fromGetModelTagnum));
 

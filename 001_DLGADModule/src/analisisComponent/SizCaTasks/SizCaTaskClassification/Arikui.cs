@@ -101,7 +101,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             }
 
             var modelFile = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
-            if (File.Exists(modelFile))
+            if (Directory.Exists(modelFile))
             {
                 this._traincmd.WorkspaceDir = this.SizCaWorkSpace.WorkSpaceDir;
                 this._traincmd.IndexLabel = this.IndexLabel;
