@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -305,7 +306,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         if (string.Compare(label, "gamma") == 0)
                         {
                             double  ret_gamma;
-                            if (double.TryParse(param, out ret_gamma))
+                            if (double.TryParse(param, NumberStyles.Float, CultureInfo.InvariantCulture, out ret_gamma))
                             {
                                 gamma = ret_gamma;
                             }
@@ -343,7 +344,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                             for (int i = 0; i < values.Length; i++)
                             {
                                 double ret_rho;
-                                if (double.TryParse(values[i], out ret_rho))
+                                if (double.TryParse(values[i], NumberStyles.Float, CultureInfo.InvariantCulture, out ret_rho))
                                 {
                                     rho.Add(ret_rho);
                                 }
@@ -383,11 +384,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 {
                     List<SVMNode> x = new List<SVMNode>();
                     var arr = line.Split(' ');
-                    svcoef[0][i_sv] = double.Parse(arr[0]);
+                    svcoef[0][i_sv] = double.Parse(arr[0], CultureInfo.InvariantCulture);
                     for (int j = 1; j < arr.Length - 1; j++)
                     {
                         var tmparr = arr[j].Split(':');
-                        x.Add(new SVMNode { Index = int.Parse(tmparr[0]), Value = double.Parse(tmparr[1]) });
+                        x.Add(new SVMNode { Index = int.Parse(tmparr[0]), Value = double.Parse(tmparr[1], CultureInfo.InvariantCulture) });
                     }
                     x.Add(new SVMNode { Index = -1 });
                     x_space[i_sv++] = x.ToArray();

@@ -97,6 +97,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
             tasks.Add(new SizCaTasks.SizCaTaskRegression.PolarBear(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskRegression.PolarBear2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskRegression.Panda(isDllExecute,fromGetModelTagnum));
+            tasks.Add(new SizCaTasks.SizCaTaskRegression.BrownBear(isDllExecute));
+            tasks.Add(new SizCaTasks.SizCaTaskRegression.BrownBear2(isDllExecute));
+            tasks.Add(new SizCaTasks.SizCaTaskRegression.RandomForest(isDllExecute));
 
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Beetle2(isDllExecute,fromGetModelTagnum));
 

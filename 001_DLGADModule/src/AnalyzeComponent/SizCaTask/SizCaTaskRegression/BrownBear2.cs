@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -298,7 +299,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
                         if (string.Compare(type, "gamma") == 0)
                         {
-                            if (double.TryParse(value, out double _gamma))
+                            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double _gamma))
                             {
                                 g = _gamma;
                                 continue;
@@ -327,7 +328,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         {
                             for (int _index = 0; _index < array.Length; _index++)
                             {
-                                if (double.TryParse(array[_index], out double _rho))
+                                if (double.TryParse(array[_index], NumberStyles.Float, CultureInfo.InvariantCulture, out double _rho))
                                 {
                                     rho.Add(_rho);
                                 }
@@ -362,11 +363,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     var nodes = new List<SVMNode>();
                     var record = line.Split(' ');
 
-                    sv_coef_lines[0][_num] = double.Parse(record[0]);
+                    sv_coef_lines[0][_num] = double.Parse(record[0], CultureInfo.InvariantCulture);
                     for (var index = 1; index < record.Length - 1; index++)
                     {
                         var data = record[index].Split(':');
-                        nodes.Add(new SVMNode() { Index = int.Parse(data[0]), Value = double.Parse(data[1]) });
+                        nodes.Add(new SVMNode() { Index = int.Parse(data[0]), Value = double.Parse(data[1], CultureInfo.InvariantCulture) });
                     }
                     nodes.Add(new SVMNode() { Index = -1 });
                     SV_nodes[_num++] = nodes.ToArray();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -310,7 +311,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     if (string.Compare(key, "gamma") == 0)
                     {
                         double e;
-                        if (!double.TryParse(value, out e))
+                        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out e))
                         {
                             return false;
                         }
@@ -342,7 +343,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         for (int i = 0; i < other.Length; ++i)
                         {
                             double e;
-                            if (!double.TryParse(other[i], out e))
+                            if (!double.TryParse(other[i], NumberStyles.Float, CultureInfo.InvariantCulture, out e))
                             {
                                 return false;
                             }
@@ -366,7 +367,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 {
                     List<SVMNode> SV = new List<SVMNode>();
                     string[] res = line.Split(' ');
-                    tmpSvCoef[0][coefLine] = double.Parse(res[0]);
+                    tmpSvCoef[0][coefLine] = double.Parse(res[0], CultureInfo.InvariantCulture);
 
                     for (int i = 1; i < res.Length - 1; ++i)
                     {
@@ -375,7 +376,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         SV.Add(new SVMNode()
                         {
                             Index = int.Parse(indexValuePair[0]),
-                            Value = double.Parse(indexValuePair[1])
+                            Value = double.Parse(indexValuePair[1], CultureInfo.InvariantCulture)
                         });
 
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -278,7 +279,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         if (string.Compare(property, "gamma") == 0)
                         {
                             double tmp;
-                            if (!double.TryParse(value, out tmp))
+                            if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out tmp))
                             {
                                 return false;
                             }
@@ -307,7 +308,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                             for (int i = 0; i < values.Length; i++)
                             {
                                 double tmp;
-                                if (!double.TryParse(values[i], out tmp))
+                                if (!double.TryParse(values[i], NumberStyles.Float, CultureInfo.InvariantCulture, out tmp))
                                 {
                                     return false;
                                 }
@@ -337,13 +338,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 {
                     List<SVMNode> nodesets = new List<SVMNode>();
                     var t = line.Split(' ');
-                    sv_coef_tmp[0][m] = double.Parse(t[0]);
+                    sv_coef_tmp[0][m] = double.Parse(t[0], CultureInfo.InvariantCulture);
                     for (int i = 1; i < t.Length - 1; i++)
                     {
                         var sets = t[i].Split(':');
                         SVMNode n = new SVMNode();
                         n.Index = int.Parse(sets[0]);
-                        n.Value = double.Parse(sets[1]);
+                        n.Value = double.Parse(sets[1], CultureInfo.InvariantCulture);
                         nodesets.Add(n);
                     }
 

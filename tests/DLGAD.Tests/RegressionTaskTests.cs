@@ -1,0 +1,122 @@
+using System.Globalization;
+using System.IO.Compression;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRegression;
+using Welbetor.SytaTia.SizCa.Resource.NetStandard;
+
+namespace DLGAD.Tests;
+
+/// <summary>
+/// The regression tasks through a SizCaTaskComposite: train, export, re-import, evaluate.
+/// The model factor and the RandomForest task need the random-forest stand-in (stubs/) on PATH.
+/// </summary>
+[Collection("tools")]
+public class RegressionTaskTests
+{
+    // Target = 3a - 2b + 10 with a small wobble
+    static string[] Data(int n, int from) => new[] { "Time,a,b,Target" }.Concat(Enumerable.Range(from, n).Select(i =>
+        $"{i},{i % 10 * 0.5},{i % 7 * 0.3},{3 * (i % 10 * 0.5) - 2 * (i % 7 * 0.3) + 10 + i % 3 * 0.05}")).ToArray();
+
+    static SizCaDataTable Table(string path, RawDataTypes type)
+    {
+        var t = new SizCaDataTable { FullFilePath = path, Id = IdGenerator.GetInstance().GetId(), RawDataType = type };
+        string err = "";
+        Assert.True(t.ReadFile(ref err), err);
+        return t;
+    }
+
+    static SizCaTaskComposite Group5(Type selected)
+    {
+        var comp = SizCaTaskFactory.CreateAllTask(isDllExecute: true).Single(c => c.Id == SizCaTaskFactory.TaskGroup5);
+        comp.ChildItems.ForEach(t => t.IsSelected = t.GetType() == selected);
+        return comp;
+    }
+
+    /// <summary>Trains the selected task on 60 rows, optionally exports and re-imports it, and scores 20 new rows.</summary>
+    static (SizCaTaskRegression task, List<double> score, List<double> target) Run(SizCaTaskComposite comp, string dir, bool reimport)
+    {
+        comp.IndexLabel = "Time";
+        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
+        var train = Table(Csv.Write(dir, "train.csv", Data(60, 0)), RawDataTypes.training);
+        comp.InputDataList.Add(train.Id, train);
+        string msg = "";
+        Assert.True(comp.CanAnalyze(ref msg), msg);
+        comp.PrepareAnalyze();
+        comp.Analyze();
+        var task = (SizCaTaskRegression)comp.ChildItems.Single(t => t.IsSelected);
+        Assert.Equal(SizCaAnalyzeStatus.Success, task.GetAnalyzeStatus());
+
+        SizCaTaskItem t = task;
+        if (reimport)
+        {
+            var zip = Path.Combine(dir, "model.zip");
+            Assert.True(comp.ExportModel(zip));
+            ZipFile.ExtractToDirectory(zip, Path.Combine(dir, "model"));
+            var folders = Directory.GetDirectories(Path.Combine(dir, "model")).Where(d => File.Exists(Path.Combine(d, "AnimalName.txt")));
+            t = SizCaTaskFactory.CreateAllTaskForEvaluate(folders.ToArray(), isDllExecute: true).ChildItems.Single(x => x.Id == task.Id);
+        }
+        var test = Table(Csv.Write(dir, "test.csv", Data(20, 100)), RawDataTypes.prediction);
+        t.InputDataList.Add(test.Id, test);
+        var result = t.Evaluate(t.Preprocess(new[] { test })).Single();
+        return (task, result.GetColumnValue("ScoredLabel").Select(Convert.ToDouble).ToList(),
+            test.GetColumnValue("Target").Select(Convert.ToDouble).ToList());
+    }
+
+    static double MeanAbsError(List<double> a, List<double> b) => a.Zip(b, (x, y) => Math.Abs(x - y)).Average();
+
+    [Fact]
+    public void PolarBear_trains_with_model_factor_and_predicts_Target_after_reimport()
+    {
+        var dir = Csv.Dir();
+        var (task, score, target) = Run(Group5(typeof(PolarBear)), dir, true);
+        Assert.Equal(20, score.Count);
+        Assert.True(MeanAbsError(score, target) < 0.3);
+        // model factor by the random forest: one importance per feature
+        Assert.Equal(new[] { "a", "b" }, task.SizCaResultRegression.ModelFactor.Keys.OrderBy(k => k));
+
+        // the STARDOM export reads the model text alike whatever the culture
+        var inv = Path.Combine(dir, "inv.txt");
+        var de = Path.Combine(dir, "de.txt");
+        Assert.True(task.Export2EstimationData(ExportTypes.STARDOM, inv));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.True(task.Export2EstimationData(ExportTypes.STARDOM, de)); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(File.ReadAllText(inv), File.ReadAllText(de).Replace(',', '.'));
+    }
+
+    [Fact]
+    public void Panda_predicts_Target_after_reimport()
+    {
+        var (task, score, target) = Run(Group5(typeof(Panda)), Csv.Dir(), true);
+        Assert.Equal(20, score.Count);
+        double ms = score.Average(), mt = target.Average();
+        var cor = score.Zip(target, (s, y) => (s - ms) * (y - mt)).Sum()
+            / Math.Sqrt(score.Sum(s => (s - ms) * (s - ms)) * target.Sum(y => (y - mt) * (y - mt)));
+        Assert.True(cor > 0.8, $"correlation {cor}");
+        Assert.Equal(2, task.SizCaResultRegression.ModelFactor.Count);
+    }
+
+    [Fact]
+    public void RandomForest_task_trains_and_predicts_Target()
+    {
+        var comp = new SizCaTaskComposite { AnalyzeType = AnalyzeType.Regression };
+        comp.ChildItems.Add(new RandomForest(true));
+        var (_, score, target) = Run(comp, Csv.Dir(), false);
+        Assert.Equal(20, score.Count);
+        Assert.True(MeanAbsError(score, target) < 1.0);
+    }
+
+    [Fact]
+    public void CanAnalyze_refuses_training_data_without_Target()
+    {
+        var comp = new SizCaTaskComposite { IndexLabel = "Time", ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL };
+        comp.ChildItems.Add(new PolarBear(true));
+        var data = Table(Csv.Write(Csv.Dir(), "train.csv", Data(10, 0).Select(l => l[..l.LastIndexOf(',')]).ToArray()), RawDataTypes.training);
+        comp.InputDataList.Add(data.Id, data);
+        string msg = "";
+        Assert.False(comp.CanAnalyze(ref msg));
+        Assert.Contains(Resource.Msg_DifferentColumn, msg);
+    }
+}
