@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -300,7 +301,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                     string[] rhos = result.Skip(1).ToArray();
                     if (string.Compare(parameter, "gamma") == 0)
                     {
-                        if (double.TryParse(val, out double res))
+                        if (double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out double res))
                         {
                             gamma = res;
                         }
@@ -335,7 +336,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                     {
                         for (int i = 0; i < rhos.Length; i++)
                         {
-                            if (double.TryParse(rhos[i], out double res))
+                            if (double.TryParse(rhos[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double res))
                             {
                                 rho.Add(res);
                             }
@@ -360,12 +361,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 {
                     List<SVMNode> lsvnode = new List<SVMNode>();
                     var readstring = read_line.Split(' ');
-                    svcoef[0][lineno] = double.Parse(readstring[0]);
+                    svcoef[0][lineno] = double.Parse(readstring[0], CultureInfo.InvariantCulture);
                     for (int i = 1; i < readstring.Length - 1; i++)
                     {
                         var splitstring = readstring[i].Split(':');
                         svm_node_index = int.Parse(splitstring[0]);
-                        svm_node_value = double.Parse(splitstring[1]);
+                        svm_node_value = double.Parse(splitstring[1], CultureInfo.InvariantCulture);
                         lsvnode.Add(new SVMNode { Index = svm_node_index, Value = svm_node_value });
                     }
                     lsvnode.Add(new SVMNode { Index = -1 });
