@@ -78,9 +78,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Egret2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Cargamo2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog2(isDllExecute,fromGetModelTagnum));
+            // 2021/12/22 #60154 親ボット2rev2UPDATE ここまで
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog3(isDllExecute));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog_x(isDllExecute));
-            // 2021/12/22 #60154 親ボット2rev2UPDATE ここまで
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Koala(isDllExecute,fromGetModelTagnum));
 
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Deer(isDllExecute,fromGetModelTagnum));
@@ -93,6 +93,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Oyabicha(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Sunfish(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Kanahebi(isDllExecute,fromGetModelTagnum));
+            tasks.Add(new SizCaTasks.SizCaTaskClassification.Kangaroo(isDllExecute));
 
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Beetle(isDllExecute,fromGetModelTagnum));
 
