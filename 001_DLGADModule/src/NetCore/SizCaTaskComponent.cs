@@ -106,7 +106,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
 
                 _logger.WriteLog(Name, string.Format("Add ex column={0}, fileName={1}", ExLabel, d.FullFilePath));
 
-                if (d.RawDataType == RawDataTypes.normal || d.RawDataType == RawDataTypes.none)
+                if (d.RawDataType == RawDataTypes.normal || d.RawDataType == RawDataTypes.abnormal || d.RawDataType == RawDataTypes.none)
                 {
                     List<object> nList = new List<object>();
                     foreach (var row in d.Rows)
@@ -160,7 +160,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 _logger.WriteLog(Name, string.Format("Add ex column={0}, fileName={1}", ExLabel, data.FullFilePath));
             }
             
-            if (data.RawDataType == RawDataTypes.normal || data.RawDataType == RawDataTypes.none)
+            if (data.RawDataType == RawDataTypes.normal || data.RawDataType == RawDataTypes.abnormal || data.RawDataType == RawDataTypes.none)
             {
                 List<object> nList = new List<object>();
                 foreach (var row in data.Rows)

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
+using Program = Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore.Program;
 
 namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 {
@@ -47,7 +50,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 
                     // 引数生成
                     string arg = $"-in {InputFileName} -out {mirrorsrcfilename} -modelfile {modelfilename} -index {IndexLabel} -ex {ExLabel}";
-                    if (ProcStart(arg) != 0)
+                    if ((isDllExecute ? Program.Main(arg.Split(' ')) : ProcStart(arg)) != 0)
                     {
                         return returncode = ReturnCode.ProcessExitCodeIsNot0;
                     }
@@ -86,6 +89,34 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             }
 
             return returncode;
+        }
+
+        public override void ImportProperty(string path)
+        {
+            if (Directory.Exists(path))
+            {
+                var configfilename = Directory.GetFiles(path, "*.xml").FirstOrDefault();
+                var trainfilename = Directory.GetFiles(path, "*.txt").FirstOrDefault();
+                if (!Directory.Exists(WorkspaceDir))
+                    Directory.CreateDirectory(WorkspaceDir);
+                string destfilename = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(configfilename);
+                string copytrainfile = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(trainfilename);
+                try
+                {
+                    File.Copy(trainfilename, copytrainfile, true);
+                }
+                catch
+                {
+                }
+                var configfile = new XmlReader().Read<SVMModelFileProperty>(configfilename);
+                var prop = configfile.ChildItems.FirstOrDefault(p => p.Name == SVMModelFilePropertyFactory.MODELPROPERTY);
+                if (prop != null)
+                {
+                    prop.Value = copytrainfile;
+                    new XmlWriter().Write(destfilename, configfile);
+                    OutputFileName = destfilename;
+                }
+            }
         }
 
         public override void ExportProperty(string path)

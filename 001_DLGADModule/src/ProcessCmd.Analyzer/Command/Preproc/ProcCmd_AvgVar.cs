@@ -75,7 +75,7 @@ public class ProcCmd_AvgVar : ProcCmd
                 }
 
                 List<string> row = tmp.Rows.FirstOrDefault().ToList();
-                if (index > 0)
+                if (index >= 0)
                 {
                     row[index] = i.ToString();
                 }

@@ -62,8 +62,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				_norCmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
 				_norCmd.ImportProperty(path2);
 			}
-			string text = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-			if (File.Exists(text))
+			string text = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
+			if (Directory.Exists(text))
 			{
 				_trainCmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
 				_trainCmd.IndexLabel = base.IndexLabel;
