@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Resource = Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource;
+using static DLGAD.Tests.Csv;
 
 namespace DLGAD.Tests;
 
@@ -16,14 +17,6 @@ public class ClassificationTaskTests
         return new[] { "a,b,c" }.Concat(Enumerable.Range(0, n).Select(i => normal
             ? $"{(double)i / n + 0.05 * r.NextDouble():0.###},{2.0 * i / n + 0.05 * r.NextDouble():0.###},{0.5 * i / n + 0.05 * r.NextDouble():0.###}"
             : $"{3 + r.NextDouble():0.###},{3 + r.NextDouble():0.###},{1.5 + r.NextDouble():0.###}")).ToArray();
-    }
-
-    static SizCaDataTable Table(string path, RawDataTypes type)
-    {
-        var t = new SizCaDataTable { FullFilePath = path, RawDataType = type, Id = IdGenerator.GetInstance().GetId() };
-        string err = "";
-        Assert.True(t.ReadFile(ref err), err);
-        return t;
     }
 
     /// <summary>TaskGroup1 with only the named task selected, labels set and the given tables added.</summary>

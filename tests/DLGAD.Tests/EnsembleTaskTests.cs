@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
+using static DLGAD.Tests.Csv;
 
 namespace DLGAD.Tests;
 
@@ -12,14 +13,6 @@ public class EnsembleTaskTests
     // n rows of Time,a,b,c: normal near 0, abnormal near 3
     static string[] Data(int n, double offset, int seed) => new[] { "Time,a,b,c" }.Concat(Enumerable.Range(0, n).Select(i =>
         $"{seed + i},{offset + (i * 7 + seed) % 10 * 0.1},{offset + (i * 3 + seed) % 7 * 0.15},{offset + (i * 5 + seed) % 9 * 0.1}")).ToArray();
-
-    static SizCaDataTable Table(string path, RawDataTypes type)
-    {
-        var t = new SizCaDataTable { FullFilePath = path, RawDataType = type, Id = IdGenerator.GetInstance().GetId() };
-        string err = "";
-        Assert.True(t.ReadFile(ref err), err);
-        return t;
-    }
 
     /// <summary>Trains the task in its composite, exports, re-imports and scores new normal and abnormal rows.</summary>
     static List<(double Score, int Class)> TrainAndEvaluate(SizCaTaskComposite comp, SizCaTaskItem task)

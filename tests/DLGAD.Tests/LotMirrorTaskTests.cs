@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
+using static DLGAD.Tests.Csv;
 
 namespace DLGAD.Tests;
 
@@ -16,14 +17,6 @@ public class LotMirrorTaskTests
         double k = normal ? 1 : 3, m = normal ? 0 : 2;
         return Csv.Write(dir, $"{(normal ? "ok" : "ng")}{seed}.csv", new[] { "id,a,b,c" }.Concat(Enumerable.Range(0, 20).Select(i =>
             $"{i},{m + k * Math.Sin(i / 3.0) + r.NextDouble() * 0.3},{m + k * Math.Cos(i / 4.0) + r.NextDouble() * 0.3},{m + k * r.NextDouble()}")).ToArray());
-    }
-
-    static SizCaDataTable Table(string path, RawDataTypes type)
-    {
-        var dt = new SizCaDataTable { FullFilePath = path, RawDataType = type, Id = IdGenerator.GetInstance().GetId() };
-        string err = "";
-        Assert.True(dt.ReadFile(ref err), err);
-        return dt;
     }
 
     /// <summary>Rows id, a, b: normal near 0, abnormal near 3.</summary>

@@ -4,6 +4,7 @@ using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRegression;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
+using static DLGAD.Tests.Csv;
 
 namespace DLGAD.Tests;
 
@@ -17,14 +18,6 @@ public class RegressionTaskTests
     // Target = 3a - 2b + 10 with a small wobble
     static string[] Data(int n, int from) => new[] { "Time,a,b,Target" }.Concat(Enumerable.Range(from, n).Select(i =>
         $"{i},{i % 10 * 0.5},{i % 7 * 0.3},{3 * (i % 10 * 0.5) - 2 * (i % 7 * 0.3) + 10 + i % 3 * 0.05}")).ToArray();
-
-    static SizCaDataTable Table(string path, RawDataTypes type)
-    {
-        var t = new SizCaDataTable { FullFilePath = path, Id = IdGenerator.GetInstance().GetId(), RawDataType = type };
-        string err = "";
-        Assert.True(t.ReadFile(ref err), err);
-        return t;
-    }
 
     static SizCaTaskComposite Group5(Type selected)
     {
