@@ -1,8 +1,7 @@
-using System.IO.Compression;
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Resource = Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource;
-using static DLGAD.Tests.Csv;
+using static DLGAD.Tests.TaskRun;
 
 namespace DLGAD.Tests;
 
@@ -39,16 +38,7 @@ public class ClassificationTaskTests
         var dir = Csv.Dir();
         var comp = Composite(name, Table(Csv.Write(dir, "ok.csv", Rows(20, true, 1)), RawDataTypes.normal),
             Table(Csv.Write(dir, "ng.csv", Rows(20, false, 2)), RawDataTypes.abnormal));
-        string msg = "";
-        Assert.True(comp.CanAnalyze(ref msg), msg);
-        comp.PrepareAnalyze();
-        comp.Analyze();
-        var task = comp.ChildItems.Single(t => t.IsSelected);
-        Assert.Equal(SizCaAnalyzeStatus.Success, task.GetAnalyzeStatus());
-        Assert.True(comp.ExportModel(Path.Combine(dir, "model.zip")));
-
-        ZipFile.ExtractToDirectory(Path.Combine(dir, "model.zip"), Path.Combine(dir, "model"));
-        var item = SizCaTaskFactory.CreateAllTaskForEvaluate(new[] { Path.Combine(dir, "model", task.Id.ToString()) }, isDllExecute: true).ChildItems.Single();
+        var item = ExportAndReload(comp, Train(comp), dir);
         foreach (var t in new[] { Table(Csv.Write(dir, "ok2.csv", Rows(10, true, 3)), RawDataTypes.normal), Table(Csv.Write(dir, "ng2.csv", Rows(10, false, 4)), RawDataTypes.abnormal) })
         {
             item.InputDataList.Add(t.Id, t);

@@ -24,15 +24,6 @@ public static class Csv
         return path;
     }
 
-    /// <summary>A SizCaDataTable read from a CSV file, with a new id.</summary>
-    public static Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaDataTable Table(string path, Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.RawDataTypes type)
-    {
-        var t = new Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaDataTable { FullFilePath = path, RawDataType = type, Id = Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.IdGenerator.GetInstance().GetId() };
-        string err = "";
-        Assert.True(t.ReadFile(ref err), err);
-        return t;
-    }
-
     /// <summary>Rows of a CSV without its header, split on commas; empty/blank padding rows dropped.</summary>
     public static List<string[]> Rows(string path) =>
         File.ReadAllLines(path).Skip(1).Where(l => l.Trim(' ', ',').Length > 0).Select(l => l.Split(',')).ToList();

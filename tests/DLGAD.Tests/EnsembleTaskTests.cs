@@ -1,8 +1,7 @@
-using System.IO.Compression;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
-using static DLGAD.Tests.Csv;
+using static DLGAD.Tests.TaskRun;
 
 namespace DLGAD.Tests;
 
@@ -24,20 +23,7 @@ public class EnsembleTaskTests
         foreach (var t in new[] { Table(Csv.Write(dir, "ok.csv", Data(24, 0, 0)), RawDataTypes.normal),
                                   Table(Csv.Write(dir, "ng.csv", Data(24, 3, 1)), RawDataTypes.abnormal) })
             comp.InputDataList.Add(t.Id, t);
-        string msg = "";
-        Assert.True(comp.CanAnalyze(ref msg), msg);
-        var errors = new List<string>();
-        comp.ExceptionEvt = e => errors.Add(e.Message);
-        comp.PrepareAnalyze();
-        comp.Analyze();
-        Assert.True(task.GetAnalyzeStatus() == SizCaAnalyzeStatus.Success, string.Join("; ", errors));
-
-        var zip = Path.Combine(dir, "model.zip");
-        Assert.True(comp.ExportModel(zip));
-        ZipFile.ExtractToDirectory(zip, Path.Combine(dir, "model"));
-        var folders = Directory.GetFiles(Path.Combine(dir, "model"), "AnimalName.txt", SearchOption.AllDirectories)
-            .Select(Path.GetDirectoryName).ToArray();
-        var loaded = SizCaTaskFactory.CreateAllTaskForEvaluate(folders, isDllExecute: true).ChildItems.Single(x => x.Id == task.Id);
+        var loaded = ExportAndReload(comp, Train(comp), dir);
 
         var newdata = new[] { Table(Csv.Write(dir, "new_ok.csv", Data(10, 0, 5)), RawDataTypes.prediction),
                               Table(Csv.Write(dir, "new_ng.csv", Data(10, 3, 6)), RawDataTypes.prediction) };

@@ -1,8 +1,7 @@
-using System.IO.Compression;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
-using static DLGAD.Tests.Csv;
+using static DLGAD.Tests.TaskRun;
 
 namespace DLGAD.Tests;
 
@@ -36,18 +35,7 @@ public class LotMirrorTaskTests
         comp.IndexLabel = index;
         comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
         foreach (var t in inputs) comp.InputDataList.Add(t.Id, t);
-        string msg = "";
-        Assert.True(comp.CanAnalyze(ref msg), msg);
-        comp.PrepareAnalyze();
-        comp.Analyze();
-        var trained = comp.ChildItems.Single(t => t.IsSelected);
-        Assert.Equal(SizCaAnalyzeStatus.Success, trained.GetAnalyzeStatus());
-
-        var zip = Path.Combine(dir, "model.zip");
-        Assert.True(comp.ExportModel(zip));
-        ZipFile.ExtractToDirectory(zip, Path.Combine(dir, "model"));
-        var loaded = SizCaTaskFactory.CreateAllTaskForEvaluate(new[] { Path.Combine(dir, "model", trained.Id.ToString()) }, isDllExecute: true);
-        return loaded.ChildItems.Single();
+        return ExportAndReload(comp, Train(comp), dir);
     }
 
     /// <summary>(class, index, ScoredLabel) of each scored result row; the data goes into InputDataList as the tasks' log lines expect;

@@ -1,10 +1,9 @@
 using System.Globalization;
-using System.IO.Compression;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRegression;
 using Welbetor.SytaTia.SizCa.Resource.NetStandard;
-using static DLGAD.Tests.Csv;
+using static DLGAD.Tests.TaskRun;
 
 namespace DLGAD.Tests;
 
@@ -33,22 +32,8 @@ public class RegressionTaskTests
         comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
         var train = Table(Csv.Write(dir, "train.csv", Data(60, 0)), RawDataTypes.training);
         comp.InputDataList.Add(train.Id, train);
-        string msg = "";
-        Assert.True(comp.CanAnalyze(ref msg), msg);
-        comp.PrepareAnalyze();
-        comp.Analyze();
-        var task = (SizCaTaskRegression)comp.ChildItems.Single(t => t.IsSelected);
-        Assert.Equal(SizCaAnalyzeStatus.Success, task.GetAnalyzeStatus());
-
-        SizCaTaskItem t = task;
-        if (reimport)
-        {
-            var zip = Path.Combine(dir, "model.zip");
-            Assert.True(comp.ExportModel(zip));
-            ZipFile.ExtractToDirectory(zip, Path.Combine(dir, "model"));
-            var folders = Directory.GetDirectories(Path.Combine(dir, "model")).Where(d => File.Exists(Path.Combine(d, "AnimalName.txt")));
-            t = SizCaTaskFactory.CreateAllTaskForEvaluate(folders.ToArray(), isDllExecute: true).ChildItems.Single(x => x.Id == task.Id);
-        }
+        var task = (SizCaTaskRegression)Train(comp);
+        var t = reimport ? ExportAndReload(comp, task, dir) : task;
         var test = Table(Csv.Write(dir, "test.csv", Data(20, 100)), RawDataTypes.prediction);
         t.InputDataList.Add(test.Id, test);
         var result = t.Evaluate(t.Preprocess(new[] { test })).Single();
