@@ -48,6 +48,11 @@ public class DataToolTests
         var output = Path.Combine(dir, "out.csv");
         Assert.Equal(0, RemoveOutliers.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
         Assert.Equal(Enumerable.Range(1, 7).Select(i => i.ToString()), Csv.Rows(output).Select(r => r[0]));
+
+        // s is constant but for one value: the farthest Grubbs' statistic can reach (t = infinity)
+        input = Csv.Write(dir, "spike.csv", "Time,a,s,ex", "1,1.0,0,1", "2,1.2,0,1", "3,0.9,0,1", "4,1.1,0,1", "5,1.0,1,1", "6,0.95,0,1", "7,1.05,0,1");
+        Assert.Equal(0, RemoveOutliers.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal(new[] { "1", "2", "3", "4", "6", "7" }, Csv.Rows(output).Select(r => r[0]));
     }
 
     [Fact]
@@ -85,7 +90,7 @@ public class DataToolTests
     {
         var dir = Csv.Dir();
         var output = Path.Combine(dir, "out.csv");
-        var input = Csv.Write(dir, "in.csv", "Time,x,y,z,ex", "1,1,2,3,1", "2,2,4,3,1", "3,3,5,3,1", "4,4,4,3,1", "5,5,6,3,1", "6,6,7,3,1");
+        var input = Csv.Write(dir, "in.csv", "Time,x,y,z,k,ex", "1,1,2,3,0.1,1", "2,2,4,3,0.1,1", "3,3,5,3,0.1,1", "4,4,4,3,0.1,1", "5,5,6,3,0.1,1", "6,6,7,3,0.1,1");
         Assert.Equal(0, Cor.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
         var rows = Csv.Rows(output);
         double[] x = { 1, 2, 3, 4, 5, 6 }, y = { 2, 4, 5, 4, 6, 7 };
@@ -93,6 +98,7 @@ public class DataToolTests
         var r = x.Zip(y, (a, b) => (a - mx) * (b - my)).Sum() / Math.Sqrt(x.Sum(a => (a - mx) * (a - mx)) * y.Sum(b => (b - my) * (b - my)));
         Assert.Equal(r, double.Parse(rows[0][2]), 10);
         Assert.Equal("NA", rows[0][3]);
+        Assert.Equal("NA", rows[0][4]); // sd of the 0.1s is about 1e-17, not 0
     }
 
     [Theory]
@@ -137,5 +143,7 @@ public class DataToolTests
             Assert.Equal(-1, main(new[] { "-in", missing, "-out", Path.Combine(dir, "o.csv"), "-index", "Time", "-ex", "ex" }));
             Assert.Equal(-1, main(new[] { "-in", bad, "-out", Path.Combine(dir, "o.csv"), "-index", "Time", "-ex", "ex" }));
         }
+        // SplitColumn without -column
+        Assert.Equal(-1, SplitColumn.Main(new[] { "-in", Csv.Write(dir, "in.csv", Data), "-out", Path.Combine(dir, "o.csv"), "-index", "Time", "-ex", "ex" }));
     }
 }

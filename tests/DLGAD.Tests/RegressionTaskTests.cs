@@ -73,6 +73,9 @@ public class RegressionTaskTests
         var cor = score.Zip(target, (s, y) => (s - ms) * (y - mt)).Sum()
             / Math.Sqrt(score.Sum(s => (s - ms) * (s - ms)) * target.Sum(y => (y - mt) * (y - mt)));
         Assert.True(cor > 0.8, $"correlation {cor}");
+        // not squeezed toward the median: the error is small against the spread of Target
+        var sd = Math.Sqrt(target.Sum(y => (y - mt) * (y - mt)) / target.Count);
+        Assert.True(MeanAbsError(score, target) < 0.3 * sd, $"error {MeanAbsError(score, target)}, sd {sd}");
         Assert.Equal(2, task.SizCaResultRegression.ModelFactor.Count);
     }
 

@@ -198,7 +198,7 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
                             }
                             else
                             {
-                                if ((stdevList[collist.Keys.ElementAt(i)] == 0) || (stdevList[collist.Keys.ElementAt(j)] == 0))
+                                if ((stdevList[collist.Keys.ElementAt(i)] <= 1e-16) || (stdevList[collist.Keys.ElementAt(j)] <= 1e-16))
                                 {
                                     resultdata[i][j] = double.NaN;
                                 }

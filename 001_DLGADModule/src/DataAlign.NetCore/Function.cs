@@ -292,7 +292,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
                 sum3 += Math.Pow(vals[i], 2);
                 sum4 += vals[i] * (median - real[i]);
             }
-            sum2 = (-sum4) / (2 * sum3);
+            sum2 = (-sum4) / sum3;
             ret.Add(sum2);
             return ret.ToArray();
         }

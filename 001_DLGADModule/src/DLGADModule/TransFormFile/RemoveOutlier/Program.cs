@@ -174,7 +174,7 @@ public class Program {
                         //minmaxの対象データ
                         var tgtData = minMax.Select(x => Math.Abs(x - avg) / Math.Sqrt(SD)).ToList();
 
-                        var t_pdata = tgtData.Select(x => Math.Sqrt((n - 2) / (Math.Pow(n - 1d, 2d) / (x * x) / n - 1d) )).ToList();
+                        var t_pdata = tgtData.Select(x => Math.Sqrt((n - 2) / Math.Max(0d, Math.Pow(n - 1d, 2d) / (x * x) / n - 1d) )).ToList();
 
                         var d_pmax = t_pdata.Select(x => n * st.TDistribution(x, n - 2,true)).ToList();
 

@@ -104,7 +104,7 @@ public class Program {
             writer.MsgList.Add(msg);
         }
 
-        if (ProcessFunc.IsErrorColumn(cmd.Result[CMD_COLUMN])) {
+        if (cmd.Result[CMD_COLUMN] != null && ProcessFunc.IsErrorColumn(cmd.Result[CMD_COLUMN])) {
             result = -1;    //error
             writer.MsgList.Add("カラムが定義されていません");
         }
