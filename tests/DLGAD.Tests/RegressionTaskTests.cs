@@ -75,7 +75,8 @@ public class RegressionTaskTests
         Assert.True(cor > 0.8, $"correlation {cor}");
         // not squeezed toward the median: the error is small against the spread of Target
         var sd = Math.Sqrt(target.Sum(y => (y - mt) * (y - mt)) / target.Count);
-        Assert.True(MeanAbsError(score, target) < 0.3 * sd, $"error {MeanAbsError(score, target)}, sd {sd}");
+        var error = MeanAbsError(score, target);
+        Assert.True(error < 0.3 * sd, $"error {error}, sd {sd}");
         Assert.Equal(2, task.SizCaResultRegression.ModelFactor.Count);
     }
 
