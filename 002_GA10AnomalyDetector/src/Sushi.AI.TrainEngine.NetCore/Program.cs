@@ -17,7 +17,11 @@ namespace Sushi.AI.TrainEngine.NetCore
 
             var data = new SizCaDataTable { FullFilePath = args[0], RawDataType = RawDataTypes.normal, Id = IdGenerator.GetInstance().GetId() };
             string msg = "";
-            data.ReadFile(ref msg);
+            if (!data.ReadFile(ref msg))
+            {
+                Console.WriteLine(msg);
+                return -1;
+            }
             task.InputDataList.Add(data.Id, data);
 
             if (!task.CanAnalyze(ref msg))
