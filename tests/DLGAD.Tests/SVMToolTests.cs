@@ -3,6 +3,10 @@ using SVMTrain = Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore.Program;
 using SVMEvaluate = Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore.Program;
 using SVRTrain = Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore.Program;
 using SVREvaluate = Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore.Program;
+using LDATrain = Welbetor.SytaTia.ML.Tools.LDATrain.NetCore.Program;
+using LDAEvaluate = Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore.Program;
+using Lot = Welbetor.SytaTia.ML.Tools.Lot.NetCore.Program;
+using MirrorLANNOVEX = Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore.Program;
 
 namespace DLGAD.Tests;
 
@@ -91,5 +95,36 @@ public class SVMToolTests
         var model = Path.Combine(dir, "svm.xml");
         Assert.Equal(-1, SVMTrain.Main(Train(data, "C_SVC", "RBF", model, c: "0")));
         Assert.False(File.Exists(model));
+    }
+
+    [Theory]
+    [InlineData("SVMTrain")]
+    [InlineData("SVMEvaluate")]
+    [InlineData("SVREvaluate")]
+    [InlineData("LDATrain")]
+    [InlineData("LDAEvaluate")]
+    [InlineData("Lot")]
+    [InlineData("MirrorLANNOVEX")]
+    public void A_missing_input_file_is_reported_without_reading_it(string tool)
+    {
+        var dir = Csv.Dir();
+        string none = Path.Combine(dir, "none.csv"), model = Path.Combine(dir, "none.xml"), output = Path.Combine(dir, "out.csv");
+        string cond = Path.Combine(dir, "cond.txt");
+        var io = new[] { "-in", none, "-out", output, "-modelfile", model, "-index", "id", "-ex", "ex", "-condition", cond };
+        var eva = Eva(none, model, output).Append("-condition").Append(cond).ToArray();
+        int rc = tool switch
+        {
+            "SVMTrain" => SVMTrain.Main(Train(none, "C_SVC", "RBF", model).Append("-condition").Append(cond).ToArray()),
+            "SVMEvaluate" => SVMEvaluate.Main(eva),
+            "SVREvaluate" => SVREvaluate.Main(eva),
+            "LDATrain" => LDATrain.Main(new[] { "-trainfile", none, "-modelfile", model, "-index", "id", "-ex", "ex", "-condition", cond }),
+            "LDAEvaluate" => LDAEvaluate.Main(eva),
+            "Lot" => Lot.Main(io),
+            _ => MirrorLANNOVEX.Main(io),
+        };
+        Assert.Equal(-1, rc);
+        var text = File.ReadAllText(cond);
+        Assert.Contains("入力ファイルがありません", text);
+        Assert.DoesNotContain("データがありません", text);
     }
 }

@@ -215,6 +215,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
             {
                 result = -1;
                 cfr.MsgList.Add(msg);
+                cfr.Result = result;
+                cfr.Flush();
+                return result;
             }
 
             //エラーチェック（２）入力ファイルのチェック

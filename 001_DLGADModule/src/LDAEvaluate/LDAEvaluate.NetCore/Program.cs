@@ -104,6 +104,9 @@ namespace Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore
             {
                 ret = -1;
                 constfile.MsgList.Add(errormsg);
+                constfile.Result = ret;
+                constfile.Flush();
+                return ret;
             }
             CSVReader reader = new CSVReader();
             DSDataTable eva_table = reader.ReadDSDataTable(cmd.Result[CMD_EVA],3,false);

@@ -85,6 +85,9 @@ namespace Welbetor.SytaTia.ML.Tools.LDATrain.NetCore
             {
                 ret = -1;
                 constfile.MsgList.Add(errormsg);
+                constfile.Result = ret;
+                constfile.Flush();
+                return ret;
             }
             DSDataTable train_table = new CSVReader().ReadDSDataTable(cmd.Result[CMD_TRAIN], 3, false);
             if (train_table.RowCnt > 0)

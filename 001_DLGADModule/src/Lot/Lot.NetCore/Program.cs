@@ -71,6 +71,9 @@ namespace Welbetor.SytaTia.ML.Tools.Lot.NetCore
             {
                 result = -1;
                 conditionWriter.MsgList.Add("入力ファイルがありません");
+                conditionWriter.Result = result;
+                conditionWriter.Flush();
+                return result;
             }
 
             // ファイルデータ確認

@@ -79,6 +79,12 @@ namespace Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore
                 result = -1;
                 conditionWriter.MsgList.Add("モデルファイルがありません");
             }
+            if (result != 0)
+            {
+                conditionWriter.Result = result;
+                conditionWriter.Flush();
+                return result;
+            }
 
             // ファイルデータ確認
             DSDataTable dt = new CSVReader().ReadDSDataTable(cmd.Result[CMD_IN], 3, false);

@@ -105,6 +105,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
             {
                 ret = -1;
                 writer.MsgList.Add(msg);
+                writer.Result = ret;
+                writer.Flush();
+                return ret;
             }
 
             //◆ファイルの存在

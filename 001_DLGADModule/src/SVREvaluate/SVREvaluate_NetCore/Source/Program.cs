@@ -114,6 +114,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             {
                 result = -1;
                 writer.MsgList.Add(msg);
+                writer.Result = result;
+                writer.Flush();
+                return result;
             }
 
             CSVReader reader = new CSVReader();
