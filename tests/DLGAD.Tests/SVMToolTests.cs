@@ -1,3 +1,4 @@
+using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.ML.Tools.MelneZa.NetStandard;
 using SVMTrain = Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore.Program;
 using SVMEvaluate = Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore.Program;
@@ -85,6 +86,23 @@ public class SVMToolTests
         SVM.SVMSaveModel(file, model);
         var loaded = SVM.SVMLoadModel(file);
         Assert.Equal(nodes.Select(n => SVM.Predict_Fx(model, n)), nodes.Select(n => SVM.Predict_Fx(loaded, n)));
+    }
+
+    [Fact]
+    public void SVMTrain_keeps_each_feature_on_its_column_when_a_cell_before_it_is_empty()
+    {
+        var dir = Csv.Dir();
+        var rows = Pos.Concat(Neg).Select(r => r.Split(',')).ToList();
+        rows[0][1] = "";
+        var data = Csv.Write(dir, "train.csv", new[] { "id,x1,x2,ex" }.Concat(rows.Select(r => string.Join(",", r))).ToArray());
+        string xml = "";
+        Assert.Equal(0, SVMTrain.Exec(Train(data, "C_SVC", "RBF", Path.Combine(dir, "svm.xml")), ref xml));
+        var file = new XmlReader().ReadMemory<SVMModelFileProperty>(xml).ChildItems.First(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY).Value;
+        // 空の x1 は飛ばし、x2 は番号 1 のまま
+        var nodes = rows.Select(r => new[] { 1, 2 }.Where(k => r[k] != "").Select(k => new SVMNode { Index = k - 1, Value = double.Parse(r[k]) }).ToList()).ToList();
+        var expected = SVM.Train(new SVMProblem { Length = rows.Count, X = nodes, Y = rows.Select(r => double.Parse(r[3])).ToList() },
+                                 new SVMParameter { SVMType = SVMType.C_SVC, KernelType = KernelType.RBF, C = 1, Gamma = 0.5, Nu = 0.5, P = 0.1, Degree = 3 });
+        Assert.Equal(nodes.Select(n => SVM.Predict_Fx(expected, n)), nodes.Select(n => SVM.Predict_Fx(SVM.SVMLoadModel(file), n)));
     }
 
     [Fact]

@@ -346,8 +346,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
                         sn.Index = idx;
                         sn.Value = Convert.ToDouble(dst.GetRowValue(i)[colname]);
                         l.Add(sn);
-                        idx++;
                     }
+                    // 数値でない値の列も番号を進め、後ろの列の番号をずらさない
+                    idx++;
                 }
                 prob.X.Add(l);
                 double exval = Convert.ToDouble(dst.GetRowValue(i)[ex]);

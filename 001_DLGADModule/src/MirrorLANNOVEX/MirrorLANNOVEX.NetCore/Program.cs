@@ -129,10 +129,11 @@ namespace Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore
                     string ex = cmd.Result[CmdLineRrc.CMD_EX];
                     string[] excludeColumn = new string[] { ex, cmd.Result[CmdLineRrc.CMD_INDEX] };
                     DataChecker dataChecker = new DataChecker();
-                    // 学習と同じく、数値の列だけを0からの番号で特徴量にする
-                    int[] features = dt.ColumnNames.Where(c => !excludeColumn.Contains(c) && dataChecker.GetDataType(dt.GetRowValue(0)[c]) == typeof(double))
+                    // 学習と同じく、数値の列を特徴量にし、除外列を除いた列の並び（0から）をその番号にする
+                    List<string> columns = dt.ColumnNames.Where(c => !excludeColumn.Contains(c)).ToList();
+                    int[] features = columns.Where(c => dataChecker.GetDataType(dt.GetRowValue(0)[c]) == typeof(double))
                         .Select(c => dt.GetColumnIndex(c)).ToArray();
-                    Func<double[], double> fx = v => SVM.Predict_Fx(model, v.Select((a, k) => new SVMNode { Index = k, Value = a }).ToList());
+                    Func<double[], double> fx = v => SVM.Predict_Fx(model, v.Select((a, k) => new SVMNode { Index = columns.IndexOf(dt.ColumnNames[features[k]]), Value = a }).ToList());
 
                     DSDataTable outdt = new DSDataTable();
                     outdt.SetHeader(dt.ColumnNames);

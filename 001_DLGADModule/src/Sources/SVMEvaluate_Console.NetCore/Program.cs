@@ -404,8 +404,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                             temp.Index = nodeindex;
                             temp.Value = Convert.ToDouble(val);
                             one.Add(temp);
-                            nodeindex++;
                         }
+                        // 学習と同じく、数値でない値の列も番号を進める
+                        nodeindex++;
                     }
                     guessinput.X.Add(one);
                 }
