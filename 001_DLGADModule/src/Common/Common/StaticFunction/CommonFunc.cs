@@ -147,7 +147,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
                 if(diffVal != "0")
                 {
                     double diffVal_double = Convert.ToDouble(diffVal);
-                    for (double val = min; val < max; val+=diffVal_double)
+                    for (double val = min; val < max && val + diffVal_double > val; val+=diffVal_double)
                     {
                         valList.Add(val.ToString());
                     }
@@ -156,7 +156,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
                 if (multipleVal != "0")
                 {
                     double multipleVal_double = Convert.ToDouble(multipleVal);
-                    for (double val = min; val < max; val *= multipleVal_double)
+                    for (double val = min; val < max && val * multipleVal_double > val; val *= multipleVal_double)
                     {
                         valList.Add(val.ToString());
                     }
