@@ -308,7 +308,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     comprows.RemoveAt(idx);
                 }
             }
-            SumDiffAvg = diffVals.Average();
+            SumDiffAvg = diffVals.Count > 0 ? diffVals.Average() : -1;
         }
 
     }

@@ -225,7 +225,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     }
                 }
 
-                SumDiffAvg = resultList.Average();
+                SumDiffAvg = resultList.Count > 0 ? resultList.Average() : -1;
             }
         }
     }
