@@ -84,7 +84,11 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 for (int i = 1; i < strlist.Count; i++)
                 {
                     var fieldValues = strlist[i].Split(',').ToList();
-                    Data.AddValues(fieldValues.Take(dummyIndex + 1).ToArray());
+                    // 6行に満たないときの埋め行はデータにしない
+                    if (!fieldValues.Take(dummyIndex + 1).All(string.IsNullOrWhiteSpace))
+                    {
+                        Data.AddValues(fieldValues.Take(dummyIndex + 1).ToArray());
+                    }
                 }
 
                 strlist = null;
