@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -73,12 +74,12 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                         else if (i == 3)
                         {
                             string str_mean = detailLine[detailLine.IndexOf("Mean") + 1];
-                            Means = str_mean.Split('\t').Select(x => Convert.ToDouble(x)).ToArray();
+                            Means = str_mean.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
                         }
                         else if (i == 4)
                         {
                             string str_vector = detailLine[detailLine.IndexOf("Vector") + 1];
-                            Vector = str_vector.Split('\t').Select(x => Convert.ToDouble(x)).ToArray();
+                            Vector = str_vector.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
                         }
 
                         i++;
@@ -127,14 +128,14 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 else if (i == 2)
                 {
                     StringBuilder sb_mean = new StringBuilder();
-                    Means.ToList().ForEach(x => sb_mean.Append(string.Format("{0}\t", x)));
+                    Means.ToList().ForEach(x => sb_mean.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
                     sb_mean.Remove(sb_mean.Length - 1, 1);
                     sb.Append(string.Format(FORMAT, "Mean", sb_mean.ToString(), "", ""));
                 }
                 else if (i == 3)
                 {
                     StringBuilder sb_vector = new StringBuilder();
-                    Vector.ToList().ForEach(x => sb_vector.Append(string.Format("{0}\t", x)));
+                    Vector.ToList().ForEach(x => sb_vector.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
                     sb_vector.Remove(sb_vector.Length - 1, 1);
                     sb.Append(string.Format(FORMAT, "Vector", sb_vector.ToString(), "", ""));
                 }

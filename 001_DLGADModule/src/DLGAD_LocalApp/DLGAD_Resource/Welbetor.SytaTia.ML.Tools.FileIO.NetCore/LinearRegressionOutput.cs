@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -91,12 +92,12 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                         else if (i == 3)
                         {
                             string str_mean = detailLine[detailLine.IndexOf("TrainTargetValue") + 1];
-                            TrainTargetValue = str_mean.Split('\t').Select(x => Convert.ToDouble(x)).ToArray();
+                            TrainTargetValue = str_mean.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
                         }
                         else if (i == 4)
                         {
                             string str_vector = detailLine[detailLine.IndexOf("SelfCheckValue") + 1];
-                            SelfCheckValue = str_vector.Split('\t').Select(x => Convert.ToDouble(x)).ToArray();
+                            SelfCheckValue = str_vector.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
                         }
 
                         i++;
@@ -145,14 +146,14 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 else if (i == 2)
                 {
                     StringBuilder sb_mean = new StringBuilder();
-                    TrainTargetValue.ToList().ForEach(x => sb_mean.Append(string.Format("{0}\t", x)));
+                    TrainTargetValue.ToList().ForEach(x => sb_mean.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
                     sb_mean.Remove(sb_mean.Length - 1, 1);
                     sb.Append(string.Format(FORMAT, "TrainTargetValue", sb_mean.ToString(), "", ""));
                 }
                 else if (i == 3)
                 {
                     StringBuilder sb_vector = new StringBuilder();
-                    SelfCheckValue.ToList().ForEach(x => sb_vector.Append(string.Format("{0}\t", x)));
+                    SelfCheckValue.ToList().ForEach(x => sb_vector.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
                     sb_vector.Remove(sb_vector.Length - 1, 1);
                     sb.Append(string.Format(FORMAT, "SelfCheckValue", sb_vector.ToString(), "", ""));
                 }
