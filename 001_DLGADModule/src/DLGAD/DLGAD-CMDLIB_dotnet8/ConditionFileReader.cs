@@ -66,6 +66,7 @@ namespace Welbetor.SytaTia.ML.Tools.CmdLine.NetCore
                 catch (Exception e)
                 {
                     ExceptionLogger.GetInstance().WriteLog(this.GetType().FullName, e.Message);
+                    Result = -1;
                 }
 
             }

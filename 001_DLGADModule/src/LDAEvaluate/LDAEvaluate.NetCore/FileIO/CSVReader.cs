@@ -44,6 +44,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 catch (Exception ex)
                 {
                     ExceptionLogger.GetInstance().WriteLog(GetType().FullName, ex.Message);
+                    ds = new DSDataTable();
                 }
 
                 if(timeout*1000 < timer.ElapsedMilliseconds)
@@ -80,6 +81,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             catch (Exception ex)
             {
                 ExceptionLogger.GetInstance().WriteLog(GetType().FullName, ex.Message);
+                ds = new DSDataTable();
             }
             return ds;
         }

@@ -39,6 +39,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 catch (Exception ex)
                 {
                     ExceptionLogger.GetInstance().WriteLog(GetType().FullName, ex.Message);
+                    result.Clear();
                 }
                 if (timeout * 1000 < sw.ElapsedMilliseconds)
                 {
