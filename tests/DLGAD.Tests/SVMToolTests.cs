@@ -1,8 +1,13 @@
+using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.ML.Tools.MelneZa.NetStandard;
 using SVMTrain = Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore.Program;
 using SVMEvaluate = Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore.Program;
 using SVRTrain = Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore.Program;
 using SVREvaluate = Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore.Program;
+using LDATrain = Welbetor.SytaTia.ML.Tools.LDATrain.NetCore.Program;
+using LDAEvaluate = Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore.Program;
+using Lot = Welbetor.SytaTia.ML.Tools.Lot.NetCore.Program;
+using MirrorLANNOVEX = Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore.Program;
 
 namespace DLGAD.Tests;
 
@@ -84,6 +89,23 @@ public class SVMToolTests
     }
 
     [Fact]
+    public void SVMTrain_keeps_each_feature_on_its_column_when_a_cell_before_it_is_empty()
+    {
+        var dir = Csv.Dir();
+        var rows = Pos.Concat(Neg).Select(r => r.Split(',')).ToList();
+        rows[0][1] = "";
+        var data = Csv.Write(dir, "train.csv", new[] { "id,x1,x2,ex" }.Concat(rows.Select(r => string.Join(",", r))).ToArray());
+        string xml = "";
+        Assert.Equal(0, SVMTrain.Exec(Train(data, "C_SVC", "RBF", Path.Combine(dir, "svm.xml")), ref xml));
+        var file = new XmlReader().ReadMemory<SVMModelFileProperty>(xml).ChildItems.First(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY).Value;
+        // 空の x1 は飛ばし、x2 は番号 1 のまま
+        var nodes = rows.Select(r => new[] { 1, 2 }.Where(k => r[k] != "").Select(k => new SVMNode { Index = k - 1, Value = double.Parse(r[k]) }).ToList()).ToList();
+        var expected = SVM.Train(new SVMProblem { Length = rows.Count, X = nodes, Y = rows.Select(r => double.Parse(r[3])).ToList() },
+                                 new SVMParameter { SVMType = SVMType.C_SVC, KernelType = KernelType.RBF, C = 1, Gamma = 0.5, Nu = 0.5, P = 0.1, Degree = 3 });
+        Assert.Equal(nodes.Select(n => SVM.Predict_Fx(expected, n)), nodes.Select(n => SVM.Predict_Fx(SVM.SVMLoadModel(file), n)));
+    }
+
+    [Fact]
     public void SVMTrain_rejects_a_non_positive_C()
     {
         var dir = Csv.Dir();
@@ -91,5 +113,36 @@ public class SVMToolTests
         var model = Path.Combine(dir, "svm.xml");
         Assert.Equal(-1, SVMTrain.Main(Train(data, "C_SVC", "RBF", model, c: "0")));
         Assert.False(File.Exists(model));
+    }
+
+    [Theory]
+    [InlineData("SVMTrain")]
+    [InlineData("SVMEvaluate")]
+    [InlineData("SVREvaluate")]
+    [InlineData("LDATrain")]
+    [InlineData("LDAEvaluate")]
+    [InlineData("Lot")]
+    [InlineData("MirrorLANNOVEX")]
+    public void A_missing_input_file_is_reported_without_reading_it(string tool)
+    {
+        var dir = Csv.Dir();
+        string none = Path.Combine(dir, "none.csv"), model = Path.Combine(dir, "none.xml"), output = Path.Combine(dir, "out.csv");
+        string cond = Path.Combine(dir, "cond.txt");
+        var io = new[] { "-in", none, "-out", output, "-modelfile", model, "-index", "id", "-ex", "ex", "-condition", cond };
+        var eva = Eva(none, model, output).Append("-condition").Append(cond).ToArray();
+        int rc = tool switch
+        {
+            "SVMTrain" => SVMTrain.Main(Train(none, "C_SVC", "RBF", model).Append("-condition").Append(cond).ToArray()),
+            "SVMEvaluate" => SVMEvaluate.Main(eva),
+            "SVREvaluate" => SVREvaluate.Main(eva),
+            "LDATrain" => LDATrain.Main(new[] { "-trainfile", none, "-modelfile", model, "-index", "id", "-ex", "ex", "-condition", cond }),
+            "LDAEvaluate" => LDAEvaluate.Main(eva),
+            "Lot" => Lot.Main(io),
+            _ => MirrorLANNOVEX.Main(io),
+        };
+        Assert.Equal(-1, rc);
+        var text = File.ReadAllText(cond);
+        Assert.Contains("入力ファイルがありません", text);
+        Assert.DoesNotContain("データがありません", text);
     }
 }

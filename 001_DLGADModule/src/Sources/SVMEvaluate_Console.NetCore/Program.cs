@@ -105,6 +105,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
             {
                 ret = -1;
                 writer.MsgList.Add(msg);
+                writer.Result = ret;
+                writer.Flush();
+                return ret;
             }
 
             //◆ファイルの存在
@@ -401,8 +404,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                             temp.Index = nodeindex;
                             temp.Value = Convert.ToDouble(val);
                             one.Add(temp);
-                            nodeindex++;
                         }
+                        // 学習と同じく、数値でない値の列も番号を進める
+                        nodeindex++;
                     }
                     guessinput.X.Add(one);
                 }
