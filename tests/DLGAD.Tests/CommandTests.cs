@@ -15,6 +15,9 @@ public class CommandTests
     static readonly string[] TwoClass = new[] { "Time,a,b,EX" }.Concat(Enumerable.Range(0, 24).Select(i =>
         $"{i},{(i < 12 ? 0 : 5) + i % 4 * 0.3},{(i < 12 ? 0 : 5) + i % 3 * 0.4},{(i < 12 ? 1 : -1)}")).ToArray();
 
+    /// <summary>A new folder whose name has a space: the commands must hand such paths to their tools whole.</summary>
+    static string Dir() => Directory.CreateDirectory(Path.Combine(Csv.Dir(), "work dir")).FullName;
+
     static T Cmd<T>(T cmd, string dir, string input, string output) where T : ProcCmd
     {
         cmd.InputFileName = input;
@@ -46,8 +49,8 @@ public class CommandTests
     [Fact]
     public void Preprocessing_commands_write_their_tool_output()
     {
-        var dir = Csv.Dir();
-        var input = Csv.Write(dir, "in.csv", TwoClass.Select((l, i) => i == 0 ? l + ",c" : l + ",7").Append("24,50,0.2,1,7").ToArray());
+        var dir = Dir();
+        var input = Csv.Write(dir, "in.csv", TwoClass.Select((l, i) => i == 0 ? l + ",c d" : l + ",7").Append("24,50,0.2,1,7").ToArray());
 
         Assert.Equal(ReturnCode.Success, Cmd(new ProcCmd_ExcludeVar0(), dir, input, "var0.csv").DoWork(true));
         Assert.Equal(new[] { "Time", "a", "b", "EX" }, Read(Path.Combine(dir, "var0.csv")).ColumnNames);
@@ -56,9 +59,9 @@ public class CommandTests
         Assert.DoesNotContain(Csv.Rows(Path.Combine(dir, "ro.csv")), r => r[0] == "24");
 
         var split = Cmd(new ProcCmd_SplitColumn(), dir, input, "split.csv");
-        split.IncludeColumns = new List<string> { "Time", "b" };
+        split.IncludeColumns = new List<string> { "Time", "b", "c d" };
         Assert.Equal(ReturnCode.Success, split.DoWork(true));
-        Assert.Equal(new[] { "Time", "b" }, Read(split.OutputFileName).ColumnNames);
+        Assert.Equal(new[] { "Time", "b", "c d" }, Read(split.OutputFileName).ColumnNames);
 
         var cor = Cmd(new ProcCmd_Cor(), dir, Path.Combine(dir, "var0.csv"), "cor.csv");
         Assert.Equal(ReturnCode.Success, cor.DoWork(true));
@@ -68,12 +71,17 @@ public class CommandTests
         align.StandardFileName = Csv.Write(dir, "std.csv", TwoClass.Take(7).ToArray());
         Assert.Equal(ReturnCode.Success, align.DoWork(true));
         Assert.Equal(6, Read(align.OutputFileName).RowCnt);
+
+        var avg = Cmd(new ProcCmd_AvgVar(), dir, null, "avgvar.csv");
+        avg.InputFileNames = new List<string> { input, Path.Combine(dir, "ro.csv") };
+        Assert.Equal(ReturnCode.Success, avg.DoWork(true));
+        Assert.Equal(2, Csv.Rows(avg.OutputFileName).Count);
     }
 
     [Fact]
     public void Standardize_Exec_and_Normalize_DoWork_scale_the_feature_columns_only()
     {
-        var dir = Csv.Dir();
+        var dir = Dir();
         var input = Csv.Write(dir, "in.csv", TwoClass);
         var data = Read(input);
         var std = new ProcCmd_Standardize { IndexLabel = "Time", ExLabel = "EX" };
@@ -96,7 +104,7 @@ public class CommandTests
     [Fact]
     public void HPF_standardizes_each_value_against_its_moving_window()
     {
-        var dir = Csv.Dir();
+        var dir = Dir();
         var input = Csv.Write(dir, "in.csv", new[] { "Time,a" }.Concat(Enumerable.Range(0, 6).Select(i => $"t{i},{(i == 5 ? 10 : i % 2)}")).ToArray());
         var hpf = Cmd(new ProcCmd_HPF(3), dir, input, "hpf.csv");
         Assert.Equal(ReturnCode.Success, hpf.DoWork(true));
@@ -109,7 +117,7 @@ public class CommandTests
     [Fact]
     public void SVMTrainRBFGS1_writes_a_model_that_SVMEvaluate_scores_by_class()
     {
-        var dir = Csv.Dir();
+        var dir = Dir();
         var input = Csv.Write(dir, "in.csv", TwoClass);
         var train = Cmd(new ProcCmd_SVMTrainRBFGS1(), dir, input, "svm.xml");
         Assert.Equal(ReturnCode.Success, train.DoWork(true));
@@ -125,7 +133,7 @@ public class CommandTests
     [Fact]
     public void OneClassSVMTrain_writes_a_model_from_normal_rows()
     {
-        var dir = Csv.Dir();
+        var dir = Dir();
         var input = Csv.Write(dir, "in.csv", TwoClass.Take(13).ToArray());
         var train = Cmd(new ProcCmd_OneClassSVMTrain { NuList = new[] { 0.1 }, GammaList = new[] { 0.1, 1.0 } }, dir, input, "oc.xml");
         Assert.Equal(ReturnCode.Success, train.DoWork(true));
@@ -137,7 +145,7 @@ public class CommandTests
     [Fact]
     public void LDATrain_writes_a_model_that_LDAEvaluate_scores_by_class()
     {
-        var dir = Csv.Dir();
+        var dir = Dir();
         var input = Csv.Write(dir, "in.csv", TwoClass);
         var train = Cmd(new ProcCmd_LDATrain(), dir, input, "lda.xml");
         Assert.Equal(ReturnCode.Success, train.DoWork(true));
@@ -149,9 +157,19 @@ public class CommandTests
     }
 
     [Fact]
+    public void RFTrain_passes_the_tool_output_to_the_status_callback()
+    {
+        var dir = Dir();
+        var lines = new List<string>();
+        var train = Cmd(new ProcCmd_RFTrain { UpdateEvt = lines.Add }, dir, Csv.Write(dir, "in.csv", TwoClass), "rf.sav");
+        Assert.Equal(ReturnCode.Success, train.DoWork());
+        Assert.Contains(lines, l => l.StartsWith("Train done"));
+    }
+
+    [Fact]
     public void SVRTrain_writes_a_model_that_ESVREvaluate_scores_per_row()
     {
-        var dir = Csv.Dir();
+        var dir = Dir();
         var input = Csv.Write(dir, "in.csv", new[] { "Time,a,b,EX" }.Concat(Enumerable.Range(0, 30).Select(i =>
             $"{i},{i * 0.1},{i % 5 * 0.2},{2 * i * 0.1 + i % 5 * 0.2 + 5}")).ToArray());
         var train = Cmd(new ProcCmd_SVRTrain(), dir, input, "svr.xml");

@@ -18,13 +18,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
         public override ReturnCode DoWork(bool isDllExcute = false)
         {
             ReturnCode rc = ReturnCode.UnknownError;
-            string args = string.Format("-in {0} -out {1} -index {2} -ex {3}", InputFileName, OutputFileName, 
-                IndexLabel, ExLabel);
+            string[] args = { "-in", InputFileName, "-out", OutputFileName, 
+                "-index", IndexLabel, "-ex", ExLabel };
             int result;
 
             if (isDllExcute)
             {
-                result = Welbetor.SytaTia.ML.Tools.RemoveOutliers.NetCore.Program.Main(args.Split(' '));
+                result = Welbetor.SytaTia.ML.Tools.RemoveOutliers.NetCore.Program.Main(args);
 
             }
             else

@@ -26,13 +26,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
         public override ReturnCode DoWork(bool isDllExcute = false)
         {
             ReturnCode rc = ReturnCode.UnknownError;
-            string args = string.Format("-in {0} -out {1} -column {2}", InputFileName, OutputFileName, GetColumnArgs());
+            string[] args = { "-in", InputFileName, "-out", OutputFileName, "-column", GetColumnArgs() };
             int result;
 
             if (isDllExcute)
             {
 
-                result = ML.Tools.SplitColumn.NetCore.Program.Main(args.Split(' '));
+                result = ML.Tools.SplitColumn.NetCore.Program.Main(args);
             }
             else
             {
@@ -62,8 +62,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
                 StringBuilder sb = new StringBuilder();
                 IncludeColumns.ForEach(s => sb.Append(string.Format("{0},", s)));
                 sb.Remove(sb.Length - 1, 1);
-                sb.Insert(0, "\"");
-                sb.Insert(sb.Length, "\"");
                 return sb.ToString();
             }
             return "";

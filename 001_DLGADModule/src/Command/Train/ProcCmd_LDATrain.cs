@@ -19,11 +19,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
         {
             ReturnCode returncode = ReturnCode.UnknownError;
 
-            string arg = $"-trainfile {InputFileName} -modelfile {OutputFileName} -index {IndexLabel} -ex {ExLabel}";
+            string[] arg = { "-trainfile", InputFileName, "-modelfile", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
             // DLL実行かプロセス実行かを切り替える
             int retCode = isDllExcute ? 
-                Program.Main(arg.Split(' ')) :
+                Program.Main(arg) :
                 ProcStart(arg);
             if (retCode == 0)
             {

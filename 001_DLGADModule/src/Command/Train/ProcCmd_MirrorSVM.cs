@@ -49,8 +49,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 {
 
                     // 引数生成
-                    string arg = $"-in {InputFileName} -out {mirrorsrcfilename} -modelfile {modelfilename} -index {IndexLabel} -ex {ExLabel}";
-                    if ((isDllExecute ? Program.Main(arg.Split(' ')) : ProcStart(arg)) != 0)
+                    string[] arg = { "-in", InputFileName, "-out", mirrorsrcfilename, "-modelfile", modelfilename, "-index", IndexLabel, "-ex", ExLabel };
+                    if ((isDllExecute ? Program.Main(arg) : ProcStart(arg)) != 0)
                     {
                         return returncode = ReturnCode.ProcessExitCodeIsNot0;
                     }

@@ -109,7 +109,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
         /// プロセスを起動する
         /// </summary>
         /// <returns>実行結果リターンコード</returns>
-        protected int ProcStart(string args)
+        protected int ProcStart(string[] args)
         {
             var info = new ProcessStartInfo();
             info.FileName = this.ExeName;
@@ -117,20 +117,20 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
-            info.Arguments = args;
+            foreach (var a in args) info.ArgumentList.Add(a);
             var proc = new Process() { StartInfo = info };
             proc.OutputDataReceived += (sender, e) =>
             {
                 if (e.Data != null)
                 {
+                    Console.WriteLine(e.Data);
                     UpdateEvt?.Invoke(e.Data);
                 }
             };
             proc.Start();
             
-            var str = proc.StandardOutput.ReadToEnd();
+            proc.BeginOutputReadLine();
             proc.WaitForExit();
-            Console.WriteLine(str);
             return proc.ExitCode;
         }
 

@@ -238,12 +238,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     model.Coef = 0;
                     model.Degree = 3;
                     model.EvaluatedFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv"; ;
-                    model.TrainArgs = string.Format(
-                        "-trainfile {0} -svmtype {1} -kernel {2} -c {3} -gamma {4} -nu {5} -eps {6} -coef {7} -degree {8} -modelfile {9} -index {10} -ex {11}",
-                        model.TrainFileName, model.SVMType, model.KernelType, model.C, model.Gamma, model.Nu, model.Eps, model.Coef, model.Degree, model.ModelFileName, IndexLabel, ExLabel);
-                    model.EvaArgs = string.Format(
-                        "-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}",
-                        model.TrainFileName, model.ModelFileName, model.EvaluatedFileName, IndexLabel, ExLabel);
+                    model.TrainArgs = new[] {
+                        "-trainfile", model.TrainFileName, "-svmtype", model.SVMType, "-kernel", model.KernelType, "-c", model.C.ToString(), "-gamma", model.Gamma.ToString(), "-nu", model.Nu.ToString(), "-eps", model.Eps.ToString(), "-coef", model.Coef.ToString(), "-degree", model.Degree.ToString(), "-modelfile", model.ModelFileName, "-index", IndexLabel, "-ex", ExLabel };
+                    model.EvaArgs = new[] {
+                        "-evafile", model.TrainFileName, "-modelfile", model.ModelFileName, "-out", model.EvaluatedFileName, "-index", IndexLabel, "-ex", ExLabel };
 
                     if (Directory.Exists(Path.GetDirectoryName(model.TrainFileName)) == false)
                     {

@@ -31,9 +31,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             {
                 ImportanceFileName = WorkspaceDir + @"RandomForestImportance.csv";
                 ModelFileName = WorkspaceDir + @"RandomForestModel.pkl.cmp";
-                var args = 
-                    string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\" \"{5}\" \"{6}\" \"{7}\"",
-                    "RandomForestRegressor","Train", InputFileName, OutputFileName, ImportanceFileName, ModelFileName, ExLabel, IndexLabel);
+                var args = new[] {
+                    "RandomForestRegressor","Train", InputFileName, OutputFileName, ImportanceFileName, ModelFileName, ExLabel, IndexLabel };
 
                 ret = ProcStart(args) == 0 ? ReturnCode.Success : ReturnCode.ProcessExitCodeIsNot0;
             }

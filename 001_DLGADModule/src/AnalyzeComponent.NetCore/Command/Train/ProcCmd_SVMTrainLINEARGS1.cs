@@ -233,12 +233,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 item.Coef = 0;
                 item.Degree = 3;
                 item.EvaluatedFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString()+".csv"; ;
-                item.TrainArgs = string.Format(
-                    "-trainfile {0} -svmtype {1} -kernel {2} -c {3} -gamma {4} -nu {5} -eps {6} -coef {7} -degree {8} -modelfile {9} -index {10} -ex {11}",
-                    item.TrainFileName, item.SVMType, item.KernelType, item.C, item.Gamma, item.Nu, item.Eps, item.Coef, item.Degree, item.ModelFileName, IndexLabel, ExLabel);
-                item.EvaArgs = string.Format(
-                    "-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}",
-                    item.TrainFileName, item.ModelFileName, item.EvaluatedFileName, IndexLabel, ExLabel);
+                item.TrainArgs = new[] {
+                    "-trainfile", item.TrainFileName, "-svmtype", item.SVMType, "-kernel", item.KernelType, "-c", item.C.ToString(), "-gamma", item.Gamma.ToString(), "-nu", item.Nu.ToString(), "-eps", item.Eps.ToString(), "-coef", item.Coef.ToString(), "-degree", item.Degree.ToString(), "-modelfile", item.ModelFileName, "-index", IndexLabel, "-ex", ExLabel };
+                item.EvaArgs = new[] {
+                    "-evafile", item.TrainFileName, "-modelfile", item.ModelFileName, "-out", item.EvaluatedFileName, "-index", IndexLabel, "-ex", ExLabel };
 
                 if (Directory.Exists(Path.GetDirectoryName(item.TrainFileName)) == false)
                 {

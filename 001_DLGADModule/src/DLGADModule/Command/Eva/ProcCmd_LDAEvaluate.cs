@@ -26,13 +26,13 @@ public class ProcCmd_LDAEvaluate : ProcCmd
     public override ReturnCode DoWork(bool isDllExcute = false)
     {
         ReturnCode ret = ReturnCode.UnknownError;
-        string args = string.Format(@"-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}",
-            InputFileName, ModelFileName, OutputFileName, IndexLabel, ExLabel);
+        string[] args = { "-evafile", InputFileName, "-modelfile", ModelFileName, "-out", OutputFileName,
+            "-index", IndexLabel, "-ex", ExLabel };
 
         int exeRet;
         if (isDllExcute)
         {
-            exeRet = Program.Main(args.Split(' '));
+            exeRet = Program.Main(args);
         }
         else
         {

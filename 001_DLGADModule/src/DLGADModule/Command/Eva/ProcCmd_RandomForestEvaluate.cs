@@ -37,7 +37,7 @@ public class ProcCmd_RandomForestEvaluate : ProcCmd
         ModelFileName = WorkspaceDir + "RandomForestModel.pkl.cmp";
         //パラメータ設定
 
-        string args = string.Format(@"""{0}"" ""{1}"" ""{2}"" ""{3}"" ""{4}"" ""{5}"" ""{6}"" ""{7}""",
+        string[] args = {
             "RandomForestRegressor",
             "Evaluate",
             InputFileName,
@@ -45,7 +45,7 @@ public class ProcCmd_RandomForestEvaluate : ProcCmd
             ImportanceFileName,
             ModelFileName,
             ExLabel,
-            IndexLabel);
+            IndexLabel };
         //処理開始
         if (ProcStart(args) == 0)
         {

@@ -29,12 +29,12 @@ public class ProcCmd_SVMEvaluate : ProcCmd
     public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode ret = ReturnCode.UnknownError;
-        string args = string.Format(@"-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}", InputFileName, ModelFileName, OutputFileName, IndexLabel, ExLabel);
+        string[] args = { "-evafile", InputFileName, "-modelfile", ModelFileName, "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int exeRet;
         if (isDllExecute)
         {
-            exeRet = Program.Main(args.Split(' '));
+            exeRet = Program.Main(args);
         }
         else
         {
@@ -58,10 +58,10 @@ public class ProcCmd_SVMEvaluate : ProcCmd
     /// <returns>処理終了コード</returns>
     public override SizCaDataTable Exec(SizCaDataTable dataset)
     {
-        var strArgs = string.Format("-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}", InputFileName, ModelFileName, OutputFileName, IndexLabel, ExLabel);
+        string[] strArgs = { "-evafile", InputFileName, "-modelfile", ModelFileName, "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
         var strData = "";
         Program program = new Program();
-        program.ExecuteStrForEvaluation(strArgs.Split(" "), dataset.GetData(), ref strData);
+        program.ExecuteStrForEvaluation(strArgs, dataset.GetData(), ref strData);
         SizCaDataTable sizCaDataTable = new SizCaDataTable();
         sizCaDataTable.SetData(strData);
 

@@ -29,12 +29,12 @@ public class ProcCmd_AvgVar : ProcCmd
         {
             string output = WorkspaceDir + System.Guid.NewGuid().ToString() + ".csv";
 
-            string arg = $"-in {path} -out {output} -index {IndexLabel} -ex {ExLabel}";
+            string[] arg = { "-in", path, "-out", output, "-index", IndexLabel, "-ex", ExLabel };
 
             int ret;
             if (isDllExcute)
             {
-                ret = Program.Main(arg.Split(' '));
+                ret = Program.Main(arg);
             }
             else
             {
@@ -50,7 +50,7 @@ public class ProcCmd_AvgVar : ProcCmd
                 res = ReturnCode.ProcessExitCodeIsNot0;
             }
 
-            if (ret == -1)
+            if (ret != 0)
             {
                 break;
             }

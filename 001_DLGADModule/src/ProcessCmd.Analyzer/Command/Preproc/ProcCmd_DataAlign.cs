@@ -15,12 +15,12 @@ public class ProcCmd_DataAlign : ProcCmd
     {
         ReturnCode res = ReturnCode.UnknownError;
 
-        string arg = $"-in {InputFileName} -out {OutputFileName} -standard {StandardFileName} -index {IndexLabel} -ex {ExLabel}";
+        string[] arg = { "-in", InputFileName, "-out", OutputFileName, "-standard", StandardFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int ret;
         if (isDllExcute)
         {
-            ret = Program.Main(arg.Split(' '));
+            ret = Program.Main(arg);
         }
         else
         {

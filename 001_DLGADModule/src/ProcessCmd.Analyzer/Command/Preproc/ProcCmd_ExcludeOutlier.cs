@@ -16,12 +16,12 @@ public class ProcCmd_ExcludeOutlier : ProcCmd
     {
         ReturnCode res = ReturnCode.UnknownError;
 
-        string arg = $"-in {InputFileName} -val {ExcludeVal} -out {OutputFileName} -index {IndexLabel} -ex {ExLabel}";
+        string[] arg = { "-in", InputFileName, "-val", ExcludeVal.ToString(), "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int ret;
         if (isDllExcute)
         {
-            ret = Program.Main(arg.Split(' '));
+            ret = Program.Main(arg);
         }
         else
         {

@@ -13,12 +13,12 @@ public class ProcCmd_ExcludeVar0 : ProcCmd
     {
         ReturnCode res = ReturnCode.UnknownError;
 
-        string arg = $"-in {InputFileName} -out {OutputFileName} -index {IndexLabel} -ex {ExLabel}";
+        string[] arg = { "-in", InputFileName, "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int ret;
         if (isDllExcute)
         {
-            ret = Program.Main(arg.Split(' '));
+            ret = Program.Main(arg);
         }
         else
         {

@@ -238,15 +238,15 @@ public class ProcCmd_SVRTrainLinear : ProcCmd
                     EvaluatedTestFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv",
                 };
 
-                model.TrainArgs = $"-trainfile {model.TrainFileName} -svmtype {model.SVMType} -kernel {model.KernelType}" +
-                    $" -c {model.C} -gamma {model.Gamma} -nu {model.Nu} -eps {model.Eps} -coef {model.Coef} -degree {model.Degree}" +
-                    $" -modelfile {model.ModelFileName} -index {IndexLabel} -ex {ExLabel}";
+                model.TrainArgs = new[] { "-trainfile", model.TrainFileName, "-svmtype", model.SVMType, "-kernel", model.KernelType,
+                    "-c", model.C.ToString(), "-gamma", model.Gamma.ToString(), "-nu", model.Nu.ToString(), "-eps", model.Eps.ToString(), "-coef", model.Coef.ToString(), "-degree", model.Degree.ToString(),
+                    "-modelfile", model.ModelFileName, "-index", IndexLabel, "-ex", ExLabel };
 
-                model.EvaArgs = $"-evafile {model.TrainFileName} -modelfile {model.ModelFileName}" +
-                    $" -out {model.EvaluatedFileName} -index {IndexLabel} -ex {ExLabel}";
+                model.EvaArgs = new[] { "-evafile", model.TrainFileName, "-modelfile", model.ModelFileName,
+                    "-out", model.EvaluatedFileName, "-index", IndexLabel, "-ex", ExLabel };
 
-                model.EvaTestArgs = $"-evafile {TestFileName} -modelfile {model.ModelFileName}" +
-                    $" -out {model.EvaluatedTestFileName} -index {IndexLabel} -ex {ExLabel}";
+                model.EvaTestArgs = new[] { "-evafile", TestFileName, "-modelfile", model.ModelFileName,
+                    "-out", model.EvaluatedTestFileName, "-index", IndexLabel, "-ex", ExLabel };
 
                 if (!Directory.Exists(Path.GetDirectoryName(model.TrainFileName)))
                 {

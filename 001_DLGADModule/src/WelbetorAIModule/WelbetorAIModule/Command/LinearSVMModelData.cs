@@ -99,8 +99,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             }
         }
 
-        public string TrainArgs { get; set; }
-        public string EvaArgs { get; set; }
+        public string[] TrainArgs { get; set; }
+        public string[] EvaArgs { get; set; }
         // インメモリ
         // トレーニングデータセット
         public string TrainDataSet;
@@ -119,13 +119,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             {
                 //学習
                 {
-                    int result = Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore.Program.Exec(this.TrainArgs.Split(' '), ref this.TrainDataSet);
+                    int result = Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore.Program.Exec(this.TrainArgs, ref this.TrainDataSet);
 
                     //予測
                     if (result == 0)
                     {
                         CmdLine cmdLine = GetCmdLine();
-                        cmdLine.ParseCmdLine(this.EvaArgs.Split(' '));
+                        cmdLine.ParseCmdLine(this.EvaArgs);
                         SizCaDataTable sizCaDataTable = new SizCaDataTable
                         {
                             FullFilePath = cmdLine.Result["-evafile"]
@@ -133,7 +133,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                         string strreadError = "";
                         sizCaDataTable.ReadFile(ref strreadError);
                         var program = new Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore.Program();
-                        program.ExecuteStrForTrain(this.EvaArgs.Split(' '), sizCaDataTable.GetData(), this.TrainDataSet, ref this.OutDataSet);
+                        program.ExecuteStrForTrain(this.EvaArgs, sizCaDataTable.GetData(), this.TrainDataSet, ref this.OutDataSet);
                     }
                 }
 
@@ -147,9 +147,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                     WorkingDirectory = WorkDirectoryConfig.GetSizCaRootDir(),
                     CreateNoWindow = true,
                     UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    Arguments = TrainArgs
+                    RedirectStandardOutput = true
                 };
+                foreach (var a in TrainArgs) psi.ArgumentList.Add(a);
                 var process = new Process { StartInfo = psi };
                 process.OutputDataReceived += (sender, e) =>
                 {
@@ -171,9 +171,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                         WorkingDirectory = WorkDirectoryConfig.GetSizCaRootDir(),
                         CreateNoWindow = true,
                         UseShellExecute = false,
-                        RedirectStandardOutput = true,
-                        Arguments = EvaArgs
+                        RedirectStandardOutput = true
                     };
+                    foreach (var a in EvaArgs) psi.ArgumentList.Add(a);
                     process = new Process { StartInfo = psi };
                     process.OutputDataReceived += (sender, e) =>
                     {

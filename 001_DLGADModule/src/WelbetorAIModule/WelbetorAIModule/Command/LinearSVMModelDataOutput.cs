@@ -45,7 +45,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             if (fileNameProperty != null)
             {
                 string beModelFileName = fileNameProperty.Value;
-                string outModelFileName = outputDirName + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(outputfileName) + ".txt";
+                string outModelFileName = Path.Combine(outputDirName, Path.GetFileNameWithoutExtension(outputfileName) + ".txt");
 
                 //modelfile for Test 単純なコピー
                 //主なSVMのモデル情報ファイルです。グループ情報を保持します。

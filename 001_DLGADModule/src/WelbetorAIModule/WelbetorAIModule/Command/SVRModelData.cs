@@ -70,9 +70,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             }
         }
 
-        public string TrainArgs { get; set; }
-        public string EvaArgs { get; set; }
-        public string EvaTestArgs { get; set; }
+        public string[] TrainArgs { get; set; }
+        public string[] EvaArgs { get; set; }
+        public string[] EvaTestArgs { get; set; }
 
         public void Train(Action<string> UpdateEvt, bool isDllExecute)
         {
@@ -80,17 +80,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             {
                 //学習
                 {
-                    int result = Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore.Program.Main(this.TrainArgs.Split(' '));
+                    int result = Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore.Program.Main(this.TrainArgs);
 
                     //予測
                     if (result == 0)
                     {
-                        result = Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore.Program.Main(this.EvaArgs.Split(' '));
+                        result = Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore.Program.Main(this.EvaArgs);
 
                     }
                     if (result == 0)
                     {
-                        Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore.Program.Main(this.EvaTestArgs.Split(' '));
+                        Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore.Program.Main(this.EvaTestArgs);
 
                     }
                 }
@@ -105,7 +105,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
                 psi.RedirectStandardOutput = true;
-                psi.Arguments = TrainArgs;
+                foreach (var a in TrainArgs) psi.ArgumentList.Add(a);
 
                 var process = new Process { StartInfo = psi };
                 process.OutputDataReceived += (sender, e) =>
@@ -128,7 +128,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = false;
                     psi.RedirectStandardOutput = true;
-                    psi.Arguments = EvaArgs;
+                    foreach (var a in EvaArgs) psi.ArgumentList.Add(a);
                     process = new Process { StartInfo = psi };
                     process.OutputDataReceived += (sender, e) =>
                     {
@@ -149,7 +149,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                         psi.CreateNoWindow = true;
                         psi.UseShellExecute = false;
                         psi.RedirectStandardOutput = true;
-                        psi.Arguments = EvaTestArgs;
+                        foreach (var a in EvaTestArgs) psi.ArgumentList.Add(a);
                         process = new Process { StartInfo = psi };
                         process.OutputDataReceived += (sender, e) =>
                         {

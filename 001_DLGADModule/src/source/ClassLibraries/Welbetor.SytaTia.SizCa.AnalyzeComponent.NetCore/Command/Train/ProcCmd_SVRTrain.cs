@@ -250,31 +250,31 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                         m.Degree = 3;
                         m.EvaluatedFileName = this.WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv";
                         m.EvaluatedTestFileName = this.WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv";
-                        m.TrainArgs = string.Format("-trainfile {0} -svmtype {1} -kernel {2} -c {3} -gamma {4} -nu {5} -eps {6} -coef {7} -degree {8} -modelfile {9} -index {10} -ex {11}",
-                                        m.TrainFileName,
-                                        m.SVMType,
-                                        m.KernelType,
-                                        m.C,
-                                        m.Gamma,
-                                        m.Nu,
-                                        m.Eps,
-                                        m.Coef,
-                                        m.Degree,
-                                        m.ModelFileName,
-                                        this.IndexLabel,
-                                        this.ExLabel);
-                        m.EvaArgs = string.Format("-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}",
-                                        m.TrainFileName,
-                                        m.ModelFileName,
-                                        m.EvaluatedFileName,
-                                        this.IndexLabel,
-                                        this.ExLabel);
-                        m.EvaTestArgs = string.Format("-evafile {0} -modelfile {1} -out {2} -index {3} -ex {4}",
-                                        this.TestFileName,
-                                        m.ModelFileName,
-                                        m.EvaluatedTestFileName,
-                                        this.IndexLabel,
-                                        this.ExLabel);
+                        m.TrainArgs = new[] {
+                                        "-trainfile", m.TrainFileName,
+                                        "-svmtype", m.SVMType,
+                                        "-kernel", m.KernelType,
+                                        "-c", m.C.ToString(),
+                                        "-gamma", m.Gamma.ToString(),
+                                        "-nu", m.Nu.ToString(),
+                                        "-eps", m.Eps.ToString(),
+                                        "-coef", m.Coef.ToString(),
+                                        "-degree", m.Degree.ToString(),
+                                        "-modelfile", m.ModelFileName,
+                                        "-index", this.IndexLabel,
+                                        "-ex", this.ExLabel };
+                        m.EvaArgs = new[] {
+                                        "-evafile", m.TrainFileName,
+                                        "-modelfile", m.ModelFileName,
+                                        "-out", m.EvaluatedFileName,
+                                        "-index", this.IndexLabel,
+                                        "-ex", this.ExLabel };
+                        m.EvaTestArgs = new[] {
+                                        "-evafile", this.TestFileName,
+                                        "-modelfile", m.ModelFileName,
+                                        "-out", m.EvaluatedTestFileName,
+                                        "-index", this.IndexLabel,
+                                        "-ex", this.ExLabel };
                         if (!Directory.Exists(Path.GetDirectoryName(m.TrainFileName)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(m.TrainFileName));
