@@ -91,6 +91,13 @@ public class CommandTests
         Assert.Equal(0.0, n.GetColumnValue("b").Min(Convert.ToDouble), 10);
         Assert.Equal(1.0, n.GetColumnValue("b").Max(Convert.ToDouble), 10);
         Assert.Equal(data.GetColumnValue("Time"), n.GetColumnValue("Time"));
+
+        // a missing input file is a failure, not an empty output
+        foreach (var cmd in new ProcCmd[] { Cmd(std, dir, Path.Combine(dir, "none.csv"), "std_none.csv"), Cmd(nor, dir, Path.Combine(dir, "none.csv"), "nor_none.csv") })
+        {
+            Assert.NotEqual(ReturnCode.Success, cmd.DoWork(true));
+            Assert.False(File.Exists(cmd.OutputFileName));
+        }
     }
 
     [Fact]
@@ -161,5 +168,47 @@ public class CommandTests
         Assert.Equal(30, scores.Count);
         var target = Csv.Rows(input).Select(r => double.Parse(r[3])).ToList();
         Assert.True(scores.Zip(target, (s, t) => Math.Abs(s - t)).Average() < 0.5);
+    }
+
+    [Theory]
+    [InlineData(CommandType.ESVMTrain)]
+    [InlineData(CommandType.ESVMTrain2)]
+    [InlineData(CommandType.ESVMTrain_x)]
+    public void ESVM_trainers_report_a_failed_sub_model(CommandType type)
+    {
+        // a text-only feature column: every sub-model training fails
+        var dir = Csv.Dir();
+        var input = Csv.Write(dir, "in.csv", TwoClass.Select((l, i) => i == 0 ? "Time,a,EX" : $"{l.Split(',')[0]},x,{l.Split(',')[3]}").ToArray());
+        ProcCmd_ESVMTrain train = type switch
+        {
+            CommandType.ESVMTrain => new ProcCmd_ESVMTrain(),
+            CommandType.ESVMTrain2 => new ProcCmd_ESVMTrain2(),
+            _ => new ProcCmd_ESVMTrain_x { SubModelCnt = 2, PosSamplingCnt = 10, NegSamplingCnt = 10 },
+        };
+        Assert.NotEqual(ReturnCode.Success, Cmd(train, dir, input, "esvm.xml").DoWork(true));
+    }
+
+    [Theory]
+    [InlineData(CommandType.ESVMEvaluate)]
+    [InlineData(CommandType.ESVMEvaluate2)]
+    [InlineData(CommandType.ESVMEvaluate_x)]
+    public void ESVM_evaluators_remove_their_copies_and_report_a_missing_sub_model(CommandType type)
+    {
+        var dir = Csv.Dir();
+        var input = Csv.Write(dir, "in.csv", TwoClass);
+        var train = Cmd(new ProcCmd_ESVMTrain(), dir, input, "esvm.xml");
+        Assert.Equal(ReturnCode.Success, train.DoWork(true));
+        var missing = Path.Combine(dir, "missing.xml");
+        new XmlWriter().Write(missing, new List<string> { Path.Combine(dir, "none.xml") });
+
+        using var task = new Egret(true) { IndexLabel = "Time", ExLabel = "EX" };
+        var ws = Csv.Dir();
+        foreach (var (model, expected) in new[] { (train.OutputFileName, ReturnCode.Success), (missing, ReturnCode.ProcessExitCodeIsNot0) })
+        {
+            var cmd = CommandFactory.CreateEvaCommand(input, Path.Combine(dir, "eva.csv"), model, type, task);
+            cmd.WorkspaceDir = ws + Path.DirectorySeparatorChar;
+            Assert.Equal(expected, cmd.DoWork(true));
+            Assert.Empty(Directory.GetFiles(ws));
+        }
     }
 }

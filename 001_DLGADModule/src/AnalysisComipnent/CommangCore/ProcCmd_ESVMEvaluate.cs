@@ -48,7 +48,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
 
                 //コマンド実行              
                 var zip = svm_model.Select((Func<string, string>)func)
-                                          .Zip(svm_model, (a, b) => (Workspace: a, Model: b));
+                                          .Zip(svm_model, (a, b) => (Workspace: a, Model: b)).ToList();
 
                 var syncobj = new object();
 
@@ -93,7 +93,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                     {
                         SVMOutput svmout = new SVMOutput() { FileName = item };
                         svmout.Read();
-                        if (svmout.Data.ColumnNames.Any(s => s == "ScoredLabel"))
+                        if (svmout.Data != null && svmout.Data.ColumnNames.Any(s => s == "ScoredLabel"))
                         {
                             var d = svmout.Data.GetColumnValue("ScoredLabel").Select(x =>
                             {
@@ -107,20 +107,20 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                                 }
                             });
 
-                            valuues.Add(d.Where(x => !double.IsNaN(x)).ToList());                            
+                            valuues.Add(d.ToList());                            
 
                         }
 
                     }
 
-                    int DataNum = valuues.FirstOrDefault().Count();
+                    int DataNum = valuues.FirstOrDefault()?.Count() ?? 0;
 
                     List<object> col = new List<object>();
 
                     for (int i = 0; i < DataNum; i++)
                     {
-                        var listvals = valuues.Select(x => x[i]).ToList();
-                        double val = 2.0 * (listvals.Count(d => d > 0) / (double)valuues.Count) - 1.0;
+                        var listvals = valuues.Select(x => x[i]).Where(x => !double.IsNaN(x)).ToList();
+                        double val = 2.0 * (listvals.Count(d => d > 0) / (double)listvals.Count) - 1.0;
                         col.Add(val);
                     }
 
@@ -196,7 +196,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
 
                 //コマンド実行              
                 var zip = svm_model.Select((Func<string, string>)func)
-                                          .Zip(svm_model, (a, b) => (Workspace: a, Model: b));
+                                          .Zip(svm_model, (a, b) => (Workspace: a, Model: b)).ToList();
 
                 var syncobj = new object();
 
@@ -243,7 +243,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                     {
                         SVMOutput svmout = new SVMOutput() { FileName = item };
                         svmout.Read();
-                        if (svmout.Data.ColumnNames.Any(s => s == "ScoredLabel"))
+                        if (svmout.Data != null && svmout.Data.ColumnNames.Any(s => s == "ScoredLabel"))
                         {
                             var d = svmout.Data.GetColumnValue("ScoredLabel").Select(x =>
                             {
@@ -257,13 +257,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                                 }
                             });
 
-                            valuues.Add(d.Where(x => !double.IsNaN(x)).ToList());
+                            valuues.Add(d.ToList());
 
                         }
 
                     }
 
-                    int DataNum = valuues.FirstOrDefault().Count();
+                    int DataNum = valuues.FirstOrDefault()?.Count() ?? 0;
 
                     List<object> col = new List<object>();
 

@@ -38,7 +38,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
                 SizCaDataTable inData = new SizCaDataTable();
                 inData.FullFilePath = InputFileName;
                 string errmsg = "";
-                inData.ReadFile(ref errmsg);
+                if (!inData.ReadFile(ref errmsg))
+                {
+                    return rc;
+                }
 
                 SizCaDataTable outData = new SizCaDataTable();
                 outData.FullFilePath = OutputFileName;

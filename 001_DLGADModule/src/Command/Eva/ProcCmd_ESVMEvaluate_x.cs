@@ -91,7 +91,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
                 {
                     var output = new SVMOutput() { FileName = fileName };
                     output.Read();
-                    if (output.Data.ColumnNames.Any(s => s == "ScoredLabel"))
+                    if (output.Data != null && output.Data.ColumnNames.Any(s => s == "ScoredLabel"))
                     {
                         var data = output.Data.GetColumnValue("ScoredLabel").Select(x =>
                         {
@@ -104,7 +104,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
                                 return double.NaN;
                             }
                         });
-                        scoredlabels.Add(data.Where(x => !double.IsNaN(x)).ToList());
+                        scoredlabels.Add(data.ToList());
                     }
                 }
 
@@ -158,7 +158,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
         // 横方向へ算出する
 
         // scoredlabel軸数を求める
-        int scoredlabelCount = scoredlabels.FirstOrDefault().Count;
+        int scoredlabelCount = scoredlabels.FirstOrDefault()?.Count ?? 0;
 
         // 返却用リスト
         var scoreds = new List<object>();
@@ -186,7 +186,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
         // 横方向へ算出する
 
         // scoredlabel軸数を求める
-        int scoredlabelCount = scoredlabels.FirstOrDefault().Count;
+        int scoredlabelCount = scoredlabels.FirstOrDefault()?.Count ?? 0;
 
         // 返却用リスト
         var scoreds = new List<object>();
@@ -214,7 +214,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
         // 横方向へ算出する
 
         // scoredlabel軸数を求める
-        int scoredlabelCount = scoredlabels.FirstOrDefault().Count;
+        int scoredlabelCount = scoredlabels.FirstOrDefault()?.Count ?? 0;
 
         // 返却用リスト
         var scoreds = new List<object>();
@@ -245,7 +245,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
         // 横方向へ算出する
 
         // scoredlabel軸数を求める
-        int scoredlabelCount = scoredlabels.FirstOrDefault().Count;
+        int scoredlabelCount = scoredlabels.FirstOrDefault()?.Count ?? 0;
 
         // 返却用リスト
         var scoreds = new List<object>();
@@ -254,10 +254,10 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
         for (int i = 0; i < scoredlabelCount; i++)
         {
             // インデックスと同じのリストを作る
-            List<double> items = scoredlabels.Select(x => x[i]).ToList();
+            List<double> items = scoredlabels.Select(x => x[i]).Where(x => !double.IsNaN(x)).ToList();
 
             // 指標4を求める
-            double scoredlabel = (2 * ((double)items.Count(d => d > 0) / scoredlabels.Count)) - 1;
+            double scoredlabel = (2 * ((double)items.Count(d => d > 0) / items.Count)) - 1;
 
             // 加算済みscoredlabelに追加する
             scoreds.Add(scoredlabel);

@@ -145,9 +145,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     XmlWriter xmlwriter = new();
                     xmlwriter.Write(OutputFileName, _submodels.Select(x => x.OutputFileName).ToList());
 
-                    //終了時にステータスを成功に変更する
-                    Status = SizCaAnalyzeStatus.Success;
-                    returncode = ReturnCode.Success;
+                    //サブモデルの学習に失敗がなければ、終了時にステータスを成功に変更する
+                    if (returncode == ReturnCode.UnknownError)
+                    {
+                        Status = SizCaAnalyzeStatus.Success;
+                        returncode = ReturnCode.Success;
+                    }
                 }
             }
             catch (Exception e)

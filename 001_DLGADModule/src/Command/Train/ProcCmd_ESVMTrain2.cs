@@ -109,7 +109,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 
                         _submodels.Add(submodel);
 
-                        submodel.DoWork(isDllExecute);
+                        if (submodel.DoWork(isDllExecute) != 0)
+                        {
+                            returncode = (int)ReturnCode.ProcessExitCodeIsNot0;
+                        }
 
                         //サブモデル用学習データファイルを削除する
                         if (File.Exists(subinputfilename)) File.Delete(subinputfilename);
@@ -117,7 +120,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     }
                     catch
                     {
-
+                        returncode = (int)ReturnCode.EnsembleSubTrainFail;
                     }
                 }
 
@@ -129,9 +132,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     XmlWriter xmlwriter = new();
                     xmlwriter.Write(OutputFileName, _submodels.Select(x => x.OutputFileName).ToList());
 
-                    //終了時にステータスを成功に変更する
-                    Status = SizCaAnalyzeStatus.Success;
-                    returncode = 0;
+                    //サブモデルの学習に失敗がなければ、終了時にステータスを成功に変更する
+                    if (returncode == -1)
+                    {
+                        Status = SizCaAnalyzeStatus.Success;
+                        returncode = 0;
+                    }
                 }
 
 
