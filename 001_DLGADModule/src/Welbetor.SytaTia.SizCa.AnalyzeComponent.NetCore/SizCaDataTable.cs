@@ -143,13 +143,19 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
         };
 
         /// <summary>
-        /// 指定列の昇順に行を並べる
+        /// 指定列の昇順に行を並べる(数値の後に空欄・文字列を並べる)
         /// </summary>
         public class SizCaDataTableAscendingOrder : IComparer<List<object>>
         {
             private readonly int _column;
             public SizCaDataTableAscendingOrder(int column) { _column = column; }
-            public int Compare(List<object> x, List<object> y) => Comparer<object>.Default.Compare(x[_column], y[_column]);
+            public int Compare(List<object> x, List<object> y) => (x[_column], y[_column]) switch
+            {
+                (double a, double b) => a.CompareTo(b),
+                (double, _) => -1,
+                (_, double) => 1,
+                (var a, var b) => string.CompareOrdinal(Convert.ToString(a, CultureInfo.InvariantCulture), Convert.ToString(b, CultureInfo.InvariantCulture)),
+            };
         }
     }
 }

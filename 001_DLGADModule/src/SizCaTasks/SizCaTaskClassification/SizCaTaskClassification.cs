@@ -703,7 +703,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             }
             catch
             {
-
+                //集計できない場合は解析の失敗として呼び出し元に伝える
+                throw;
             }
         }
 

@@ -148,13 +148,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                             foreach (var data in TempDataList)
                             {
                                 string tempfilepath = SizCaWorkSpace.CreateTempFileName(".csv");
-                                try
-                                {
-                                    File.Copy(data.Value.FullFilePath, tempfilepath);
-                                }
-                                catch
-                                {
-                                }
+                                File.Copy(data.Value.FullFilePath, tempfilepath);
 
                                 var d = new SizCaDataTable();
                                 d.FullFilePath = tempfilepath;
@@ -274,6 +268,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
 
         public override bool ExportModel(string path)
         {
+            var exported = true;
             try
             {
                 var tmpdir = WorkDirectoryConfig.GetSizCaRootDir() + Guid.NewGuid().ToString();
@@ -298,7 +293,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 {
                     var childpath = $@"{tmpdir}{Path.DirectorySeparatorChar}{m.Id.ToString()}";
                     Directory.CreateDirectory(childpath);
-                    m.ExportModel(childpath);
+                    exported &= m.ExportModel(childpath);
                 });
 
                 if (File.Exists(path))
@@ -319,7 +314,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 return false;
             }
 
-            return true;
+            return exported;
         }
 
         public bool ReadVersionInfo(string filepath)
