@@ -148,7 +148,15 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                             foreach (var data in TempDataList)
                             {
                                 string tempfilepath = SizCaWorkSpace.CreateTempFileName(".csv");
-                                File.Copy(data.Value.FullFilePath, tempfilepath);
+                                try
+                                {
+                                    File.Copy(data.Value.FullFilePath, tempfilepath);
+                                }
+                                catch
+                                {
+                                    //コピーできない入力は解析できないため呼び出し元に伝える
+                                    throw;
+                                }
 
                                 var d = new SizCaDataTable();
                                 d.FullFilePath = tempfilepath;
