@@ -154,6 +154,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                                 }
                                 catch
                                 {
+                                    //コピーできない入力は解析できないため呼び出し元に伝える
+                                    throw;
                                 }
 
                                 var d = new SizCaDataTable();
@@ -274,6 +276,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
 
         public override bool ExportModel(string path)
         {
+            var exported = true;
             try
             {
                 var tmpdir = WorkDirectoryConfig.GetSizCaRootDir() + Guid.NewGuid().ToString();
@@ -298,7 +301,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 {
                     var childpath = $@"{tmpdir}{Path.DirectorySeparatorChar}{m.Id.ToString()}";
                     Directory.CreateDirectory(childpath);
-                    m.ExportModel(childpath);
+                    exported &= m.ExportModel(childpath);
                 });
 
                 if (File.Exists(path))
@@ -319,7 +322,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 return false;
             }
 
-            return true;
+            return exported;
         }
 
         public bool ReadVersionInfo(string filepath)
