@@ -206,6 +206,16 @@ public class CommandTests
         Assert.NotEqual(ReturnCode.Success, Cmd(train, dir, input, "esvm.xml").DoWork(true));
     }
 
+    [Fact]
+    public void ESVMTrain_without_EX_0_or_below_rows_fails_instead_of_hanging()
+    {
+        var dir = Csv.Dir();
+        var input = Csv.Write(dir, "in.csv", TwoClass.Take(13).ToArray());
+        var run = Task.Run(() => Cmd(new ProcCmd_ESVMTrain(), dir, input, "esvm.xml").DoWork(true));
+        Assert.True(run.Wait(TimeSpan.FromMinutes(1)));
+        Assert.NotEqual(ReturnCode.Success, run.Result);
+    }
+
     [Theory]
     [InlineData(CommandType.ESVMEvaluate)]
     [InlineData(CommandType.ESVMEvaluate2)]

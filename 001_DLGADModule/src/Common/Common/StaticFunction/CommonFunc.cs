@@ -296,7 +296,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
         /// </summary>
         public static IEnumerable<IEnumerable<T>> Chunks<T>(this IEnumerable<T> list, int size)
         {
-            while (list.Any())
+            while (size > 0 && list.Any())
             {
                 yield return list.Take(size);
                 list = list.Skip(size);
