@@ -118,6 +118,21 @@ public class DataToolTests
     }
 
     [Fact]
+    public void A_date_column_with_a_number_like_cell_is_passed_over()
+    {
+        var dir = Csv.Dir();
+        // d is a date column ("3.1" reads as March 1st): not numeric, as its first row says
+        var input = Csv.Write(dir, "in.csv", "Time,a,b,d,ex", "1,1.0,2,2024/01/01,1", "2,1.2,5,3.1,1", "3,0.9,4,2024/01/03,1", "4,1.1,3,2024/01/04,1");
+        var output = Path.Combine(dir, "out.csv");
+        Assert.Equal(0, ExcludeVar0.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal("Time,a,b,d,ex", File.ReadLines(output).First());
+        Assert.Equal(0, ExcludeOutlier.Main(new[] { "-in", input, "-val", "2", "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal(4, Csv.Rows(output).Count);
+        Assert.Equal(0, Cor.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal("\"\",\"a\",\"b\"", File.ReadLines(output).First());
+    }
+
+    [Fact]
     public void Output_without_a_folder_part_is_written()
     {
         var dir = Csv.Dir();

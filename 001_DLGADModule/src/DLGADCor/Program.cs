@@ -162,7 +162,7 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
                     {
                         foreach (string columnName in files1Column)
                         {
-                            if (checker.GetDataType(row.ElementAtOrDefault(data.GetColumnIndex(columnName))) == typeof(double))
+                            if (collist.ContainsKey(columnName) && checker.GetDataType(row.ElementAtOrDefault(data.GetColumnIndex(columnName))) == typeof(double))
                             {
                                 collist[columnName].Add(Convert.ToDouble(row.ElementAtOrDefault(data.GetColumnIndex(columnName))));
                             }

@@ -205,7 +205,7 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeVar0.NetCore
                     {
                         foreach (string file in files)
                         {
-                            if (dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double))
+                            if (rawList.ContainsKey(file) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double))
                             {
                                 rawList[file].Add(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(file))));
                             }

@@ -240,7 +240,7 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore
                     {
                         foreach (string file in files)
                         {
-                            if (dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double))
+                            if (rawList.ContainsKey(file) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double))
                             {
                                 rawList[file].Add(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(file))));
                             }
@@ -284,7 +284,7 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore
                         bool isOutlier = false;
                         foreach (string file in files)
                         {
-                            if (dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double) && Math.Abs(stdevpList[file]) > 0.0000000000000001)
+                            if (stdevpList.ContainsKey(file) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double) && Math.Abs(stdevpList[file]) > 0.0000000000000001)
                             {
                                 // 注目データの対象列における標準化
                                 double std = CommonFunc.Std(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(file))), avgList[file], stdevpList[file]);
