@@ -117,6 +117,19 @@ public class DataToolTests
         Assert.Equal(6, Csv.Rows(output).Count);
     }
 
+    [Theory]
+    [InlineData(new[] { "Time,a", "1,0", "2,0", "3,1" }, new[] { "Time,a", "1,0", "2,0", "3,2" })]
+    // the input lacks the standard's column a: aligned on b alone
+    [InlineData(new[] { "Time,a,b", "1,0,0", "2,5,0", "3,9,1" }, new[] { "Time,b", "1,0", "2,0", "3,2" })]
+    public void DataAlign_follows_the_least_cost_warping_path(string[] standardLines, string[] inputLines)
+    {
+        var dir = Csv.Dir();
+        var output = Path.Combine(dir, "out.csv");
+        Assert.Equal(0, DataAlign.Main(new[] { "-in", Csv.Write(dir, "in.csv", inputLines), "-standard", Csv.Write(dir, "std.csv", standardLines), "-out", output, "-index", "Time" }));
+        // path (0,0),(1,1),(2,2) costs 1; a greedy walk from the origin takes (0,0),(1,0),(1,1),(2,1),(2,2) for 2
+        Assert.Equal(new[] { "1", "2", "3" }, Csv.Rows(output).Select(r => r[0]));
+    }
+
     [Fact]
     public void A_date_column_with_a_number_like_cell_is_passed_over()
     {

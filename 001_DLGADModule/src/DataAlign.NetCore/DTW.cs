@@ -159,10 +159,11 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
             }
 
 
-            // 最短経路の探索
+            // 最短経路の探索（終点から累積距離の最小のセルを逆にたどる）
             var path = new List<int[]>(dtwMatrix.Length > dtwMatrix[0].Length ? dtwMatrix.Length : dtwMatrix[0].Length);
-            var now = new int[] { 0, 0 };
-            var requiredPosition = new int[] { dtwMatrix.Length - 1, dtwMatrix[0].Length - 1 };
+            var now = new int[] { dtwMatrix.Length - 1, dtwMatrix[0].Length - 1 };
+            var requiredPosition = new int[] { 1, 1 };
+            path.Add(new int[] { now[0] - 1, now[1] - 1 });
 
             while (!now.SequenceEqual(requiredPosition))
             {
@@ -172,7 +173,7 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
 
                 try
                 {
-                    par1 = dtwMatrix[now[0] + 1][now[1]];
+                    par1 = dtwMatrix[now[0] - 1][now[1] - 1];
                 }
                 catch
                 {
@@ -181,7 +182,7 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
 
                 try
                 {
-                    par2 = dtwMatrix[now[0]][now[1] + 1];
+                    par2 = dtwMatrix[now[0] - 1][now[1]];
                 }
                 catch
                 {
@@ -190,7 +191,7 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
 
                 try
                 {
-                    par3 = dtwMatrix[now[0] + 1][now[1] + 1];
+                    par3 = dtwMatrix[now[0]][now[1] - 1];
                 }
                 catch
                 {
@@ -203,19 +204,19 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
                 switch (min)
                 {
                     case 0:
-                        now = new int[] { now[0] + 1, now[1] };
+                        now = new int[] { now[0] - 1, now[1] - 1 };
                         break;
                     case 1:
-                        now = new int[] { now[0], now[1] + 1 };
+                        now = new int[] { now[0] - 1, now[1] };
                         break;
                     case 2:
-                        now = new int[] { now[0] + 1, now[1] + 1 };
+                        now = new int[] { now[0], now[1] - 1 };
                         break;
                 }
 
                 var localResult = new int[] { now[0] - 1, now[1] - 1 };
 
-                path.Add(localResult);
+                path.Insert(0, localResult);
 
             }
 

@@ -173,6 +173,8 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
                             var index = input.GetColumnIndex(column);
                             indexList.Add(index);
                         }
+                        // 入力データにない列は基準データからも除く
+                        standard.ColumnNames.Where(c => input.GetColumnIndex(c) < 0).ToList().ForEach(c => standard.DeleteColumn(c));
 
                         var newTable = new DSDataTable();
                         newTable.SetHeader(standard.ColumnNames);
