@@ -22,10 +22,10 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
 
         public static double Stdevp(IEnumerable<double> vals)
         {
-            var avg = vals.Average();
             var ret = double.NaN;
             if (vals.Any())
             {
+                var avg = vals.Average();
                 ret = vals.Sum(d => Math.Pow(d - avg, 2));
                 ret = Math.Sqrt(ret / vals.Count());
             }
@@ -63,7 +63,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
             foreach (var item in vals)
             {
                 q.Enqueue(item);
-                if (q.Count > cnt)
+                if (q.Count >= cnt)
                 {
                     retList.Add(q.Average());
                     q.Dequeue();
@@ -96,7 +96,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
             foreach (var item in vals)
             {
                 q.Enqueue(item);
-                if (q.Count > cnt)
+                if (q.Count >= cnt)
                 {
                     retList.Add(item - q.Average());
                     q.Dequeue();
@@ -129,7 +129,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
             foreach (var item in vals)
             {
                 q.Enqueue(item);
-                if (q.Count > cnt)
+                if (q.Count >= cnt)
                 {
                     var avg = q.Average();
                     var stdevp = Stdevp(q);
@@ -306,6 +306,8 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
         public static double Median(double[] real)
         {
             double tmp;
+            // 呼び出し元の配列を並べ替えないよう複製して並べ替える
+            real = (double[])real.Clone();
             for (var k = 0; k < real.Length - 1; k++)
             {
                 for (var i = 0; i < real.Length - 1 - k; i++)
@@ -398,10 +400,10 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
             }
             else
             {
-                foreach (var item in items)
+                foreach (var (item, index) in items.Select((a, i) => (a, i)))
                 {
                     var topItem = new T[] { item };
-                    var restItems = items.SkipWhile(a => !a.Equals(item)).Skip(1).ToList();
+                    var restItems = items.Skip(index + 1).ToList();
                     foreach (var bottomItems in Combination(restItems, m - 1))
                     {
                         yield return topItem.Concat(bottomItems).ToArray();
