@@ -117,6 +117,34 @@ public class DataToolTests
         Assert.Equal(6, Csv.Rows(output).Count);
     }
 
+    [Theory]
+    [InlineData(new[] { "Time,a", "1,0", "2,0", "3,1" }, new[] { "Time,a", "1,0", "2,0", "3,2" })]
+    // the input lacks the standard's column a: aligned on b alone
+    [InlineData(new[] { "Time,a,b", "1,0,0", "2,5,0", "3,9,1" }, new[] { "Time,b", "1,0", "2,0", "3,2" })]
+    public void DataAlign_follows_the_least_cost_warping_path(string[] standardLines, string[] inputLines)
+    {
+        var dir = Csv.Dir();
+        var output = Path.Combine(dir, "out.csv");
+        Assert.Equal(0, DataAlign.Main(new[] { "-in", Csv.Write(dir, "in.csv", inputLines), "-standard", Csv.Write(dir, "std.csv", standardLines), "-out", output, "-index", "Time" }));
+        // path (0,0),(1,1),(2,2) costs 1; a greedy walk from the origin takes (0,0),(1,0),(1,1),(2,1),(2,2) for 2
+        Assert.Equal(new[] { "1", "2", "3" }, Csv.Rows(output).Select(r => r[0]));
+    }
+
+    [Fact]
+    public void A_date_column_with_a_number_like_cell_is_passed_over()
+    {
+        var dir = Csv.Dir();
+        // d is a date column ("3.1" reads as March 1st): not numeric, as its first row says
+        var input = Csv.Write(dir, "in.csv", "Time,a,b,d,ex", "1,1.0,2,2024/01/01,1", "2,1.2,5,3.1,1", "3,0.9,4,2024/01/03,1", "4,1.1,3,2024/01/04,1");
+        var output = Path.Combine(dir, "out.csv");
+        Assert.Equal(0, ExcludeVar0.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal("Time,a,b,d,ex", File.ReadLines(output).First());
+        Assert.Equal(0, ExcludeOutlier.Main(new[] { "-in", input, "-val", "2", "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal(4, Csv.Rows(output).Count);
+        Assert.Equal(0, Cor.Main(new[] { "-in", input, "-out", output, "-index", "Time", "-ex", "ex" }));
+        Assert.Equal("\"\",\"a\",\"b\"", File.ReadLines(output).First());
+    }
+
     [Fact]
     public void Output_without_a_folder_part_is_written()
     {
