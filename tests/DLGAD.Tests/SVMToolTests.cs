@@ -8,6 +8,11 @@ using LDATrain = Welbetor.SytaTia.ML.Tools.LDATrain.NetCore.Program;
 using LDAEvaluate = Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore.Program;
 using Lot = Welbetor.SytaTia.ML.Tools.Lot.NetCore.Program;
 using MirrorLANNOVEX = Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore.Program;
+using RemoveOutliers = Welbetor.SytaTia.ML.Tools.RemoveOutliers.NetCore.Program;
+using ExcludeVar0 = Welbetor.SytaTia.ML.Tools.ExcludeVar0.NetCore.Program;
+using ExcludeOutlier = Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore.Program;
+using Cor = Welbetor.SytaTia.ML.Tools.Cor.NetCore.Program;
+using DataAlign = Welbetor.SytaTia.ML.Tools.DataAlign.NetCore.Program;
 
 namespace DLGAD.Tests;
 
@@ -123,6 +128,11 @@ public class SVMToolTests
     [InlineData("LDAEvaluate")]
     [InlineData("Lot")]
     [InlineData("MirrorLANNOVEX")]
+    [InlineData("RemoveOutliers")]
+    [InlineData("ExcludeVar0")]
+    [InlineData("ExcludeOutlier")]
+    [InlineData("Cor")]
+    [InlineData("DataAlign")]
     public void A_missing_input_file_is_reported_without_reading_it(string tool)
     {
         var dir = Csv.Dir();
@@ -138,6 +148,11 @@ public class SVMToolTests
             "LDATrain" => LDATrain.Main(new[] { "-trainfile", none, "-modelfile", model, "-index", "id", "-ex", "ex", "-condition", cond }),
             "LDAEvaluate" => LDAEvaluate.Main(eva),
             "Lot" => Lot.Main(io),
+            "RemoveOutliers" => RemoveOutliers.Main(io),
+            "ExcludeVar0" => ExcludeVar0.Main(io),
+            "ExcludeOutlier" => ExcludeOutlier.Main(io.Append("-val").Append("2").ToArray()),
+            "Cor" => Cor.Main(io),
+            "DataAlign" => DataAlign.Main(io.Append("-standard").Append(none).ToArray()),
             _ => MirrorLANNOVEX.Main(io),
         };
         Assert.Equal(-1, rc);

@@ -101,6 +101,9 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
             {
                 result = -1;
                 conditionwriter.MsgList.Add(str);
+                conditionwriter.Result = result;
+                conditionwriter.Flush();
+                return result;
             }
 
             str = "";

@@ -111,6 +111,9 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
             {
                 ret = -1;
                 writer.MsgList.Add(str);
+                writer.Result = ret;
+                writer.Flush();
+                return ret;
             }
 
             var reader = new CSVReader();

@@ -146,6 +146,9 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeVar0.NetCore
             {
                 result = -1;
                 conditionWriter.MsgList.Add(errorMessage);
+                conditionWriter.Result = result;
+                conditionWriter.Flush();
+                return result;
             }
 
             // ファイルデータ確認

@@ -92,6 +92,9 @@ public class Program {
         if (IsErrorCmdLine(cmd, ref msg)) {
             result = -1;    //error
             writer.MsgList.Add(msg);
+            writer.Result = result;
+            writer.Flush();
+            return result;
         }
 
         DSDataTable tmpData = new CSVReader().ReadDSDataTable(cmd.Result[CMD_IN], 3, false);

@@ -174,6 +174,9 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore
             {
                 result = -1;
                 conditionWriter.MsgList.Add(errorMessage);
+                conditionWriter.Result = result;
+                conditionWriter.Flush();
+                return result;
             }
 
             // ファイルデータ確認
