@@ -1,5 +1,6 @@
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
 using Resource = Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource;
 using static DLGAD.Tests.TaskRun;
 
@@ -52,6 +53,32 @@ public class ClassificationTaskTests
             Assert.Equal(10, signs.Count);
             Assert.True(signs.Count(v => v == (s.RawDataType == RawDataTypes.normal ? 1 : -1)) > 5, $"{s.RawDataType}: {string.Join(",", signs)}");
         }
+    }
+
+    [Theory]
+    [InlineData(typeof(Egret))]
+    [InlineData(typeof(Egret2))]
+    [InlineData(typeof(Cargamo))]
+    [InlineData(typeof(Cargamo2))]
+    [InlineData(typeof(Koala))]
+    [InlineData(typeof(Morumoto))]
+    [InlineData(typeof(Nishikiebi))]
+    [InlineData(typeof(Kasago))]
+    [InlineData(typeof(Kangaroo))]
+    [InlineData(typeof(Arikui))]
+    [InlineData(typeof(Beetle))]
+    [InlineData(typeof(Beetle2))]
+    public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
+    {
+        var dir = Csv.Dir();
+        var comp = Alone(type);
+        comp.IndexLabel = DefineString.DEFAULT_INDEXLABEL;
+        comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
+        foreach (var t in new[] { Table(Csv.Write(dir, "ok.csv", Rows(40, true, 1)), RawDataTypes.normal), Table(Csv.Write(dir, "ng.csv", Rows(40, false, 2)), RawDataTypes.abnormal) })
+        {
+            comp.InputDataList.Add(t.Id, t);
+        }
+        CancelAfterTraining(comp);
     }
 
     [Fact]

@@ -67,6 +67,23 @@ public class LotMirrorTaskTests
         Assert.True(scores.Count(s => Math.Sign(s.score) == (s.type == RawDataTypes.normal ? 1 : -1)) > 3);
     }
 
+    [Theory]
+    [InlineData(typeof(Deer))]
+    [InlineData(typeof(Giraffe))]
+    [InlineData(typeof(Sai))]
+    [InlineData(typeof(Kanahebi))]
+    public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
+    {
+        var dir = Csv.Dir();
+        var comp = Alone(type);
+        comp.IndexLabel = "id";
+        comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
+        foreach (var t in Enumerable.Range(0, 4).Select(i => Table(Lot(dir, true, i), RawDataTypes.normal))
+            .Concat(Enumerable.Range(0, 4).Select(i => Table(Lot(dir, false, 100 + i), RawDataTypes.abnormal))))
+            comp.InputDataList.Add(t.Id, t);
+        CancelAfterTraining(comp);
+    }
+
     [Fact]
     public void Kanahebi_trains_on_the_mirrored_set_and_scores_each_row_after_reimport()
     {

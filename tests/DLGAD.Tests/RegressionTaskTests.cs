@@ -90,6 +90,23 @@ public class RegressionTaskTests
         Assert.True(MeanAbsError(score, target) < 1.0);
     }
 
+    [Theory]
+    [InlineData(typeof(PolarBear))]
+    [InlineData(typeof(PolarBear2))]
+    [InlineData(typeof(Panda))]
+    [InlineData(typeof(BrownBear))]
+    [InlineData(typeof(BrownBear2))]
+    [InlineData(typeof(RandomForest))]
+    public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
+    {
+        var comp = Alone(type);
+        comp.IndexLabel = "Time";
+        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
+        var train = Table(Csv.Write(Csv.Dir(), "train.csv", Data(60, 0)), RawDataTypes.training);
+        comp.InputDataList.Add(train.Id, train);
+        CancelAfterTraining(comp);
+    }
+
     [Fact]
     public void CanAnalyze_refuses_training_data_without_Target()
     {

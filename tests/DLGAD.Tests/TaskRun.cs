@@ -30,6 +30,31 @@ public static class TaskRun
         return task;
     }
 
+    /// <summary>A composite holding one new in-process task of the given type, selected.</summary>
+    public static SizCaTaskComposite Alone(Type type)
+    {
+        var comp = new SizCaTaskComposite();
+        var ctor = type.GetConstructors().First(c => c.GetParameters().FirstOrDefault()?.Name == "isDllExecute");
+        comp.ChildItems.Add((SizCaTaskItem)ctor.Invoke(ctor.GetParameters().Select(p => p.HasDefaultValue ? p.DefaultValue : true).ToArray()));
+        comp.ChildItems[0].IsSelected = true;
+        return comp;
+    }
+
+    /// <summary>Runs the composite and cancels it from the callback that announces "Start Training...", so that training runs
+    /// to its end and then meets the cancel: the task must end Canceled without an exception event.</summary>
+    public static void CancelAfterTraining(SizCaTaskComposite comp)
+    {
+        string msg = "";
+        Assert.True(comp.CanAnalyze(ref msg), msg);
+        var errors = new List<string>();
+        comp.ExceptionEvt = e => errors.Add(e.Message);
+        comp.UpdateEvt = e => { if (e.Message == "Start Training...") comp.AnalyzeCancel(); };
+        comp.PrepareAnalyze();
+        comp.Analyze();
+        Assert.Empty(errors);
+        Assert.Equal(SizCaAnalyzeStatus.Canceled, comp.ChildItems.Single(t => t.IsSelected).GetAnalyzeStatus());
+    }
+
     /// <summary>Exports the composite to a zip in dir, extracts it and loads the task's folder with CreateAllTaskForEvaluate.</summary>
     public static SizCaTaskItem ExportAndReload(SizCaTaskComposite comp, SizCaTaskItem task, string dir)
     {

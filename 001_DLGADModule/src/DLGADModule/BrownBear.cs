@@ -187,7 +187,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> evalfilepath = null;
+            List<SizCaFileInfo> evalfilepath = new List<SizCaFileInfo>();
 
             if (_cts.IsCancellationRequested == false)
             {

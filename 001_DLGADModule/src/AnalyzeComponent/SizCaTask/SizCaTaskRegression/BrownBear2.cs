@@ -173,7 +173,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> esvrfilelist = default;
+            List<SizCaFileInfo> esvrfilelist = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 esvrfilelist = Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVREvaluate, filelist);

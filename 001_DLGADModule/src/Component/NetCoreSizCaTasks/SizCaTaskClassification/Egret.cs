@@ -150,7 +150,7 @@ public class Egret : SizCaTaskClassification
         {
             throw new Exception("unable to make model");
         }
-        List<SizCaFileInfo> list2 = null;
+        List<SizCaFileInfo> list2 = new List<SizCaFileInfo>();
         if (!_cts.IsCancellationRequested)
         {
             list2 = Evaluate4Train(_traincmd.OutputFileName, CommandType.LDAEvaluate, list);

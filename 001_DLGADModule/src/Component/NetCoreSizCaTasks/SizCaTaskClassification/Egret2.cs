@@ -190,7 +190,7 @@ public class Egret2 : SizCaTaskClassification
         {
             throw new Exception("unable to make model");
         }
-        List<SizCaFileInfo> list2 = null;
+        List<SizCaFileInfo> list2 = new List<SizCaFileInfo>();
         if (!_cts.IsCancellationRequested)
         {
             list2 = Evaluate4Train(_traincmd.OutputFileName, CommandType.LDAEvaluate, list);

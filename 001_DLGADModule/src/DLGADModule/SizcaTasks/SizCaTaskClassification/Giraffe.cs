@@ -305,7 +305,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             _logger.WriteLog(Name, $"Training Finish");
             if (ret != ReturnCode.Success) throw new Exception("unable to make model");
 
-            List<SizCaFileInfo> trainresults = null;
+            List<SizCaFileInfo> trainresults = new List<SizCaFileInfo>();
             if (_cts.IsCancellationRequested == false)
             {
                 trainresults = Evaluate4Train(_traincmd.OutputFileName, CommandType.SVMEvaluate, evaluateFiles);                

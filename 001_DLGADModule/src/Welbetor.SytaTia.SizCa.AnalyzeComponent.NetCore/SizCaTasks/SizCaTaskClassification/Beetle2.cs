@@ -220,7 +220,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> evalset = null;
+            List<SizCaFileInfo> evalset = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 evalset = Evaluate4Train(_traincmd.OutputFileName, CommandType.SVMEvaluate, traindataset);

@@ -188,7 +188,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             {
                 throw new Exception("unable to make model");
             }
-            List<SizCaFileInfo> flist = null;
+            List<SizCaFileInfo> flist = new List<SizCaFileInfo>();
             //評価
             if (_cts.IsCancellationRequested == false)
             {

@@ -217,7 +217,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> infos = null;
+            List<SizCaFileInfo> infos = new List<SizCaFileInfo>();
             if (!this._cts.IsCancellationRequested)
             {
                 infos = this.Evaluate4Train(this._traincmd.OutputFileName, CommandType.SVMEvaluate, preprocdFiles);

@@ -236,7 +236,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> roclist = null;
+            List<SizCaFileInfo> roclist = new List<SizCaFileInfo>();
 
             if (!_cts.IsCancellationRequested)
             {

@@ -146,7 +146,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			{
 				throw new Exception("unable to make model");
 			}
-			List<SizCaFileInfo> list = null;
+			List<SizCaFileInfo> list = new List<SizCaFileInfo>();
 			if (!_cts.IsCancellationRequested)
 			{
 				list = Evaluate4Train(_trainCmd.OutputFileName, CommandType.SVMEvaluate, inputFileList);

@@ -189,7 +189,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             }
 
             //学習データのEvaluate
-            List<SizCaFileInfo> trainresultlist = null;
+            List<SizCaFileInfo> trainresultlist = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 trainresultlist = Evaluate4Train(_traincmd.OutputFileName, Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.CommandType.ESVMEvaluate, evalFileList);

@@ -182,7 +182,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
 
             //Evaluate with Training Data
-            List<SizCaFileInfo> evaltables = null;
+            List<SizCaFileInfo> evaltables = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 evaltables = Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVREvaluate, infolist);

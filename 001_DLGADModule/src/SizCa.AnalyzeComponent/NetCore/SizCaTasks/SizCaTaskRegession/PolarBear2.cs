@@ -181,7 +181,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             }
 
             //Calculate factor
-            List<SizCaFileInfo> _trainedTempFileList = null;
+            List<SizCaFileInfo> _trainedTempFileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 _trainedTempFileList = base.Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVREvaluate, _freeFileListForCalFactor);

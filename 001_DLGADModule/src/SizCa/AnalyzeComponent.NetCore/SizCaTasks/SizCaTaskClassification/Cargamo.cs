@@ -194,7 +194,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> bfilelist = null;
+            List<SizCaFileInfo> bfilelist = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 bfilelist = Evaluate4Train(_traincmd.OutputFileName, CommandType.SVMEvaluate, evallist);

@@ -405,7 +405,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> bindlist = null;
+            List<SizCaFileInfo> bindlist = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 //検証

@@ -367,7 +367,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             if (ret != ReturnCode.Success)
                 throw new Exception("unable to make model");
 
-            List<SizCaFileInfo> results = null;
+            List<SizCaFileInfo> results = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 results = Evaluate4Train(_traincmd.OutputFileName, CommandType.LDAEvaluate, filestoBeRemoved);

@@ -144,7 +144,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> outfileList = null;
+            List<SizCaFileInfo> outfileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 // TrainingData で評価
@@ -361,7 +361,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> outfileList = null;
+            List<SizCaFileInfo> outfileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 // TrainingData で評価
@@ -578,7 +578,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 throw new Exception("unable to make model");
             }
 
-            List<SizCaFileInfo> outfileList = null;
+            List<SizCaFileInfo> outfileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
                 // TrainingData で評価
