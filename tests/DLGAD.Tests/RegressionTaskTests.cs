@@ -93,7 +93,6 @@ public class RegressionTaskTests
     [Theory]
     [InlineData(typeof(PolarBear))]
     [InlineData(typeof(PolarBear2))]
-    [InlineData(typeof(Panda))]
     [InlineData(typeof(BrownBear))]
     [InlineData(typeof(BrownBear2))]
     [InlineData(typeof(RandomForest))]
@@ -105,6 +104,18 @@ public class RegressionTaskTests
         var train = Table(Csv.Write(Csv.Dir(), "train.csv", Data(60, 0)), RawDataTypes.training);
         comp.InputDataList.Add(train.Id, train);
         CancelAfterTraining(comp);
+    }
+
+    [Fact]
+    public void Panda_cancelled_when_training_starts_ends_Canceled_without_a_model_factor()
+    {
+        var comp = Group5(typeof(Panda));
+        comp.IndexLabel = "Time";
+        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
+        var train = Table(Csv.Write(Csv.Dir(), "train.csv", Data(60, 0)), RawDataTypes.training);
+        comp.InputDataList.Add(train.Id, train);
+        CancelAfterTraining(comp);
+        Assert.Empty(((Panda)comp.ChildItems.Single(t => t.IsSelected)).SizCaResultRegression.ModelFactor);
     }
 
     [Fact]

@@ -55,7 +55,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         /// </summary>
         public override void AnalyzeCancel()
         {
-            _traincmd.CancelWork();
+            _egret.AnalyzeCancel();
             base.AnalyzeCancel();
         }
 
@@ -226,6 +226,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             IdGenerator gen = IdGenerator.GetInstance();
             //_egretの解析処理の呼び出し
             _egret.Analyze();
+            if (_cts.IsCancellationRequested)
+            {
+                return;
+            }
             var tempsNOK = new List<double>();
 
             SizCaDataTable temTarget = new SizCaDataTable();
