@@ -55,6 +55,16 @@ public class ClassificationTaskTests
         }
     }
 
+    [Fact]
+    public void Cargamo_STARDOM_export_writes_the_same_file_whatever_the_culture()
+    {
+        var dir = Csv.Dir();
+        var comp = Composite("Cargamo", Table(Csv.Write(dir, "ok.csv", Rows(20, true, 1)), RawDataTypes.normal),
+            Table(Csv.Write(dir, "ng.csv", Rows(20, false, 2)), RawDataTypes.abnormal));
+        var task = Train(comp);
+        Assert.Equal(ExportStardom(task, Path.Combine(dir, "inv.txt"), ""), ExportStardom(task, Path.Combine(dir, "de.txt"), "de-DE"));
+    }
+
     [Theory]
     [InlineData(typeof(Egret))]
     [InlineData(typeof(Egret2))]

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRegression;
@@ -52,16 +51,23 @@ public class RegressionTaskTests
         Assert.True(MeanAbsError(score, target) < 0.3);
         // model factor by the random forest: one importance per feature
         Assert.Equal(new[] { "a", "b" }, task.SizCaResultRegression.ModelFactor.Keys.OrderBy(k => k));
+    }
 
-        // the STARDOM export reads the model text alike whatever the culture
-        var inv = Path.Combine(dir, "inv.txt");
-        var de = Path.Combine(dir, "de.txt");
-        Assert.True(task.Export2EstimationData(ExportTypes.STARDOM, inv));
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try { Assert.True(task.Export2EstimationData(ExportTypes.STARDOM, de)); }
-        finally { CultureInfo.CurrentCulture = culture; }
-        Assert.Equal(File.ReadAllText(inv), File.ReadAllText(de).Replace(',', '.'));
+    [Theory]
+    [InlineData(typeof(PolarBear))]
+    [InlineData(typeof(PolarBear2))]
+    [InlineData(typeof(BrownBear))]
+    [InlineData(typeof(BrownBear2))]
+    public void STARDOM_export_writes_the_same_file_whatever_the_culture(Type type)
+    {
+        var dir = Csv.Dir();
+        var comp = Alone(type);
+        comp.IndexLabel = "Time";
+        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
+        var train = Table(Csv.Write(dir, "train.csv", Data(60, 0)), RawDataTypes.training);
+        comp.InputDataList.Add(train.Id, train);
+        var task = Train(comp);
+        Assert.Equal(ExportStardom(task, Path.Combine(dir, "inv.txt"), ""), ExportStardom(task, Path.Combine(dir, "de.txt"), "de-DE"));
     }
 
     [Fact]

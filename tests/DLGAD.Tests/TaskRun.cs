@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks;
@@ -53,6 +54,16 @@ public static class TaskRun
         comp.Analyze();
         Assert.Empty(errors);
         Assert.Equal(SizCaAnalyzeStatus.Canceled, comp.ChildItems.Single(t => t.IsSelected).GetAnalyzeStatus());
+    }
+
+    /// <summary>Exports the task's STARDOM file to path with the given current culture and returns its text.</summary>
+    public static string ExportStardom(SizCaTaskItem task, string path, string culture)
+    {
+        var old = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try { Assert.True(task.Export2EstimationData(ExportTypes.STARDOM, path)); }
+        finally { CultureInfo.CurrentCulture = old; }
+        return File.ReadAllText(path);
     }
 
     /// <summary>Exports the composite to a zip in dir, extracts it and loads the task's folder with CreateAllTaskForEvaluate.</summary>

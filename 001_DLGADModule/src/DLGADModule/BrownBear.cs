@@ -253,7 +253,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         {
             if (type == ExportTypes.STARDOM)
             {
-                ExportSTARDOMFile(saveFilePath);
+                if (!ExportSTARDOMFile(saveFilePath)) return false;
             }
             else
             {
@@ -407,7 +407,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             using (System.IO.StreamWriter tofile = new System.IO.StreamWriter(savefilePath))
             {
-                tofile.WriteLine($"version {1.0:f2}");
+                tofile.WriteLine(FormattableString.Invariant($"version {1.0:f2}"));
                 tofile.WriteLine($"type {1}");
 
                 tofile.Write($"parameterlist");
@@ -422,7 +422,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 tofile.Write($"p1");
                 foreach (var item in _stdcmd.Average.Values)
                 {
-                    param += $" {item}";
+                    param += FormattableString.Invariant($" {item}");
                 }
                 tofile.WriteLine(param);
 
@@ -430,7 +430,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 tofile.Write($"p2");
                 foreach (var item in _stdcmd.Stdevp.Values)
                 {
-                    param += $" {item}";
+                    param += FormattableString.Invariant($" {item}");
                 }
                 tofile.WriteLine(param);
 
@@ -438,17 +438,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 tofile.Write($"p3");
                 for (int i = 0; i < nr_class * (nr_class - 1) / 2; i++)
                 {
-                    param += $" {rho[i]}";
+                    param += FormattableString.Invariant($" {rho[i]}");
                 }
                 tofile.WriteLine(param);
 
-                tofile.WriteLine($"p4 {gamma}");
+                tofile.WriteLine(FormattableString.Invariant($"p4 {gamma}"));
                 var confArr = sv_coef;
                 for (int i = 0; i < total_sv; i++)
                 {
                     for (int j = 0; j < nr_class - 1; j++)
                     {
-                        tofile.Write(string.Format("{0:g16}", confArr[j][i]));
+                        tofile.Write(string.Format(CultureInfo.InvariantCulture, "{0:g16}", confArr[j][i]));
                     }
 
                     foreach (var item in SV[i])
@@ -457,7 +457,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         {                          
                             break;
                         }
-                        tofile.Write(string.Format(" {0:g8}", item.Value));
+                        tofile.Write(string.Format(CultureInfo.InvariantCulture, " {0:g8}", item.Value));
                     }
                     tofile.WriteLine("");
                 }

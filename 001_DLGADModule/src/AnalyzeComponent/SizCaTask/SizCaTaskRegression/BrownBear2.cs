@@ -245,7 +245,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             switch (type)
             {
                 case ExportTypes.STARDOM:
-                    ExportSTARDOMFile(saveFilePath);
+                    if (!ExportSTARDOMFile(saveFilePath)) return false;
                     break;
                 default:
                     return false;
@@ -386,7 +386,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             using (var sw = new StreamWriter(savefilePath))
             {
-                sw.WriteLine(string.Format("version {0:f2}", 1.0));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "version {0:f2}", 1.0));
                 sw.WriteLine(string.Format("type {0}", 1));
                 sw.Write(string.Format("{0}", "parameterlist"));
                 {
@@ -403,7 +403,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     sw.Write(string.Format("p1"));
                     foreach (var avg in _stdcmd.Average.Values)
                     {
-                        line += string.Format(" {0}", avg);
+                        line += string.Format(CultureInfo.InvariantCulture, " {0}", avg);
                     }
                     sw.WriteLine(line);
                 }
@@ -413,7 +413,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     sw.Write(string.Format("p2"));
                     foreach (var dev in _stdcmd.Stdevp.Values)
                     {
-                        line += string.Format(" {0}", dev);
+                        line += string.Format(CultureInfo.InvariantCulture, " {0}", dev);
                     }
                     sw.WriteLine(line);
                 }
@@ -424,12 +424,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     int n = num_classes * (num_classes - 1) / 2;
                     for (int p = 0; p < n; p++)
                     {
-                        line += string.Format(" {0}", rho[p]);
+                        line += string.Format(CultureInfo.InvariantCulture, " {0}", rho[p]);
                     }
                     sw.WriteLine(line);
                 }
 
-                sw.WriteLine(string.Format("p4 {0}", g));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "p4 {0}", g));
 
                 var coef = sv_coef;
 
@@ -437,7 +437,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 {
                     for (int p = 0; p < num_classes - 1; p++)
                     {
-                        sw.Write(string.Format("{0:g16}", coef[p][h]));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:g16}", coef[p][h]));
                     }
                     foreach (var s in SV[h])
                     {
@@ -445,7 +445,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         {
                             break;
                         }
-                        sw.Write(string.Format(" {0:g8}", s.Value));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, " {0:g8}", s.Value));
                     }
                     sw.WriteLine("");
                 }

@@ -246,7 +246,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         {
             if (type == ExportTypes.STARDOM)
             {
-                ExportSTARDOMFile(saveFilePath);
+                if (!ExportSTARDOMFile(saveFilePath)) return false;
             }
             else
             {
@@ -399,7 +399,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             using (System.IO.StreamWriter sw = new System.IO.StreamWriter(savefilePath))
             {
-                sw.WriteLine(string.Format("version {0:f2}", 1.0));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "version {0:f2}", 1.0));
                 sw.WriteLine(string.Format("type {0}", 1));
                 sw.Write(string.Format("parameterlist"));
                 string str = "";
@@ -412,14 +412,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 sw.Write(string.Format("p1"));
                 foreach (var label in _stdcmd.Average.Values)
                 {
-                    str += string.Format(" {0}", label);
+                    str += string.Format(CultureInfo.InvariantCulture, " {0}", label);
                 }
                 sw.WriteLine(str);
                 str = "";
                 sw.Write(string.Format("p2"));
                 foreach (var label in _stdcmd.Stdevp.Values)
                 {
-                    str += string.Format(" {0}", label);
+                    str += string.Format(CultureInfo.InvariantCulture, " {0}", label);
                 }
                 sw.WriteLine(str);
                 str = "";
@@ -427,17 +427,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
                 for (int p = 0; p < nr_calss * (nr_calss - 1) / 2; ++p)
                 {
-                    str += string.Format(" {0}", rho[p]);
+                    str += string.Format(CultureInfo.InvariantCulture, " {0}", rho[p]);
                 }
                 sw.WriteLine(str);
-                sw.WriteLine(string.Format("p4 {0}", gamma));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "p4 {0}", gamma));
 
                 List<List<double>> dec = all_SVCoef;
                 for (int i = 0; i < total_sv; ++i)
                 {
                     for (int n = 0; n < nr_calss - 1; ++n)
                     {
-                        sw.Write(string.Format("{0:g16}", dec[n][i]));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:g16}", dec[n][i]));
                     }
 
                     foreach (var node in all_SV[i])
@@ -446,7 +446,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         {
                             break;
                         }
-                        sw.Write(string.Format(" {0:g8}", node.Value));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, " {0:g8}", node.Value));
                     }
 
                     sw.WriteLine("");

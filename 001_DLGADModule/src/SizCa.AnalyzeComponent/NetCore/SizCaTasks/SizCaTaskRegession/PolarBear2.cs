@@ -233,7 +233,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         {
             if (type == ExportTypes.STARDOM)
             {
-                ExportSTARDOMFile(saveFilePath);
+                if (!ExportSTARDOMFile(saveFilePath)) return false;
             }
             else
             {
@@ -366,7 +366,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             using (StreamWriter sw = new StreamWriter(savefilePath))
             {
-                sw.WriteLine(string.Format("version {0:f2}", 1.0));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "version {0:f2}", 1.0));
                 sw.WriteLine(string.Format("type {0}", 1));
                 sw.Write(string.Format("parameterlist"));
 
@@ -383,7 +383,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 sw.Write(string.Format("p1"));
                 foreach (var item in _stdcmd.Average.Values)
                 {
-                    parameterlist += string.Format(" {0}", item);
+                    parameterlist += string.Format(CultureInfo.InvariantCulture, " {0}", item);
                 }
                 sw.WriteLine(parameterlist);
 
@@ -392,7 +392,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 sw.Write(string.Format("p2"));
                 foreach (var item in _stdcmd.Stdevp.Values)
                 {
-                    parameterlist += string.Format(" {0}", item);
+                    parameterlist += string.Format(CultureInfo.InvariantCulture, " {0}", item);
                 }
                 sw.WriteLine(parameterlist);
 
@@ -401,12 +401,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 sw.Write(string.Format("p3"));
                 for (int i = 0; i < (nrclass * (nrclass - 1) / 2); i++)
                 {
-                    parameterlist += string.Format(" {0}", b[i]);
+                    parameterlist += string.Format(CultureInfo.InvariantCulture, " {0}", b[i]);
                 }
                 sw.WriteLine(parameterlist);
 
                 // p4
-                sw.WriteLine(string.Format("p4 {0}", scale));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "p4 {0}", scale));
 
                 // Support Vectors
                 var tmp = sv_coef;
@@ -414,7 +414,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 {
                     for (int j = 0; j < nrclass - 1; j++)
                     {
-                        sw.Write(string.Format("{0:g16}", tmp[j][i]));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:g16}", tmp[j][i]));
                     }
                     foreach (var n in nodelist[i])
                     {
@@ -422,7 +422,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         {
                             break;
                         }
-                        sw.Write(string.Format(" {0:g8}", n.Value));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, " {0:g8}", n.Value));
                     }
                     sw.WriteLine("");
                 }

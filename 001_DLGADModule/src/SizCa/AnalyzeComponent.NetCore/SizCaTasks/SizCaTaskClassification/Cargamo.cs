@@ -251,7 +251,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         {
             if (type == ExportTypes.STARDOM)
             {
-                ExportSTARDOMFile(saveFilePath);
+                if (!ExportSTARDOMFile(saveFilePath)) return false;
             }
             else
             {
@@ -385,7 +385,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             using (StreamWriter sw = new StreamWriter(savefilePath))
             {
-                sw.WriteLine(string.Format("version {0:f2}", 1.0));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "version {0:f2}", 1.0));
                 sw.WriteLine(string.Format("type {0}", 1));
                 sw.Write(string.Format("parameterlist"));
                 string s = "";
@@ -398,14 +398,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 sw.Write(string.Format("p1"));
                 foreach (var item in _stdcmd.Average.Values)
                 {
-                    s += string.Format(" {0}", item);
+                    s += string.Format(CultureInfo.InvariantCulture, " {0}", item);
                 }
                 sw.WriteLine(s);
                 s = "";
                 sw.Write(string.Format("p2"));
                 foreach (var item in _stdcmd.Stdevp.Values)
                 {
-                    s += string.Format(" {0}", item);
+                    s += string.Format(CultureInfo.InvariantCulture, " {0}", item);
                 }
                 sw.WriteLine(s);
                 s = "";
@@ -413,17 +413,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 var rholength = nr_class * (nr_class - 1) / 2;
                 for (int i = 0; i < rholength; i++)
                 {
-                    s += string.Format(" {0}", rho[i]);
+                    s += string.Format(CultureInfo.InvariantCulture, " {0}", rho[i]);
                 }
                 sw.WriteLine(s);
-                sw.WriteLine(string.Format("p4 {0}", gamma));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "p4 {0}", gamma));
 
                 var sv = sv_coef;
                 for (int i = 0; i < total_sv; i++)
                 {
                     for (int j = 0; j < (nr_class - 1); j++)
                     {
-                        sw.Write(string.Format("{0:g16}", sv[j][i]));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:g16}", sv[j][i]));
                     }
                     foreach (var item in lSVNode[i])
                     {
@@ -431,7 +431,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                         {
                             break;
                         }
-                        sw.Write(string.Format(" {0:g8}", item.Value));
+                        sw.Write(string.Format(CultureInfo.InvariantCulture, " {0:g8}", item.Value));
                     }
                     sw.WriteLine("");
                 }
