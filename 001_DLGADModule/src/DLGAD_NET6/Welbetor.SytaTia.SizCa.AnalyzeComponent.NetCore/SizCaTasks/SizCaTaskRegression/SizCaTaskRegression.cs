@@ -552,7 +552,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             });
 
-            evaluatedfiles.OrderBy(x => x.Id);
+            evaluatedfiles = evaluatedfiles.OrderBy(x => x.TrainingDataType).ToList();
 
             OutputOperator output = null;
             foreach (var info in evaluatedfiles)
