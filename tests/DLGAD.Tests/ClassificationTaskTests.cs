@@ -19,6 +19,15 @@ public class ClassificationTaskTests
             : $"{3 + r.NextDouble():0.###},{3 + r.NextDouble():0.###},{1.5 + r.NextDouble():0.###}")).ToArray();
     }
 
+    // 60 hourly rows with a Time index: normal rows wave around 0, abnormal rows around 3 (Sunfish filters over 24 rows)
+    static string[] Series(bool normal, int seed)
+    {
+        var r = new Random(seed);
+        double o = normal ? 0 : 3;
+        return new[] { "Time,a,b,c" }.Concat(Enumerable.Range(0, 60).Select(i =>
+            $"2024/01/{1 + i / 24:00} {i % 24:00}:00,{o + Math.Sin(i / 3.0) + 0.2 * r.NextDouble():0.###},{o + Math.Cos(i / 4.0) + 0.2 * r.NextDouble():0.###},{o + r.NextDouble():0.###}")).ToArray();
+    }
+
     /// <summary>TaskGroup1 with only the named task selected, labels set and the given tables added.</summary>
     static SizCaTaskComposite Composite(string task, params SizCaDataTable[] tables)
     {
@@ -75,6 +84,7 @@ public class ClassificationTaskTests
     [InlineData(typeof(Nishikiebi))]
     [InlineData(typeof(Kasago))]
     [InlineData(typeof(Kangaroo))]
+    [InlineData(typeof(Sunfish))]
     [InlineData(typeof(Arikui))]
     [InlineData(typeof(Beetle))]
     [InlineData(typeof(Beetle2))]
@@ -82,9 +92,9 @@ public class ClassificationTaskTests
     {
         var dir = Csv.Dir();
         var comp = Alone(type);
-        comp.IndexLabel = DefineString.DEFAULT_INDEXLABEL;
+        comp.IndexLabel = "Time";
         comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
-        foreach (var t in new[] { Table(Csv.Write(dir, "ok.csv", Rows(40, true, 1)), RawDataTypes.normal), Table(Csv.Write(dir, "ng.csv", Rows(40, false, 2)), RawDataTypes.abnormal) })
+        foreach (var t in new[] { Table(Csv.Write(dir, "ok.csv", Series(true, 1)), RawDataTypes.normal), Table(Csv.Write(dir, "ng.csv", Series(false, 2)), RawDataTypes.abnormal) })
         {
             comp.InputDataList.Add(t.Id, t);
         }
