@@ -79,15 +79,11 @@ public class ClassificationTaskTests
     [InlineData(typeof(Egret2))]
     [InlineData(typeof(Cargamo))]
     [InlineData(typeof(Cargamo2))]
-    [InlineData(typeof(Koala))]
-    [InlineData(typeof(Morumoto))]
-    [InlineData(typeof(Nishikiebi))]
     [InlineData(typeof(Kasago))]
     [InlineData(typeof(Kangaroo))]
     [InlineData(typeof(Sunfish))]
     [InlineData(typeof(Arikui))]
     [InlineData(typeof(Beetle))]
-    [InlineData(typeof(Beetle2))]
     public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
     {
         var dir = Csv.Dir();

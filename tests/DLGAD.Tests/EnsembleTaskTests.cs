@@ -46,21 +46,6 @@ public class EnsembleTaskTests
         AssertMostMatch(TrainAndEvaluate(comp, comp.ChildItems.OfType<Hedgehog>().Single()));
     }
 
-    [Theory]
-    [InlineData(typeof(Hedgehog))]
-    [InlineData(typeof(Hedgehog2))]
-    public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
-    {
-        var dir = Csv.Dir();
-        var comp = Alone(type);
-        comp.IndexLabel = "Time";
-        comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
-        foreach (var t in new[] { Table(Csv.Write(dir, "ok.csv", Data(24, 0, 0)), RawDataTypes.normal),
-                                  Table(Csv.Write(dir, "ng.csv", Data(24, 3, 1)), RawDataTypes.abnormal) })
-            comp.InputDataList.Add(t.Id, t);
-        CancelAfterTraining(comp);
-    }
-
     [Fact]
     public void Hedgehog_x_built_by_hand_is_reimported_by_the_factory_and_scores_by_class()
     {

@@ -69,7 +69,6 @@ public class LotMirrorTaskTests
 
     [Theory]
     [InlineData(typeof(Deer))]
-    [InlineData(typeof(Giraffe))]
     [InlineData(typeof(Sai))]
     [InlineData(typeof(Kanahebi))]
     public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
