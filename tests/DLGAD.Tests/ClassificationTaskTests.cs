@@ -1,5 +1,6 @@
 using Welbetor.SytaTia.ML.Tools.FileIO.NetCore;
 using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore;
+using Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskClassification;
 using Resource = Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource;
 using static DLGAD.Tests.TaskRun;
 
@@ -16,6 +17,15 @@ public class ClassificationTaskTests
         return new[] { "a,b,c" }.Concat(Enumerable.Range(0, n).Select(i => normal
             ? $"{(double)i / n + 0.05 * r.NextDouble():0.###},{2.0 * i / n + 0.05 * r.NextDouble():0.###},{0.5 * i / n + 0.05 * r.NextDouble():0.###}"
             : $"{3 + r.NextDouble():0.###},{3 + r.NextDouble():0.###},{1.5 + r.NextDouble():0.###}")).ToArray();
+    }
+
+    // 60 hourly rows with a Time index: normal rows wave around 0, abnormal rows around 3 (Sunfish filters over 24 rows)
+    static string[] Series(bool normal, int seed)
+    {
+        var r = new Random(seed);
+        double o = normal ? 0 : 3;
+        return new[] { "Time,a,b,c" }.Concat(Enumerable.Range(0, 60).Select(i =>
+            $"2024/01/{1 + i / 24:00} {i % 24:00}:00,{o + Math.Sin(i / 3.0) + 0.2 * r.NextDouble():0.###},{o + Math.Cos(i / 4.0) + 0.2 * r.NextDouble():0.###},{o + r.NextDouble():0.###}")).ToArray();
     }
 
     /// <summary>TaskGroup1 with only the named task selected, labels set and the given tables added.</summary>
@@ -52,6 +62,39 @@ public class ClassificationTaskTests
             Assert.Equal(10, signs.Count);
             Assert.True(signs.Count(v => v == (s.RawDataType == RawDataTypes.normal ? 1 : -1)) > 5, $"{s.RawDataType}: {string.Join(",", signs)}");
         }
+    }
+
+    [Fact]
+    public void Cargamo_STARDOM_export_writes_the_same_file_whatever_the_culture()
+    {
+        var dir = Csv.Dir();
+        var comp = Composite("Cargamo", Table(Csv.Write(dir, "ok.csv", Rows(20, true, 1)), RawDataTypes.normal),
+            Table(Csv.Write(dir, "ng.csv", Rows(20, false, 2)), RawDataTypes.abnormal));
+        var task = Train(comp);
+        Assert.Equal(ExportStardom(task, Path.Combine(dir, "inv.txt"), ""), ExportStardom(task, Path.Combine(dir, "de.txt"), "de-DE"));
+    }
+
+    [Theory]
+    [InlineData(typeof(Egret))]
+    [InlineData(typeof(Egret2))]
+    [InlineData(typeof(Cargamo))]
+    [InlineData(typeof(Cargamo2))]
+    [InlineData(typeof(Kasago))]
+    [InlineData(typeof(Kangaroo))]
+    [InlineData(typeof(Sunfish))]
+    [InlineData(typeof(Arikui))]
+    [InlineData(typeof(Beetle))]
+    public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
+    {
+        var dir = Csv.Dir();
+        var comp = Alone(type);
+        comp.IndexLabel = "Time";
+        comp.ExLabel = DefineString.DEFAULT_CLASSIFICATION_EXLABEL;
+        foreach (var t in new[] { Table(Csv.Write(dir, "ok.csv", Series(true, 1)), RawDataTypes.normal), Table(Csv.Write(dir, "ng.csv", Series(false, 2)), RawDataTypes.abnormal) })
+        {
+            comp.InputDataList.Add(t.Id, t);
+        }
+        CancelAfterTraining(comp);
     }
 
     [Fact]
