@@ -314,7 +314,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             });
 
-            evaluatedfiles.OrderBy(x => x.Id);
+            evaluatedfiles = evaluatedfiles.OrderBy(x => x.TrainingDataType).ToList();
 
             mergedfilelist.ForEach(x =>
             {
