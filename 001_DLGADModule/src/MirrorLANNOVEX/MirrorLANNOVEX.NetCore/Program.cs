@@ -131,9 +131,10 @@ namespace Welbetor.SytaTia.ML.Tools.MirrorLANNOVEX.NetCore
                     DataChecker dataChecker = new DataChecker();
                     // 学習と同じく、数値の列を特徴量にし、除外列を除いた列の並び（0から）をその番号にする
                     List<string> columns = dt.ColumnNames.Where(c => !excludeColumn.Contains(c)).ToList();
-                    int[] features = columns.Where(c => dataChecker.GetDataType(dt.GetRowValue(0)[c]) == typeof(double))
-                        .Select(c => dt.GetColumnIndex(c)).ToArray();
-                    Func<double[], double> fx = v => SVM.Predict_Fx(model, v.Select((a, k) => new SVMNode { Index = columns.IndexOf(dt.ColumnNames[features[k]]), Value = a }).ToList());
+                    List<string> numeric = columns.Where(c => dataChecker.GetDataType(dt.GetRowValue(0)[c]) == typeof(double)).ToList();
+                    int[] features = numeric.Select(c => dt.GetColumnIndex(c)).ToArray();
+                    int[] nodes = numeric.Select(c => columns.IndexOf(c)).ToArray();
+                    Func<double[], double> fx = v => SVM.Predict_Fx(model, v.Select((a, k) => new SVMNode { Index = nodes[k], Value = a }).ToList());
 
                     DSDataTable outdt = new DSDataTable();
                     outdt.SetHeader(dt.ColumnNames);
