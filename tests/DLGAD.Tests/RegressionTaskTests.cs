@@ -24,14 +24,20 @@ public class RegressionTaskTests
         return comp;
     }
 
-    /// <summary>Trains the selected task on 60 rows, optionally exports and re-imports it, and scores 20 new rows.</summary>
-    static (SizCaTaskRegression task, List<double> score, List<double> target) Run(SizCaTaskComposite comp, string dir, bool reimport)
+    /// <summary>The composite with its labels set and 60 training rows added.</summary>
+    static SizCaTaskComposite WithTraining(SizCaTaskComposite comp, string dir)
     {
         comp.IndexLabel = "Time";
         comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
         var train = Table(Csv.Write(dir, "train.csv", Data(60, 0)), RawDataTypes.training);
         comp.InputDataList.Add(train.Id, train);
-        var task = (SizCaTaskRegression)Train(comp);
+        return comp;
+    }
+
+    /// <summary>Trains the selected task on 60 rows, optionally exports and re-imports it, and scores 20 new rows.</summary>
+    static (SizCaTaskRegression task, List<double> score, List<double> target) Run(SizCaTaskComposite comp, string dir, bool reimport)
+    {
+        var task = (SizCaTaskRegression)Train(WithTraining(comp, dir));
         var t = reimport ? ExportAndReload(comp, task, dir) : task;
         var test = Table(Csv.Write(dir, "test.csv", Data(20, 100)), RawDataTypes.prediction);
         t.InputDataList.Add(test.Id, test);
@@ -54,19 +60,13 @@ public class RegressionTaskTests
     }
 
     [Theory]
-    [InlineData(typeof(PolarBear))]
-    [InlineData(typeof(PolarBear2))]
+    [InlineData(typeof(PolarBear2))] // PolarBear: in its own test above
     [InlineData(typeof(BrownBear))]
     [InlineData(typeof(BrownBear2))]
     public void STARDOM_export_writes_the_same_file_whatever_the_culture(Type type)
     {
         var dir = Csv.Dir();
-        var comp = Alone(type);
-        comp.IndexLabel = "Time";
-        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
-        var train = Table(Csv.Write(dir, "train.csv", Data(60, 0)), RawDataTypes.training);
-        comp.InputDataList.Add(train.Id, train);
-        var task = Train(comp);
+        var task = Train(WithTraining(Alone(type), dir));
         Assert.Equal(ExportStardom(task, Path.Combine(dir, "inv.txt"), ""), ExportStardom(task, Path.Combine(dir, "de.txt"), "de-DE"));
     }
 
@@ -104,22 +104,13 @@ public class RegressionTaskTests
     [InlineData(typeof(RandomForest))]
     public void Task_cancelled_when_training_starts_ends_Canceled_without_an_exception(Type type)
     {
-        var comp = Alone(type);
-        comp.IndexLabel = "Time";
-        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
-        var train = Table(Csv.Write(Csv.Dir(), "train.csv", Data(60, 0)), RawDataTypes.training);
-        comp.InputDataList.Add(train.Id, train);
-        CancelAfterTraining(comp);
+        CancelAfterTraining(WithTraining(Alone(type), Csv.Dir()));
     }
 
     [Fact]
     public void Panda_cancelled_when_training_starts_ends_Canceled_without_a_model_factor()
     {
-        var comp = Group5(typeof(Panda));
-        comp.IndexLabel = "Time";
-        comp.ExLabel = DefineString.DEFAULT_REGRESSION_EXLABEL;
-        var train = Table(Csv.Write(Csv.Dir(), "train.csv", Data(60, 0)), RawDataTypes.training);
-        comp.InputDataList.Add(train.Id, train);
+        var comp = WithTraining(Group5(typeof(Panda)), Csv.Dir());
         CancelAfterTraining(comp);
         Assert.Empty(((Panda)comp.ChildItems.Single(t => t.IsSelected)).SizCaResultRegression.ModelFactor);
     }

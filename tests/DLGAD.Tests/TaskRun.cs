@@ -17,8 +17,8 @@ public static class TaskRun
         return t;
     }
 
-    /// <summary>CanAnalyze, PrepareAnalyze and Analyze; returns the selected task, which must have succeeded.</summary>
-    public static SizCaTaskItem Train(SizCaTaskComposite comp)
+    /// <summary>CanAnalyze, PrepareAnalyze and Analyze; returns the selected task and the messages of the exception events.</summary>
+    static (SizCaTaskItem task, List<string> errors) Analyze(SizCaTaskComposite comp)
     {
         string msg = "";
         Assert.True(comp.CanAnalyze(ref msg), msg);
@@ -26,7 +26,13 @@ public static class TaskRun
         comp.ExceptionEvt = e => errors.Add(e.Message);
         comp.PrepareAnalyze();
         comp.Analyze();
-        var task = comp.ChildItems.Single(t => t.IsSelected);
+        return (comp.ChildItems.Single(t => t.IsSelected), errors);
+    }
+
+    /// <summary>Analyzes the composite; returns the selected task, which must have succeeded.</summary>
+    public static SizCaTaskItem Train(SizCaTaskComposite comp)
+    {
+        var (task, errors) = Analyze(comp);
         Assert.True(task.GetAnalyzeStatus() == SizCaAnalyzeStatus.Success, string.Join("; ", errors));
         return task;
     }
@@ -45,15 +51,10 @@ public static class TaskRun
     /// to its end and then meets the cancel: the task must end Canceled without an exception event.</summary>
     public static void CancelAfterTraining(SizCaTaskComposite comp)
     {
-        string msg = "";
-        Assert.True(comp.CanAnalyze(ref msg), msg);
-        var errors = new List<string>();
-        comp.ExceptionEvt = e => errors.Add(e.Message);
         comp.UpdateEvt = e => { if (e.Message == "Start Training...") comp.AnalyzeCancel(); };
-        comp.PrepareAnalyze();
-        comp.Analyze();
+        var (task, errors) = Analyze(comp);
         Assert.Empty(errors);
-        Assert.Equal(SizCaAnalyzeStatus.Canceled, comp.ChildItems.Single(t => t.IsSelected).GetAnalyzeStatus());
+        Assert.Equal(SizCaAnalyzeStatus.Canceled, task.GetAnalyzeStatus());
     }
 
     /// <summary>Exports the task's STARDOM file to path with the given current culture and returns its text.</summary>
