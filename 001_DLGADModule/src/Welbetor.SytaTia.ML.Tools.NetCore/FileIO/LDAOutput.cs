@@ -9,7 +9,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 {
     public class LDAOutput : OutputOperator
     {
-        public static readonly string SCOREADLABEL = "ScoredLabel";
+        public static readonly string SCOREDLABEL = "ScoredLabel";
         private string FORMAT = ",,{0},{1},{2},{3}";
 
         public LDAOutput()
@@ -50,7 +50,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 using (StreamReader sr = new StreamReader(FileName))
                 {
                     List<string> slist = sr.ReadLine().Split(',').ToList();
-                    int index = slist.IndexOf(SCOREADLABEL);
+                    int index = slist.IndexOf(SCOREDLABEL);
                     Data.SetHeader(slist.Take(index + 1));
                     List<string> detailSlist = slist.Skip(index).ToList();
                     DateTime = Convert.ToDateTime(
@@ -177,7 +177,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     if (idx >= 0)
                     {
                         double checkvalue = Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
-                        double evalue = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREADLABEL)));
+                        double evalue = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
 
                         if (checkvalue > 0 && evalue > 0)
                         {
@@ -220,7 +220,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
                     if (idx >= 0)
                     {
-                        double checkvalue = Math.Abs(Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREADLABEL))));
+                        double checkvalue = Math.Abs(Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
                         resultList.Add(checkvalue);
                         newrownames.RemoveAt(idx);
                     }

@@ -8,7 +8,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 {
     public class LDA_EOutput : OutputOperator
     {
-        public static readonly string SCOREADLABEL = "ScoredLabel";
+        public static readonly string SCOREDLABEL = "ScoredLabel";
         private string FORMAT = ",,{0},{1},{2},{3}";
 
         public LDA_EOutput()
@@ -43,7 +43,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     if (idx >= 0)
                     {
                         double checkvalue = Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
-                        double evalue = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREADLABEL)));
+                        double evalue = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
 
                         if (checkvalue > 0 && evalue > 0)
                         {
@@ -69,7 +69,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 using (StreamReader sr = new StreamReader(FileName))
                 {
                     List<string> slist = sr.ReadLine().Split(',').ToList();
-                    int index = slist.IndexOf(SCOREADLABEL);
+                    int index = slist.IndexOf(SCOREDLABEL);
                     Data.SetHeader(slist.Take(index + 1));
                     DateTime = Convert.ToDateTime(slist[slist.IndexOf("Date") + 1]);
                     Version = slist[slist.IndexOf("Version") + 1];

@@ -7,7 +7,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 {
     public class RF_Output : OutputOperator
     {
-        public static readonly string SCOREADLABEL = "ScoredLabel";
+        public static readonly string SCOREDLABEL = "ScoredLabel";
 
         public string TrainFileName
         {
@@ -31,7 +31,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             using (StreamReader sr = new StreamReader(FileName))
             {
                 List<string> slist = sr.ReadLine().Split(',').ToList();
-                int index = slist.IndexOf(SCOREADLABEL);
+                int index = slist.IndexOf(SCOREDLABEL);
                 Data.SetHeader(slist.Take(index + 1));
                 while (sr.Peek() > 0)
                 {

@@ -9,7 +9,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 {
     public class SVMOutput : OutputOperator
     {
-        public static readonly string SCOREADLABEL = "ScoredLabel";
+        public static readonly string SCOREDLABEL = "ScoredLabel";
 
         private string FORMAT = ",,{0},{1},{2},{3},{4},{5},{6},{7}";
 
@@ -156,7 +156,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         {
             // header
             var columnNames = strlist.FirstOrDefault().Split(',').ToList();
-            var dummyIndex = columnNames.IndexOf(SCOREADLABEL);
+            var dummyIndex = columnNames.IndexOf(SCOREDLABEL);
             Data = new DSDataTable();
             Data.SetHeader(columnNames.Take(dummyIndex + 1));
             var taillist = columnNames.Skip(dummyIndex).ToList();
@@ -270,7 +270,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 if (idx >= 0)
                 {
                     var valCompare = Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
-                    var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREADLABEL)));
+                    var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
                     if (valCompare > 0 && val > 0)
                     {
                         allDataCnt++;
@@ -307,7 +307,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 if (idx >= 0)
                 {
                     var max = Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) -
-                                       Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREADLABEL))));
+                                       Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
                     diffVals.Add(max);
                     comprows.RemoveAt(idx);
                 }

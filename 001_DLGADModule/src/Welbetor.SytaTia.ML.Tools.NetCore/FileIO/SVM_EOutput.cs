@@ -10,7 +10,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
     public class SVM_EOutput : OutputOperator
     {
-        public static readonly string SCOREADLABEL = "ScoredLabel";
+        public static readonly string SCOREDLABEL = "ScoredLabel";
 
         private string FORMAT = ",,{0},{1},{2},{3},{4},{5},{6},{7}";
 
@@ -44,7 +44,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 if (idx >= 0)
                 {
                     var valCompare = Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
-                    var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREADLABEL)));
+                    var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
                     if (valCompare > 0 && val > 0)
                     {
                         allDataCnt++;
@@ -79,7 +79,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     }
                 }
                 var columnNames = strlist.FirstOrDefault().Split(',').ToList();
-                var dummyIndex = columnNames.IndexOf(SCOREADLABEL);
+                var dummyIndex = columnNames.IndexOf(SCOREDLABEL);
                 Data.SetHeader(columnNames.Take(dummyIndex + 1));
                 for (int i = 1; i < strlist.Count; i++)
                 {
