@@ -187,7 +187,7 @@ namespace Welbetor.SytaTia.ML.GA10.AnomalyDetector
         }
 
         /// <summary>
-        /// Apprenticeship or prediction mode.
+        /// Training or prediction mode.
         /// </summary>
         /// <remarks>
         /// If it is set to Train, it is teaching.
