@@ -169,23 +169,23 @@ namespace Welbetor.SytaTia.ML.Tools.CmdLine.NetCore
 
         public List<CmdProperty> GetBasicInfoCmdProperty(string[] excludeproperty = null)
         {
-            List<CmdProperty> lstPropeties = new List<CmdProperty>();
-            lstPropeties.Add(CreateIndexPropertyCmd());
-            lstPropeties.Add(CreateExPropertyCmd());
-            lstPropeties.Add(CreateGetPropertyCmd());
-            lstPropeties.Add(CreateGetColumnCmd());
-            lstPropeties.Add(CreateConditionPropertyCmd());
-            lstPropeties.Add(CreateLogPropertyCmd());
+            List<CmdProperty> lstProperties = new List<CmdProperty>();
+            lstProperties.Add(CreateIndexPropertyCmd());
+            lstProperties.Add(CreateExPropertyCmd());
+            lstProperties.Add(CreateGetPropertyCmd());
+            lstProperties.Add(CreateGetColumnCmd());
+            lstProperties.Add(CreateConditionPropertyCmd());
+            lstProperties.Add(CreateLogPropertyCmd());
 
             if (excludeproperty != null)
             {
                 excludeproperty.ToList<string>().ForEach(x =>
                 {
-                    lstPropeties.Remove(lstPropeties.Find(y => y.CmdLine == x));
+                    lstProperties.Remove(lstProperties.Find(y => y.CmdLine == x));
                 });
             }
 
-            return lstPropeties;
+            return lstProperties;
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         public static string RHOSTR = "Rho";
         public static string NSVSTR = "nSV";
 
-        public static SVMModelFileProperty CreateSVMModelProperty(string modelfileName, string trainfileName, string moduluName, SVMModelFileProperty hyperParam)
+        public static SVMModelFileProperty CreateSVMModelProperty(string modelfileName, string trainfileName, string moduleName, SVMModelFileProperty hyperParam)
         {
             SVMModelFileProperty root = new SVMModelFileProperty()
             {
@@ -82,7 +82,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             SVMModelFileProperty moduleProperty = new SVMModelFileProperty()
             {
                 Name = MODULENAMEPROPERTY,
-                Value = moduluName
+                Value = moduleName
             };
 
             root.ChildItems.Add(modelProperty);

@@ -230,10 +230,10 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         public virtual void ReadMemory(string inStr)
         {
             var strlist = new List<string>();
-            using (System.IO.MemoryStream outStrem = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(inStr)))
+            using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(inStr)))
             {
 
-                using (StreamReader sr = new StreamReader(outStrem))
+                using (StreamReader sr = new StreamReader(memoryStream))
                 {
                     while (sr.Peek() > 0)
                     {

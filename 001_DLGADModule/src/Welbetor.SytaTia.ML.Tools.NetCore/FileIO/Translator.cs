@@ -22,9 +22,9 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         }
 
 
-        public string GetFileNameFromDateTime(DateTime time , Guid guid, string extenstion )
+        public string GetFileNameFromDateTime(DateTime time , Guid guid, string extension )
         {
-            return this.ReplaceToUseFileName(time.ToShortDateString()) + "_" + time.Hour.ToString("d2") + "_" + time.Minute.ToString("d2") + "_" + time.Second.ToString("d2") + "_" + guid.ToString() + extenstion;
+            return this.ReplaceToUseFileName(time.ToShortDateString()) + "_" + time.Hour.ToString("d2") + "_" + time.Minute.ToString("d2") + "_" + time.Second.ToString("d2") + "_" + guid.ToString() + extension;
         }
 
         public string ReplaceToUseFileName(string fileName)
