@@ -16,14 +16,14 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
         public static double Stdevp(IEnumerable<double> vals)
         {
             double avg = vals.Any() ? vals.Average() : 0;
-            double cnt = double.NaN;
+            double result = double.NaN;
             if(vals.Any())
             {
-                cnt = vals.Sum(d => Math.Pow(d - avg, 2));
-                cnt = Math.Sqrt(cnt / vals.Count());
+                result = vals.Sum(d => Math.Pow(d - avg, 2));
+                result = Math.Sqrt(result / vals.Count());
             }
             
-            return cnt;
+            return result;
         }
 
         /// <summary>

@@ -65,8 +65,8 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
                     {
                         // 対象カラムのデータ型を判定する
                         string valOne = data.GetColumnValue(column).FirstOrDefault(x => x != "");
-                        Type notcachetype = checker.GetDataType(valOne);
-                        if (notcachetype == typeof(DateTime))
+                        Type dataType = checker.GetDataType(valOne);
+                        if (dataType == typeof(DateTime))
                         {
                             //DateTimeへのキャスト可否チェック
                             List<int> ngRow = checker.CheckDateTime(data.GetColumnValue(column).ToList());
@@ -79,7 +79,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
                                 });
                             }
                         }
-                        else if (notcachetype == typeof(double))
+                        else if (dataType == typeof(double))
                         {
                             //DoubleへのキャストチェックStringで返却
                             List<int> ngRow = checker.CheckDouble(data.GetColumnValue(column).ToList());

@@ -198,13 +198,13 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
                     cormatrix[j][i] = cormatrix[i][j];
                 }
             });
-            double[] tmp;
+            double[] eigenValues;
             var eigVect =
-            MatrixLibByMSDN.CalcEigen(cormatrix, out tmp);
+            MatrixLibByMSDN.CalcEigen(cormatrix, out eigenValues);
 
             return new EigenVector()
             {
-                EigenValues = tmp.Reverse().ToArray(),
+                EigenValues = eigenValues.Reverse().ToArray(),
                 EigenVectors = eigVect.Reverse().ToArray()
             };
         }
@@ -247,20 +247,20 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
                 }
             }
 
-            var invMatrix = MatrixLibByMSDN.MatrixCreate(rows, rows);
+            var scatterMatrix = MatrixLibByMSDN.MatrixCreate(rows, rows);
             for (var i = 0; i < rows; i++)
             {
                 for (var j = 0; j < rows; j++)
                 {
-                    invMatrix[i][j] = win[i][j] * (oktable[0].Length - 1) + wout[i][j] * (ngtable[0].Length - 1);
+                    scatterMatrix[i][j] = win[i][j] * (oktable[0].Length - 1) + wout[i][j] * (ngtable[0].Length - 1);
                 }
             }
             //逆行列求める
-            var invMatrix2 = MatrixLibByMSDN.MatrixInverse(invMatrix);
+            var invMatrix = MatrixLibByMSDN.MatrixInverse(scatterMatrix);
             var fAveTable = oktable.Select(x => x.Average()).ToArray();
             var gAveTable = ngtable.Select(x => x.Average()).ToArray();
             var vec = gAveTable.Zip(fAveTable, (x, y) => x - y).ToArray();
-            var v = invMatrix2.Select(x =>
+            var v = invMatrix.Select(x =>
             {
                 double sum = 0;
                 for (var i = 0; i < x.Length; ++i)
@@ -284,16 +284,16 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
             var ret = new List<double>();
             var median = Median(real);
             ret.Add(median);
-            double sum2;
-            double sum3 = 0;
-            double sum4 = 0;
+            double slope;
+            double sumSq = 0;
+            double sumCross = 0;
             for (var i = 0; i < vals.Length; i++)
             {
-                sum3 += Math.Pow(vals[i], 2);
-                sum4 += vals[i] * (median - real[i]);
+                sumSq += Math.Pow(vals[i], 2);
+                sumCross += vals[i] * (median - real[i]);
             }
-            sum2 = (-sum4) / sum3;
-            ret.Add(sum2);
+            slope = (-sumCross) / sumSq;
+            ret.Add(slope);
             return ret.ToArray();
         }
 

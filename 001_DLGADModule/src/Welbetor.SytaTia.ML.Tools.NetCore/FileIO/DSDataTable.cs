@@ -89,13 +89,13 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
         public void DeleteColumn(string key)
         {
-            int cnt = ColumnNames.FindIndex(i => i == key);
-            if (cnt >= 0)
+            int index = ColumnNames.FindIndex(i => i == key);
+            if (index >= 0)
             {
                 ColumnNames.Remove(key);
                 for (int i = 0; i < RowCnt; i++)
                 {
-                    this.Rows[i].RemoveAt(cnt);
+                    this.Rows[i].RemoveAt(index);
                 }
             }
 
@@ -147,8 +147,8 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
         public string GetString()
         {
-            string header = GetCSVFormatStr(this.ColumnNames);
-            header += "\r\n";
+            string text = GetCSVFormatStr(this.ColumnNames);
+            text += "\r\n";
             foreach (List<string> row in this.Rows)
             {
                 List<string> vals = new List<string>();
@@ -156,11 +156,11 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 {
                     vals.Add(val.ToString());
                 }
-                header += GetCSVFormatStr(vals);
-                header += "\r\n";
+                text += GetCSVFormatStr(vals);
+                text += "\r\n";
 
             }
-            return header;
+            return text;
         }
     }
 }

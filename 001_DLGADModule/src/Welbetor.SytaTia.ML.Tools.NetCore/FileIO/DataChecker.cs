@@ -15,15 +15,15 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         /// <param name="str">チェック対象文字列</param>
         public Type GetDataType(string str)
         {
-            double value5;
-            DateTime value6;
-            if (double.TryParse(str, out value5))
+            double doubleValue;
+            DateTime dateValue;
+            if (double.TryParse(str, out doubleValue))
             {
                 return typeof(double);
             }
             else
             {
-                if (DateTime.TryParse(str, out value6))
+                if (DateTime.TryParse(str, out dateValue))
                 {
                     return typeof(DateTime);
                 }

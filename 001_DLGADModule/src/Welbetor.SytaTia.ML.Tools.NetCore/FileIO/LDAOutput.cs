@@ -168,15 +168,15 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             else
             {
                 idx = 0;
-                List<List<string>> newrownames = comparedata.Rows.ToList();
+                List<List<string>> comprows = comparedata.Rows.ToList();
 
                 foreach (List<string> row in Data.Rows)
                 {
-                    idx = newrownames.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
+                    idx = comprows.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
 
                     if (idx >= 0)
                     {
-                        double checkvalue = Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
+                        double checkvalue = Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
                         double evalue = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
 
                         if (checkvalue > 0 && evalue > 0)
@@ -188,7 +188,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                             i_0++;
                         }
 
-                        newrownames.RemoveAt(idx);
+                        comprows.RemoveAt(idx);
                     }
                 }
 
@@ -211,18 +211,18 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             {
                 int idx = 0;
 
-                List<List<string>> newrownames = comparedata.Rows.ToList();
+                List<List<string>> comprows = comparedata.Rows.ToList();
                 List<double> resultList = new List<double>();
 
                 foreach (List<string> row in Data.Rows)
                 {
-                    idx = newrownames.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
+                    idx = comprows.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
 
                     if (idx >= 0)
                     {
-                        double checkvalue = Math.Abs(Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
+                        double checkvalue = Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
                         resultList.Add(checkvalue);
-                        newrownames.RemoveAt(idx);
+                        comprows.RemoveAt(idx);
                     }
                 }
 

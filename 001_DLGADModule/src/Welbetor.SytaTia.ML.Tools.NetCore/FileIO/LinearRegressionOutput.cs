@@ -91,13 +91,13 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                         }
                         else if (i == 3)
                         {
-                            string str_mean = detailLine[detailLine.IndexOf("TrainTargetValue") + 1];
-                            TrainTargetValue = str_mean.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
+                            string str_trainTarget = detailLine[detailLine.IndexOf("TrainTargetValue") + 1];
+                            TrainTargetValue = str_trainTarget.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
                         }
                         else if (i == 4)
                         {
-                            string str_vector = detailLine[detailLine.IndexOf("SelfCheckValue") + 1];
-                            SelfCheckValue = str_vector.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
+                            string str_selfCheck = detailLine[detailLine.IndexOf("SelfCheckValue") + 1];
+                            SelfCheckValue = str_selfCheck.Split('\t').Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
                         }
 
                         i++;
@@ -145,17 +145,17 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 }
                 else if (i == 2)
                 {
-                    StringBuilder sb_mean = new StringBuilder();
-                    TrainTargetValue.ToList().ForEach(x => sb_mean.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
-                    sb_mean.Remove(sb_mean.Length - 1, 1);
-                    sb.Append(string.Format(FORMAT, "TrainTargetValue", sb_mean.ToString(), "", ""));
+                    StringBuilder sb_trainTarget = new StringBuilder();
+                    TrainTargetValue.ToList().ForEach(x => sb_trainTarget.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
+                    sb_trainTarget.Remove(sb_trainTarget.Length - 1, 1);
+                    sb.Append(string.Format(FORMAT, "TrainTargetValue", sb_trainTarget.ToString(), "", ""));
                 }
                 else if (i == 3)
                 {
-                    StringBuilder sb_vector = new StringBuilder();
-                    SelfCheckValue.ToList().ForEach(x => sb_vector.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
-                    sb_vector.Remove(sb_vector.Length - 1, 1);
-                    sb.Append(string.Format(FORMAT, "SelfCheckValue", sb_vector.ToString(), "", ""));
+                    StringBuilder sb_selfCheck = new StringBuilder();
+                    SelfCheckValue.ToList().ForEach(x => sb_selfCheck.Append(string.Format(CultureInfo.InvariantCulture, "{0}\t", x)));
+                    sb_selfCheck.Remove(sb_selfCheck.Length - 1, 1);
+                    sb.Append(string.Format(FORMAT, "SelfCheckValue", sb_selfCheck.ToString(), "", ""));
                 }
 
                 stringList.Add(sb.ToString());
@@ -186,15 +186,15 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             else
             {
                 idx = 0;
-                List<List<string>> newrownames = comparedata.Rows.ToList();
+                List<List<string>> comprows = comparedata.Rows.ToList();
 
                 foreach (List<string> row in Data.Rows)
                 {
-                    idx = newrownames.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
+                    idx = comprows.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
 
                     if (idx >= 0)
                     {
-                        double checkvalue = Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
+                        double checkvalue = Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
                         double evalue = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
 
                         if (checkvalue > 0 && evalue > 0)
@@ -206,7 +206,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                             i_0++;
                         }
 
-                        newrownames.RemoveAt(idx);
+                        comprows.RemoveAt(idx);
                     }
                 }
 
@@ -229,18 +229,18 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             {
                 int idx = 0;
 
-                List<List<string>> newrownames = comparedata.Rows.ToList();
+                List<List<string>> comprows = comparedata.Rows.ToList();
                 List<double> resultList = new List<double>();
 
                 foreach (List<string> row in Data.Rows)
                 {
-                    idx = newrownames.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
+                    idx = comprows.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) == row.ElementAtOrDefault(Data.GetColumnIndex(indexLabel)));
 
                     if (idx >= 0)
                     {
-                        double checkvalue = Math.Abs(Convert.ToDouble(newrownames.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
+                        double checkvalue = Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
                         resultList.Add(checkvalue);
-                        newrownames.RemoveAt(idx);
+                        comprows.RemoveAt(idx);
                     }
                 }
 

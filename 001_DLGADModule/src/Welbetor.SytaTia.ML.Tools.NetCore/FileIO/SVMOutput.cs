@@ -156,10 +156,10 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         {
             // header
             var columnNames = strlist.FirstOrDefault().Split(',').ToList();
-            var dummyIndex = columnNames.IndexOf(SCOREDLABEL);
+            var scoredLabelIndex = columnNames.IndexOf(SCOREDLABEL);
             Data = new DSDataTable();
-            Data.SetHeader(columnNames.Take(dummyIndex + 1));
-            var taillist = columnNames.Skip(dummyIndex).ToList();
+            Data.SetHeader(columnNames.Take(scoredLabelIndex + 1));
+            var taillist = columnNames.Skip(scoredLabelIndex).ToList();
             DateTime = Convert.ToDateTime(taillist[taillist.IndexOf("Date") + 1]);
             Version = taillist[taillist.IndexOf("Version") + 1];
 
@@ -168,11 +168,11 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             {
                 var fieldValues = strlist[i].Split(',').ToList();
                 // 6行に満たないときの埋め行はデータにしない
-                if (!fieldValues.Take(dummyIndex + 1).All(string.IsNullOrWhiteSpace))
+                if (!fieldValues.Take(scoredLabelIndex + 1).All(string.IsNullOrWhiteSpace))
                 {
-                    Data.AddValues(fieldValues.Take(dummyIndex + 1).ToArray());
+                    Data.AddValues(fieldValues.Take(scoredLabelIndex + 1).ToArray());
                 }
-                var para = fieldValues.Skip(dummyIndex).ToList();
+                var para = fieldValues.Skip(scoredLabelIndex).ToList();
                 switch (rowCnt)
                 {
                     case 1:
@@ -250,8 +250,8 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         {
             CSVReader reader = new CSVReader();
             DSDataTable comparedata = reader.ReadDSDataTable(comparefileName,10,false);
-            int allDataCnt = 0;
-            int compareValCnt = 0;
+            int positiveMatchCnt = 0;
+            int negativeMatchCnt = 0;
             if (!comparedata.ColumnNames.Contains(indexLabel) ||
                 (!comparedata.ColumnNames.Contains(exLabel)) ||
                 (!Data.ColumnNames.Contains(indexLabel)))
@@ -273,16 +273,16 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
                     if (valCompare > 0 && val > 0)
                     {
-                        allDataCnt++;
+                        positiveMatchCnt++;
                     }
                     else if (valCompare <= 0 && val <= 0)
                     {
-                        compareValCnt++;
+                        negativeMatchCnt++;
                     }
                     comprows.RemoveAt(idx);
                 }
             }
-            Accuracy = (double)(allDataCnt + compareValCnt) / comparedata.RowCnt;
+            Accuracy = (double)(positiveMatchCnt + negativeMatchCnt) / comparedata.RowCnt;
         }
 
         public override void CalSumDiffAvg(string comparefileName, string indexLabel, string exLabel)

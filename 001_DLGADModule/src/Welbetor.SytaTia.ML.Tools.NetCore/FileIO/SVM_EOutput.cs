@@ -24,8 +24,8 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         {
             CSVReader reader = new CSVReader();
             DSDataTable comparedata = reader.ReadDSDataTable(comparefileName,10,false);
-            int allDataCnt = 0;
-            int compareValCnt = 0;
+            int positiveMatchCnt = 0;
+            int negativeMatchCnt = 0;
             if (!comparedata.ColumnNames.Contains(indexLabel) ||
                 (!comparedata.ColumnNames.Contains(exLabel)) ||
                 (!Data.ColumnNames.Contains(indexLabel)))
@@ -47,16 +47,16 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
                     if (valCompare > 0 && val > 0)
                     {
-                        allDataCnt++;
+                        positiveMatchCnt++;
                     }
                     else if (valCompare <= 0 && val <= 0)
                     {
-                        compareValCnt++;
+                        negativeMatchCnt++;
                     }
                     comprows.RemoveAt(idx);
                 }
             }
-            Accuracy = (double)(allDataCnt + compareValCnt) / comparedata.RowCnt;
+            Accuracy = (double)(positiveMatchCnt + negativeMatchCnt) / comparedata.RowCnt;
         }
 
         public override void CalSumDiffAvg(string comparefileName, string indexLabel, string exLabel)
@@ -79,15 +79,15 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     }
                 }
                 var columnNames = strlist.FirstOrDefault().Split(',').ToList();
-                var dummyIndex = columnNames.IndexOf(SCOREDLABEL);
-                Data.SetHeader(columnNames.Take(dummyIndex + 1));
+                var scoredLabelIndex = columnNames.IndexOf(SCOREDLABEL);
+                Data.SetHeader(columnNames.Take(scoredLabelIndex + 1));
                 for (int i = 1; i < strlist.Count; i++)
                 {
                     var fieldValues = strlist[i].Split(',').ToList();
                     // 6行に満たないときの埋め行はデータにしない
-                    if (!fieldValues.Take(dummyIndex + 1).All(string.IsNullOrWhiteSpace))
+                    if (!fieldValues.Take(scoredLabelIndex + 1).All(string.IsNullOrWhiteSpace))
                     {
-                        Data.AddValues(fieldValues.Take(dummyIndex + 1).ToArray());
+                        Data.AddValues(fieldValues.Take(scoredLabelIndex + 1).ToArray());
                     }
                 }
 

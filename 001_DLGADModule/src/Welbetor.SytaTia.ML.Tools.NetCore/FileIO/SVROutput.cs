@@ -155,9 +155,9 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 }
                 // header
                 var columnNames = strlist.FirstOrDefault().Split(',').ToList();
-                var dummyIndex = columnNames.IndexOf(SCOREDLABEL);
-                Data.SetHeader(columnNames.Take(dummyIndex + 1));
-                var taillist = columnNames.Skip(dummyIndex).ToList();
+                var scoredLabelIndex = columnNames.IndexOf(SCOREDLABEL);
+                Data.SetHeader(columnNames.Take(scoredLabelIndex + 1));
+                var taillist = columnNames.Skip(scoredLabelIndex).ToList();
                 DateTime = Convert.ToDateTime( taillist[taillist.IndexOf("Date") + 1]);
                 Version = taillist[taillist.IndexOf("Version") + 1];
                 int rowCnt = 1;
@@ -165,11 +165,11 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 {
                     var fieldValues = strlist[i].Split(',').ToList();
                     // 6行に満たないときの埋め行はデータにしない
-                    if (!fieldValues.Take(dummyIndex + 1).All(string.IsNullOrWhiteSpace))
+                    if (!fieldValues.Take(scoredLabelIndex + 1).All(string.IsNullOrWhiteSpace))
                     {
-                        Data.AddValues(fieldValues.Take(dummyIndex + 1).ToArray());
+                        Data.AddValues(fieldValues.Take(scoredLabelIndex + 1).ToArray());
                     }
-                    var para = fieldValues.Skip(dummyIndex).ToList();
+                    var para = fieldValues.Skip(scoredLabelIndex).ToList();
                     switch (rowCnt)
                     {
                         case 1:
@@ -223,7 +223,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
             }
             int idx = 0;
             var comprows = comparedata.Rows.ToList();
-            double sumiSV = 0;
+            double sumSq = 0;
             foreach (var row in Data.Rows)
             {
                 idx = comprows.FindIndex(c => c.ElementAtOrDefault(comparedata.GetColumnIndex(indexLabel)) ==
@@ -234,11 +234,11 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                     var valCompare = Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel)));
                     var val = Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)));
 
-                    sumiSV += Math.Pow(valCompare - val, 2);
+                    sumSq += Math.Pow(valCompare - val, 2);
                     comprows.RemoveAt(idx);
                 }
             }
-            Accuracy = Math.Sqrt(sumiSV / comparedata.RowCnt);
+            Accuracy = Math.Sqrt(sumSq / comparedata.RowCnt);
         }
 
         public override void CalSumDiffAvg(string comparefileName, string indexLabel, string exLabel)

@@ -42,15 +42,15 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         /// XmlファイルをTypeに読込む
         /// </summary>
         /// <typeparam name="T">Xmlファイルの構造を定義しているデータ型</typeparam>
-        /// <param name="trainDataSet">Xmlデータ</param>
+        /// <param name="xmlString">Xmlデータ</param>
         /// <returns>読込んだxmlデータ</returns>
-        public T ReadMemory<T>(string trainDataSet)
+        public T ReadMemory<T>(string xmlString)
             where T : class
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
             T xml = default(T);
 
-            using (MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(trainDataSet)))
+            using (MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(xmlString)))
             {
                 using (StreamReader sr = new StreamReader(memoryStream))
                 {

@@ -46,7 +46,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
         /// <typeparam name="T">Xmlファイルの構造を定義しているデータ型</typeparam>
         /// <param name="serialize">出力のデータ</param>
         /// <returns>書き込みが成功したか</returns>
-        public bool WriteMemory<T>(T serialize, ref string trainDataSet)
+        public bool WriteMemory<T>(T serialize, ref string xmlString)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
 
@@ -56,7 +56,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
                 {
                     serializer.Serialize(sw, serialize);
                     sw.Flush();
-                    trainDataSet = System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
+                    xmlString = System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
                 }
             }
             return true;
