@@ -133,8 +133,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
                 {
                     var avg = q.Average();
                     var stdevp = Stdevp(q);
-                    var temp = Std(item, avg, stdevp);
-                    retList.Add(temp);
+                    retList.Add(Std(item, avg, stdevp));
                     q.Dequeue();
                 }
             }
@@ -224,9 +223,8 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
                     var row2 = oktable[j];
                     var mean1 = row1.Average();
                     var mean2 = row2.Average();
-                    var val = row1.Zip(row2, (x, y) => new { X = x, Y = y })
+                    win[i][j] = row1.Zip(row2, (x, y) => new { X = x, Y = y })
                         .Sum(a => (a.X - mean1) * (a.Y - mean2)) / (row1.Length - 1);
-                    win[i][j] = val;
                     win[j][i] = win[i][j];
                 }
             }
@@ -240,9 +238,8 @@ namespace Welbetor.SytaTia.ML.Tools.DataProcess.NetCore
                     var row2 = ngtable[j];
                     var mean1 = row1.Average();
                     var mean2 = row2.Average();
-                    var val = row1.Zip(row2, (x, y) => new { X = x, Y = y })
+                    wout[i][j] = row1.Zip(row2, (x, y) => new { X = x, Y = y })
                         .Sum(a => (a.X - mean1) * (a.Y - mean2)) / (row1.Length - 1);
-                    wout[i][j] = val;
                     wout[j][i] = wout[i][j];
                 }
             }

@@ -68,7 +68,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
         public int GetColumnIndex(string columnName)
         {
-            return this.ColumnNames.ToList().IndexOf(columnName);
+            return this.ColumnNames.IndexOf(columnName);
         }
         public void SetHeader(IEnumerable<string>headers)
         {

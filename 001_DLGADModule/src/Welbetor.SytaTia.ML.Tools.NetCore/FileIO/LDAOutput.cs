@@ -220,8 +220,7 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
                     if (idx >= 0)
                     {
-                        double checkvalue = Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
-                        resultList.Add(checkvalue);
+                        resultList.Add(Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) - Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)))));
                         comprows.RemoveAt(idx);
                     }
                 }

@@ -262,9 +262,8 @@ namespace Welbetor.SytaTia.ML.Tools.FileIO.NetCore
 
                 if (idx >= 0)
                 {
-                    var max = Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) -
-                                       Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL))));
-                    diffVals.Add(max);
+                    diffVals.Add(Math.Abs(Convert.ToDouble(comprows.ElementAtOrDefault(idx).ElementAtOrDefault(comparedata.GetColumnIndex(exLabel))) -
+                                       Convert.ToDouble(row.ElementAtOrDefault(Data.GetColumnIndex(SCOREDLABEL)))));
                     comprows.RemoveAt(idx);
                 }
             }
