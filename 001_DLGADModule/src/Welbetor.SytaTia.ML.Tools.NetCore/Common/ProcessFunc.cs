@@ -123,7 +123,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
             propertyinfo.CreateNoWindow = true;
             propertyinfo.UseShellExecute = false;
             propertyinfo.RedirectStandardOutput = true;
-            propertyinfo.Arguments = $"-getproperty {propertyPath}";
+            propertyinfo.Arguments = $"{CmdLineRrc.CMD_GETPROPERTY} {propertyPath}";
 
             Process propertyprocess = new Process();
             propertyprocess.StartInfo = propertyinfo;
