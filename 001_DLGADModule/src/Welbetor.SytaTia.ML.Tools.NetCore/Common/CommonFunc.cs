@@ -11,7 +11,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
     public static class CommonFunc
     {
         /// <summary>
-        /// 正規分布の標準偏差を求める
+        /// 母集団の標準偏差を求める
         /// </summary>
         public static double Stdevp(IEnumerable<double> vals)
         {
@@ -258,7 +258,7 @@ namespace Welbetor.SytaTia.ML.Tools.Common.NetCore
             return tempcol;
         }
 
-        //指定したリスト内の要素を入れ替える関数
+        //2つの値を入れ替える関数
         private static void Swap(ref int m, ref int n)
         {
             int tmp = m;    //mの退避
