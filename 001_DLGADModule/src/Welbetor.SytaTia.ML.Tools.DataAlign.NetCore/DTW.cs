@@ -14,9 +14,9 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
 
         public double DTWDistance { get; private set; }
 
-        public DTW(double[][] dTWMatrix, List<int[]> path)
+        public DTW(double[][] dtwMatrix, List<int[]> path)
         {
-            DTWMatrix = dTWMatrix;
+            DTWMatrix = dtwMatrix;
             Path = path;
             DTWDistance = DTWMatrix[DTWMatrix.Length - 1][DTWMatrix[1].Length - 1];
         }

@@ -160,7 +160,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
                     reader = new CSVReader();
                     var input = reader.ReadDSDataTable(cmd.Result[CMD_IN], 10, false);
 
-                    var standard_orgin = new DSDataTable(standard);
+                    var standard_org = new DSDataTable(standard);
                     var input_org = new DSDataTable(input);
                     foreach (var e in ex)
                     {
@@ -202,7 +202,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
                     var result = DTW.NetCore.DTWCalculator.Execute(standard, input);
 
                     var outputList = new List<int[]>();
-                    for (var i = 0; i < standard_orgin.RowCnt; i++)
+                    for (var i = 0; i < standard_org.RowCnt; i++)
                     {
                         outputList.Add(result.Path.Where(x => x[0] == i).First());
                     }

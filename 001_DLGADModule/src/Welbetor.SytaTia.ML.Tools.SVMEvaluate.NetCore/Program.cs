@@ -220,7 +220,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
 
             SVMModelFileProperty trainfile = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.TRAINPROPERTY);
             SVMModelFileProperty svmtype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
-            SVMModelFileProperty kernelytpe = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+            SVMModelFileProperty kerneltype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
             SVMModelFileProperty C = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
             SVMModelFileProperty gamma = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
             SVMModelFileProperty nu = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
@@ -297,7 +297,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
             csvout.TrainFileName = trainfile?.Value;
             csvout.EvaluationFileName = cmd.Result[CMD_EVA];
             csvout.SVMType = svmtype?.Value;
-            csvout.KernelType = kernelytpe?.Value;
+            csvout.KernelType = kerneltype?.Value;
             csvout.C = C?.Value;
             csvout.Gamma = gamma?.Value;
             csvout.Nu = nu?.Value;
@@ -355,9 +355,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
             ).ToArray();
 
             SVMModelFileProperty columnNameProperty = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COLUMNNAMEPROPERTY);
-            string[] columnNams_Model = columnNameProperty?.ChildItems.Select(x => x.Value).ToArray();
+            string[] columnNames_Model = columnNameProperty?.ChildItems.Select(x => x.Value).ToArray();
 
-            if (columnNams_Model.All(x => columnNames.Contains(x)))
+            if (columnNames_Model.All(x => columnNames.Contains(x)))
             {
 
                 //SVMモデルを読み込み
@@ -365,7 +365,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
 
                 SVMModelFileProperty trainfile = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.TRAINPROPERTY);
                 SVMModelFileProperty svmtype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
-                SVMModelFileProperty kernelytpe = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+                SVMModelFileProperty kerneltype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
                 SVMModelFileProperty C = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
                 SVMModelFileProperty gamma = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
                 SVMModelFileProperty nu = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
@@ -394,7 +394,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                 {
                     int nodeindex = 0;
                     List<SVMNode> one = new List<SVMNode>();
-                    foreach (string columnname in columnNams_Model)
+                    foreach (string columnname in columnNames_Model)
                     {
                         string val = guessdata.GetRowValue(j)[columnname];
                         //doubleの場合のみ教師データにする
@@ -437,7 +437,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                 svmoutputer.TrainFileName = trainfile?.Value;
                 svmoutputer.EvaluationFileName = cmd.Result[CMD_EVA];
                 svmoutputer.SVMType = svmtype?.Value;
-                svmoutputer.KernelType = kernelytpe?.Value;
+                svmoutputer.KernelType = kerneltype?.Value;
                 svmoutputer.C = C?.Value;
                 svmoutputer.Gamma = gamma?.Value;
                 svmoutputer.Nu = nu?.Value;
@@ -451,7 +451,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                 string index = cmd.Result[CmdLineRrc.CMD_INDEX];
 
 
-                List<string> headerList = new string[] { index }.Concat(columnNams_Model).Concat(new string[] { "ScoredLabel" }).ToList();
+                List<string> headerList = new string[] { index }.Concat(columnNames_Model).Concat(new string[] { "ScoredLabel" }).ToList();
 
                 data.SetHeader(headerList);
                 foreach (var item in guessdata.Rows.Zip(predicted, (x, y) => new { Eva = x, SL = y }))

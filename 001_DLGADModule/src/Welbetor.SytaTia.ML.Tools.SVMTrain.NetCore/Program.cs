@@ -258,7 +258,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
                 try
                 {
                     XmlWriter xw = new XmlWriter();
-                    xw.Write<SVMModelFileProperty>(cmd.Result[CMD_OUT], CreteModelProperty(cmd));
+                    xw.Write<SVMModelFileProperty>(cmd.Result[CMD_OUT], CreateModelProperty(cmd));
 
                 }
                 catch (Exception e)
@@ -298,7 +298,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
             try
             {
                 XmlWriter xw = new XmlWriter();
-                xw.WriteMemory<SVMModelFileProperty>(CreteModelProperty(cmd), ref strTrainResult);
+                xw.WriteMemory<SVMModelFileProperty>(CreateModelProperty(cmd), ref strTrainResult);
             }
             catch (Exception e)
             {
@@ -321,7 +321,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
         /// </summary>
         /// <param name="cmd"></param>
         /// <returns></returns>
-        static SVMModelFileProperty CreteModelProperty(CmdLine cmd)
+        static SVMModelFileProperty CreateModelProperty(CmdLine cmd)
         {
             DataChecker dc = new DataChecker();
             string ex = cmd.Result[CmdLineRrc.CMD_EX];
