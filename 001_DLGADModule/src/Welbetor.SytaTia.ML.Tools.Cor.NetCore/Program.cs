@@ -112,8 +112,8 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
             if (data.RowCnt > 0)
             {
                 string[] excludeColumn = { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
-                string[] files1Column = data.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray();
-                if (ProcessFunc.IsErrorInputData(files1Column, data, ref str))
+                string[] featureColumns = data.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray();
+                if (ProcessFunc.IsErrorInputData(featureColumns, data, ref str))
                 {
                     result = -1;
                     conditionwriter.MsgList.Add(str);
@@ -148,13 +148,13 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
                     CSVReader reader = new CSVReader();
                     DSDataTable data = reader.ReadDSDataTable(cmd.Result[CMD_IN], 10);
                     string[] excludeColumn = { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
-                    string[] files1Column = data.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray();
+                    string[] featureColumns = data.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray();
 
                     DataChecker checker = new DataChecker();
 
                     // カラム名を指定して、ColumnList?にds格納
                     Dictionary<string, List<double>> collist = new Dictionary<string, List<double>>();
-                    foreach (string column in files1Column)
+                    foreach (string column in featureColumns)
                     {
                         if (checker.GetDataType(data.GetRowValue(0)[column]) == typeof(double))
                         {
@@ -163,7 +163,7 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
                     }
                     foreach (List<string> row in data.Rows)
                     {
-                        foreach (string columnName in files1Column)
+                        foreach (string columnName in featureColumns)
                         {
                             if (collist.ContainsKey(columnName) && checker.GetDataType(row.ElementAtOrDefault(data.GetColumnIndex(columnName))) == typeof(double))
                             {
@@ -193,7 +193,7 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
 
                         for (int j = 0; j < collist.Keys.Count; j++)
                         {
-                            double sumAb = avgdiffList[collist.Keys.ElementAt(i)].Zip(avgdiffList[collist.Keys.ElementAt(j)], (x, y) => new { X = x, Y = y }).Select(a => (a.X * a.Y)).Average();
+                            double covariance = avgdiffList[collist.Keys.ElementAt(i)].Zip(avgdiffList[collist.Keys.ElementAt(j)], (x, y) => new { X = x, Y = y }).Select(a => (a.X * a.Y)).Average();
 
                             if (i == j)
                             {
@@ -207,7 +207,7 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
                                 }
                                 else
                                 {
-                                    resultdata[i][j] = sumAb / (stdevList[collist.Keys.ElementAt(i)] * stdevList[collist.Keys.ElementAt(j)]);
+                                    resultdata[i][j] = covariance / (stdevList[collist.Keys.ElementAt(i)] * stdevList[collist.Keys.ElementAt(j)]);
                                 }
                             }
                         }

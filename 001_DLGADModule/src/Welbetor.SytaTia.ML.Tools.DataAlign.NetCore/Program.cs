@@ -146,14 +146,14 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
 
             var ret = 0;
             // 条件ファイル読込み、エラーがあれば終了する
-            var reader2 = new ConditionFileReader(conditionfile);
-            reader2.Read();
-            ret = reader2.Result;
+            var conditionReader = new ConditionFileReader(conditionfile);
+            conditionReader.Read();
+            ret = conditionReader.Result;
             if (ret == 0)
             {
                 try
                 {
-                    var ex = new[] { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
+                    var excludeColumn = new[] { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
                     var reader = new CSVReader();
                     var standard = reader.ReadDSDataTable(cmd.Result[CMD_STANDARD], 10, false);
 
@@ -162,7 +162,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
 
                     var standard_org = new DSDataTable(standard);
                     var input_org = new DSDataTable(input);
-                    foreach (var e in ex)
+                    foreach (var e in excludeColumn)
                     {
                         standard.DeleteColumn(e);
                         input.DeleteColumn(e);

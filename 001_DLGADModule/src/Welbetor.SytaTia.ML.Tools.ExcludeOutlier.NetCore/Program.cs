@@ -228,24 +228,24 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore
                     DSDataTable dt = new CSVReader().ReadDSDataTable(cmd.Result[CMD_IN], 10, false);
                     // データチェック
                     string[] excludeColumn = new string[] { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
-                    string[] files = dt.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray();
+                    string[] columns = dt.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray();
                     DataChecker dataChecker = new DataChecker();
                     // インプットファイル・データの平均と偏差を保持
                     Dictionary<string, List<double>> rawList = new Dictionary<string, List<double>>();
-                    foreach (string file in files)
+                    foreach (string column in columns)
                     {
-                        if (dataChecker.GetDataType(dt.GetRowValue(0)[file]) == typeof(double))
+                        if (dataChecker.GetDataType(dt.GetRowValue(0)[column]) == typeof(double))
                         {
-                            rawList.Add(file, new List<double>());
+                            rawList.Add(column, new List<double>());
                         }
                     }
                     foreach (List<string> row in dt.Rows)
                     {
-                        foreach (string file in files)
+                        foreach (string column in columns)
                         {
-                            if (rawList.ContainsKey(file) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double))
+                            if (rawList.ContainsKey(column) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(column))) == typeof(double))
                             {
-                                rawList[file].Add(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(file))));
+                                rawList[column].Add(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(column))));
                             }
                         }
                     }
@@ -285,12 +285,12 @@ namespace Welbetor.SytaTia.ML.Tools.ExcludeOutlier.NetCore
                     foreach (List<string> row in dt.Rows)
                     {
                         bool isOutlier = false;
-                        foreach (string file in files)
+                        foreach (string column in columns)
                         {
-                            if (stdevpList.ContainsKey(file) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(file))) == typeof(double) && Math.Abs(stdevpList[file]) > 0.0000000000000001)
+                            if (stdevpList.ContainsKey(column) && dataChecker.GetDataType(row.ElementAtOrDefault(dt.GetColumnIndex(column))) == typeof(double) && Math.Abs(stdevpList[column]) > 0.0000000000000001)
                             {
                                 // 注目データの対象列における標準化
-                                double std = CommonFunc.Std(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(file))), avgList[file], stdevpList[file]);
+                                double std = CommonFunc.Std(Convert.ToDouble(row.ElementAtOrDefault(dt.GetColumnIndex(column))), avgList[column], stdevpList[column]);
                                 // 標準化が外れ値を外す値を超えていた場合は、除外フラグを立てる
                                 if (exam(std))
                                 {

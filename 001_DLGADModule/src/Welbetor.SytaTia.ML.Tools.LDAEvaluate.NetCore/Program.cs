@@ -98,14 +98,14 @@ namespace Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore
         private static int CheckCondition(CmdLine cmd, string conditionfile)
         {
             int ret = 0;
-            ConditionFileWriter constfile = new ConditionFileWriter(conditionfile);
+            ConditionFileWriter conditionWriter = new ConditionFileWriter(conditionfile);
             string errormsg = "";
             if (IsErrorCmdLine(cmd, ref errormsg))
             {
                 ret = -1;
-                constfile.MsgList.Add(errormsg);
-                constfile.Result = ret;
-                constfile.Flush();
+                conditionWriter.MsgList.Add(errormsg);
+                conditionWriter.Result = ret;
+                conditionWriter.Flush();
                 return ret;
             }
             CSVReader reader = new CSVReader();
@@ -116,16 +116,16 @@ namespace Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore
                 if (ProcessFunc.IsErrorInputData(eva_table.ColumnNames.Where(x => !excludeColumn.Any(a => a == x)).ToArray(), eva_table, ref errormsg))
                 {
                     ret = -1;
-                    constfile.MsgList.Add(errormsg);
+                    conditionWriter.MsgList.Add(errormsg);
                 }
             }
             else
             {
                 ret = -1;
-                constfile.MsgList.Add("入力データファイルにデータがありません");
+                conditionWriter.MsgList.Add("入力データファイルにデータがありません");
             }
-            constfile.Result = ret;
-            constfile.Flush();
+            conditionWriter.Result = ret;
+            conditionWriter.Flush();
             return ret;
         }
 

@@ -167,15 +167,15 @@ public class Program {
                         double avg = tmpData.Average();
 
                         //分散
-                        double SD = tmpData.Select(x => (x - avg) * (x - avg)).Sum();
-                        SD /= (n - 1);
+                        double variance = tmpData.Select(x => (x - avg) * (x - avg)).Sum();
+                        variance /= (n - 1);
 
-                        if (Math.Abs(SD) < 1.0E-16) {
+                        if (Math.Abs(variance) < 1.0E-16) {
                             continue;
                         }
 
                         //minmaxの対象データ
-                        var tgtData = minMax.Select(x => Math.Abs(x - avg) / Math.Sqrt(SD)).ToList();
+                        var tgtData = minMax.Select(x => Math.Abs(x - avg) / Math.Sqrt(variance)).ToList();
 
                         var t_pdata = tgtData.Select(x => Math.Sqrt((n - 2) / Math.Max(0d, Math.Pow(n - 1d, 2d) / (x * x) / n - 1d) )).ToList();
 

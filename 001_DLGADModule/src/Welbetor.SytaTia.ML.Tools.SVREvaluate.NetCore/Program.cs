@@ -203,7 +203,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             SVMModelFileProperty hpprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
             SVMModelFileProperty svmtypeprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
             SVMModelFileProperty hpprop1 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty kernelprop1 = hpprop1?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+            SVMModelFileProperty kernelprop = hpprop1?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
             SVMModelFileProperty hpprop2 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
             SVMModelFileProperty cprop = hpprop2?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
             SVMModelFileProperty hpprop3 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
@@ -261,7 +261,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
 
             problem.Length = problem.X.Count;
 
-            List<double> ret = new List<double>();
+            List<double> valueList = new List<double>();
 
             for (int i = 0; i < problem.Length; i++)
             {
@@ -275,7 +275,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                     temp.Add(tempNode);
                 }
                 double value = SVM.Predict_Fx(model, temp);
-                ret.Add(value);
+                valueList.Add(value);
             }
 
             SVROutput output = new SVROutput();
@@ -285,7 +285,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             output.TrainFileName = trainprop?.Value;
             output.EvaluationFileName = cmd.Result[CMD_EVA];
             output.SVMType = svmtypeprop?.Value;
-            output.KernelType = kernelprop1?.Value;
+            output.KernelType = kernelprop?.Value;
             output.C = cprop?.Value;
             output.Gamma = gammaprop?.Value;
             output.Nu = nuprop?.Value;
@@ -301,7 +301,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             DSDataTable of = new DSDataTable();
             of.SetHeader(outputColumnName);
             // 単線の場合入力データに入力名称が含まれているはず
-            foreach (var obj in data.Rows.Zip(ret, (x, y) => new { Row = x, Element = y }))
+            foreach (var obj in data.Rows.Zip(valueList, (x, y) => new { Row = x, Element = y }))
             {
                 List<string> values = new List<string>();
                 foreach (string str in outputColumnName)
@@ -339,7 +339,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                 SVMModelFileProperty hpprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
                 SVMModelFileProperty svmtypeprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
                 SVMModelFileProperty hpprop1 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty kernelprop1 = hpprop1?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+                SVMModelFileProperty kernelprop = hpprop1?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
                 SVMModelFileProperty hpprop2 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
                 SVMModelFileProperty cprop = hpprop2?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
                 SVMModelFileProperty hpprop3 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
@@ -416,7 +416,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                 output.TrainFileName = trainprop?.Value;
                 output.EvaluationFileName = cmd.Result[CMD_EVA];
                 output.SVMType = svmtypeprop?.Value;
-                output.KernelType = kernelprop1?.Value;
+                output.KernelType = kernelprop?.Value;
                 output.C = cprop?.Value;
                 output.Gamma = gammaprop?.Value;
                 output.Nu = nuprop?.Value;

@@ -182,9 +182,9 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
             {
                 string[] excludeColumn = new string[] { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
 
-                String[] diData = data.ColumnNames.Where(x => excludeColumn.Any(a => a == x) == false).ToArray();
+                String[] trainColumns = data.ColumnNames.Where(x => excludeColumn.Any(a => a == x) == false).ToArray();
 
-                if (ProcessFunc.IsErrorInputData(diData, data, ref sMsgList))
+                if (ProcessFunc.IsErrorInputData(trainColumns, data, ref sMsgList))
                 {
                     ret = -1;
                     writer.MsgList.Add(sMsgList);
@@ -221,7 +221,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
                     CSVReader csvReader = new CSVReader();
                     DSDataTable data = csvReader.ReadDSDataTable(cmd.Result[CMD_IN], 10, false);
                     string[] excludeColumn = new string[] { cmd.Result[CmdLineRrc.CMD_EX], cmd.Result[CmdLineRrc.CMD_INDEX] };
-                    String[] diData = data.ColumnNames.Where(x => excludeColumn.Any(a => a == x) == false).ToArray();
+                    String[] trainColumns = data.ColumnNames.Where(x => excludeColumn.Any(a => a == x) == false).ToArray();
 
                     SVMProblem svmProblem = new SVMProblem();
                     svmProblem.X = new List<List<SVMNode>>();
@@ -232,7 +232,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
                         int index = 0;
 
                         List<SVMNode> row = new List<SVMNode>();
-                        foreach (string key in diData)
+                        foreach (string key in trainColumns)
                         {
                             if (checker.GetDataType(data.GetRowValue(r)[key]) == typeof(double))
                             {
@@ -261,12 +261,12 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
                     parameter.Coef0 = Convert.ToDouble(cmd.Result[CMD_COEF]);
                     parameter.Degree = Convert.ToInt32(cmd.Result[CMD_DEGREE]);
 
-                    SVMModel modeltally = SVM.Train(svmProblem, parameter);
-                    if (modeltally.TotalnSV == -1) throw new Exception();
+                    SVMModel model = SVM.Train(svmProblem, parameter);
+                    if (model.TotalnSV == -1) throw new Exception();
 
                     Translator translator = new Translator();
                     string tmp = string.Format("{0}{1}_{2}_{3}_{4}_{5}", WorkDirectoryConfig.GetSizCaWorkSpace() + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(cmd.Result[CMD_IN]), parameter.C, parameter.Gamma, parameter.P, translator.GetFileNameFromDateTime(DateTime.Now, Guid.NewGuid(), ".txt"));
-                    SVM.SVMSaveModel(tmp, modeltally);
+                    SVM.SVMSaveModel(tmp, model);
 
                     #region　モデルファイルのXML展開
                     //model property
@@ -321,27 +321,27 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
                     modelproperty.ChildItems.Add(new SVMModelFileProperty()
                     {
                         Name = SVMModelFilePropertyFactory.MARGINSTR,
-                        Value = modeltally.Margin.ToString()
+                        Value = model.Margin.ToString()
                     });
 
 
                     modelproperty.ChildItems.Add(new SVMModelFileProperty()
                     {
                         Name = SVMModelFilePropertyFactory.RHOSTR,
-                        Value = modeltally.Rho[0].ToString()
+                        Value = model.Rho[0].ToString()
                     });
 
                     modelproperty.ChildItems.Add(new SVMModelFileProperty()
                     {
                         Name = SVMModelFilePropertyFactory.NSVSTR,
-                        Value = modeltally.TotalnSV.ToString()
+                        Value = model.TotalnSV.ToString()
                     });
 
                     SVMModelFileProperty root = SVMModelFilePropertyFactory.CreateSVMModelProperty(tmp, cmd.Result[CMD_IN], "YKSTrain", modelproperty);
 
                     SVMModelFileProperty cnames = new SVMModelFileProperty();
                     cnames.Name = SVMModelFilePropertyFactory.COLUMNNAMEPROPERTY;
-                    foreach (string cname in diData)
+                    foreach (string cname in trainColumns)
                     {
                         cnames.ChildItems.Add(new SVMModelFileProperty() { Value = cname });
                     }

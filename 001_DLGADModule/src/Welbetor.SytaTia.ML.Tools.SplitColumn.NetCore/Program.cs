@@ -134,20 +134,20 @@ public class Program {
                 //ロジックの実行
                 string[] columns = cmd.Result[CMD_COLUMN].Split(',');
 
-                DSDataTable inputCSVData2 = new CSVReader().ReadDSDataTable(cmd.Result[CMD_IN], 10, false);
+                DSDataTable inputCSVData = new CSVReader().ReadDSDataTable(cmd.Result[CMD_IN], 10, false);
 
                 Dictionary<string, int> savecolumns = new Dictionary<string, int>();
-                foreach (var col in inputCSVData2.ColumnNames) {
+                foreach (var col in inputCSVData.ColumnNames) {
                     if (columns.Contains(col)) {
-                        int tmp_n = inputCSVData2.GetColumnIndex(col);
+                        int tmp_n = inputCSVData.GetColumnIndex(col);
                         savecolumns.Add(col, tmp_n);
                     }
                 }
 
                 List<string> tmp = new List<string>();
-                foreach (List<string> row in inputCSVData2.Rows) {
+                foreach (List<string> row in inputCSVData.Rows) {
                     StringBuilder sb = new StringBuilder();
-                    foreach (var col in inputCSVData2.ColumnNames) {
+                    foreach (var col in inputCSVData.ColumnNames) {
                         if (savecolumns.ContainsKey(col)) {
                             sb.Append(string.Format("{0},", row.ElementAtOrDefault(savecolumns[col])));
                         }
