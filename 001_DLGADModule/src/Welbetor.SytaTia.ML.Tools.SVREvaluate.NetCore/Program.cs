@@ -202,22 +202,14 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             SVMModelFileProperty trainprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.TRAINPROPERTY);
             SVMModelFileProperty hpprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
             SVMModelFileProperty svmtypeprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
-            SVMModelFileProperty hpprop1 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty kernelprop = hpprop1?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
-            SVMModelFileProperty hpprop2 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty cprop = hpprop2?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
-            SVMModelFileProperty hpprop3 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty gammaprop = hpprop3?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
-            SVMModelFileProperty hpprop4 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty nuprop = hpprop4?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
-            SVMModelFileProperty hpprop5 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty epsprop = hpprop5?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
-            SVMModelFileProperty hpprop6 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty coefprop = hpprop6?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
-            SVMModelFileProperty hpprop7 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty degreeprop = hpprop7?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
-            SVMModelFileProperty hpprop8 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-            SVMModelFileProperty marginprop = hpprop8?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
+            SVMModelFileProperty kernelprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+            SVMModelFileProperty cprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
+            SVMModelFileProperty gammaprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
+            SVMModelFileProperty nuprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
+            SVMModelFileProperty epsprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
+            SVMModelFileProperty coefprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
+            SVMModelFileProperty degreeprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
+            SVMModelFileProperty marginprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
 
             // Model作成
             model.Parameter.C = Convert.ToDouble(cprop.Value);
@@ -338,22 +330,14 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                 SVMModelFileProperty trainprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.TRAINPROPERTY);
                 SVMModelFileProperty hpprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
                 SVMModelFileProperty svmtypeprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
-                SVMModelFileProperty hpprop1 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty kernelprop = hpprop1?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
-                SVMModelFileProperty hpprop2 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty cprop = hpprop2?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
-                SVMModelFileProperty hpprop3 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty gammaprop = hpprop3?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
-                SVMModelFileProperty hpprop4 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty nuprop = hpprop4?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
-                SVMModelFileProperty hpprop5 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty epsprop = hpprop5?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
-                SVMModelFileProperty hpprop6 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty coefprop = hpprop6?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
-                SVMModelFileProperty hpprop7 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty degreeprop = hpprop7?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
-                SVMModelFileProperty hpprop8 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
-                SVMModelFileProperty marginprop = hpprop8?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
+                SVMModelFileProperty kernelprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+                SVMModelFileProperty cprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
+                SVMModelFileProperty gammaprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
+                SVMModelFileProperty nuprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
+                SVMModelFileProperty epsprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
+                SVMModelFileProperty coefprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
+                SVMModelFileProperty degreeprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
+                SVMModelFileProperty marginprop = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
 
                 // Model作成
                 model.Parameter.C = Convert.ToDouble(cprop.Value);
