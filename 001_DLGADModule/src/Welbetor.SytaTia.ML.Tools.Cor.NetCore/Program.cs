@@ -70,8 +70,7 @@ namespace Welbetor.SytaTia.ML.Tools.Cor.NetCore
             property.ChildItems.Add(factory.CreateCmdProperty("inputfile", CMD_IN, PropertyType.FILE_IN, "", "", true, false, ".csv"));
             property.ChildItems.Add(factory.CreateCmdProperty("outputfile", CMD_OUT, PropertyType.FILE_OUT, "", "", false, true, ".csv"));
 
-            List<CmdProperty> items = factory.GetBasicInfoCmdProperty();
-            items.ForEach(x => property.ChildItems.Add(x));
+            factory.GetBasicInfoCmdProperty().ForEach(x => property.ChildItems.Add(x));
 
             return property;
         }

@@ -107,7 +107,7 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
                     var d2 = list2[j];
                     for (int k = 0; k < data1.ColumnCnt; k++)
                     {
-                        double d = Convert.ToDouble(d1[k]) - d2[k];
+                        double d = d1[k] - d2[k];
                         sum += Math.Pow(d, 2);
                     }
                     array2d[i][j] = Math.Sqrt(sum);
@@ -214,9 +214,7 @@ namespace Welbetor.SytaTia.ML.Tools.DTW.NetCore
                         break;
                 }
 
-                var localResult = new int[] { now[0] - 1, now[1] - 1 };
-
-                path.Insert(0, localResult);
+                path.Insert(0, new int[] { now[0] - 1, now[1] - 1 });
 
             }
 

@@ -51,12 +51,11 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
 
         private static CmdLine GetCmdLine()
         {
-            var ret = CmdLineFactory.GetCmdLineInstance(new string[] {
+            return CmdLineFactory.GetCmdLineInstance(new string[] {
                 CMD_IN
                 , CMD_STANDARD
                 , CMD_OUT
             }, null);
-            return ret;
         }
 
         static CmdProperty GetProperty()
@@ -173,8 +172,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
                         List<int> indexList = new List<int>();
                         foreach (var column in standard.ColumnNames)
                         {
-                            var index = input.GetColumnIndex(column);
-                            indexList.Add(index);
+                            indexList.Add(input.GetColumnIndex(column));
                         }
                         // 入力データにない列は基準データからも除く
                         standard.ColumnNames.Where(c => input.GetColumnIndex(c) < 0).ToList().ForEach(c => standard.DeleteColumn(c));
@@ -227,8 +225,7 @@ namespace Welbetor.SytaTia.ML.Tools.DataAlign.NetCore
 
                     // ファイル書込み
                     var writer = new TxtWriter();
-                    var encoding = 5;
-                    writer.Write(cmd.Result[CMD_OUT], outputStrList, false, encoding);
+                    writer.Write(cmd.Result[CMD_OUT], outputStrList, false, 5);
                 }
                 catch (Exception e)
                 {

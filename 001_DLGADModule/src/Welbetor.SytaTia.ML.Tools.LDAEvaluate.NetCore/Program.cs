@@ -59,8 +59,7 @@ namespace Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore
             CmdProperty def_out = fact.CreateCmdProperty("outputfile", CMD_OUT, PropertyType.FILE_OUT, "", "", false, true, ".csv");
             def_out.OutputType = OutputType.LDA;
             cmd.ChildItems.Add(def_out);
-            List<CmdProperty> props = fact.GetBasicInfoCmdProperty();
-            props.ForEach(x => cmd.ChildItems.Add(x));
+            fact.GetBasicInfoCmdProperty().ForEach(x => cmd.ChildItems.Add(x));
             return cmd;
         }
 

@@ -51,11 +51,10 @@ public class Program {
 
     private static CmdLine GetCmdLine() {
         //期待するコマンド引数を渡してCmdLineのインスタンスを取得
-        CmdLine cmd = CmdLineFactory.GetCmdLineInstance(
+        return CmdLineFactory.GetCmdLineInstance(
             new string[] {
                 CMD_IN, CMD_OUT
             },null);
-        return cmd;
     }
     private static CmdProperty GetProperty() {
         CmdPropertyFactory fact = new CmdPropertyFactory();

@@ -284,8 +284,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                     temp.Value = item.Value;
                     input2.Add(temp);
                 }
-                double res = SVM.Predict_Fx(model, input2);
-                predicted.Add(res);
+                predicted.Add(SVM.Predict_Fx(model, input2));
             }
 
             //ファイル出力
@@ -426,8 +425,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                         temp.Value = item.Value;
                         input2.Add(temp);
                     }
-                    double res = SVM.Predict_Fx(model, input2);
-                    predicted.Add(res);
+                    predicted.Add(SVM.Predict_Fx(model, input2));
                 }
 
                 //ファイル出力

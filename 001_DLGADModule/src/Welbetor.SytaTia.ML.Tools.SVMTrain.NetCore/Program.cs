@@ -351,8 +351,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMTrain.NetCore
                     idx++;
                 }
                 prob.X.Add(l);
-                double exval = Convert.ToDouble(dst.GetRowValue(i)[ex]);
-                prob.Y.Add(exval);
+                prob.Y.Add(Convert.ToDouble(dst.GetRowValue(i)[ex]));
             }
             prob.Length = prob.X.Count;
 

@@ -36,15 +36,13 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                 // -getproperty
                 XmlWriter writer = new XmlWriter();
                 CmdProperty property = GetProperty();
-                string filename = cmd.Result[CmdLineRrc.CMD_GETPROPERTY];
-                writer.Write(filename, property); 
+                writer.Write(cmd.Result[CmdLineRrc.CMD_GETPROPERTY], property); 
                 return 0;
             }
             else if( cmd.Result[CmdLineRrc.CMD_CONDITION] != null) 
             {
                 // -condition
-                string filename = cmd.Result[CmdLineRrc.CMD_CONDITION];
-                return CheckCondition(cmd, filename);
+                return CheckCondition(cmd, cmd.Result[CmdLineRrc.CMD_CONDITION]);
             }
             else if (cmd.Result[CmdLineRrc.CMD_GETCOLUMN] != null)
             {
@@ -58,8 +56,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
 
         private static CmdLine GetCmdLine()
         {
-            CmdLine cmd = CmdLineFactory.GetCmdLineInstance(new string[] { CMD_EVA, CMD_MODEL, CMD_OUT});
-            return cmd;
+            return CmdLineFactory.GetCmdLineInstance(new string[] { CMD_EVA, CMD_MODEL, CMD_OUT});
         }
 
         private static CmdProperty GetProperty()
@@ -266,8 +263,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                     tempNode.Value = node.Value;
                     temp.Add(tempNode);
                 }
-                double value = SVM.Predict_Fx(model, temp);
-                valueList.Add(value);
+                valueList.Add(SVM.Predict_Fx(model, temp));
             }
 
             SVROutput output = new SVROutput();
@@ -389,8 +385,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                         tempNode.Value = node.Value;
                         temp.Add(tempNode);
                     }
-                    double value = SVM.Predict_Fx(model, temp);
-                    valueList.Add(value);
+                    valueList.Add(SVM.Predict_Fx(model, temp));
                 }
 
                 SVROutput output = new SVROutput();

@@ -60,8 +60,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
 
         private static CmdLine GetCmdLine()
         {
-            CmdLine cmd = CmdLineFactory.GetCmdLineInstance(new[] { CMD_IN, CMD_SVMTYPE, CMD_KERNEL, CMD_C, CMD_GAMMA, CMD_NU, CMD_EPS, CMD_COEF, CMD_DEGREE, CMD_OUT }, null);
-            return cmd;
+            return CmdLineFactory.GetCmdLineInstance(new[] { CMD_IN, CMD_SVMTYPE, CMD_KERNEL, CMD_C, CMD_GAMMA, CMD_NU, CMD_EPS, CMD_COEF, CMD_DEGREE, CMD_OUT }, null);
         }
 
         private static CmdProperty GetProperty()
@@ -246,8 +245,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVRTrain.NetCore
                         }
                         svmProblem.X.Add(row);
 
-                        double ex = Convert.ToDouble(data.GetRowValue(r)[strex]);
-                        svmProblem.Y.Add(ex);
+                        svmProblem.Y.Add(Convert.ToDouble(data.GetRowValue(r)[strex]));
                     }
                     svmProblem.Length = svmProblem.X.Count;
 

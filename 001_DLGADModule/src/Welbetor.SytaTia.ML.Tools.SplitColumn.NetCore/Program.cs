@@ -52,11 +52,10 @@ public class Program {
 
     private static CmdLine GetCmdLine() {
         //期待するコマンド引数を渡してCmdLineのインスタンスを取得
-        CmdLine cmd = CmdLineFactory.GetCmdLineInstance(
+        return CmdLineFactory.GetCmdLineInstance(
             new string[] {
                 CMD_IN, CMD_OUT, CMD_COLUMN
             },null);
-        return cmd;
     }
     private static CmdProperty GetProperty() {
         CmdPropertyFactory fact = new CmdPropertyFactory();
@@ -139,8 +138,7 @@ public class Program {
                 Dictionary<string, int> savecolumns = new Dictionary<string, int>();
                 foreach (var col in inputCSVData.ColumnNames) {
                     if (columns.Contains(col)) {
-                        int tmp_n = inputCSVData.GetColumnIndex(col);
-                        savecolumns.Add(col, tmp_n);
+                        savecolumns.Add(col, inputCSVData.GetColumnIndex(col));
                     }
                 }
 
