@@ -211,7 +211,7 @@ namespace Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore
                 x[i] = valVx;
             }
             string indexcolumn = cmd.Result[CmdLineRrc.CMD_INDEX];
-            List<string> headers = new string[] { indexcolumn }.Concat(columnNames).Concat(new string[] { "ScoredLabel" }).ToList();
+            List<string> headers = new string[] { indexcolumn }.Concat(columnNames).Concat(new string[] { LDAOutput.SCOREDLABEL }).ToList();
 
             DSDataTable tableout = new DSDataTable();
             tableout.SetHeader(headers);
@@ -290,7 +290,7 @@ namespace Welbetor.SytaTia.ML.Tools.LDAEvaluate.NetCore
                     x[i] = valVx;
                 }
                 string indexcolumn = cmd.Result[CmdLineRrc.CMD_INDEX];
-                List<string> headers = new string[] { indexcolumn }.Concat(ldamodel.ColumnNames).Concat(new string[] { "ScoredLabel" }).ToList();
+                List<string> headers = new string[] { indexcolumn }.Concat(ldamodel.ColumnNames).Concat(new string[] { LDAOutput.SCOREDLABEL }).ToList();
 
                 DSDataTable tableout = new DSDataTable();
                 tableout.SetHeader(headers);

@@ -309,7 +309,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
 
             string index = cmd.Result[CmdLineRrc.CMD_INDEX];
 
-            List<string> headerList = new string[] { index }.Concat(columnNames).Concat(new string[] { "ScoredLabel" }).ToList();
+            List<string> headerList = new string[] { index }.Concat(columnNames).Concat(new string[] { SVMOutput.SCOREDLABEL }).ToList();
 
             DSDataTable outdata = new DSDataTable();
             outdata.SetHeader(headerList);
@@ -449,7 +449,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                 string index = cmd.Result[CmdLineRrc.CMD_INDEX];
 
 
-                List<string> headerList = new string[] { index }.Concat(columnNames_Model).Concat(new string[] { "ScoredLabel" }).ToList();
+                List<string> headerList = new string[] { index }.Concat(columnNames_Model).Concat(new string[] { SVMOutput.SCOREDLABEL }).ToList();
 
                 data.SetHeader(headerList);
                 foreach (var item in guessdata.Rows.Zip(predicted, (x, y) => new { Eva = x, SL = y }))

@@ -285,7 +285,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
             output.Margin = marginprop?.Value;
             string index = cmd.Result[CmdLineRrc.CMD_INDEX];
             // 出力フォーマット作成　先ずは単線の場合
-            List<string> outputColumnName = (new string[] { index }).Concat(columnNames).Concat(new string[] {"ScoredLabel"}).ToList();
+            List<string> outputColumnName = (new string[] { index }).Concat(columnNames).Concat(new string[] {SVROutput.SCOREDLABEL}).ToList();
             DSDataTable of = new DSDataTable();
             of.SetHeader(outputColumnName);
             // 単線の場合入力データに入力名称が含まれているはず
@@ -407,7 +407,7 @@ namespace Welbetor.SytaTia.ML.Tools.SVREvaluate.NetCore
                 output.Margin = marginprop?.Value;
                 string index = cmd.Result[CmdLineRrc.CMD_INDEX];
                 // 出力フォーマット作成　先ずは単線の場合
-                List<string> outputColumnName = (new string[] { index }).Concat(trainColumnNames).Concat(new string[] { "ScoredLabel" }).ToList();
+                List<string> outputColumnName = (new string[] { index }).Concat(trainColumnNames).Concat(new string[] { SVROutput.SCOREDLABEL }).ToList();
                 DSDataTable of = new DSDataTable();
                 of.SetHeader(outputColumnName);
                 // 単線の場合入力データに入力名称が含まれているはず
