@@ -89,7 +89,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
                     cmd = new ProcCmd_ESVMEvaluate();
                     break;
                 case CommandType.ESVMEvaluate2:
-                    cmd = new ProcCmd_ESVMEValuate2();
+                    cmd = new ProcCmd_ESVMEvaluate2();
                     break;
                 case CommandType.ESVMEvaluate_x:
                     cmd = new ProcCmd_ESVMEvaluate_x();

@@ -88,7 +88,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                 if (_subEvaFileNames.Any())
                 {
 
-                    List<List<double>> valuues = new List<List<double>>();
+                    List<List<double>> values = new List<List<double>>();
                     foreach (var item in _subEvaFileNames)
                     {
                         SVMOutput svmout = new SVMOutput() { FileName = item };
@@ -107,19 +107,19 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                                 }
                             });
 
-                            valuues.Add(d.ToList());                            
+                            values.Add(d.ToList());                            
 
                         }
 
                     }
 
-                    int DataNum = valuues.FirstOrDefault()?.Count() ?? 0;
+                    int DataNum = values.FirstOrDefault()?.Count() ?? 0;
 
                     List<object> col = new List<object>();
 
                     for (int i = 0; i < DataNum; i++)
                     {
-                        var listvals = valuues.Select(x => x[i]).Where(x => !double.IsNaN(x)).ToList();
+                        var listvals = values.Select(x => x[i]).Where(x => !double.IsNaN(x)).ToList();
                         double val = 2.0 * (listvals.Count(d => d > 0) / (double)listvals.Count) - 1.0;
                         col.Add(val);
                     }
@@ -127,9 +127,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                     SizCaDataTable indata = new SizCaDataTable();
                     indata.FullFilePath = InputFileName;
 
-                    string errmsd = "";
+                    string errmsg = "";
 
-                    indata.ReadFile(ref errmsd);
+                    indata.ReadFile(ref errmsg);
 
                     SizCaDataTable outdata = new SizCaDataTable();
                     outdata.Copy(indata);
@@ -157,11 +157,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
         }
     }
 
-    public class ProcCmd_ESVMEValuate2 : ProcCmd_ESVMEvaluate
+    public class ProcCmd_ESVMEvaluate2 : ProcCmd_ESVMEvaluate
     {
         private List<string> _subEvaFileNames;
 
-        public ProcCmd_ESVMEValuate2()
+        public ProcCmd_ESVMEvaluate2()
         {
             Version = "1.0.0.0";
             ExeName = "Welbetor.SytaTia.ML.Tools.LANNOVEXEvaluate.NetCore.exe";
@@ -238,7 +238,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                 if (_subEvaFileNames.Any())
                 {
 
-                    List<List<double>> valuues = new List<List<double>>();
+                    List<List<double>> values = new List<List<double>>();
                     foreach (var item in _subEvaFileNames)
                     {
                         SVMOutput svmout = new SVMOutput() { FileName = item };
@@ -257,19 +257,19 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                                 }
                             });
 
-                            valuues.Add(d.ToList());
+                            values.Add(d.ToList());
 
                         }
 
                     }
 
-                    int DataNum = valuues.FirstOrDefault()?.Count() ?? 0;
+                    int DataNum = values.FirstOrDefault()?.Count() ?? 0;
 
                     List<object> col = new List<object>();
 
                     for (int i = 0; i < DataNum; i++)
                     {
-                        var listvals = valuues.Select(x => x[i]).ToList();
+                        var listvals = values.Select(x => x[i]).ToList();
                         double val = listvals.Sum();
                         col.Add(val);
                     }
@@ -278,9 +278,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                     SizCaDataTable indata = new SizCaDataTable();
                     indata.FullFilePath = InputFileName;
 
-                    string errmsd = "";
+                    string errmsg = "";
 
-                    indata.ReadFile(ref errmsd);
+                    indata.ReadFile(ref errmsg);
 
                     SizCaDataTable outdata = new SizCaDataTable();
                     outdata.Copy(indata);

@@ -27,7 +27,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
     /// 処理を実行する
     /// </summary>
     /// <returns>処理終了コード</returns>
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         _subEvaFileNames.Clear();
         ReturnCode returnCode = ReturnCode.Success;
@@ -64,7 +64,7 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
                 procCmd.WorkspaceDir = WorkspaceDir;
                 procCmd.UpdateEvt = new Action<string>(s => { UpdateEvt.Invoke(s); });
 
-                if (procCmd.DoWork(isDllExcute) != ReturnCode.Success)
+                if (procCmd.DoWork(isDllExecute) != ReturnCode.Success)
                 {
                     returnCode = ReturnCode.ProcessExitCodeIsNot0;
                 }

@@ -26,12 +26,12 @@ public class ProcCmd_ESVREvaluate : ProcCmd
     /// 処理を実行する
     /// </summary>
     /// <returns>処理終了コード</returns>
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode ret = ReturnCode.UnknownError;
         string[] args = { "-evafile", InputFileName, "-modelfile", ModelFileName, "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
         int exeRet;
-        if (isDllExcute)
+        if (isDllExecute)
         {
             exeRet = Program.Main(args);
         }

@@ -23,14 +23,14 @@ public class ProcCmd_LDAEvaluate : ProcCmd
     /// 処理を実行する
     /// </summary>
     /// <returns>処理終了コード</returns>
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode ret = ReturnCode.UnknownError;
         string[] args = { "-evafile", InputFileName, "-modelfile", ModelFileName, "-out", OutputFileName,
             "-index", IndexLabel, "-ex", ExLabel };
 
         int exeRet;
-        if (isDllExcute)
+        if (isDllExecute)
         {
             exeRet = Program.Main(args);
         }

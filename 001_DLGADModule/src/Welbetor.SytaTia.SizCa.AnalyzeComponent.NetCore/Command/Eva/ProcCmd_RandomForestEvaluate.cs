@@ -29,7 +29,7 @@ public class ProcCmd_RandomForestEvaluate : ProcCmd
     /// 処理を実行する
     /// </summary>
     /// <returns>処理終了コード</returns>
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         //初期化
         ReturnCode ret = ReturnCode.UnknownError;

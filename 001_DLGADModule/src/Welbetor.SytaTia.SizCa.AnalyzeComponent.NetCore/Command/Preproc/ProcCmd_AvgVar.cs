@@ -19,7 +19,7 @@ public class ProcCmd_AvgVar : ProcCmd
         InputFileNames = new List<string>();
     }
 
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode res = ReturnCode.UnknownError;
 
@@ -32,7 +32,7 @@ public class ProcCmd_AvgVar : ProcCmd
             string[] arg = { "-in", path, "-out", output, "-index", IndexLabel, "-ex", ExLabel };
 
             int ret;
-            if (isDllExcute)
+            if (isDllExecute)
             {
                 ret = Program.Main(arg);
             }

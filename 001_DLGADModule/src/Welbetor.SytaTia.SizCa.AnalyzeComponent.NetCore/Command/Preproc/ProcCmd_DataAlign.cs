@@ -11,14 +11,14 @@ public class ProcCmd_DataAlign : ProcCmd
         CmdType = CommandType.DataAlign;
     }
 
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode res = ReturnCode.UnknownError;
 
         string[] arg = { "-in", InputFileName, "-out", OutputFileName, "-standard", StandardFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int ret;
-        if (isDllExcute)
+        if (isDllExecute)
         {
             ret = Program.Main(arg);
         }

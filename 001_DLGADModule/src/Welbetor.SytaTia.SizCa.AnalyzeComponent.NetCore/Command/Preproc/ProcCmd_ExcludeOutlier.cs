@@ -12,14 +12,14 @@ public class ProcCmd_ExcludeOutlier : ProcCmd
         CmdType = CommandType.ExcludeOutlier;
     }
 
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode res = ReturnCode.UnknownError;
 
         string[] arg = { "-in", InputFileName, "-val", ExcludeVal.ToString(), "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int ret;
-        if (isDllExcute)
+        if (isDllExecute)
         {
             ret = Program.Main(arg);
         }

@@ -9,14 +9,14 @@ public class ProcCmd_ExcludeVar0 : ProcCmd
         CmdType = CommandType.ExcludeVar0;
     }
 
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode res = ReturnCode.UnknownError;
 
         string[] arg = { "-in", InputFileName, "-out", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
         int ret;
-        if (isDllExcute)
+        if (isDllExecute)
         {
             ret = Program.Main(arg);
         }

@@ -25,7 +25,7 @@ public class ProcCmd_HPF : ProcCmd
         CmdType = CommandType.HPF_F;
     }
 
-    public override ReturnCode DoWork(bool isDllExcute = false)
+    public override ReturnCode DoWork(bool isDllExecute = false)
     {
         ReturnCode res = ReturnCode.UnknownError;
         try

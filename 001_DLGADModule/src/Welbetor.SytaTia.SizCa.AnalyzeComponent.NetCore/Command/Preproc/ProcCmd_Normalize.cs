@@ -27,9 +27,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
         /// <summary>
         /// 正規化処理をする
         /// </summary>
-        /// <param name="isDllExcute"></param>
+        /// <param name="isDllExecute"></param>
         /// <returns></returns>
-        public override ReturnCode DoWork(bool isDllExcute = false)
+        public override ReturnCode DoWork(bool isDllExecute = false)
         {
             ReturnCode rc = ReturnCode.UnknownError;
             if (Min.Any() && Max.Any())

@@ -13,16 +13,16 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
         /// <summary>
         /// 外れ値削除処理をする
         /// </summary>
-        /// <param name="isDllExcute"></param>
+        /// <param name="isDllExecute"></param>
         /// <returns></returns>
-        public override ReturnCode DoWork(bool isDllExcute = false)
+        public override ReturnCode DoWork(bool isDllExecute = false)
         {
             ReturnCode rc = ReturnCode.UnknownError;
             string[] args = { "-in", InputFileName, "-out", OutputFileName, 
                 "-index", IndexLabel, "-ex", ExLabel };
             int result;
 
-            if (isDllExcute)
+            if (isDllExecute)
             {
                 result = Welbetor.SytaTia.ML.Tools.RemoveOutliers.NetCore.Program.Main(args);
 

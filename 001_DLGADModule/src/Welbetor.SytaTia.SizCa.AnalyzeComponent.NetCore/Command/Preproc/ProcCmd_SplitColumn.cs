@@ -21,15 +21,15 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
         /// <summary>
         /// コマンドを実行する
         /// </summary>
-        /// <param name="isDllExcute"></param>
+        /// <param name="isDllExecute"></param>
         /// <returns></returns>
-        public override ReturnCode DoWork(bool isDllExcute = false)
+        public override ReturnCode DoWork(bool isDllExecute = false)
         {
             ReturnCode rc = ReturnCode.UnknownError;
             string[] args = { "-in", InputFileName, "-out", OutputFileName, "-column", GetColumnArgs() };
             int result;
 
-            if (isDllExcute)
+            if (isDllExecute)
             {
 
                 result = ML.Tools.SplitColumn.NetCore.Program.Main(args);

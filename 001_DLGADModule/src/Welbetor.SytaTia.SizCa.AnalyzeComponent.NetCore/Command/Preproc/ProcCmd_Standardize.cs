@@ -28,9 +28,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc
         /// <summary>
         /// 標準化処理を実行する。
         /// </summary>
-        /// <param name="isDllExcute"></param>
+        /// <param name="isDllExecute"></param>
         /// <returns></returns>
-        public override ReturnCode DoWork(bool isDllExcute = false)
+        public override ReturnCode DoWork(bool isDllExecute = false)
         {
             ReturnCode rc = ReturnCode.UnknownError;
             if (Average.Any() && Stdevp.Any())

@@ -47,8 +47,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     FullFilePath = InputFileName,
                 };
 
-                string messge = "";
-                alldata.ReadFile(ref messge);
+                string message = "";
+                alldata.ReadFile(ref message);
                 
                 //学習データファイルのExラベルの列番号を取得する
                 int exindex = alldata.GetColumnIndex(ExLabel);

@@ -60,8 +60,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     FullFilePath = InputFileName,
                 };
 
-                var messge = "";
-                alldata.ReadFile(ref messge);
+                var message = "";
+                alldata.ReadFile(ref message);
 
 
                 //学習データファイルのExラベルの列番号を取得する

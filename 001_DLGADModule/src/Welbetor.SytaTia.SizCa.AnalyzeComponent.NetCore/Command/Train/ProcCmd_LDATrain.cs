@@ -15,14 +15,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 
         public LDAModel LDAModel { get; set; }
 
-        public override ReturnCode DoWork(bool isDllExcute = false)
+        public override ReturnCode DoWork(bool isDllExecute = false)
         {
             ReturnCode returncode = ReturnCode.UnknownError;
 
             string[] arg = { "-trainfile", InputFileName, "-modelfile", OutputFileName, "-index", IndexLabel, "-ex", ExLabel };
 
             // DLL実行かプロセス実行かを切り替える
-            int retCode = isDllExcute ? 
+            int retCode = isDllExecute ? 
                 Program.Main(arg) :
                 ProcStart(arg);
             if (retCode == 0)

@@ -115,15 +115,15 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                             svrRMSEs.Add(RMSEs);
                         }
                         //計算完了した結果から成功したモデルを抽出
-                        RMSEList[] succussModel = svrRMSEs.Where(x => x.allSuccess()).ToArray();
-                        int succussCount = succussModel.Count();
-                        double[] average = new double[succussCount];
-                        for (int i = 0; i < succussCount; i++)
+                        RMSEList[] successModel = svrRMSEs.Where(x => x.allSuccess()).ToArray();
+                        int successCount = successModel.Count();
+                        double[] average = new double[successCount];
+                        for (int i = 0; i < successCount; i++)
                         {
-                            average[i] = succussModel[i].averageRMSE();
+                            average[i] = successModel[i].averageRMSE();
                         }
                         int averageIndex = Array.IndexOf(average, average.Min());
-                        var gridmodel = succussModel[averageIndex].getModel();
+                        var gridmodel = successModel[averageIndex].getModel();
                         var gridoutput = new SVRModelDataOutput();
                         gridoutput.WriteFile(this.WorkspaceDir + Path.DirectorySeparatorChar.ToString() + "gsresult_" + Guid.NewGuid().ToString() + ".csv", this._executeitems);
                         gridoutput.CopyModelFile(gridmodel, this.OutputFileName);
@@ -441,12 +441,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
         }
         public bool allSuccess()
         {
-            bool succeded = false;
+            bool succeeded = false;
             if (IsSuccess != null)
             {
-                succeded = IsSuccess.All(value => value);
+                succeeded = IsSuccess.All(value => value);
             }
-            return succeded;
+            return succeeded;
         }
         public double averageRMSE()
         {
