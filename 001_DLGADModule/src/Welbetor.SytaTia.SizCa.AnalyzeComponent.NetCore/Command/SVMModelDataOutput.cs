@@ -24,17 +24,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
         }
 
         //ファイル
-        public bool CopyModelFile(SVMModelData modelfiles, string outputfileName, bool isDllExecute)
+        public bool CopyModelFile(SVMModelData model, string outputfileName, bool isDllExecute)
         {
             //グループ用のXMLを生成する
             SVMModelFileProperty groupModelFileProperty = null;
             if (isDllExecute)
             {
-                groupModelFileProperty = new XmlReader().ReadMemory<SVMModelFileProperty>(modelfiles.TrainDataSet);
+                groupModelFileProperty = new XmlReader().ReadMemory<SVMModelFileProperty>(model.TrainDataSet);
             }
             else
             {
-                groupModelFileProperty = new XmlReader().Read<SVMModelFileProperty>(modelfiles.ModelFileName);
+                groupModelFileProperty = new XmlReader().Read<SVMModelFileProperty>(model.ModelFileName);
             }
 
             // -------------------------------------------

@@ -25,10 +25,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
 
         //評価データセットの毎にモデルファイルが必要なのでそれをコピーする
         //eliminationChromeData.EvaluatedModelFileを作成
-        public bool CopyModelFile(SVRModelData modelfiles, string outputfileName)
+        public bool CopyModelFile(SVRModelData model, string outputfileName)
         {
             //グループ用のXMLを生成する
-            SVMModelFileProperty groupModelFileProperty = new XmlReader().Read<SVMModelFileProperty>(modelfiles.ModelFileName);
+            SVMModelFileProperty groupModelFileProperty = new XmlReader().Read<SVMModelFileProperty>(model.ModelFileName);
 
             // -------------------------------------------
             // モデルファイルパスの変更

@@ -113,13 +113,13 @@ public class ProcCmd_ESVMEvaluate_x : ProcCmd
                 var res3 = CalScoredLabel3(scoredlabels);
                 var res4 = CalScoredLabel4(scoredlabels);
 
-                var irisData = new SizCaDataTable();
-                irisData.FullFilePath = InputFileName;
+                var inputData = new SizCaDataTable();
+                inputData.FullFilePath = InputFileName;
                 string strMessage = "";
-                irisData.ReadFile(ref strMessage);
+                inputData.ReadFile(ref strMessage);
 
                 SizCaDataTable outputTable = new SizCaDataTable();
-                outputTable.Copy(irisData);
+                outputTable.Copy(inputData);
                 outputTable.AddColumn("ScoredLabel", res1);
                 outputTable.AddColumn("ScoredLabel2", res2);
                 outputTable.AddColumn("ScoredLabel3", res3);

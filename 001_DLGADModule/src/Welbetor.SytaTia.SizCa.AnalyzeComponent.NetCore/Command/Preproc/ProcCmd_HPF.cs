@@ -33,8 +33,8 @@ public class ProcCmd_HPF : ProcCmd
             //ファイル読み込み
             SizCaDataTable dtIn = new SizCaDataTable();
             dtIn.FullFilePath = InputFileName;
-            string str1 = "";
-            dtIn.ReadFile(ref str1);
+            string errmsg = "";
+            dtIn.ReadFile(ref errmsg);
 
             // 出力ファイルの初期化
             {
@@ -84,14 +84,14 @@ public class ProcCmd_HPF : ProcCmd
                             if (dictionary[column].Count >= cnt)
                             {
                                 double avg = dictionary[column].Average();
-                                double stn = CommonFunc.Stdevp(dictionary[column]);
+                                double stdevp = CommonFunc.Stdevp(dictionary[column]);
 
                                 double a = Convert.ToDouble(arrayColumns.ElementAtOrDefault(dtIn.GetColumnIndex(column)));
                                 double c = 0.0;
 
-                                if (Math.Abs(a - avg) > 1E-08 && stn != 0)
+                                if (Math.Abs(a - avg) > 1E-08 && stdevp != 0)
                                 {
-                                    c = CommonFunc.Std(Convert.ToDouble(arrayColumns.ElementAtOrDefault(dtIn.GetColumnIndex(column))), avg, stn);
+                                    c = CommonFunc.Std(Convert.ToDouble(arrayColumns.ElementAtOrDefault(dtIn.GetColumnIndex(column))), avg, stdevp);
                                 }
 
                                 lineText.Append(string.Format("{0},", c.ToString()));

@@ -70,10 +70,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                         // コンソール出力イベント
                         UpdateEvt = UpdateEvt,
                     };
-                    var svmrettsrc = _svmTrainCmd.DoWork(isDllExecute);
+                    var mirrorsvmret = _svmTrainCmd.DoWork(isDllExecute);
                     _svmTrainCmd = null;
 
-                    if (svmrettsrc == 0)
+                    if (mirrorsvmret == 0)
                     {
                         returncode = ReturnCode.Success;
                     }
@@ -96,14 +96,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             if (Directory.Exists(path))
             {
                 var configfilename = Directory.GetFiles(path, "*.xml").FirstOrDefault();
-                var trainfilename = Directory.GetFiles(path, "*.txt").FirstOrDefault();
+                var modelfile = Directory.GetFiles(path, "*.txt").FirstOrDefault();
                 if (!Directory.Exists(WorkspaceDir))
                     Directory.CreateDirectory(WorkspaceDir);
                 string destfilename = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(configfilename);
-                string copytrainfile = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(trainfilename);
+                string outputmodelfilename = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(modelfile);
                 try
                 {
-                    File.Copy(trainfilename, copytrainfile, true);
+                    File.Copy(modelfile, outputmodelfilename, true);
                 }
                 catch
                 {
@@ -112,7 +112,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 var prop = configfile.ChildItems.FirstOrDefault(p => p.Name == SVMModelFilePropertyFactory.MODELPROPERTY);
                 if (prop != null)
                 {
-                    prop.Value = copytrainfile;
+                    prop.Value = outputmodelfilename;
                     new XmlWriter().Write(destfilename, configfile);
                     OutputFileName = destfilename;
                 }
@@ -124,7 +124,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             if (File.Exists(OutputFileName))
             {
                 string modelfile = Path.GetFileName(OutputFileName);
-                string edgetext = Path.GetFileNameWithoutExtension(modelfile) + ".txt";
+                string modeltextfile = Path.GetFileNameWithoutExtension(modelfile) + ".txt";
 
                 // フォルダが存在しない場合は作成する
                 if (!Directory.Exists(path))
@@ -138,9 +138,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     File.Copy(
                         Path.GetDirectoryName(OutputFileName) +
                         Path.DirectorySeparatorChar +
-                        edgetext,
+                        modeltextfile,
                         path + Path.DirectorySeparatorChar +
-                        edgetext, true);
+                        modeltextfile, true);
                 }
                 catch
                 {

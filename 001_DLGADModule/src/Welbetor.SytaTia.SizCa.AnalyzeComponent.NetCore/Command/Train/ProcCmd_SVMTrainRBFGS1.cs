@@ -92,14 +92,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             {
 
                 var configfilename = Directory.GetFiles(path, "*.xml").FirstOrDefault();
-                var trainfilename = Directory.GetFiles(path, "*.txt").FirstOrDefault();
+                var modelfile = Directory.GetFiles(path, "*.txt").FirstOrDefault();
                 if (!Directory.Exists(WorkspaceDir))
                     Directory.CreateDirectory(WorkspaceDir);
                 string destfilename = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(configfilename);
-                string copytrainfile = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(trainfilename);
+                string outputmodelfilename = WorkspaceDir + Path.DirectorySeparatorChar + Path.GetFileName(modelfile);
                 try
                 {
-                    File.Copy(trainfilename, copytrainfile, true);
+                    File.Copy(modelfile, outputmodelfilename, true);
                 }
                 catch
                 {
@@ -110,7 +110,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 var prop = configfile.ChildItems.FirstOrDefault(p => p.Name == SVMModelFilePropertyFactory.MODELPROPERTY);
                 if (prop != null)
                 {
-                    prop.Value = copytrainfile;
+                    prop.Value = outputmodelfilename;
                     XmlWriter xmlwriter = new XmlWriter();
                     xmlwriter.Write(destfilename, configfile);
                     OutputFileName = destfilename;
@@ -139,7 +139,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             {
                 var destfilename = Path.GetFileName(OutputFileName);
                 var sourcedir = Path.GetDirectoryName(OutputFileName);
-                var scaler_file = Path.GetFileNameWithoutExtension(destfilename) + ".txt";
+                var modelfile = Path.GetFileNameWithoutExtension(destfilename) + ".txt";
 
                 if (!Directory.Exists(path))
                     Directory.CreateDirectory(path);
@@ -147,7 +147,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 {
                     File.Copy(OutputFileName, path + Path.DirectorySeparatorChar + destfilename, true);
 
-                    File.Copy(sourcedir + Path.DirectorySeparatorChar + scaler_file, path + Path.DirectorySeparatorChar + scaler_file, true);
+                    File.Copy(sourcedir + Path.DirectorySeparatorChar + modelfile, path + Path.DirectorySeparatorChar + modelfile, true);
                 }
                 catch
                 {

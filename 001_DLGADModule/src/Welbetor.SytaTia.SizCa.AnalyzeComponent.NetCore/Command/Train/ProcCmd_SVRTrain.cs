@@ -43,7 +43,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 CSVReader csv = new CSVReader();
                 DSDataTable data = csv.ReadDSDataTable(InputFileName, 10, false);
                 IEnumerable<string> targetdata = data.GetColumnValue(ExLabel);
-                double _epsMax = Math.Abs(targetdata.Max(double.Parse) - targetdata.Min(double.Parse)) * 0.1;
+                double epsMax = Math.Abs(targetdata.Max(double.Parse) - targetdata.Min(double.Parse)) * 0.1;
 
                 #region データセット作成
                 // ひとまず訓練モデルを作る
@@ -52,7 +52,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     this.CreateDataSetForRegression(data);
 
                     //gereate grid search
-                    double[] epslist = { 0.1 * _epsMax, 0.05 * _epsMax, 0.01 * _epsMax };
+                    double[] epslist = { 0.1 * epsMax, 0.05 * epsMax, 0.01 * epsMax };
                     double[] clist = { 0.01, 0.1, 1, 10, 100, };
                     double[] gammalist = { 0.01, 0.1, 1, 10, 100, };
 
@@ -84,7 +84,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 
                     // 下はそれぞれ、valinum個のモデルを作る
                     // グリッドサーチのリストを作成
-                    double[] epslist = { 0.1 * _epsMax, 0.05 * _epsMax, 0.01 * _epsMax };
+                    double[] epslist = { 0.1 * epsMax, 0.05 * epsMax, 0.01 * epsMax };
                     double[] clist = { 0.01, 0.1, 1, 10, 100, };
                     double[] gammalist = { 0.01, 0.1, 1, 10, 100, };
                     List<SVRModelData>[] gridsearch = new List<SVRModelData>[valicnt];
@@ -380,14 +380,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             int rowCnt = traindata.RowCnt;
             DSDataTable trainData = new DSDataTable();
             DSDataTable testData = new DSDataTable();
-            int[][] trainidx = this.GetRandomIndex4CrossVali(rowCnt, 0.2, new System.Random(rowCnt), valiNum);
+            int[][] testidx = this.GetRandomIndex4CrossVali(rowCnt, 0.2, new System.Random(rowCnt), valiNum);
             for (int num = 0; num < valiNum; num++)
             {
                 trainData.SetHeader(traindata.ColumnNames);
                 testData.SetHeader(traindata.ColumnNames);
                 for (int i = 0; i < rowCnt; i++)
                 {
-                    if (trainidx[num].Contains(i))
+                    if (testidx[num].Contains(i))
                     {
                         testData.AddValues(traindata.GetRowValue(i).Values);
                     }

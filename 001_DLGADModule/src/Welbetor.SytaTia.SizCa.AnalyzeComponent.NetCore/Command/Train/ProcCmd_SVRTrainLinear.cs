@@ -35,10 +35,10 @@ public class ProcCmd_SVRTrainLinear : ProcCmd
         try
         {
             _executeitems = new List<SVRModelData>();
-            CSVReader cSVReader = new CSVReader();
-            DSDataTable trainlist = cSVReader.ReadDSDataTable(InputFileName);
-            IEnumerable<string> headervalues = trainlist.GetColumnValue(ExLabel);
-            double step = Math.Abs(headervalues.Max(v => double.Parse(v)) - headervalues.Min(v => double.Parse(v))) * 0.1;
+            CSVReader csvReader = new CSVReader();
+            DSDataTable trainlist = csvReader.ReadDSDataTable(InputFileName);
+            IEnumerable<string> targetvalues = trainlist.GetColumnValue(ExLabel);
+            double step = Math.Abs(targetvalues.Max(v => double.Parse(v)) - targetvalues.Min(v => double.Parse(v))) * 0.1;
             if (ValiType == ValidationType.Holdout)
             {
                 CreateDataSetForRegression(trainlist);
@@ -182,7 +182,7 @@ public class ProcCmd_SVRTrainLinear : ProcCmd
         if (File.Exists(OutputFileName))
         {
             string prop = Path.GetFileName(OutputFileName);
-            string model = Path.GetDirectoryName(OutputFileName);
+            string dir = Path.GetDirectoryName(OutputFileName);
 
             string copymodel = Path.GetFileNameWithoutExtension(prop) + ".txt";
 
@@ -194,7 +194,7 @@ public class ProcCmd_SVRTrainLinear : ProcCmd
             try
             {
                 File.Copy(OutputFileName, path + Path.DirectorySeparatorChar + prop, true);
-                File.Copy(model + Path.DirectorySeparatorChar + copymodel, path + Path.DirectorySeparatorChar + copymodel, true);
+                File.Copy(dir + Path.DirectorySeparatorChar + copymodel, path + Path.DirectorySeparatorChar + copymodel, true);
             }
             catch { }
         }
