@@ -43,8 +43,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
         {
             if (File.Exists(this.ModelFileName))
             {
-                SVMModelFileProperty property = new XmlReader().Read<SVMModelFileProperty>(this.ModelFileName);
-                this.Property = property;
+                this.Property = new XmlReader().Read<SVMModelFileProperty>(this.ModelFileName);
                 this.IsSuccess = true;
                 string nSVStr = this.Property.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NSVSTR).Value;
                 this.nSV = Convert.ToInt32(nSVStr);
@@ -60,8 +59,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             if (isDllExecute)
             {
                 this.IsSuccess = true;
-                SVMModelFileProperty property = new XmlReader().ReadMemory<SVMModelFileProperty>(TrainDataSet);
-                this.Property = property;
+                this.Property = new XmlReader().ReadMemory<SVMModelFileProperty>(TrainDataSet);
                 string nSVStr = this.Property.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NSVSTR).Value;
                 this.nSV = Convert.ToInt32(nSVStr);
                 SVMOutput output = new SVMOutput();
@@ -73,8 +71,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             {
                 if (File.Exists(this.ModelFileName))
                 {
-                    SVMModelFileProperty property = new XmlReader().Read<SVMModelFileProperty>(this.ModelFileName);
-                    this.Property = property;
+                    this.Property = new XmlReader().Read<SVMModelFileProperty>(this.ModelFileName);
                     this.IsSuccess = true;
                     string nSVStr = this.Property.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NSVSTR).Value;
                     this.nSV = Convert.ToInt32(nSVStr);

@@ -45,8 +45,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
         {
             if (File.Exists(this.ModelFileName))
             {
-                SVMModelFileProperty property = new XmlReader().Read<SVMModelFileProperty>(this.ModelFileName);
-                this.Property = property;
+                this.Property = new XmlReader().Read<SVMModelFileProperty>(this.ModelFileName);
                 this.IsSuccess = true;
                 string nSVStr = this.Property.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NSVSTR).Value;
                 this.nSV = Convert.ToInt32(nSVStr);

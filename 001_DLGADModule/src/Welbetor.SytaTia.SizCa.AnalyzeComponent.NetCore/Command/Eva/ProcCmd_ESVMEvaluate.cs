@@ -47,7 +47,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                 };
 
                 //コマンド実行              
-                var zip = svm_model.Select((Func<string, string>)func)
+                var zip = svm_model.Select(func)
                                           .Zip(svm_model, (a, b) => (Workspace: a, Model: b)).ToList();
 
                 var syncobj = new object();
@@ -195,7 +195,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Eva
                 };
 
                 //コマンド実行              
-                var zip = svm_model.Select((Func<string, string>)func)
+                var zip = svm_model.Select(func)
                                           .Zip(svm_model, (a, b) => (Workspace: a, Model: b)).ToList();
 
                 var syncobj = new object();

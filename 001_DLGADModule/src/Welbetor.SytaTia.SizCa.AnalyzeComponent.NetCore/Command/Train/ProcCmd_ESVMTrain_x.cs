@@ -112,7 +112,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                         if (submodel.DoWork(isDllExecute) != 0)
                         {
                             returncode = ReturnCode.ProcessExitCodeIsNot0;
-                        };
+                        }
 
                         //サブモデル用学習データファイルを削除する
                         if (File.Exists(subinputfilename)) File.Delete(subinputfilename);

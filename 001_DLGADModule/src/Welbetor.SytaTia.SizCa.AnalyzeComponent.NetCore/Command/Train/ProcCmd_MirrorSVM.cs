@@ -85,7 +85,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             }
             catch
             {
-                return returncode = ReturnCode.SvmException; ;
+                return returncode = ReturnCode.SvmException;
             }
 
             return returncode;

@@ -237,7 +237,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     model.Eps = 0.1;
                     model.Coef = 0;
                     model.Degree = 3;
-                    model.EvaluatedFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv"; ;
+                    model.EvaluatedFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv";
                     model.TrainArgs = new[] {
                         "-trainfile", model.TrainFileName, "-svmtype", model.SVMType, "-kernel", model.KernelType, "-c", model.C.ToString(), "-gamma", model.Gamma.ToString(), "-nu", model.Nu.ToString(), "-eps", model.Eps.ToString(), "-coef", model.Coef.ToString(), "-degree", model.Degree.ToString(), "-modelfile", model.ModelFileName, "-index", IndexLabel, "-ex", ExLabel };
                     model.EvaArgs = new[] {

@@ -226,13 +226,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 item.ModelFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".xml";
                 item.SVMType = "C_SVC";
                 item.KernelType = "LINEAR";
-                item.C = Convert.ToDouble(cparam);
+                item.C = cparam;
                 item.Gamma = 0.1;
                 item.Nu = 0.1;
                 item.Eps = 0.1;
                 item.Coef = 0;
                 item.Degree = 3;
-                item.EvaluatedFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString()+".csv"; ;
+                item.EvaluatedFileName = WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString()+".csv";
                 item.TrainArgs = new[] {
                     "-trainfile", item.TrainFileName, "-svmtype", item.SVMType, "-kernel", item.KernelType, "-c", item.C.ToString(), "-gamma", item.Gamma.ToString(), "-nu", item.Nu.ToString(), "-eps", item.Eps.ToString(), "-coef", item.Coef.ToString(), "-degree", item.Degree.ToString(), "-modelfile", item.ModelFileName, "-index", IndexLabel, "-ex", ExLabel };
                 item.EvaArgs = new[] {

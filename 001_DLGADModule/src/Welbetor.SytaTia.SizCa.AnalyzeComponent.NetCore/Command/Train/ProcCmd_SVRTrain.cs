@@ -242,10 +242,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                         m.ModelFileName = this.WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".xml";
                         m.SVMType = "EPSILON_SVR";
                         m.KernelType = "RBF";
-                        m.C = Convert.ToDouble(c);
-                        m.Gamma = Convert.ToDouble(gam);
+                        m.C = c;
+                        m.Gamma = gam;
                         m.Nu = 0.1;
-                        m.Eps = Convert.ToDouble(eps);
+                        m.Eps = eps;
                         m.Coef = 0;
                         m.Degree = 3;
                         m.EvaluatedFileName = this.WorkspaceDir + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".csv";
