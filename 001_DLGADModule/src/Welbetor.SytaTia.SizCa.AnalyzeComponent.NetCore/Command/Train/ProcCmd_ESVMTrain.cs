@@ -122,7 +122,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                         _submodels.Add(submodel);
 
                         //サブモデルの学習を実行する
-                        if (submodel.DoWork(isDllExecute) != 0)
+                        if (submodel.DoWork(isDllExecute) != ReturnCode.Success)
                         {
                             returncode = ReturnCode.ProcessExitCodeIsNot0;
                         }

@@ -109,7 +109,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
 
                         _submodels.Add(submodel);
 
-                        if (submodel.DoWork(isDllExecute) != 0)
+                        if (submodel.DoWork(isDllExecute) != ReturnCode.Success)
                         {
                             returncode = (int)ReturnCode.ProcessExitCodeIsNot0;
                         }

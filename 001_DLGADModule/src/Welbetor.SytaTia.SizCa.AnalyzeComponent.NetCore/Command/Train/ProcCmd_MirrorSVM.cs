@@ -45,7 +45,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 _svmTrainCmd = null;
 
                 string mirrorsrcfilename = WorkspaceDir + Guid.NewGuid().ToString() + ".csv";
-                if (svmret == 0 && !_cts.IsCancellationRequested)
+                if (svmret == ReturnCode.Success && !_cts.IsCancellationRequested)
                 {
 
                     // 引数生成
@@ -73,7 +73,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                     var mirrorsvmret = _svmTrainCmd.DoWork(isDllExecute);
                     _svmTrainCmd = null;
 
-                    if (mirrorsvmret == 0)
+                    if (mirrorsvmret == ReturnCode.Success)
                     {
                         returncode = ReturnCode.Success;
                     }
