@@ -32,7 +32,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
         /// </summary>
         public string IndexLabel { get; set; }
         /// <summary>
-        /// 説明変数であることを示すラベル
+        /// 目的変数であることを示すラベル
         /// </summary>
         public string ExLabel { get; set; }
         /// <summary>

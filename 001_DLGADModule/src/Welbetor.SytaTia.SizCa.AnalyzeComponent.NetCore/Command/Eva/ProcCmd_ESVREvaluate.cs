@@ -54,7 +54,7 @@ public class ProcCmd_ESVREvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ImportProperty(string path)
     {
         ModelFileName = path;
@@ -63,7 +63,7 @@ public class ProcCmd_ESVREvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ExportProperty(string path)
     {
 

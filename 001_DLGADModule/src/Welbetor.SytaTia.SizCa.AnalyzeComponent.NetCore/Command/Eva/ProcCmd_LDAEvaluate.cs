@@ -53,7 +53,7 @@ public class ProcCmd_LDAEvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ImportProperty(string path)
     {
         ModelFileName = path;
@@ -62,7 +62,7 @@ public class ProcCmd_LDAEvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ExportProperty(string path)
     {
 

@@ -61,7 +61,7 @@ public class ProcCmd_RandomForestEvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ImportProperty(string path)
     {
         ModelFileName = path;
@@ -70,7 +70,7 @@ public class ProcCmd_RandomForestEvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ExportProperty(string path)
     {
 

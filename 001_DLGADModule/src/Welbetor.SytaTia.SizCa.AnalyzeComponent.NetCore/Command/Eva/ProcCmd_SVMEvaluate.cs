@@ -71,7 +71,7 @@ public class ProcCmd_SVMEvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ImportProperty(string path)
     {
         ModelFileName = path;
@@ -80,7 +80,7 @@ public class ProcCmd_SVMEvaluate : ProcCmd
     /// <summary>
     /// ファイルから読み込んだパラメータを一時的にクラス内の変数にセットする
     /// </summary>
-    /// <param name="param">モジュールプロパティファイルから読み込んだデータ</param>
+    /// <param name="path">モジュールプロパティファイルから読み込んだデータ</param>
     public override void ExportProperty(string path)
     {
 

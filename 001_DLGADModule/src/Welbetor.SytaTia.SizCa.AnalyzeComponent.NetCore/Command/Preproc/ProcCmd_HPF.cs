@@ -9,7 +9,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Preproc;
 
 public class ProcCmd_HPF : ProcCmd
 {
-    //high path filterでどの程度移動平均をとるか
+    //high pass filterでどの程度移動平均をとるか
     private uint cnt = 10u;
 
     public ProcCmd_HPF()

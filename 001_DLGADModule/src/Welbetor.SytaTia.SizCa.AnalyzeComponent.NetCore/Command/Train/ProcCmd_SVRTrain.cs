@@ -39,7 +39,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
             try
             {
                 _executeitems = new List<SVRModelData>();
-                // CSV読み込んで、降順に並び替え
+                // CSV読み込み
                 CSVReader csv = new CSVReader();
                 DSDataTable data = csv.ReadDSDataTable(InputFileName, 10, false);
                 IEnumerable<string> targetdata = data.GetColumnValue(ExLabel);
