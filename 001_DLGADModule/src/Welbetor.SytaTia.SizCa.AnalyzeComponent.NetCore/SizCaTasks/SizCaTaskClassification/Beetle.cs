@@ -326,9 +326,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         {
             // Evaluation algorithm.
             // 評価アルゴリズム.
-            var ret = this.Evaluate(this._traincmd.OutputFileName, CommandType.SVMEvaluate, dataset);
-
-            return ret;
+            return this.Evaluate(this._traincmd.OutputFileName, CommandType.SVMEvaluate, dataset);
         }
     }
 }

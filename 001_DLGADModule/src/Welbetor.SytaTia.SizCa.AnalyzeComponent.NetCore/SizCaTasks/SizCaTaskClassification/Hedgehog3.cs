@@ -162,8 +162,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			if (_cts.IsCancellationRequested == false)
 			{
 				//評価の実施
-				var wf = Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVMEvaluate2, tmplist);
-				dlist = wf;
+				dlist = Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVMEvaluate2, tmplist);
 				 
 			}
 

@@ -273,8 +273,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				"Caluculate Rank");
 
 			var output = new Func<OutputOperator>(() => {
-				var SVMFile = new SVMOutput();
-				return SVMFile;
+				return new SVMOutput();
 			});
 			//評価結果からIDの紐づけ情報を作成
 			CalTrainRes( evalFileInfo, output);

@@ -459,8 +459,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         public override SizCaDataTable Evaluate(string modelfile, CommandType cmdtype, SizCaDataTable dataset)
         {
             var cmd = CommandFactory.CreateEvaCommand(" ", " ", modelfile, cmdtype, this);
-            var result = cmd.Exec(dataset);
-            return result;
+            return cmd.Exec(dataset);
         }
 
         /// <summary>

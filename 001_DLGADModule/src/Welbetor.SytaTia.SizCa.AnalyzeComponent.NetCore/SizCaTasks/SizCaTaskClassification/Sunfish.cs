@@ -249,8 +249,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             {
                 if (i + cnt < src.Length)
                 {
-                    var avg = src.Skip(i).Take(cnt).Average();
-                    ret.Add(avg);
+                    ret.Add(src.Skip(i).Take(cnt).Average());
                 }
                 i++;
             }
