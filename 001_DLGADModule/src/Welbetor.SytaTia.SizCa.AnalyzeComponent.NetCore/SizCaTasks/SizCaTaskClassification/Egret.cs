@@ -146,7 +146,7 @@ public class Egret : SizCaTaskClassification
         List<SizCaFileInfo> list = new List<SizCaFileInfo>();
         ReturnCode returnCode = Train(_traincmd, dataset, TrainingRate, ref list);
         _logger.WriteLog(Name, "Training Finish");
-        if (returnCode != 0)
+        if (returnCode != ReturnCode.Success)
         {
             throw new Exception("unable to make model");
         }

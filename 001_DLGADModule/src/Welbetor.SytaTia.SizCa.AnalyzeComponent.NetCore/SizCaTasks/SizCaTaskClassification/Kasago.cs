@@ -139,7 +139,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			List<SizCaFileInfo> inputFileList = new List<SizCaFileInfo>();
 			ReturnCode returnCode = Train(_traincmd, dataset, TrainingRate, ref inputFileList);
 			_logger.WriteLog(Name, "Training Finish");
-			if (returnCode != 0)
+			if (returnCode != ReturnCode.Success)
 			{
 				throw new Exception("unable to make model");
 			}
