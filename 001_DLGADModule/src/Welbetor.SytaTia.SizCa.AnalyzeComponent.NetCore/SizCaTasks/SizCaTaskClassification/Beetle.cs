@@ -219,7 +219,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         {
             var cutDatalist = RemoveColumn(dataset, this.UsingColumns);
 
-            var norlist = new List<SizCaFileInfo>();
+            var stdlist = new List<SizCaFileInfo>();
 
             foreach (var item in cutDatalist)
             {
@@ -236,11 +236,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 finfo.RawDataType = item.RawDataType;
                 finfo.SamplingRate = item.SamplingRate;
                 finfo.FileName = this._stdcmd.OutputFileName;
-                norlist.Add(finfo);
+                stdlist.Add(finfo);
 
             }
 
-            return SizCaFileInfoExtensions.CreateDataTable(norlist);
+            return SizCaFileInfoExtensions.CreateDataTable(stdlist);
         }
 
         /// <inheritdoc/>

@@ -146,11 +146,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                         excludeColumns.Add(p);
                 }
 
-                var columnName = file.ColumnNames.Where(c => !excludeColumns.Contains(c)).ToList();
-                var removedRowFile = RemoveColumn(file, columnName);
+                var remainColumns = file.ColumnNames.Where(c => !excludeColumns.Contains(c)).ToList();
+                var removedColumnFile = RemoveColumn(file, remainColumns);
 
                 ReturnCode ret = ReturnCode.UnknownError;
-                var extractFile = RemoveOutliers(removedRowFile, ref ret);
+                var extractFile = RemoveOutliers(removedColumnFile, ref ret);
 
                 if (ret == ReturnCode.Success)
                 {
@@ -164,7 +164,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                     if (File.Exists(extractFile.FullFilePath)) File.Delete(extractFile.FullFilePath);
                 }
 
-                if (File.Exists(removedRowFile.FullFilePath)) File.Delete(removedRowFile.FullFilePath);
+                if (File.Exists(removedColumnFile.FullFilePath)) File.Delete(removedColumnFile.FullFilePath);
             }
 
 
@@ -174,7 +174,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             CalAvgStd(removedColFiles, ref _stdcmd1);
 
-            var alignedMovedFiles = CalStandardize(removedColFiles, _stdcmd1);
+            var standardizedFiles = CalStandardize(removedColFiles, _stdcmd1);
             removedColFiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
 
             if (_cts.IsCancellationRequested) return;
@@ -182,7 +182,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             _dataalignstandardfileName = SizCaWorkSpace.CreateTempFileName(".csv");
             try
             {
-                File.Copy(alignedMovedFiles.FirstOrDefault(x => x.RawDataType == RawDataTypes.normal)!.FullFilePath,
+                File.Copy(standardizedFiles.FirstOrDefault(x => x.RawDataType == RawDataTypes.normal)!.FullFilePath,
                                 _dataalignstandardfileName);
             }
             catch 
@@ -191,7 +191,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             List<SizCaFileInfo> alignedfilenames = new List<SizCaFileInfo>();            
             object syncobj = new object();
-            alignedMovedFiles.AsParallel().ForAll(f =>
+            standardizedFiles.AsParallel().ForAll(f =>
             {
                 if (_cts.IsCancellationRequested)
                     return;
@@ -209,18 +209,18 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 SizCaFileInfo info = new SizCaFileInfo() { FileName = cmd.OutputFileName, Id = f.Id, RawDataType = f.RawDataType, SamplingRate = f.SamplingRate };
                 lock (syncobj) {alignedfilenames.Add(info);}
             });
-            alignedMovedFiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
+            standardizedFiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
             if (_cts.IsCancellationRequested) return;
 
 
-            var alignedrowfiles = CalConvertStd2Value(alignedfilenames.OrderBy(f => f.Id).CreateDataTable(), _stdcmd1);
+            var alignedrawfiles = CalConvertStd2Value(alignedfilenames.OrderBy(f => f.Id).CreateDataTable(), _stdcmd1);
             alignedfilenames.ForEach(x => { if (File.Exists(x.FileName)) File.Delete(x.FileName); });
 
             ProcCmd_AvgVar avgvarcmd = new ProcCmd_AvgVar();
             avgvarcmd.IndexLabel = IndexLabel;
             avgvarcmd.ExLabel = ExLabel;
             avgvarcmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".csv");
-            avgvarcmd.InputFileNames = alignedrowfiles.Select(x => x.FullFilePath).ToList();
+            avgvarcmd.InputFileNames = alignedrawfiles.Select(x => x.FullFilePath).ToList();
             avgvarcmd.WorkspaceDir = SizCaWorkSpace.WorkSpaceDir;
             avgvarcmd.DoWork(IsDllExecute);
 
@@ -229,7 +229,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             string err = "";
             avgvarfile.ReadFile(ref err);
 
-            alignedrowfiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
+            alignedrawfiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
 
             CalAvgStd(new List<SizCaDataTable> { avgvarfile }, ref _stdcmd2);
 
@@ -239,12 +239,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         public override List<SizCaDataTable> Preprocess(IEnumerable<SizCaDataTable> dataset)
         {
             var excludedfiles = RemoveColumn(dataset, UsingColumns);
-            var alignedMovedFiles = CalStandardize(excludedfiles, _stdcmd1);
+            var standardizedFiles = CalStandardize(excludedfiles, _stdcmd1);
 
             List<SizCaFileInfo> alignedfilenames = new List<SizCaFileInfo>();
             object syncobj = new object();
 
-            alignedMovedFiles.AsParallel().ForAll(f =>
+            standardizedFiles.AsParallel().ForAll(f =>
             {
                 ProcCmd_DataAlign cmd = new ProcCmd_DataAlign();
                 cmd.InputFileName = f.FullFilePath;
@@ -259,9 +259,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 SizCaFileInfo info = new SizCaFileInfo() { FileName = cmd.OutputFileName, Id = f.Id, RawDataType = f.RawDataType, SamplingRate = f.SamplingRate };
                 lock (syncobj) { alignedfilenames.Add(info); }
             });
-            alignedMovedFiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
+            standardizedFiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
 
-            var alignedrowfiles = CalConvertStd2Value(alignedfilenames.OrderBy(f => f.Id).CreateDataTable(), _stdcmd1);
+            var alignedrawfiles = CalConvertStd2Value(alignedfilenames.OrderBy(f => f.Id).CreateDataTable(), _stdcmd1);
             alignedfilenames.ForEach(x => { if (File.Exists(x.FileName)) File.Delete(x.FileName); });
 
 
@@ -269,22 +269,22 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             foreach (var raw in new List<RawDataTypes> { RawDataTypes.normal, RawDataTypes.abnormal, RawDataTypes.prediction })
             {
-                var merged = alignedrowfiles.Where(x => x.RawDataType == raw).Select(x => x.FullFilePath).ToList();
-                if (merged.Any() == false) continue;
+                var filePaths = alignedrawfiles.Where(x => x.RawDataType == raw).Select(x => x.FullFilePath).ToList();
+                if (filePaths.Any() == false) continue;
 
                 ProcCmd_AvgVar avgvarcmd = new ProcCmd_AvgVar();
 
                 avgvarcmd.IndexLabel = IndexLabel;
                 avgvarcmd.ExLabel = ExLabel;
                 avgvarcmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".csv");
-                avgvarcmd.InputFileNames = merged;
+                avgvarcmd.InputFileNames = filePaths;
                 avgvarcmd.WorkspaceDir = SizCaWorkSpace.WorkSpaceDir;
                 avgvarcmd.DoWork(IsDllExecute);
 
                 preprocessedfileInfo.Add(new SizCaFileInfo() { FileName = avgvarcmd.OutputFileName, Id = IdGenerator.GetInstance().GetId(), RawDataType = raw, SamplingRate = 1.0 });
             }
 
-            alignedrowfiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
+            alignedrawfiles.ForEach(x => { if (File.Exists(x.FullFilePath)) File.Delete(x.FullFilePath); });
 
             var avgvarfiles = preprocessedfileInfo.CreateDataTable();
 

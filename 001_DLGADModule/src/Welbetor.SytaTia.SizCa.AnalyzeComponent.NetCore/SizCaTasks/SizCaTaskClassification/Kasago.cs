@@ -82,10 +82,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				return;
 			}
 			_logger.WriteLog(Name, "Normalize Start");
-			string inputFilePath = "";
-			SizCaDataTableExtensions.MergeData(sizCaDataTables, base.SizCaWorkSpace.WorkSpaceDir, ref inputFilePath);
+			string mergedFilePath = "";
+			SizCaDataTableExtensions.MergeData(sizCaDataTables, base.SizCaWorkSpace.WorkSpaceDir, ref mergedFilePath);
 			SizCaDataTable sizCaDataTable = new SizCaDataTable();
-			sizCaDataTable.FullFilePath = inputFilePath;
+			sizCaDataTable.FullFilePath = mergedFilePath;
 			string errorInfo = "";
 			sizCaDataTable.ReadFile(ref errorInfo);
 			_norcmd.IndexLabel = base.IndexLabel;
@@ -97,9 +97,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			sb.Clear();
 			_norcmd.Min.Select((KeyValuePair<string, double> a) => sb.Append($"{a.Key}={a.Value},")).ToList();
 			_logger.WriteLog(Name, sb.ToString());
-			if (File.Exists(inputFilePath))
+			if (File.Exists(mergedFilePath))
 			{
-				File.Delete(inputFilePath);
+				File.Delete(mergedFilePath);
 			}
 			sizCaDataTables.ForEach(delegate(SizCaDataTable x)
 			{

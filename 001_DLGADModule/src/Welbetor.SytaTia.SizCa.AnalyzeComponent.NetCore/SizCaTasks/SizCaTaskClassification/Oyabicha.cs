@@ -128,17 +128,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			string joinFileName = "";
 			listPreproc.MergeData( SizCaWorkSpace.WorkSpaceDir, ref joinFileName);
 
-			SizCaDataTable meg = new SizCaDataTable()
+			SizCaDataTable merged = new SizCaDataTable()
 			{
 				FullFilePath = joinFileName
 			};
 			string msg = "";
-			meg.ReadFile(ref msg);
+			merged.ReadFile(ref msg);
 
 			//前処理
 			_stdcmd.IndexLabel = IndexLabel;
 			_stdcmd.ExLabel = ExLabel;
-			_stdcmd.CalAvgStd(meg);
+			_stdcmd.CalAvgStd(merged);
 
 			//標準化の結果
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();

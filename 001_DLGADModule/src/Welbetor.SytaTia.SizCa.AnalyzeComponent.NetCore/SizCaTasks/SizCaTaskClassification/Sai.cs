@@ -381,8 +381,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 }
             });
 
-            var avgdatenames = avginfos.CreateDataTable();
-            var result = CalStandardize(avgdatenames, _stdcmd2);
+            var avgdatatables = avginfos.CreateDataTable();
+            var result = CalStandardize(avgdatatables, _stdcmd2);
             avginfos.ForEach(x => {
                 if (System.IO.File.Exists(x.FileName))
                 {

@@ -116,18 +116,18 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 }
             }
             //指標非表示列Exclude対応
-            var shitudoExcludeColumns = GetCertainColumn(this.TempDataList.Values.Where(x => x.RawDataType == RawDataTypes.normal || x.RawDataType == RawDataTypes.abnormal));
+            var certainExcludeColumns = GetCertainColumn(this.TempDataList.Values.Where(x => x.RawDataType == RawDataTypes.normal || x.RawDataType == RawDataTypes.abnormal));
 
             //除外列のセットをつくる
-            var excludecolumns = shitudoExcludeColumns.Concat(new string[] { this.IndexLabel, this.ExLabel });
+            var excludecolumns = certainExcludeColumns.Concat(new string[] { this.IndexLabel, this.ExLabel });
 
             this.UsingColumns = this.TempDataList.Values.FirstOrDefault().ColumnNames.Where(c => !excludecolumns.Contains(c)).ToList();
 
             //指標非表示列があればコールバック
-            if (shitudoExcludeColumns.Any())
+            if (certainExcludeColumns.Any())
             {
                 System.Text.StringBuilder sb = new StringBuilder();
-                shitudoExcludeColumns.ToList().ForEach(s => sb.Append(string.Format("{0},", s)));
+                certainExcludeColumns.ToList().ForEach(s => sb.Append(string.Format("{0},", s)));
 
                 this.CallbackStatus(this.UpdateEvt, this.CreateStatusChangedEvent(NotifyType.Update, SizCaAnalyzeStatus.Preprocess, string.Format("remove column {0}", sb.ToString())));
             }

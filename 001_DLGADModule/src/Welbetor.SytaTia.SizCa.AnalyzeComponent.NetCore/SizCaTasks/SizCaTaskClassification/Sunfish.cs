@@ -197,8 +197,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 
             //Calc Rank
             _logger.WriteLog(Name, "Caluculate Rank");
-            Func<OutputOperator> outputpath = () => { return new SVMOutput(); };
-            CalTrainRes(flist, outputpath);
+            Func<OutputOperator> func = () => { return new SVMOutput(); };
+            CalTrainRes(flist, func);
 
             //削除リストにはいったファイル削除。
 
