@@ -41,13 +41,13 @@ public class Egret : SizCaTaskClassification
         bool result = base.ExportModel(path);
         if (_stdcmd.Average.Any())
         {
-            string value = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-            _stdcmd.ExportProperty(value);
+            string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+            _stdcmd.ExportProperty(preprocInfoPath);
         }
         if (File.Exists(_traincmd.OutputFileName))
         {
-            string value2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-            _traincmd.ExportProperty(value2);
+            string modelFilePath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
+            _traincmd.ExportProperty(modelFilePath);
         }
         return result;
     }
@@ -55,21 +55,21 @@ public class Egret : SizCaTaskClassification
     public override bool ImportModel(string path)
     {
         bool result = base.ImportModel(path);
-        string text = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-        if (File.Exists(text))
+        string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+        if (File.Exists(preprocInfoPath))
         {
             _stdcmd.IndexLabel = IndexLabel;
             _stdcmd.ExLabel = ExLabel;
             _stdcmd.WorkspaceDir = SizCaWorkSpace.WorkSpaceDir;
-            _stdcmd.ImportProperty(text);
+            _stdcmd.ImportProperty(preprocInfoPath);
         }
-        string text2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-        if (File.Exists(text2))
+        string modelFilePath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
+        if (File.Exists(modelFilePath))
         {
             _traincmd.WorkspaceDir = SizCaWorkSpace.WorkSpaceDir;
             _traincmd.IndexLabel = IndexLabel;
             _traincmd.ExLabel = ExLabel;
-            _traincmd.ImportProperty(text2);
+            _traincmd.ImportProperty(modelFilePath);
         }
         return result;
     }
@@ -86,10 +86,10 @@ public class Egret : SizCaTaskClassification
             return;
         }
         _logger.WriteLog(Name, "Standardize Start");
-        string FullFilePath = "";
-        selectedList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref FullFilePath);
+        string mergedFilePath = "";
+        selectedList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref mergedFilePath);
         SizCaDataTable sizCaDataTable = new SizCaDataTable();
-        sizCaDataTable.FullFilePath = FullFilePath;
+        sizCaDataTable.FullFilePath = mergedFilePath;
         string errorMessage = "";
         sizCaDataTable.ReadFile(ref errorMessage);
         _stdcmd.IndexLabel = IndexLabel;
@@ -101,9 +101,9 @@ public class Egret : SizCaTaskClassification
         sb.Clear();
         _stdcmd.Stdevp.Select((KeyValuePair<string, double> a) => sb.Append($"{a.Key}={a.Value},")).ToList();
         _logger.WriteLog(Name, sb.ToString());
-        if (File.Exists(FullFilePath))
+        if (File.Exists(mergedFilePath))
         {
-            File.Delete(FullFilePath);
+            File.Delete(mergedFilePath);
         }
         selectedList.ForEach(delegate (SizCaDataTable x)
         {
@@ -181,19 +181,19 @@ public class Egret : SizCaTaskClassification
         List<SizCaDataTable> list2 = new List<SizCaDataTable>();
         foreach (SizCaFileInfo item in list.OrderBy((SizCaFileInfo x) => x.Id))
         {
-            LDAOutput lDAOutput = new LDAOutput();
-            lDAOutput.FileName = item.FileName;
-            lDAOutput.Read();
+            LDAOutput ldaOutput = new LDAOutput();
+            ldaOutput.FileName = item.FileName;
+            ldaOutput.Read();
             SizCaDataTable sizCaDataTable = new SizCaDataTable();
-            sizCaDataTable.SetData(lDAOutput.Data);
+            sizCaDataTable.SetData(ldaOutput.Data);
             sizCaDataTable.RawDataType = item.RawDataType;
             sizCaDataTable.Id = item.Id;
             sizCaDataTable.FullFilePath = SizCaWorkSpace.CreateTempFileName(".csv");
             sizCaDataTable.WriteFile();
             list2.Add(sizCaDataTable);
-            if (File.Exists(lDAOutput.FileName))
+            if (File.Exists(ldaOutput.FileName))
             {
-                File.Delete(lDAOutput.FileName);
+                File.Delete(ldaOutput.FileName);
             }
         }
         return list2;

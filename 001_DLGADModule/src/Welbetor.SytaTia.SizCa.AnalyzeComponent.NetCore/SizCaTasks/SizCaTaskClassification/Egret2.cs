@@ -41,13 +41,13 @@ public class Egret2 : SizCaTaskClassification
         bool result = base.ExportModel(path);
         if (_stdcmd.Average.Any())
         {
-            string value = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-            _stdcmd.ExportProperty(value);
+            string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+            _stdcmd.ExportProperty(preprocInfoPath);
         }
         if (File.Exists(_traincmd.OutputFileName))
         {
-            string value2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-            _traincmd.ExportProperty(value2);
+            string modelFilePath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
+            _traincmd.ExportProperty(modelFilePath);
         }
         return result;
     }
@@ -55,21 +55,21 @@ public class Egret2 : SizCaTaskClassification
     public override bool ImportModel(string path)
     {
         bool result = base.ImportModel(path);
-        string text = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-        if (File.Exists(text))
+        string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+        if (File.Exists(preprocInfoPath))
         {
             _stdcmd.IndexLabel = IndexLabel;
             _stdcmd.ExLabel = ExLabel;
             _stdcmd.WorkspaceDir = SizCaWorkSpace.WorkSpaceDir;
-            _stdcmd.ImportProperty(text);
+            _stdcmd.ImportProperty(preprocInfoPath);
         }
-        string text2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-        if (File.Exists(text2))
+        string modelFilePath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
+        if (File.Exists(modelFilePath))
         {
             _traincmd.WorkspaceDir = SizCaWorkSpace.WorkSpaceDir;
             _traincmd.IndexLabel = IndexLabel;
             _traincmd.ExLabel = ExLabel;
-            _traincmd.ImportProperty(text2);
+            _traincmd.ImportProperty(modelFilePath);
         }
         return result;
     }
@@ -82,24 +82,24 @@ public class Egret2 : SizCaTaskClassification
                                                select x;
         List<SizCaDataTable> list = RemoveColumn(filelist, UsingColumns);
         List<SizCaDataTable> list2 = RemoveOutliers(list);
-        string FullFilePath = "";
-        list2.MergeData(SizCaWorkSpace.WorkSpaceDir, ref FullFilePath);
+        string mergedFilePath = "";
+        list2.MergeData(SizCaWorkSpace.WorkSpaceDir, ref mergedFilePath);
         SizCaDataTable sizCaDataTable = new SizCaDataTable();
-        sizCaDataTable.FullFilePath = FullFilePath;
+        sizCaDataTable.FullFilePath = mergedFilePath;
         string errorMessage = "";
         sizCaDataTable.ReadFile(ref errorMessage);
-        IEnumerable<string> enumerable = GetSameCorColumn(sizCaDataTable, CorRate);
-        IEnumerable<string> enumerable2 = enumerable.Concat(new string[2] { IndexLabel, ExLabel });
-        UsingColumns = list2.FirstOrDefault().ColumnNames.Where((string c) => !enumerable2.Contains(c)).ToList();
-        if (File.Exists(FullFilePath))
+        IEnumerable<string> sameCorColumns = GetSameCorColumn(sizCaDataTable, CorRate);
+        IEnumerable<string> excludeColumns = sameCorColumns.Concat(new string[2] { IndexLabel, ExLabel });
+        UsingColumns = list2.FirstOrDefault().ColumnNames.Where((string c) => !excludeColumns.Contains(c)).ToList();
+        if (File.Exists(mergedFilePath))
         {
-            File.Delete(FullFilePath);
+            File.Delete(mergedFilePath);
         }
         List<SizCaDataTable> selectedList = RemoveColumn(list2, UsingColumns);
-        string FullFilePath2 = "";
-        selectedList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref FullFilePath2);
+        string selectedMergedFilePath = "";
+        selectedList.MergeData(SizCaWorkSpace.WorkSpaceDir, ref selectedMergedFilePath);
         SizCaDataTable sizCaDataTable2 = new SizCaDataTable();
-        sizCaDataTable2.FullFilePath = FullFilePath2;
+        sizCaDataTable2.FullFilePath = selectedMergedFilePath;
         errorMessage = "";
         sizCaDataTable2.ReadFile(ref errorMessage);
         _stdcmd.IndexLabel = IndexLabel;
@@ -132,50 +132,50 @@ public class Egret2 : SizCaTaskClassification
                 File.Delete(x.FullFilePath);
             }
         });
-        if (File.Exists(FullFilePath2))
+        if (File.Exists(selectedMergedFilePath))
         {
-            File.Delete(FullFilePath2);
+            File.Delete(selectedMergedFilePath);
         }
     }
 
     public override List<SizCaDataTable> Preprocess(IEnumerable<SizCaDataTable> dataset)
     {
-        List<SizCaDataTable> list = RemoveColumn(dataset, UsingColumns);
-        List<SizCaDataTable> list2 = new List<SizCaDataTable>();
-        List<SizCaDataTable> list3 = RemoveOutliers(from x in list
+        List<SizCaDataTable> removelist = RemoveColumn(dataset, UsingColumns);
+        List<SizCaDataTable> tgtdatatables = new List<SizCaDataTable>();
+        List<SizCaDataTable> outlist = RemoveOutliers(from x in removelist
                                                     where x.RawDataType == RawDataTypes.normal || x.RawDataType == RawDataTypes.abnormal
                                                     select x);
-        IEnumerable<SizCaDataTable> enumerable = from x in list
+        IEnumerable<SizCaDataTable> enumerable = from x in removelist
                                                  where x.RawDataType == RawDataTypes.prediction
                                                  select x;
-        foreach (SizCaDataTable item in list3)
+        foreach (SizCaDataTable item in outlist)
         {
-            list2.Add(item);
+            tgtdatatables.Add(item);
         }
-        foreach (SizCaDataTable item2 in enumerable)
+        foreach (SizCaDataTable pred in enumerable)
         {
-            list2.Add(item2);
+            tgtdatatables.Add(pred);
         }
-        List<SizCaFileInfo> list4 = new List<SizCaFileInfo>();
-        foreach (SizCaDataTable item3 in list2)
+        List<SizCaFileInfo> outputList = new List<SizCaFileInfo>();
+        foreach (SizCaDataTable data in tgtdatatables)
         {
-            _stdcmd.InputFileName = item3.FullFilePath;
+            _stdcmd.InputFileName = data.FullFilePath;
             _stdcmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".csv");
             _stdcmd.DoWork(false);
-            if (InputDataList.ContainsKey(item3.Id))
+            if (InputDataList.ContainsKey(data.Id))
             {
-                _logger.WriteLog(Name, $"Standardize:{InputDataList[item3.Id].FullFilePath}");
+                _logger.WriteLog(Name, $"Standardize:{InputDataList[data.Id].FullFilePath}");
             }
-            SizCaFileInfo item4 = new SizCaFileInfo
+            SizCaFileInfo info = new SizCaFileInfo
             {
-                Id = item3.Id,
-                RawDataType = item3.RawDataType,
-                SamplingRate = item3.SamplingRate,
+                Id = data.Id,
+                RawDataType = data.RawDataType,
+                SamplingRate = data.SamplingRate,
                 FileName = _stdcmd.OutputFileName
             };
-            list4.Add(item4);
+            outputList.Add(info);
         }
-        return list4.CreateDataTable();
+        return outputList.CreateDataTable();
     }
 
     public override void Train(IEnumerable<SizCaDataTable> dataset)
@@ -221,19 +221,19 @@ public class Egret2 : SizCaTaskClassification
         List<SizCaDataTable> list2 = new List<SizCaDataTable>();
         foreach (SizCaFileInfo item in list.OrderBy((SizCaFileInfo x) => x.Id))
         {
-            LDAOutput lDAOutput = new LDAOutput();
-            lDAOutput.FileName = item.FileName;
-            lDAOutput.Read();
+            LDAOutput ldaOutput = new LDAOutput();
+            ldaOutput.FileName = item.FileName;
+            ldaOutput.Read();
             SizCaDataTable sizCaDataTable = new SizCaDataTable();
-            sizCaDataTable.SetData(lDAOutput.Data);
+            sizCaDataTable.SetData(ldaOutput.Data);
             sizCaDataTable.RawDataType = item.RawDataType;
             sizCaDataTable.Id = item.Id;
             sizCaDataTable.FullFilePath = SizCaWorkSpace.CreateTempFileName(".csv");
             sizCaDataTable.WriteFile();
             list2.Add(sizCaDataTable);
-            if (File.Exists(lDAOutput.FileName))
+            if (File.Exists(ldaOutput.FileName))
             {
-                File.Delete(lDAOutput.FileName);
+                File.Delete(ldaOutput.FileName);
             }
         }
         return list2;

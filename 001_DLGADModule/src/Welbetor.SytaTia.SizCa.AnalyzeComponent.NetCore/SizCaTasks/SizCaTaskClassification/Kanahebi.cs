@@ -40,13 +40,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			bool result = base.ExportModel(path);
 			if (_norCmd.Max.Any())
 			{
-				string path2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-				_norCmd.ExportProperty(path2);
+				string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+				_norCmd.ExportProperty(preprocInfoPath);
 			}
 			if (File.Exists(_trainCmd.OutputFileName))
 			{
-				string path3 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
-				_trainCmd.ExportProperty(path3);
+				string modelDirPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
+				_trainCmd.ExportProperty(modelDirPath);
 			}
 			return result;
 		}
@@ -54,21 +54,21 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 		public override bool ImportModel(string path)
 		{
 			bool result = base.ImportModel(path);
-			string path2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-			if (File.Exists(path2))
+			string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+			if (File.Exists(preprocInfoPath))
 			{
 				_norCmd.IndexLabel = base.IndexLabel;
 				_norCmd.ExLabel = base.ExLabel;
 				_norCmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
-				_norCmd.ImportProperty(path2);
+				_norCmd.ImportProperty(preprocInfoPath);
 			}
-			string text = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
-			if (Directory.Exists(text))
+			string modelDirPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
+			if (Directory.Exists(modelDirPath))
 			{
 				_trainCmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
 				_trainCmd.IndexLabel = base.IndexLabel;
 				_trainCmd.ExLabel = base.ExLabel;
-				_trainCmd.ImportProperty(text);
+				_trainCmd.ImportProperty(modelDirPath);
 			}
 			return result;
 		}
@@ -85,10 +85,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				return;
 			}
 			_logger.WriteLog(Name, "Normalize Start");
-			string text = "";
-			SizCaDataTableExtensions.MergeData(sizCaDataTables, base.SizCaWorkSpace.WorkSpaceDir, ref text);
+			string mergedFilePath = "";
+			SizCaDataTableExtensions.MergeData(sizCaDataTables, base.SizCaWorkSpace.WorkSpaceDir, ref mergedFilePath);
 			SizCaDataTable sizCaDataTable = new SizCaDataTable();
-			sizCaDataTable.FullFilePath = text;
+			sizCaDataTable.FullFilePath = mergedFilePath;
 			string errorInfo = "";
 			sizCaDataTable.ReadFile(ref errorInfo);
 			_norCmd.IndexLabel = base.IndexLabel;
@@ -100,9 +100,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			sb.Clear();
 			_norCmd.Min.Select((KeyValuePair<string, double> a) => sb.Append($"{a.Key}={a.Value},")).ToList();
 			_logger.WriteLog(Name, sb.ToString());
-			if (File.Exists(text))
+			if (File.Exists(mergedFilePath))
 			{
-				File.Delete(text);
+				File.Delete(mergedFilePath);
 			}
 			foreach (SizCaDataTable item in sizCaDataTables)
 			{
@@ -178,21 +178,21 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				orderby x.Id
 				select x)
 			{
-				SVMOutput sVMOutput = new SVMOutput
+				SVMOutput svmOutput = new SVMOutput
 				{
 					FileName = item.FileName
 				};
-				sVMOutput.Read();
+				svmOutput.Read();
 				SizCaDataTable sizCaDataTable = new SizCaDataTable();
-				sizCaDataTable.SetData(sVMOutput.Data);
+				sizCaDataTable.SetData(svmOutput.Data);
 				sizCaDataTable.RawDataType = item.RawDataType;
 				sizCaDataTable.Id = item.Id;
 				sizCaDataTable.FullFilePath = base.SizCaWorkSpace.CreateTempFileName(".csv");
 				sizCaDataTable.WriteFile();
 				list2.Add(sizCaDataTable);
-				if (File.Exists(sVMOutput.FileName))
+				if (File.Exists(svmOutput.FileName))
 				{
-					File.Delete(sVMOutput.FileName);
+					File.Delete(svmOutput.FileName);
 				}
 			}
 			return list2;

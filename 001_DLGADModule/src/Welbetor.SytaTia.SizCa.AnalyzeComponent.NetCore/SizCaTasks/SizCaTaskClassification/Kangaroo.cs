@@ -32,8 +32,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			bool result = base.ExportModel(path);
 			if (File.Exists(_traincmd.OutputFileName))
 			{
-				string path2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
-				_traincmd.ExportProperty(path2);
+				string modelDirPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
+				_traincmd.ExportProperty(modelDirPath);
 			}
 			return result;
 		}
@@ -41,13 +41,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 		public override bool ImportModel(string path)
 		{
 			bool result = base.ImportModel(path);
-			string text2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
-			if (Directory.Exists(text2))
+			string modelDirPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELDIRNAME;
+			if (Directory.Exists(modelDirPath))
 			{
 				_traincmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
 				_traincmd.IndexLabel = base.IndexLabel;
 				_traincmd.ExLabel = base.ExLabel;
-				_traincmd.ImportProperty(text2);
+				_traincmd.ImportProperty(modelDirPath);
 			}
 			return result;
 		}
@@ -118,19 +118,19 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				orderby x.Id
 				select x)
 			{
-				SVMOutput sVMOutput = new SVMOutput();
-				sVMOutput.FileName = item.FileName;
-				sVMOutput.Read();
+				SVMOutput svmOutput = new SVMOutput();
+				svmOutput.FileName = item.FileName;
+				svmOutput.Read();
 				SizCaDataTable sizCaDataTable = new SizCaDataTable();
-				sizCaDataTable.SetData(sVMOutput.Data);
+				sizCaDataTable.SetData(svmOutput.Data);
 				sizCaDataTable.RawDataType = item.RawDataType;
 				sizCaDataTable.Id = item.Id;
 				sizCaDataTable.FullFilePath = base.SizCaWorkSpace.CreateTempFileName(".csv");
 				sizCaDataTable.WriteFile();
 				list2.Add(sizCaDataTable);
-				if (File.Exists(sVMOutput.FileName))
+				if (File.Exists(svmOutput.FileName))
 				{
-					File.Delete(sVMOutput.FileName);
+					File.Delete(svmOutput.FileName);
 				}
 			}
 			return list2;

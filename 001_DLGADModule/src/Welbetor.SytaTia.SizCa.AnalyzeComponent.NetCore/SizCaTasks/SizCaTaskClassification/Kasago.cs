@@ -37,13 +37,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			bool result = base.ExportModel(path);
 			if (_norcmd.Max.Any())
 			{
-				string path2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-				_norcmd.ExportProperty(path2);
+				string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+				_norcmd.ExportProperty(preprocInfoPath);
 			}
 			if (File.Exists(_traincmd.OutputFileName))
 			{
-				string path3 = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-				_traincmd.ExportProperty(path3);
+				string modelFilePath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
+				_traincmd.ExportProperty(modelFilePath);
 			}
 			return result;
 		}
@@ -51,21 +51,21 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 		public override bool ImportModel(string path)
 		{
 			bool result = base.ImportModel(path);
-			string path2 = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
-			if (File.Exists(path2))
+			string preprocInfoPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.PREPROCINFOFILENAME;
+			if (File.Exists(preprocInfoPath))
 			{
 				_norcmd.IndexLabel = base.IndexLabel;
 				_norcmd.ExLabel = base.ExLabel;
 				_norcmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
-				_norcmd.ImportProperty(path2);
+				_norcmd.ImportProperty(preprocInfoPath);
 			}
-			string text = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
-			if (File.Exists(text))
+			string modelFilePath = path + Path.DirectorySeparatorChar + SizCaTaskItem.MODELFILENAME;
+			if (File.Exists(modelFilePath))
 			{
 				_traincmd.WorkspaceDir = base.SizCaWorkSpace.WorkSpaceDir;
 				_traincmd.IndexLabel = base.IndexLabel;
 				_traincmd.ExLabel = base.ExLabel;
-				_traincmd.ImportProperty(text);
+				_traincmd.ImportProperty(modelFilePath);
 			}
 			return result;
 		}
@@ -175,19 +175,19 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 				orderby x.Id
 				select x)
 			{
-				LDAOutput lDAOutput = new LDAOutput();
-				lDAOutput.FileName = item.FileName;
-				lDAOutput.Read();
+				LDAOutput ldaOutput = new LDAOutput();
+				ldaOutput.FileName = item.FileName;
+				ldaOutput.Read();
 				SizCaDataTable sizCaDataTable = new SizCaDataTable();
-				sizCaDataTable.SetData(lDAOutput.Data);
+				sizCaDataTable.SetData(ldaOutput.Data);
 				sizCaDataTable.RawDataType = item.RawDataType;
 				sizCaDataTable.Id = item.Id;
 				sizCaDataTable.FullFilePath = base.SizCaWorkSpace.CreateTempFileName(".csv");
 				sizCaDataTable.WriteFile();
 				list2.Add(sizCaDataTable);
-				if (File.Exists(lDAOutput.FileName))
+				if (File.Exists(ldaOutput.FileName))
 				{
-					File.Delete(lDAOutput.FileName);
+					File.Delete(ldaOutput.FileName);
 				}
 			}
 			return list2;
