@@ -22,7 +22,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
         {
             // id of your task
             Id = new Guid("9D54272E-AB62-44B6-A915-BBE941B1948C");
-            // set Discription of your task
+            // set Name of your task
             Name = Resource.NetStandard.Resource.Name_Rhinocerosbeetle;//lang
             Type = ComponentType.Item;
             Description = "新しい動物名が必要です";
@@ -212,7 +212,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             (_traincmd as ProcCmd_OneClassSVMTrain).GammaList = Enumerable.Range(0, 6).Select(i => Math.Round((0.00001) * Math.Pow(10.0, (double)i), 5)).ToArray();
             _traincmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".xml");
             var traindataset = new List<SizCaFileInfo>();
-            //sflist -> training set
+            //traindataset -> training set
             var iret = Train(_traincmd, dataset, TrainingRate, ref traindataset);
             _logger.WriteLog(Name, "Training Finish");
             if (iret != ReturnCode.Success)

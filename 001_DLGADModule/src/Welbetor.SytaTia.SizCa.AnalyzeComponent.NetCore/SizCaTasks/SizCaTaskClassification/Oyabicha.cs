@@ -260,7 +260,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
 			{
 				throw new Exception("unable to make model");
 			}
-			//モデルファイル
+			//評価結果
 			List<SizCaFileInfo> evalFileInfo = new List<SizCaFileInfo>();
 			if( !_cts.IsCancellationRequested)
 			{

@@ -152,7 +152,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
             var tmp = TempDataList.Values.Where(x => x.RawDataType == RawDataTypes.normal || x.RawDataType == RawDataTypes.abnormal);
 
             List<string> excludeColumns = new() { IndexLabel, ExLabel };
-            //共通の列を抽出
+            //定常帯列を検出する
             foreach (var srcdata in tmp)
             {
                 var infile = new List<SizCaDataTable> { srcdata };
@@ -444,10 +444,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskCl
                 }
             }
 
-            //特徴量の重要度を算出
+            //モデルの結果を算出
             CalculateRank();
 
-            //モデルの結果を算出
+            //特徴量の重要度を算出
             var excludecolumn = new string[] { IndexLabel, ExLabel, "ScoredLabel" };
             CalculateModelFactor(normalrawdata, abnormalrawdata, normalrawdata.ColumnNames.Where(s => !excludecolumn.Contains(s)).ToArray());
 
