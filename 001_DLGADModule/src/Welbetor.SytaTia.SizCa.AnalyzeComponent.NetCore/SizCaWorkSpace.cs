@@ -58,18 +58,18 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
         }
         private string ReplaceToUseFileName(string fileName)
         {
-            string resut = fileName;
+            string result = fileName;
             // 使用できない文字の配列を取得
             var arrInvalidChar = Path.GetInvalidFileNameChars().Where(x => fileName.Contains(x));
             // 禁止文字列を'_'に変換
             if (arrInvalidChar.Any())
                 foreach (var Invalid in arrInvalidChar)
-                    resut = resut.Replace(Invalid, '_');
+                    result = result.Replace(Invalid, '_');
 
             // 空白を除去する
-            resut = resut.Replace(" ", "");
+            result = result.Replace(" ", "");
 
-            return resut;
+            return result;
         }
 
         #endregion

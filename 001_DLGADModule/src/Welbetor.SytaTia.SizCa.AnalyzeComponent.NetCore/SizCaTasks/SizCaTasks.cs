@@ -11,7 +11,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
     public abstract class SizCaTaskItem : SizCaTaskComponent
     {
         // フィールド
-        protected static readonly int CNT_MODELFALCTOR_CAL = 3;
+        protected static readonly int CNT_MODELFACTOR_CAL = 3;
         protected static readonly double RATE_MODELFACTOR_CAL = 0.5;
         protected static readonly int CNT_SELECTCOLUMN = 3;
         protected static readonly double INITIAL_TRAINING_RATE = 0.9;

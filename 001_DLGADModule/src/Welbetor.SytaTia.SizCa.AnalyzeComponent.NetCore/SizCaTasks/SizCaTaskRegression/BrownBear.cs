@@ -329,10 +329,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         }
                         else if (string.Compare(label, "total_sv") == 0)
                         {
-                            int ret_tatalsv;
-                            if (int.TryParse(param, out ret_tatalsv))
+                            int ret_totalsv;
+                            if (int.TryParse(param, out ret_totalsv))
                             {
-                                total_sv = ret_tatalsv;
+                                total_sv = ret_totalsv;
                             }
                             else
                             {

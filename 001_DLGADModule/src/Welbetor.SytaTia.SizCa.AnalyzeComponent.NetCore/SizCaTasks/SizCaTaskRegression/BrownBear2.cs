@@ -213,12 +213,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             foreach (var esvrc in esvrfilelist.OrderBy(x => x.Id))
             {
-                SVROutput ouput = new SVROutput();
-                ouput.FileName = esvrc.FileName;
-                ouput.Read();
+                SVROutput output = new SVROutput();
+                output.FileName = esvrc.FileName;
+                output.Read();
 
                 SizCaDataTable dt = new SizCaDataTable();
-                dt.SetData(ouput.Data);
+                dt.SetData(output.Data);
                 dt.RawDataType = esvrc.RawDataType;
                 dt.Id = esvrc.Id;
 
@@ -226,9 +226,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 dt.WriteFile();
                 outputlist.Add(dt);
 
-                if (File.Exists(ouput.FileName))
+                if (File.Exists(output.FileName))
                 {
-                    File.Delete(ouput.FileName);
+                    File.Delete(output.FileName);
                 }
             }
 

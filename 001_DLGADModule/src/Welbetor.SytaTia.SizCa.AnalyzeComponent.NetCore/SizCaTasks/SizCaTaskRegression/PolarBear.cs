@@ -283,7 +283,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             double gamma = 0;
             List<double> rho = new List<double>();
-            int nr_calss = 0;
+            int nr_class = 0;
             int total_sv = 0;
             List<List<SVMNode>> all_SV = new List<List<SVMNode>>();
             List<List<double>> all_SVCoef = new List<List<double>>();
@@ -325,7 +325,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         {
                             return false;
                         }
-                        nr_calss = e;
+                        nr_class = e;
                         continue;
                     }
                     if (string.Compare(key, "total_sv") == 0)
@@ -355,7 +355,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
                 }
                 int coefLine = 0; ;
-                int nodeCnt = nr_calss - 1;
+                int nodeCnt = nr_class - 1;
                 int vecDim = total_sv;
 
                 double[][] tmpSvCoef = new double[nodeCnt][];
@@ -425,7 +425,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 str = "";
                 sw.Write(string.Format("p3"));
 
-                for (int p = 0; p < nr_calss * (nr_calss - 1) / 2; ++p)
+                for (int p = 0; p < nr_class * (nr_class - 1) / 2; ++p)
                 {
                     str += string.Format(CultureInfo.InvariantCulture, " {0}", rho[p]);
                 }
@@ -435,7 +435,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 List<List<double>> dec = all_SVCoef;
                 for (int i = 0; i < total_sv; ++i)
                 {
-                    for (int n = 0; n < nr_calss - 1; ++n)
+                    for (int n = 0; n < nr_class - 1; ++n)
                     {
                         sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:g16}", dec[n][i]));
                     }

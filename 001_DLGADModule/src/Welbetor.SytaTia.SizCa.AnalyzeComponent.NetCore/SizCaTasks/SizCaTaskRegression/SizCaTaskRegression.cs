@@ -198,10 +198,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
         protected override void ExportResult(string path)
         {
-            var expots = new SizCaExportInfoRegression();
+            var exportInfo = new SizCaExportInfoRegression();
             if (InputDataList.Any())
             {
-                expots.InputFileList = InputDataList.Values.Select(x => new SizCaFileInfo()
+                exportInfo.InputFileList = InputDataList.Values.Select(x => new SizCaFileInfo()
                 {
                     Id = x.Id,
                     FileName = x.FullFilePath,
@@ -212,7 +212,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             if (SizCaResultRegression.ResultDataList.Any())
             {
-                expots.ResultFileList = this.SizCaResultRegression.ResultDataList.Values.Select(x => new SizCaFileInfo()
+                exportInfo.ResultFileList = this.SizCaResultRegression.ResultDataList.Values.Select(x => new SizCaFileInfo()
                 {
                     Id = x.Id,
                     FileName = x.FullFilePath,
@@ -223,7 +223,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             if (this.SizCaResultRegression.TeacherTrainingResultData != null)
             {
-                expots.ResultFileList.Add(new SizCaFileInfo()
+                exportInfo.ResultFileList.Add(new SizCaFileInfo()
                 {
                     Id = this.SizCaResultRegression.TeacherTrainingResultData.Id,
                     FileName = this.SizCaResultRegression.TeacherTrainingResultData.FullFilePath,
@@ -235,7 +235,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             if (this.SizCaResultRegression.TeacherValidationResultData != null)
             {
-                expots.ResultFileList.Add(new SizCaFileInfo()
+                exportInfo.ResultFileList.Add(new SizCaFileInfo()
                 {
                     Id = this.SizCaResultRegression.TeacherValidationResultData.Id,
                     FileName = this.SizCaResultRegression.TeacherValidationResultData.FullFilePath,
@@ -247,44 +247,44 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             if (UsingColumns.Any())
             {
-                expots.UsingColumns = UsingColumns;
+                exportInfo.UsingColumns = UsingColumns;
             }
 
             if (IndexLabel != "")
             {
-                expots.IndexLabel = IndexLabel;
+                exportInfo.IndexLabel = IndexLabel;
             }
 
             if (ExLabel != "")
             {
-                expots.ExLabel = ExLabel;
+                exportInfo.ExLabel = ExLabel;
             }
 
 
-            expots.SelfRMSE = this.SizCaResultRegression.TeacherRMSE;
-            expots.ValiRMSE = this.SizCaResultRegression.ValidationRMSE;
+            exportInfo.SelfRMSE = this.SizCaResultRegression.TeacherRMSE;
+            exportInfo.ValiRMSE = this.SizCaResultRegression.ValidationRMSE;
 
-            expots.SelfMAE = this.SizCaResultRegression.TeacherMAE;
-            expots.ValiMAE = this.SizCaResultRegression.ValidationMAE;
+            exportInfo.SelfMAE = this.SizCaResultRegression.TeacherMAE;
+            exportInfo.ValiMAE = this.SizCaResultRegression.ValidationMAE;
 
-            expots.SelfR2 = this.SizCaResultRegression.TeacherR2;
-            expots.ValiR2 = this.SizCaResultRegression.ValidationR2;
+            exportInfo.SelfR2 = this.SizCaResultRegression.TeacherR2;
+            exportInfo.ValiR2 = this.SizCaResultRegression.ValidationR2;
 
             if (this.SizCaResultRegression.ModelFactor.Any())
             {
-                expots.ModelFactorColumn = this.SizCaResultRegression.ModelFactor.Keys.ToList();
-                expots.ModelFactorValue = this.SizCaResultRegression.ModelFactor.Values.ToList();
+                exportInfo.ModelFactorColumn = this.SizCaResultRegression.ModelFactor.Keys.ToList();
+                exportInfo.ModelFactorValue = this.SizCaResultRegression.ModelFactor.Values.ToList();
             }
 
 
             
-            expots.Status = this._status;
+            exportInfo.Status = this._status;
 
             string filename = path + Path.DirectorySeparatorChar + SizCaTaskItem.EXPORTFILENAME;
 
 
             var reader = new Welbetor.SytaTia.ML.Tools.FileIO.NetCore.XmlWriter();
-            reader.Write(filename, expots);
+            reader.Write(filename, exportInfo);
 
 
 
@@ -297,11 +297,11 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
 
             var reader = new Welbetor.SytaTia.ML.Tools.FileIO.NetCore.XmlReader();
-            var impots = reader.Read<SizCaExportInfoRegression>(resultPath);
+            var importInfo = reader.Read<SizCaExportInfoRegression>(resultPath);
 
-            if (impots.InputFileList.Any())
+            if (importInfo.InputFileList.Any())
             {
-                foreach (var info in impots.InputFileList)
+                foreach (var info in importInfo.InputFileList)
                 {
                     if (File.Exists(info.FileName))
                     {
@@ -312,9 +312,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             }
 
-            if (impots.ResultFileList.Any())
+            if (importInfo.ResultFileList.Any())
             {
-                foreach (var info in impots.ResultFileList)
+                foreach (var info in importInfo.ResultFileList)
                 {
                     if (File.Exists(info.FileName))
                     {
@@ -338,34 +338,34 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 }
             }
 
-            if (impots.UsingColumns.Any())
+            if (importInfo.UsingColumns.Any())
             {
-                UsingColumns = impots.UsingColumns;
+                UsingColumns = importInfo.UsingColumns;
             }
 
-            if (impots.IndexLabel != "")
+            if (importInfo.IndexLabel != "")
             {
-                IndexLabel = impots.IndexLabel;
+                IndexLabel = importInfo.IndexLabel;
             }
 
-            if (impots.ExLabel != "")
+            if (importInfo.ExLabel != "")
             {
-                ExLabel = impots.ExLabel;
+                ExLabel = importInfo.ExLabel;
             }
 
             
 
-            SizCaResultRegression.TeacherRMSE = impots.SelfRMSE;
-            SizCaResultRegression.TeacherR2 = impots.SelfR2;
-            SizCaResultRegression.TeacherMAE = impots.SelfMAE;
+            SizCaResultRegression.TeacherRMSE = importInfo.SelfRMSE;
+            SizCaResultRegression.TeacherR2 = importInfo.SelfR2;
+            SizCaResultRegression.TeacherMAE = importInfo.SelfMAE;
 
-            SizCaResultRegression.ValidationRMSE = impots.ValiRMSE;
-            SizCaResultRegression.ValidationR2 = impots.ValiR2;
-            SizCaResultRegression.ValidationMAE = impots.ValiMAE;
+            SizCaResultRegression.ValidationRMSE = importInfo.ValiRMSE;
+            SizCaResultRegression.ValidationR2 = importInfo.ValiR2;
+            SizCaResultRegression.ValidationMAE = importInfo.ValiMAE;
 
-            SizCaResultRegression.ModelFactor = impots.ModelFactorColumn.Zip(impots.ModelFactorValue, (k, v) => new {k, v}).ToDictionary(a => a.k, a => a.v);
+            SizCaResultRegression.ModelFactor = importInfo.ModelFactorColumn.Zip(importInfo.ModelFactorValue, (k, v) => new {k, v}).ToDictionary(a => a.k, a => a.v);
 
-            this._status = impots.Status;
+            this._status = importInfo.Status;
 
 
 
