@@ -62,7 +62,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
         }
 
         // ひとつのファイルを渡すのではなく、複数のファイルパスをまとめて取り込む
-        public static SizCaTaskComposite CreateAllTaskForEvaluate(string[] guidStr, bool isDllExecute = false,bool fromGetModelTagnum=false)
+        public static SizCaTaskComposite CreateAllTaskForEvaluate(string[] modelDirPaths, bool isDllExecute = false,bool fromGetModelTagnum=false)
         {
             // ExecuteTasks を作成する際は、ファイルパスではなく、フォルダパスを渡す
             // ただし、現状では、AnimalName.txt によってGuidを設定している
@@ -108,7 +108,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
 
             SizCaTaskComposite t = new SizCaTaskComposite(fromGetModelTagnum);
            
-            foreach (string path in guidStr)
+            foreach (string path in modelDirPaths)
             {
                 /// #60154 1台インポート　ここから
                 string animalNamePath = path + Path.DirectorySeparatorChar + "AnimalName.txt";

@@ -236,10 +236,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             RemoveColumn(datalist, usingColumns, ref destfileNames);
 
             // 返却用のリストの作成
-            List<SizCaFileInfo> temptemp2 = new List<SizCaFileInfo>();
+            List<SizCaFileInfo> fileInfoList = new List<SizCaFileInfo>();
             for (int i = 0; i < datalist.Count(); i++)
             {
-                temptemp2.Add(new SizCaFileInfo()
+                fileInfoList.Add(new SizCaFileInfo()
                 {
                     Id = datalist.ElementAt(i).Id,
                     FileName = destfileNames[i],
@@ -249,7 +249,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             }
 
             // 呼び出し元へ返却
-            return temptemp2.CreateDataTable();
+            return fileInfoList.CreateDataTable();
         }
 
         public SizCaDataTable RemoveColumn(SizCaDataTable data, List<string> usingColumns)
@@ -260,10 +260,10 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             RemoveColumn(new List<SizCaDataTable>() { data }, usingColumns, ref destfileNames);
 
             // 返却用のリストの作成
-            List<SizCaFileInfo> temptemp2 = new List<SizCaFileInfo>();
+            List<SizCaFileInfo> fileInfoList = new List<SizCaFileInfo>();
             for (int i = 0; i < datalist.Count(); i++)
             {
-                temptemp2.Add(new SizCaFileInfo()
+                fileInfoList.Add(new SizCaFileInfo()
                 {
                     Id = datalist.ElementAt(i).Id,
                     FileName = destfileNames[i],
@@ -272,7 +272,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
                 });
             }
             // 呼び出し元へ返却
-            return temptemp2.FirstOrDefault().CreateDataTable();
+            return fileInfoList.FirstOrDefault().CreateDataTable();
         }
 
         public IEnumerable<string> GetSameCorColumn(SizCaDataTable data, double val)

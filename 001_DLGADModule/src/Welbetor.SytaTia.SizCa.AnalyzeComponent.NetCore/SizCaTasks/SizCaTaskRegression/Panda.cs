@@ -79,13 +79,13 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             if (File.Exists(_egret._traincmd.OutputFileName))
             {
-                string egretDir = path +
+                string modelDir = path +
                                   Path.DirectorySeparatorChar +
                                   SizCaTaskItem.MODELDIRNAME;
-                string modeldir = egretDir + Path.DirectorySeparatorChar + Id.ToString() + ".xml";
-                Panda_ExportProperty(modeldir);
+                string pandaModelFile = modelDir + Path.DirectorySeparatorChar + Id.ToString() + ".xml";
+                Panda_ExportProperty(pandaModelFile);
 
-                var egretmodelPath = egretDir + Path.DirectorySeparatorChar + _egret.Id.ToString();
+                var egretmodelPath = modelDir + Path.DirectorySeparatorChar + _egret.Id.ToString();
                 //ディレクトリがなければ、作成する
                 if (!Directory.Exists(egretmodelPath))
                 {
@@ -117,17 +117,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             string modeldir = path +
                                Path.DirectorySeparatorChar +
                                SizCaTaskItem.MODELDIRNAME;
-            string egretModelPath = modeldir + Path.DirectorySeparatorChar + Id.ToString() + ".xml";
-            if (File.Exists(egretModelPath))
+            string pandaModelFile = modeldir + Path.DirectorySeparatorChar + Id.ToString() + ".xml";
+            if (File.Exists(pandaModelFile))
             {
-                Panda_ImportProperty(egretModelPath);
+                Panda_ImportProperty(pandaModelFile);
 
-                var importPath = modeldir + Path.DirectorySeparatorChar + _egret.Id.ToString();
-                if (File.Exists(importPath +
+                var egretModelDir = modeldir + Path.DirectorySeparatorChar + _egret.Id.ToString();
+                if (File.Exists(egretModelDir +
                     Path.DirectorySeparatorChar +
                     SizCaTaskItem.MODELFILENAME))
                 {
-                    _egret.ImportModel(importPath);
+                    _egret.ImportModel(egretModelDir);
                 }
             }
 
@@ -184,8 +184,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             SizCaDataTable data2 = new SizCaDataTable();
             data2.FullFilePath = outfile;
             data2.RawDataType = RawDataTypes.training;
-            string pref = "";
-            data2.ReadFile(ref pref);
+            string errMsg = "";
+            data2.ReadFile(ref errMsg);
    
             dataset.Add(data2.Id, data2);
             CreateDataList(dataset.Values);
@@ -230,7 +230,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             {
                 return;
             }
-            var tempsNOK = new List<double>();
+            var validationTargetValues = new List<double>();
 
             SizCaDataTable temTarget = new SizCaDataTable();
 
@@ -243,7 +243,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     var targetvalue = temTarget.GetColumnValue(DefineString.DEFAULT_REGRESSION_EXLABEL);
                     foreach (var tar in targetvalue.Select(d => (double)d))
                     {
-                        tempsNOK.Add(tar);
+                        validationTargetValues.Add(tar);
                     }
                 }
             }
@@ -313,9 +313,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 allListKnown.Add(lstPredictiveSelf[i] * _a + _b);
             }
             //RMSE,R2算出(未知)
-            SizCaResultRegression.ValidationRMSE = Function.RMSE(allListKnown.ToArray(), tempsNOK.ToArray());
-            SizCaResultRegression.ValidationMAE = Function.MAE(allListKnown.ToArray(), tempsNOK.ToArray());
-            SizCaResultRegression.ValidationR2 = Function.R2(allListKnown.ToArray(), tempsNOK.ToArray());
+            SizCaResultRegression.ValidationRMSE = Function.RMSE(allListKnown.ToArray(), validationTargetValues.ToArray());
+            SizCaResultRegression.ValidationMAE = Function.MAE(allListKnown.ToArray(), validationTargetValues.ToArray());
+            SizCaResultRegression.ValidationR2 = Function.R2(allListKnown.ToArray(), validationTargetValues.ToArray());
             foreach (var data in _egret.SizCaResult.ResultDataList.Values)
             {
                 if (data.RawDataType == RawDataTypes.prediction)
@@ -323,7 +323,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     //余計なデータをデータテーブルから削除
                     //ターゲット列を追加
                     data.RemoveColumn("ScoredLabel");
-                    data.AddColumn("Target", tempsNOK.Select(d => (object)d).ToList());
+                    data.AddColumn("Target", validationTargetValues.Select(d => (object)d).ToList());
                     data.AddColumn("EgretScoredLabel", lstPredictiveSelf.Select(d => (object)d).ToList());
                     //予測値列を追加
                     data.AddColumn("ScoredLabel", allListKnown.Select(d => (object)d));
@@ -343,8 +343,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                               x.RawDataType == RawDataTypes.abnormal),
                                      SizCaWorkSpace.WorkSpaceDir, ref mergefileName);
             SizCaDataTable mergedata = new SizCaDataTable() { FullFilePath = mergefileName, Id = IdGenerator.GetInstance().GetId(), RawDataType = RawDataTypes.training };
-            string pref = "";
-            mergedata.ReadFile(ref pref);
+            string errMsg = "";
+            mergedata.ReadFile(ref errMsg);
             mergedata.RemoveColumn("ScoredLabel");
 
             mergedata.AddColumn("Target", _TrainTargetValue.Select(d => (object)d));
@@ -357,8 +357,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             Evaluate(InputDataList.Values);
 
-            var FileInfo = new List<SizCaFileInfo>();
-            CalModelFactor(dataset, TrainingRate, ref FileInfo);
+            var fileInfoList = new List<SizCaFileInfo>();
+            CalModelFactor(dataset, TrainingRate, ref fileInfoList);
         }
 
         public override List<SizCaDataTable> Evaluate(IEnumerable<SizCaDataTable> filelist)
@@ -467,56 +467,56 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         {
             IdGenerator gen = IdGenerator.GetInstance();
 
-            string pref = "";
+            string errMsg = "";
 
             //目標値を昇順で並べ替え
             data.Rows.Sort(new SizCaDataTable.SizCaDataTableAscendingOrder(data.GetColumnIndex("Target")));
             var targetvalue = data.GetColumnValue("Target");
-            var Item1values1 = targetvalue.Select(d => Convert.ToDouble(d)).ToArray();
-            _TrainTargetValue = Item1values1.ToList();
+            var targetValues = targetvalue.Select(d => Convert.ToDouble(d)).ToArray();
+            _TrainTargetValue = targetValues.ToList();
 
             int startRow = data.RowCnt;
 
 
-            SizCaDataTable temSizCaDataTable7 = new SizCaDataTable();
-            temSizCaDataTable7.Id = gen.GetId();
-            temSizCaDataTable7.RawDataType = RawDataTypes.normal;
-            temSizCaDataTable7.SamplingRate = data.SamplingRate;
+            SizCaDataTable normalData = new SizCaDataTable();
+            normalData.Id = gen.GetId();
+            normalData.RawDataType = RawDataTypes.normal;
+            normalData.SamplingRate = data.SamplingRate;
 
-            temSizCaDataTable7.SetHeader(data.ColumnNames.ToList(), true);
+            normalData.SetHeader(data.ColumnNames.ToList(), true);
             for (int i = 0; i < startRow / 2; i++)
             {
-                temSizCaDataTable7.AddRowValues(data.Rows[i]); 
+                normalData.AddRowValues(data.Rows[i]); 
             }
 
-            temSizCaDataTable7.FullFilePath = this.SizCaWorkSpace.CreateTempFileName(".csv");
-            temSizCaDataTable7.RemoveColumn("Target");
-            temSizCaDataTable7.WriteFile();
-            temSizCaDataTable7.ReadFile( ref pref);
+            normalData.FullFilePath = this.SizCaWorkSpace.CreateTempFileName(".csv");
+            normalData.RemoveColumn("Target");
+            normalData.WriteFile();
+            normalData.ReadFile( ref errMsg);
             
 
-            SizCaDataTable temSizCaDataTable8 = new SizCaDataTable();
-            temSizCaDataTable8.Id = gen.GetId();
-            temSizCaDataTable8.RawDataType = RawDataTypes.abnormal;
-            temSizCaDataTable8.SamplingRate = data.SamplingRate;
+            SizCaDataTable abnormalData = new SizCaDataTable();
+            abnormalData.Id = gen.GetId();
+            abnormalData.RawDataType = RawDataTypes.abnormal;
+            abnormalData.SamplingRate = data.SamplingRate;
 
-            temSizCaDataTable8.SetHeader(data.ColumnNames.ToList(), true);
+            abnormalData.SetHeader(data.ColumnNames.ToList(), true);
             for (int i = startRow / 2; i < startRow; i++)
             {
-                temSizCaDataTable8.AddRowValues(data.Rows[i]);
+                abnormalData.AddRowValues(data.Rows[i]);
             }
 
-            temSizCaDataTable8.FullFilePath = this.SizCaWorkSpace.CreateTempFileName(".csv");
-            temSizCaDataTable8.RemoveColumn("Target");
+            abnormalData.FullFilePath = this.SizCaWorkSpace.CreateTempFileName(".csv");
+            abnormalData.RemoveColumn("Target");
 
-            temSizCaDataTable8.WriteFile();
-            temSizCaDataTable8.ReadFile(ref pref);
+            abnormalData.WriteFile();
+            abnormalData.ReadFile(ref errMsg);
             
 
 
             //リストに分作成したSizCaDataTableを格納
-            _egret.InputDataList.Add(temSizCaDataTable7.Id, temSizCaDataTable7);
-            _egret.InputDataList.Add(temSizCaDataTable8.Id, temSizCaDataTable8);
+            _egret.InputDataList.Add(normalData.Id, normalData);
+            _egret.InputDataList.Add(abnormalData.Id, abnormalData);
             return _egret.InputDataList.Values;
         }
 
@@ -529,7 +529,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         private IEnumerable<SizCaDataTable> CreateDataList(IEnumerable<SizCaDataTable> datalist)
         {
             IdGenerator gen = IdGenerator.GetInstance();
-            string pref = "";
+            string errMsg = "";
              var fileLists = CreateDataFile(datalist);
             
             var Teacherfile = new List<SizCaDataTable>();
@@ -542,7 +542,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                   case TrainingDataType.Teacher:
                         SizCaDataTable data1 = new SizCaDataTable();
                         data1.FullFilePath = file.FileName;
-                        data1.ReadFile(ref pref);
+                        data1.ReadFile(ref errMsg);
                         data1.Id = gen.GetId();
                         data1.RawDataType = RawDataTypes.training;
                         data1.SamplingRate = file.SamplingRate;
@@ -553,7 +553,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                      case TrainingDataType.Validation:
                         SizCaDataTable data2 = new SizCaDataTable();
                         data2.FullFilePath = file.FileName;
-                        data2.ReadFile(ref pref);
+                        data2.ReadFile(ref errMsg);
 
                         data2.Id = gen.GetId();
                         data2.RawDataType = RawDataTypes.prediction;

@@ -170,8 +170,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             _traincmd = CommandFactory.CreateTrainCommand(CommandType.SVRTrain, this) as ProcCmd_SVRTrain;
             _traincmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".xml");
             _traincmd.ValiType = ProcCmd_SVRTrain.ValidationType.NCrossValidation;
-            List<SizCaFileInfo> _freeFileListForCalFactor = new List<SizCaFileInfo>();
-            var ret = Train(_traincmd, dataset, TrainingRate, ref _freeFileListForCalFactor);
+            List<SizCaFileInfo> datasetFileList = new List<SizCaFileInfo>();
+            var ret = Train(_traincmd, dataset, TrainingRate, ref datasetFileList);
 
             _logger.WriteLog(Name, "Training Finish");
 
@@ -181,22 +181,22 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             }
 
             //Calculate factor
-            List<SizCaFileInfo> _trainedTempFileList = new List<SizCaFileInfo>();
+            List<SizCaFileInfo> evaluatedFileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
-                _trainedTempFileList = base.Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVREvaluate, _freeFileListForCalFactor);
+                evaluatedFileList = base.Evaluate4Train(_traincmd.OutputFileName, CommandType.ESVREvaluate, datasetFileList);
             }
 
             //Rank Calculate
             _logger.WriteLog(Name, "Caluculate Rank");
             Func<OutputOperator> createOutputOperator = () => { return new SVROutput(); };
-            CalTrainRes(_trainedTempFileList, _freeFileListForCalFactor, createOutputOperator);
+            CalTrainRes(evaluatedFileList, datasetFileList, createOutputOperator);
 
             //Temporary file cleanup
-            foreach (var item in _trainedTempFileList) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
-            foreach (var item in _freeFileListForCalFactor) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
+            foreach (var item in evaluatedFileList) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
+            foreach (var item in datasetFileList) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
 
-            CalModelFactor(dataset, TrainingRate, ref _freeFileListForCalFactor);
+            CalModelFactor(dataset, TrainingRate, ref datasetFileList);
         }
 
         public override List<SizCaDataTable> Evaluate(IEnumerable<SizCaDataTable> filelist)
@@ -256,8 +256,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             SVMModelFileProperty model = new XmlReader().Read<SVMModelFileProperty>(_traincmd.OutputFileName)
                 .ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY);
 
-            double scale = 0.0;
-            List<double> b = new List<double>();
+            double gamma = 0.0;
+            List<double> rho = new List<double>();
             int nrclass = 0;
             int totalsv = 0;
             List<List<SVMNode>> nodelist = new List<List<SVMNode>>();
@@ -283,7 +283,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                             {
                                 return false;
                             }
-                            scale = tmp;
+                            gamma = tmp;
                         }
                         else if (string.Compare(property, "nr_class") == 0)
                         {
@@ -312,7 +312,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                 {
                                     return false;
                                 }
-                                b.Add(tmp);
+                                rho.Add(tmp);
                             }
                         }
                     }
@@ -401,12 +401,12 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 sw.Write(string.Format("p3"));
                 for (int i = 0; i < (nrclass * (nrclass - 1) / 2); i++)
                 {
-                    parameterlist += string.Format(CultureInfo.InvariantCulture, " {0}", b[i]);
+                    parameterlist += string.Format(CultureInfo.InvariantCulture, " {0}", rho[i]);
                 }
                 sw.WriteLine(parameterlist);
 
                 // p4
-                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "p4 {0}", scale));
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "p4 {0}", gamma));
 
                 // Support Vectors
                 var tmp = sv_coef;

@@ -101,9 +101,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             _traincmd.OutputFileName = SizCaWorkSpace.CreateTempFileName(".sav");
 
-            List<SizCaFileInfo> _freeFileListForCalFactor = new List<SizCaFileInfo>();
+            List<SizCaFileInfo> datasetFileList = new List<SizCaFileInfo>();
 
-            var ret = Train(_traincmd, dataset, TrainingRate, ref _freeFileListForCalFactor);
+            var ret = Train(_traincmd, dataset, TrainingRate, ref datasetFileList);
 
             _logger.WriteLog(Name, "Training Finish");
 
@@ -113,22 +113,22 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             }
 
             //Calculate factor
-            List<SizCaFileInfo> _trainedTempFileList = new List<SizCaFileInfo>();
+            List<SizCaFileInfo> evaluatedFileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
-                _trainedTempFileList = base.Evaluate4Train(_traincmd.OutputFileName, CommandType.RandomForestEvaluate, _freeFileListForCalFactor);
+                evaluatedFileList = base.Evaluate4Train(_traincmd.OutputFileName, CommandType.RandomForestEvaluate, datasetFileList);
             }
 
             //Rank Calculate
             _logger.WriteLog(Name, "Caluculate Rank");
             Func<OutputOperator> createOutputOperator = () => { return new RF_Output(); };
-            CalTrainRes(_trainedTempFileList, _freeFileListForCalFactor, createOutputOperator);
+            CalTrainRes(evaluatedFileList, datasetFileList, createOutputOperator);
 
             //Temporary file cleanup
-            foreach (var item in _trainedTempFileList) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
-            foreach (var item in _freeFileListForCalFactor) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
+            foreach (var item in evaluatedFileList) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
+            foreach (var item in datasetFileList) { if (File.Exists(item.FileName)) { File.Delete(item.FileName); } }
 
-            CalModelFactor(dataset, TrainingRate, ref _freeFileListForCalFactor);
+            CalModelFactor(dataset, TrainingRate, ref datasetFileList);
         }
 
         public override List<SizCaDataTable> Evaluate(IEnumerable<SizCaDataTable> filelist)

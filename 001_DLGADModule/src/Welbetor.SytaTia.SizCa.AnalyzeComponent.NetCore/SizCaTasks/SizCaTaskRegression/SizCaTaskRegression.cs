@@ -682,7 +682,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         output.FileName = evainfo.FileName;
                         output.Read();
 
-                        var dest_filename = "";
+                        var errMsg = "";
                         if (regresultTable.ColumnCnt == 0)
                         {
                             regresultTable.SetHeader(output.Data.ColumnNames, true);
@@ -717,7 +717,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                 {
                                     SizCaDataTable work = new SizCaDataTable();
                                     work.FullFilePath = info.FileName;
-                                    work.ReadFile(ref dest_filename);
+                                    work.ReadFile(ref errMsg);
 
                                     if (savefile.Equals(""))
                                     {
@@ -729,7 +729,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                     }
                                     else
                                     {
-                                        teacherTable.ReadFile(ref dest_filename);
+                                        teacherTable.ReadFile(ref errMsg);
 
                                         var list = new List<SizCaDataTable>();
                                         list.Add(teacherTable);
@@ -738,7 +738,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                         this.MergeData(list, ref savefile);
 
                                         teacherTable.FullFilePath = savefile;
-                                        teacherTable.ReadFile(ref dest_filename);
+                                        teacherTable.ReadFile(ref errMsg);
                                     }
 
 
@@ -780,7 +780,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                 {
                                     SizCaDataTable work = new SizCaDataTable();
                                     work.FullFilePath = info.FileName;
-                                    work.ReadFile(ref dest_filename);
+                                    work.ReadFile(ref errMsg);
 
                                     if (savefile.Equals(""))
                                     {
@@ -792,7 +792,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                     }
                                     else
                                     {
-                                        valiTable.ReadFile(ref dest_filename);
+                                        valiTable.ReadFile(ref errMsg);
                                         var list = new List<SizCaDataTable>();
                                         list.Add(valiTable);
                                         list.Add(work);
@@ -800,7 +800,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                                         this.MergeData(list, ref savefile);
 
                                         valiTable.FullFilePath = savefile;
-                                        valiTable.ReadFile(ref dest_filename);
+                                        valiTable.ReadFile(ref errMsg);
                                     }
 
 
