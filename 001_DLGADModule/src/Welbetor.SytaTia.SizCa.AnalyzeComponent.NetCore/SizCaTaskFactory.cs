@@ -18,7 +18,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
             if (!ismock)
             {
                 SizCaTaskComposite t1 = CreateTaskComposite(TaskGroup1, Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource.PackageName1, Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource.PackageDescURL1, AnalyzeType.Classification);
-                t1.ChildItems.Add(new SizCaTasks.SizCaTaskClassification.Egret(isDllExecute )); ;
+                t1.ChildItems.Add(new SizCaTasks.SizCaTaskClassification.Egret(isDllExecute ));
                 t1.ChildItems.Add(new SizCaTasks.SizCaTaskClassification.Cargamo(isDllExecute));
                 t1.ChildItems.Add(new SizCaTasks.SizCaTaskClassification.Morumoto(isDllExecute));
                 t1.ChildItems.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog(isDllExecute));

@@ -203,7 +203,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             if (File.Exists(procCmd_ExcludeVar0.OutputFileName))
             {
                 File.Delete(procCmd_ExcludeVar0.OutputFileName);
-            };
+            }
             return removecolumns;
         }
 
@@ -450,7 +450,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             procCmd_RemoveOutlier.OutputFileName = this.SizCaWorkSpace.CreateTempFileName(".csv");
             procCmd_RemoveOutlier.IndexLabel = IndexLabel;
             procCmd_RemoveOutlier.ExLabel = ExLabel;
-            returnCode = procCmd_RemoveOutlier.DoWork(IsDllExecute); ;
+            returnCode = procCmd_RemoveOutlier.DoWork(IsDllExecute);
 
             SizCaFileInfo filedata = null;
             if (returnCode == ReturnCode.Success)

@@ -274,8 +274,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         /// </summary>
         bool ExportSTARDOMFile(string savefilePath)
         {
-            var reader = new XmlReader();
-            var readModel = reader.Read<SVMModelFileProperty>(_traincmd.OutputFileName);
+            var readModel = new XmlReader().Read<SVMModelFileProperty>(_traincmd.OutputFileName);
 
             var model = readModel.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY);
 

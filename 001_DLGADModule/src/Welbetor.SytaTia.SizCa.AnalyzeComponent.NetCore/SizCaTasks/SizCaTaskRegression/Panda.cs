@@ -271,7 +271,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                             var calValue2 = data.GetColumnValue("ScoredLabel").Select(d => (double)d).ToList();
                             foreach (var calVal in calValue2)
                             {
-                                lstAbnormalSelf.Add(calVal); ;
+                                lstAbnormalSelf.Add(calVal);
                             }
                             break;
                         }
@@ -279,7 +279,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                         var calValue3 = data.GetColumnValue("ScoredLabel").Select(d => (double)d).ToList();
                         foreach (var calVal in calValue3)
                         {
-                            lstPredictiveSelf.Add(calVal); ;
+                            lstPredictiveSelf.Add(calVal);
                         }
                         break;
 
@@ -381,8 +381,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     datalist = _egret.AddLabel(filelist);
                 }
             }
-            var tempDataList =  _egret.Preprocess(datalist);
-            var resultlist = _egret.Evaluate(tempDataList);            
+            var resultlist = _egret.Evaluate(_egret.Preprocess(datalist));            
 
             int i=0;
             foreach (var data in resultlist)
@@ -608,22 +607,19 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             model.A = _a;
             model.B = _b;
 
-            var writer = new XmlWriter();
-            writer.Write<LinearRegressionModel>(model.FileName, model);
+            new XmlWriter().Write<LinearRegressionModel>(model.FileName, model);
         }
 
         protected void Panda_ImportProperty(string path)
         {
 
-            var reader = new XmlReader();
-            var model = reader.Read<LinearRegressionModel>(path);
+            var model = new XmlReader().Read<LinearRegressionModel>(path);
             _a = model.A;
             _b = model.B;
 
             string importModelpath = SizCaWorkSpace.WorkSpaceDir + Path.GetFileName(model.FileName);
 
-            var writer = new XmlWriter();
-            writer.Write<LinearRegressionModel>(importModelpath, model);
+            new XmlWriter().Write<LinearRegressionModel>(importModelpath, model);
         }
 
         /// <summary>

@@ -272,8 +272,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         private bool ExportSTARDOMFile(string savefilePath)
         {
 
-            XmlReader rdr = new XmlReader();
-            SVMModelFileProperty prop = rdr.Read<SVMModelFileProperty>(_traincmd.OutputFileName)
+            SVMModelFileProperty prop = new XmlReader().Read<SVMModelFileProperty>(_traincmd.OutputFileName)
                     .ChildItems
                     .FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY);
 
@@ -354,7 +353,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
 
                 }
-                int coefLine = 0; ;
+                int coefLine = 0;
                 int nodeCnt = nr_class - 1;
                 int vecDim = total_sv;
 

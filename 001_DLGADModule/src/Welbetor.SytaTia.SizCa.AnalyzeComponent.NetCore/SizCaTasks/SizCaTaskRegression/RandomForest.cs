@@ -55,8 +55,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         /// <returns></returns>
         public override bool ExportModel(string path)
         {
-            bool ret = base.ExportModel(path);
-            return ret;
+            return base.ExportModel(path);
         }
 
         /// <summary>
@@ -66,8 +65,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         /// <returns></returns>
         public override bool ImportModel(string path)
         {
-            bool ret = base.ImportModel(path);
-            return ret;
+            return base.ImportModel(path);
         }
 
         public override void PrepareAnalyze()

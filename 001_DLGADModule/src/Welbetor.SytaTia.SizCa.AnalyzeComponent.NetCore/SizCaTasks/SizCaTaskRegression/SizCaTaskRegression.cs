@@ -283,8 +283,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             string filename = path + Path.DirectorySeparatorChar + SizCaTaskItem.EXPORTFILENAME;
 
 
-            var reader = new Welbetor.SytaTia.ML.Tools.FileIO.NetCore.XmlWriter();
-            reader.Write(filename, exportInfo);
+            new Welbetor.SytaTia.ML.Tools.FileIO.NetCore.XmlWriter().Write(filename, exportInfo);
 
 
 
@@ -296,8 +295,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             var resultPath = path + Path.DirectorySeparatorChar + SizCaTaskItem.EXPORTFILENAME;
 
 
-            var reader = new Welbetor.SytaTia.ML.Tools.FileIO.NetCore.XmlReader();
-            var importInfo = reader.Read<SizCaExportInfoRegression>(resultPath);
+            var importInfo = new Welbetor.SytaTia.ML.Tools.FileIO.NetCore.XmlReader().Read<SizCaExportInfoRegression>(resultPath);
 
             if (importInfo.InputFileList.Any())
             {
