@@ -323,7 +323,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                     //余計なデータをデータテーブルから削除
                     //ターゲット列を追加
                     data.RemoveColumn("ScoredLabel");
-                    data.AddColumn("Target", validationTargetValues.Select(d => (object)d).ToList());
+                    data.AddColumn(DefineString.DEFAULT_REGRESSION_EXLABEL, validationTargetValues.Select(d => (object)d).ToList());
                     data.AddColumn("EgretScoredLabel", lstPredictiveSelf.Select(d => (object)d).ToList());
                     //予測値列を追加
                     data.AddColumn("ScoredLabel", allListKnown.Select(d => (object)d));
@@ -347,7 +347,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             mergedata.ReadFile(ref errMsg);
             mergedata.RemoveColumn("ScoredLabel");
 
-            mergedata.AddColumn("Target", _TrainTargetValue.Select(d => (object)d));
+            mergedata.AddColumn(DefineString.DEFAULT_REGRESSION_EXLABEL, _TrainTargetValue.Select(d => (object)d));
             mergedata.AddColumn("EgretScoredLabel", arrValue.Select(d => (object)d).ToList());
             mergedata.AddColumn("ScoredLabel", _SelfCheckValue.Select(d => (object)d));
 
@@ -368,7 +368,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             foreach (var file in filelist)
 
             {
-                var target = file.GetColumnValue("Target").Select(x => Convert.ToDouble(x)).ToArray();
+                var target = file.GetColumnValue(DefineString.DEFAULT_REGRESSION_EXLABEL).Select(x => Convert.ToDouble(x)).ToArray();
                 ltargetlist.Add(target.ToList());
             }
 
@@ -400,7 +400,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 data.RemoveColumn("ScoredLabel");
 
                 //ターゲット列を追加
-                data.AddColumn("Target", ltargetlist[i].Select(d => (object)d).ToList());
+                data.AddColumn(DefineString.DEFAULT_REGRESSION_EXLABEL, ltargetlist[i].Select(d => (object)d).ToList());
 
                 //予知スコア列を追加
                 data.AddColumn("EgretScoredLabel", Score.Select(d => (object)d).ToList());
@@ -469,8 +469,8 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             string errMsg = "";
 
             //目標値を昇順で並べ替え
-            data.Rows.Sort(new SizCaDataTable.SizCaDataTableAscendingOrder(data.GetColumnIndex("Target")));
-            var targetvalue = data.GetColumnValue("Target");
+            data.Rows.Sort(new SizCaDataTable.SizCaDataTableAscendingOrder(data.GetColumnIndex(DefineString.DEFAULT_REGRESSION_EXLABEL)));
+            var targetvalue = data.GetColumnValue(DefineString.DEFAULT_REGRESSION_EXLABEL);
             var targetValues = targetvalue.Select(d => Convert.ToDouble(d)).ToArray();
             _TrainTargetValue = targetValues.ToList();
 
@@ -489,7 +489,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             }
 
             normalData.FullFilePath = this.SizCaWorkSpace.CreateTempFileName(".csv");
-            normalData.RemoveColumn("Target");
+            normalData.RemoveColumn(DefineString.DEFAULT_REGRESSION_EXLABEL);
             normalData.WriteFile();
             normalData.ReadFile( ref errMsg);
             
@@ -506,7 +506,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
             }
 
             abnormalData.FullFilePath = this.SizCaWorkSpace.CreateTempFileName(".csv");
-            abnormalData.RemoveColumn("Target");
+            abnormalData.RemoveColumn(DefineString.DEFAULT_REGRESSION_EXLABEL);
 
             abnormalData.WriteFile();
             abnormalData.ReadFile(ref errMsg);

@@ -58,7 +58,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
                 //teacherの目的変数の列が含まれていないデータを検出
 
-                if (data.Select(x => x.Value.ColumnNames).Where(l => !l.Exists(s => s == "Target")).Count() > 0)
+                if (data.Select(x => x.Value.ColumnNames).Where(l => !l.Exists(s => s == DefineString.DEFAULT_REGRESSION_EXLABEL)).Count() > 0)
                 {
                     msg = Welbetor.SytaTia.SizCa.Resource.NetStandard.Resource.Msg_DifferentColumn;
                     return false;
@@ -602,17 +602,17 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
                         if (datatable.RawDataType == RawDataTypes.training && info.TrainingDataType == TrainingDataType.Teacher)
                         {
-                            var y = trainfiles.Where(f => f.TrainingDataType == TrainingDataType.Teacher).FirstOrDefault().CreateDataTable().GetColumnValue("Target");
+                            var y = trainfiles.Where(f => f.TrainingDataType == TrainingDataType.Teacher).FirstOrDefault().CreateDataTable().GetColumnValue(DefineString.DEFAULT_REGRESSION_EXLABEL);
 
-                            datatable.AddColumn("Target", y);
+                            datatable.AddColumn(DefineString.DEFAULT_REGRESSION_EXLABEL, y);
                             this.SizCaResultRegression.TeacherTrainingResultData = datatable;
                         }
 
                         if (datatable.RawDataType == RawDataTypes.training && info.TrainingDataType == TrainingDataType.Validation)
                         {
-                            var y = trainfiles.Where(f => f.TrainingDataType == TrainingDataType.Validation).FirstOrDefault().CreateDataTable().GetColumnValue("Target");
+                            var y = trainfiles.Where(f => f.TrainingDataType == TrainingDataType.Validation).FirstOrDefault().CreateDataTable().GetColumnValue(DefineString.DEFAULT_REGRESSION_EXLABEL);
 
-                            datatable.AddColumn("Target", y);
+                            datatable.AddColumn(DefineString.DEFAULT_REGRESSION_EXLABEL, y);
                             this.SizCaResultRegression.TeacherValidationResultData = datatable;
                         }
 
