@@ -74,11 +74,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Cargamo(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Morumoto(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog(isDllExecute,fromGetModelTagnum));
-            // 2021/12/22 #60154 親ボット2rev2UPDATE ここから
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Egret2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Cargamo2(isDllExecute,fromGetModelTagnum));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog2(isDllExecute,fromGetModelTagnum));
-            // 2021/12/22 #60154 親ボット2rev2UPDATE ここまで
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog3(isDllExecute));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Hedgehog_x(isDllExecute));
             tasks.Add(new SizCaTasks.SizCaTaskClassification.Koala(isDllExecute,fromGetModelTagnum));
@@ -110,7 +108,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
            
             foreach (string path in modelDirPaths)
             {
-                /// #60154 1台インポート　ここから
                 string animalNamePath = path + Path.DirectorySeparatorChar + "AnimalName.txt";
                 string sourceLine = "";
                 using (StreamReader reader = new StreamReader(animalNamePath))
@@ -118,7 +115,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                     sourceLine = reader.ReadLine();
                 }
                 Guid searchid = new Guid(sourceLine);
-                /// #60154 1台インポート　ここまで
 
                 SizCaTasks.SizCaTaskItem? t1 = null;
                 t1 = tasks.FirstOrDefault(x => x.Id == searchid);
@@ -134,7 +130,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
         }
         public static SizCaTasks.SizCaTaskItem? CreateTask(string importdirpath)
         {
-            /// #60154 1台インポート　ここから
             string animalNamePath = importdirpath+ Path.DirectorySeparatorChar + "AnimalName.txt";
             string sourceLine = "";
             using (StreamReader reader = new StreamReader(animalNamePath))
@@ -142,7 +137,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore
                 sourceLine = reader.ReadLine();
             }
             Guid searchid = new Guid(sourceLine);
-            /// #60154 1台インポート　ここまで
 
             List<SizCaTaskComposite> items = CreateAllTask();
 

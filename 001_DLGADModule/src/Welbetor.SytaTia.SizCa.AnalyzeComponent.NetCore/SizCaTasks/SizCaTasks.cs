@@ -68,7 +68,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
 
         public override SizCaAnalyzeStatus GetAnalyzeStatus() => _status;
 
-        // LoadSavedModelInfo
         public override bool ImportModel(string path)
         {
             if (Directory.Exists(path))
@@ -89,7 +88,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             return true;
         }
 
-        // LoadSavedModelInfo
         protected abstract void ImportResult(string path);
 
         public override bool ExportModel(string path)
@@ -108,7 +106,6 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
             return true;
         }
 
-        // ExportChangeModelInfo
         protected abstract void ExportResult(string path);
 
 
