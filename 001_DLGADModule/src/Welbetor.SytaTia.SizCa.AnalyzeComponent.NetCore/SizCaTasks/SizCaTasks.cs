@@ -156,7 +156,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks
         {
             // -- 1 -- 
             // データを結合する。
-            // 等間隔サンプリングを行い、提供データ数を小さくする
+            // ランダムサンプリングを行い、提供データ数を小さくする
             List<SizCaDataTable> sizcatablelist = new List<SizCaDataTable>();
             foreach (var dt in dataList)
             {

@@ -15,7 +15,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
     public class BrownBear2 : SizCaTaskRegression
     {
         /// <summary>コンストラクタ</summary>
-        /// <param name="isDllExecute">True:Do not Create Work Dir</param>
+        /// <param name="isDllExecute">True: run the tools in this process (Program.Main)</param>
         public BrownBear2(bool isDllExecute):base(isDllExecute, false)
         { 
             Id = new Guid("{2C45F735-0FEB-4A9A-9A1D-311E2F937075}");
@@ -239,7 +239,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
         /// 判定結果→推定演算データシートへ出力
         /// </summary>
         /// <param name="type">出力拡張</param>
-        /// <param name="saveFilePath">保存フォルダパス</param>
+        /// <param name="saveFilePath">保存ファイルパス</param>
         public override bool Export2EstimationData(ExportTypes type, string saveFilePath)
         {
             switch (type)

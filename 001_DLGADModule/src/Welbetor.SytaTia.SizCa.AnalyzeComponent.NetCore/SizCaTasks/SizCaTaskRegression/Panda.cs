@@ -234,7 +234,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
 
             SizCaDataTable temTarget = new SizCaDataTable();
 
-            //Using the train rate to calculate the Training Target Value
+            //Collect the target values of the validation data
             foreach (var file in _SamplingDataFile)
             {
                 temTarget = file.CreateDataTable();

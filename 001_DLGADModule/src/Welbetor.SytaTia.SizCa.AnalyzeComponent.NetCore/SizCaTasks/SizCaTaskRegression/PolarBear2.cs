@@ -180,7 +180,7 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.SizCaTasks.SizCaTaskRe
                 throw new Exception("unable to make model");
             }
 
-            //Calculate factor
+            //Evaluate with Training Data
             List<SizCaFileInfo> evaluatedFileList = new List<SizCaFileInfo>();
             if (!_cts.IsCancellationRequested)
             {
