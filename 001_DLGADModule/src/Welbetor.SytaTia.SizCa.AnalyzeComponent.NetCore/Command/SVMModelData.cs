@@ -110,9 +110,9 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command
             return CmdLineFactory.GetCmdLineInstance(arraysKey, null);
         }
 
-        public void Train(Action<string> UpdateEvt, bool isDllExcute)
+        public void Train(Action<string> UpdateEvt, bool isDllExecute)
         {
-            if (isDllExcute)
+            if (isDllExecute)
             {
                 //学習
                 {

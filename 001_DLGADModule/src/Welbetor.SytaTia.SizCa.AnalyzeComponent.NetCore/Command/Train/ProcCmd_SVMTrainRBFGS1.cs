@@ -117,14 +117,14 @@ namespace Welbetor.SytaTia.SizCa.AnalyzeComponent.NetCore.Command.Train
                 }
             }
         }
-        private void GridSearch(ref List<SVMModelData> models,bool isDllExcute)
+        private void GridSearch(ref List<SVMModelData> models,bool isDllExecute)
         {
             models.AsParallel().ForAll(item =>
             {
                 try
                 {
                     // グリッドサーチ処理
-                    item.Train(this.UpdateEvt,isDllExcute);
+                    item.Train(this.UpdateEvt,isDllExecute);
                     if (_cts.IsCancellationRequested) return;
                 }
                 catch
