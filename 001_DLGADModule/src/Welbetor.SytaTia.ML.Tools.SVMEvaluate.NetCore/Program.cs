@@ -219,15 +219,16 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
             SVMModel model = SVM.SVMLoadModel(xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY).Value);
 
             SVMModelFileProperty trainfile = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.TRAINPROPERTY);
-            SVMModelFileProperty svmtype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
-            SVMModelFileProperty kerneltype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
-            SVMModelFileProperty C = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
-            SVMModelFileProperty gamma = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
-            SVMModelFileProperty nu = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
-            SVMModelFileProperty eps = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
-            SVMModelFileProperty coef0 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
-            SVMModelFileProperty degree = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
-            SVMModelFileProperty margin = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
+            SVMModelFileProperty hpprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
+            SVMModelFileProperty svmtype = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
+            SVMModelFileProperty kerneltype = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+            SVMModelFileProperty C = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
+            SVMModelFileProperty gamma = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
+            SVMModelFileProperty nu = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
+            SVMModelFileProperty eps = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
+            SVMModelFileProperty coef0 = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
+            SVMModelFileProperty degree = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
+            SVMModelFileProperty margin = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
 
             model.Parameter.C = Convert.ToDouble(C.Value);
             model.Parameter.Gamma = Convert.ToDouble(gamma.Value);
@@ -363,15 +364,16 @@ namespace Welbetor.SytaTia.ML.Tools.SVMEvaluate.NetCore
                 SVMModel model = SVM.SVMLoadModel(xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MODELPROPERTY).Value);
 
                 SVMModelFileProperty trainfile = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.TRAINPROPERTY);
-                SVMModelFileProperty svmtype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
-                SVMModelFileProperty kerneltype = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
-                SVMModelFileProperty C = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
-                SVMModelFileProperty gamma = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
-                SVMModelFileProperty nu = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
-                SVMModelFileProperty eps = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
-                SVMModelFileProperty coef0 = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
-                SVMModelFileProperty degree = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
-                SVMModelFileProperty margin = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY)?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
+                SVMModelFileProperty hpprop = xmlfile.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.HYPERPARAMPROPERTY);
+                SVMModelFileProperty svmtype = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.SVMTYPESTR);
+                SVMModelFileProperty kerneltype = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.KERNELTYPESTR);
+                SVMModelFileProperty C = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.CSTR);
+                SVMModelFileProperty gamma = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.GAMMASTR);
+                SVMModelFileProperty nu = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.NUSTR);
+                SVMModelFileProperty eps = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.EPSSTR);
+                SVMModelFileProperty coef0 = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.COEFSTR);
+                SVMModelFileProperty degree = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.DEGREESTR);
+                SVMModelFileProperty margin = hpprop?.ChildItems.FirstOrDefault(x => x.Name == SVMModelFilePropertyFactory.MARGINSTR);
 
                 model.Parameter.C = Convert.ToDouble(C.Value);
                 model.Parameter.Gamma = Convert.ToDouble(gamma.Value);
